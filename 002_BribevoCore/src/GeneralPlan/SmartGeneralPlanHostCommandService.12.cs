@@ -1,0 +1,6 @@
+namespace Bribevo.Core.GeneralPlan
+{
+    public sealed partial class SmartGeneralPlanHostCommandService
+    {
+    }
+}

@@ -14,20 +14,20 @@ namespace Bribevo.Core.AiChat
             string defaultEndpoint,
             string defaultModel,
             bool supportsImages,
-            bool allowCustomEndpoint,
-            IReadOnlyList<string> models,
-            string hint)
+            bool isCustomProvider,
+            IReadOnlyList<string> suggestedModels,
+            string description)
         {
             Key = key;
             DisplayName = displayName;
             DefaultEndpoint = defaultEndpoint;
             DefaultModel = defaultModel;
             SupportsImages = supportsImages;
-            AllowCustomEndpoint = allowCustomEndpoint;
+            AllowCustomEndpoint = isCustomProvider;
             // A null model list becomes an empty array, so callers can enumerate Models without a
             // null check.
-            Models = models ?? Array.Empty<string>();
-            Hint = hint;
+            Models = suggestedModels ?? Array.Empty<string>();
+            Hint = description;
         }
 
         public string Key { get; }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 
-namespace Bribevo.Core.Ui.SmartWindow
+namespace Bribevo.Core.Ui
 {
     /// <summary>
     /// Window dialog operations; the Normalize methods map user text to canonical values.

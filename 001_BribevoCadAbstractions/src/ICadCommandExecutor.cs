@@ -1,0 +1,7 @@
+namespace Bribevo.Cad.Abstractions
+{
+    public interface ICadCommandExecutor
+    {
+        void Execute(string commandText);
+    }
+}

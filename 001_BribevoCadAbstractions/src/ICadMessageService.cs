@@ -1,0 +1,7 @@
+namespace Bribevo.Cad.Abstractions
+{
+    public interface ICadMessageService
+    {
+        void WriteMessage(string message);
+    }
+}

@@ -482,9 +482,8 @@ namespace Bribevo.Host.AutoCAD
             foreach (ObjectId blockId in blockTable)
             {
                 var blockRecord = transaction.GetObject(blockId, OpenMode.ForRead, false) as BlockTableRecord;
-                // Model space and paper space are skipped, along with their layouts. Only entities
-                // inside block definitions count as use.
-                if (blockRecord == null || blockRecord.IsLayout)
+                // Entities in model space, paper space and block definitions all count as use.
+                if (blockRecord == null)
                 {
                     continue;
                 }

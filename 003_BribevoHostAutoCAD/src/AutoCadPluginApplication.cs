@@ -1,0 +1,33 @@
+using Autodesk.AutoCAD.Runtime;
+
+namespace Bribevo.Host.AutoCAD
+{
+    /// <summary>
+    /// The plug-in's start: AutoCAD creates this class when it loads the assembly. It builds the
+    /// host environment and the services that keep state, once, and shows the toolbox.
+    /// </summary>
+    public sealed class AutoCadPluginApplication : IExtensionApplication
+    {
+        internal static AutoCadHostEnvironment Environment { get; private set; }
+
+        internal static AutoCadToolboxPaletteService Toolbox { get; private set; }
+
+        internal static AutoCadSmartLayerService SmartLayer { get; private set; }
+
+        internal static AutoCadSmartLegendService SmartLegend { get; private set; }
+
+        public void Initialize()
+        {
+            Environment = new AutoCadHostEnvironment();
+            Toolbox = new AutoCadToolboxPaletteService(Environment);
+            SmartLayer = new AutoCadSmartLayerService(Environment);
+            SmartLegend = new AutoCadSmartLegendService(Environment);
+            Toolbox.ShowToolbox();
+        }
+
+        public void Terminate()
+        {
+            Toolbox?.HideToolbox();
+        }
+    }
+}

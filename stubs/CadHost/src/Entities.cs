@@ -1,0 +1,750 @@
+// Stand-in for the CAD host's entities: the drawing objects the plug-ins create or read, with
+// their geometry, extents and transforms, in plain form.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+#if AUTOCAD
+namespace Autodesk.AutoCAD.DatabaseServices
+#elif GSTARCAD
+namespace GrxCAD.DatabaseServices
+#elif ZWCAD
+namespace ZwSoft.ZwCAD.DatabaseServices
+#endif
+{
+    public enum LineWeight
+    {
+        ByLineWeightDefault = -3,
+        ByBlock = -2,
+        ByLayer = -1,
+        LineWeight000 = 0,
+        LineWeight025 = 25,
+        LineWeight050 = 50
+    }
+
+    public enum TextHorizontalMode
+    {
+        TextLeft = 0,
+        TextCenter = 1,
+        TextRight = 2,
+        TextAlign = 3,
+        TextMid = 4,
+        TextFit = 5
+    }
+
+    public enum TextVerticalMode
+    {
+        TextBase = 0,
+        TextBottom = 1,
+        TextVerticalMid = 2,
+        TextTop = 3
+    }
+
+    public struct Extents3d
+    {
+        public Extents3d(Point3d min, Point3d max)
+        {
+            MinPoint = min;
+            MaxPoint = max;
+        }
+
+        public Point3d MinPoint { get; private set; }
+
+        public Point3d MaxPoint { get; private set; }
+
+        public void AddPoint(Point3d point)
+        {
+            MinPoint = new Point3d(Math.Min(MinPoint.X, point.X), Math.Min(MinPoint.Y, point.Y), Math.Min(MinPoint.Z, point.Z));
+            MaxPoint = new Point3d(Math.Max(MaxPoint.X, point.X), Math.Max(MaxPoint.Y, point.Y), Math.Max(MaxPoint.Z, point.Z));
+        }
+
+        public void AddExtents(Extents3d other)
+        {
+            AddPoint(other.MinPoint);
+            AddPoint(other.MaxPoint);
+        }
+
+        internal static Extents3d Of(IEnumerable<Point3d> points)
+        {
+            var list = points.ToList();
+            if (list.Count == 0)
+            {
+                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidExtents);
+            }
+
+            var extents = new Extents3d(list[0], list[0]);
+            foreach (var point in list)
+            {
+                extents.AddPoint(point);
+            }
+
+            return extents;
+        }
+    }
+
+    public abstract class Entity : DBObject
+    {
+        public string Layer { get; set; } = "0";
+
+        public ObjectId LayerId
+        {
+            get => Database == null ? ObjectId.Null : ((LayerTable)Database.Lookup(Database.LayerTableId.Value)).FindRecord(Layer)?.ObjectId ?? ObjectId.Null;
+            set => Layer = ((SymbolTableRecord)value.Database.Lookup(value.Value)).Name;
+        }
+
+        public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
+
+        public int ColorIndex
+        {
+            get => Color.ColorIndex;
+            set => Color = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, (short)value);
+        }
+
+        public string Linetype { get; set; } = "ByLayer";
+
+        public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
+
+        /// <summary>
+        /// Throws when the entity has no geometry to measure, as the host does.
+        /// </summary>
+        public virtual Extents3d GeometricExtents => Extents3d.Of(DefiningPoints());
+
+        public void SetDatabaseDefaults()
+        {
+            var database = Database ?? ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database;
+            var layer = database == null || database.Clayer.IsNull ? null : database.Lookup(database.Clayer.Value) as SymbolTableRecord;
+            if (layer != null && string.Equals(Layer, "0", StringComparison.Ordinal))
+            {
+                Layer = layer.Name;
+            }
+        }
+
+        public virtual void TransformBy(Matrix3d transform)
+        {
+        }
+
+        internal virtual IEnumerable<Point3d> DefiningPoints()
+        {
+            return Enumerable.Empty<Point3d>();
+        }
+
+        /// <summary>
+        /// Called once the entity has been added to a drawing.
+        /// </summary>
+        internal virtual void JoinedDatabase()
+        {
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            fields.Set("layer", Layer);
+            fields.Set("color", Color.ColorIndex);
+            fields.Set("linetype", Linetype);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            Layer = fields.Get("layer", "0");
+            Color = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, (short)fields.GetDouble("color", 256));
+            Linetype = fields.Get("linetype", "ByLayer");
+        }
+    }
+
+    public abstract class Curve : Entity
+    {
+        public virtual Point3d StartPoint { get; set; }
+
+        public virtual Point3d EndPoint { get; set; }
+
+        public virtual bool Closed { get; set; }
+    }
+
+    public sealed class Line : Curve
+    {
+        public Line()
+        {
+        }
+
+        public Line(Point3d start, Point3d end)
+        {
+            StartPoint = start;
+            EndPoint = end;
+        }
+
+        public double Length => StartPoint.DistanceTo(EndPoint);
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            StartPoint = StartPoint.TransformBy(transform);
+            EndPoint = EndPoint.TransformBy(transform);
+        }
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            return new[] { StartPoint, EndPoint };
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("start", StartPoint);
+            fields.Set("end", EndPoint);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            StartPoint = fields.GetPoint("start");
+            EndPoint = fields.GetPoint("end");
+        }
+    }
+
+    public class Circle : Curve
+    {
+        public Circle()
+        {
+        }
+
+        public Circle(Point3d center, Vector3d normal, double radius)
+        {
+            Center = center;
+            Radius = radius;
+        }
+
+        public Point3d Center { get; set; }
+
+        public double Radius { get; set; }
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            Center = Center.TransformBy(transform);
+            Radius *= transform.ScaleFactor;
+        }
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            return new[] { new Point3d(Center.X - Radius, Center.Y - Radius, Center.Z), new Point3d(Center.X + Radius, Center.Y + Radius, Center.Z) };
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("center", Center);
+            fields.Set("radius", Radius);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            Center = fields.GetPoint("center");
+            Radius = fields.GetDouble("radius");
+        }
+    }
+
+    /// <summary>
+    /// A lightweight polyline of 2D vertices; bulges are kept but arcs are measured by their chords.
+    /// </summary>
+    public sealed class Polyline : Curve
+    {
+        private readonly List<Point2d> _vertices = new List<Point2d>();
+        private readonly List<double> _bulges = new List<double>();
+
+        public int NumberOfVertices => _vertices.Count;
+
+        public double Elevation { get; set; }
+
+        public double ConstantWidth { get; set; }
+
+        public override Point3d StartPoint
+        {
+            get => _vertices.Count == 0 ? Point3d.Origin : To3d(_vertices[0]);
+            set { }
+        }
+
+        public override Point3d EndPoint
+        {
+            get => _vertices.Count == 0 ? Point3d.Origin : To3d(_vertices[Closed ? 0 : _vertices.Count - 1]);
+            set { }
+        }
+
+        public double Length
+        {
+            get
+            {
+                var length = 0d;
+                var count = Closed ? _vertices.Count : _vertices.Count - 1;
+                for (var i = 0; i < count; i++)
+                {
+                    length += _vertices[i].GetDistanceTo(_vertices[(i + 1) % _vertices.Count]);
+                }
+
+                return length;
+            }
+        }
+
+        public double Area
+        {
+            get
+            {
+                var sum = 0d;
+                for (var i = 0; i < _vertices.Count; i++)
+                {
+                    var a = _vertices[i];
+                    var b = _vertices[(i + 1) % _vertices.Count];
+                    sum += a.X * b.Y - b.X * a.Y;
+                }
+
+                return Math.Abs(sum) / 2d;
+            }
+        }
+
+        public void AddVertexAt(int index, Point2d point, double bulge, double startWidth, double endWidth)
+        {
+            _vertices.Insert(index, point);
+            _bulges.Insert(index, bulge);
+        }
+
+        public void RemoveVertexAt(int index)
+        {
+            _vertices.RemoveAt(index);
+            _bulges.RemoveAt(index);
+        }
+
+        public Point2d GetPoint2dAt(int index)
+        {
+            return _vertices[index];
+        }
+
+        public Point3d GetPoint3dAt(int index)
+        {
+            return To3d(_vertices[index]);
+        }
+
+        public double GetBulgeAt(int index)
+        {
+            return _bulges[index];
+        }
+
+        public void SetPointAt(int index, Point2d point)
+        {
+            _vertices[index] = point;
+        }
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            for (var i = 0; i < _vertices.Count; i++)
+            {
+                var moved = To3d(_vertices[i]).TransformBy(transform);
+                _vertices[i] = new Point2d(moved.X, moved.Y);
+            }
+        }
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            return _vertices.Select(To3d);
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("closed", Closed);
+            fields.Set("vertices", string.Join(";", _vertices.Select((point, index) =>
+                DrawingFields.Format(point.X) + "," + DrawingFields.Format(point.Y) + "," + DrawingFields.Format(_bulges[index]))));
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            Closed = fields.GetBool("closed");
+            foreach (var item in fields.Get("vertices").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var point = DrawingFields.ParsePoint(item);
+                AddVertexAt(_vertices.Count, new Point2d(point.X, point.Y), point.Z, 0, 0);
+            }
+        }
+
+        private Point3d To3d(Point2d point)
+        {
+            return new Point3d(point.X, point.Y, Elevation);
+        }
+    }
+
+    /// <summary>
+    /// Single-line text. Its box is measured plainly: each character is as wide as the height
+    /// (CJK) or 0.6 of it (other characters).
+    /// </summary>
+    public class DBText : Entity
+    {
+        public string TextString { get; set; } = string.Empty;
+
+        public double Height { get; set; } = 2.5d;
+
+        public double Rotation { get; set; }
+
+        public double WidthFactor { get; set; } = 1d;
+
+        public Point3d Position { get; set; }
+
+        public Point3d AlignmentPoint { get; set; }
+
+        public TextHorizontalMode HorizontalMode { get; set; }
+
+        public TextVerticalMode VerticalMode { get; set; }
+
+        public ObjectId TextStyleId { get; set; }
+
+        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
+
+        /// <summary>
+        /// Sets Position from AlignmentPoint for text that is not left/baseline aligned.
+        /// </summary>
+        public void AdjustAlignment(Database alignmentDatabase)
+        {
+            if (!IsDefaultAlignment)
+            {
+                Position = LowerLeft();
+            }
+        }
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            Position = Position.TransformBy(transform);
+            AlignmentPoint = AlignmentPoint.TransformBy(transform);
+            Height *= transform.ScaleFactor;
+            Rotation += transform.RotationAngle;
+        }
+
+        internal double TextWidth => (TextString ?? string.Empty).Sum(ch => ch > 0x2E80 ? 1d : 0.6d) * Height * WidthFactor;
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            if (string.IsNullOrEmpty(TextString))
+            {
+                return Enumerable.Empty<Point3d>();
+            }
+
+            var origin = LowerLeft();
+            var cos = Math.Cos(Rotation);
+            var sin = Math.Sin(Rotation);
+            return new[] { (0d, 0d), (TextWidth, 0d), (TextWidth, Height), (0d, Height) }
+                .Select(corner => new Point3d(origin.X + corner.Item1 * cos - corner.Item2 * sin, origin.Y + corner.Item1 * sin + corner.Item2 * cos, origin.Z));
+        }
+
+        internal override void JoinedDatabase()
+        {
+            AdjustAlignment(Database);
+        }
+
+        private Point3d LowerLeft()
+        {
+            if (IsDefaultAlignment)
+            {
+                return Position;
+            }
+
+            var dx = HorizontalMode == TextHorizontalMode.TextCenter || HorizontalMode == TextHorizontalMode.TextMid ? TextWidth / 2d
+                : HorizontalMode == TextHorizontalMode.TextRight ? TextWidth : 0d;
+            var dy = VerticalMode == TextVerticalMode.TextVerticalMid || HorizontalMode == TextHorizontalMode.TextMid ? Height / 2d
+                : VerticalMode == TextVerticalMode.TextTop ? Height : 0d;
+            var cos = Math.Cos(Rotation);
+            var sin = Math.Sin(Rotation);
+            return new Point3d(AlignmentPoint.X - dx * cos + dy * sin, AlignmentPoint.Y - dx * sin - dy * cos, AlignmentPoint.Z);
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("text", TextString);
+            fields.Set("height", Height);
+            fields.Set("rotation", Rotation);
+            fields.Set("position", Position);
+            fields.Set("align", AlignmentPoint);
+            fields.Set("hmode", ((int)HorizontalMode).ToString(CultureInfo.InvariantCulture));
+            fields.Set("vmode", ((int)VerticalMode).ToString(CultureInfo.InvariantCulture));
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            TextString = fields.Get("text");
+            Height = fields.GetDouble("height", 2.5d);
+            Rotation = fields.GetDouble("rotation");
+            Position = fields.GetPoint("position");
+            AlignmentPoint = fields.Has("align") ? fields.GetPoint("align") : Position;
+            HorizontalMode = (TextHorizontalMode)(int)fields.GetDouble("hmode");
+            VerticalMode = (TextVerticalMode)(int)fields.GetDouble("vmode");
+        }
+    }
+
+    public sealed class AttributeReference : DBText
+    {
+        public string Tag { get; set; } = string.Empty;
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("tag", Tag);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            Tag = fields.Get("tag");
+        }
+    }
+
+    /// <summary>
+    /// Paragraph text; its box is the given width (or its longest line) by its lines' height.
+    /// </summary>
+    public sealed class MText : Entity
+    {
+        public string Contents { get; set; } = string.Empty;
+
+        public string Text => (Contents ?? string.Empty).Replace("\\P", "\n");
+
+        public Point3d Location { get; set; }
+
+        public double TextHeight { get; set; } = 2.5d;
+
+        public double Width { get; set; }
+
+        public double Rotation { get; set; }
+
+        public double ActualHeight => Text.Split('\n').Length * TextHeight * 1.5d;
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            Location = Location.TransformBy(transform);
+            TextHeight *= transform.ScaleFactor;
+        }
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            if (string.IsNullOrEmpty(Contents))
+            {
+                return Enumerable.Empty<Point3d>();
+            }
+
+            var width = Width > 0 ? Width : Text.Split('\n').Max(line => line.Sum(ch => ch > 0x2E80 ? 1d : 0.6d)) * TextHeight;
+            return new[] { Location, new Point3d(Location.X + width, Location.Y - ActualHeight, Location.Z) };
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("contents", Contents);
+            fields.Set("location", Location);
+            fields.Set("height", TextHeight);
+            fields.Set("width", Width);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            Contents = fields.Get("contents");
+            Location = fields.GetPoint("location");
+            TextHeight = fields.GetDouble("height", 2.5d);
+            Width = fields.GetDouble("width");
+        }
+    }
+
+    public sealed class AttributeCollection : IEnumerable<ObjectId>
+    {
+        private readonly BlockReference _owner;
+        private readonly List<long> _attributes = new List<long>();
+
+        internal AttributeCollection(BlockReference owner)
+        {
+            _owner = owner;
+        }
+
+        public int Count => Items().Count();
+
+        public ObjectId AppendAttribute(AttributeReference attribute)
+        {
+            var id = _owner.Database.AddObject(attribute, _owner.ObjectId);
+            _attributes.Add(id.Value);
+            return id;
+        }
+
+        public IEnumerator<ObjectId> GetEnumerator()
+        {
+            return Items().Select(item => item.ObjectId).ToList().GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        internal void Attach(long handle)
+        {
+            _attributes.Add(handle);
+        }
+
+        internal IEnumerable<AttributeReference> Items()
+        {
+            return _owner.Database == null
+                ? Enumerable.Empty<AttributeReference>()
+                : _attributes.Select(handle => _owner.Database.Lookup(handle) as AttributeReference).Where(item => item != null && !item.IsErased);
+        }
+    }
+
+    /// <summary>
+    /// An insert of a block definition at a position, rotation and uniform scale.
+    /// </summary>
+    public sealed class BlockReference : Entity
+    {
+        public BlockReference()
+        {
+            AttributeCollection = new AttributeCollection(this);
+        }
+
+        public BlockReference(Point3d position, ObjectId blockTableRecord)
+            : this()
+        {
+            Position = position;
+            BlockTableRecord = blockTableRecord;
+        }
+
+        public Point3d Position { get; set; }
+
+        public double Rotation { get; set; }
+
+        public double ScaleFactor { get; set; } = 1d;
+
+        public ObjectId BlockTableRecord { get; set; }
+
+        public AttributeCollection AttributeCollection { get; }
+
+        public string Name => BlockTableRecord.IsNull ? string.Empty : ((SymbolTableRecord)BlockTableRecord.Database.Lookup(BlockTableRecord.Value))?.Name ?? string.Empty;
+
+        public Matrix3d BlockTransform
+        {
+            get
+            {
+                var block = BlockTableRecord.IsNull ? null : BlockTableRecord.Database.Lookup(BlockTableRecord.Value) as BlockTableRecord;
+                var origin = block?.Origin ?? Point3d.Origin;
+                return Matrix3d.Displacement(Position - Point3d.Origin)
+                    * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin)
+                    * Matrix3d.Scaling(ScaleFactor, Point3d.Origin)
+                    * Matrix3d.Displacement(Point3d.Origin - origin);
+            }
+        }
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            Position = Position.TransformBy(transform);
+            Rotation += transform.RotationAngle;
+            ScaleFactor *= transform.ScaleFactor;
+            foreach (var attribute in AttributeCollection.Items())
+            {
+                attribute.TransformBy(transform);
+            }
+        }
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            var block = BlockTableRecord.IsNull ? null : BlockTableRecord.Database.Lookup(BlockTableRecord.Value) as BlockTableRecord;
+            var transform = BlockTransform;
+            var points = new List<Point3d>();
+            foreach (var entity in block?.Entities() ?? Enumerable.Empty<Entity>())
+            {
+                points.AddRange(entity.DefiningPoints().Select(point => point.TransformBy(transform)));
+            }
+
+            foreach (var attribute in AttributeCollection.Items())
+            {
+                points.AddRange(attribute.DefiningPoints());
+            }
+
+            return points;
+        }
+
+        internal override void AttachLoadedChild(DBObject child)
+        {
+            AttributeCollection.Attach(child.ObjectId.Value);
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.SetHandle("block", BlockTableRecord);
+            fields.Set("position", Position);
+            fields.Set("rotation", Rotation);
+            fields.Set("scale", ScaleFactor);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            BlockTableRecord = Database.Id(fields.GetHandle("block"));
+            Position = fields.GetPoint("position");
+            Rotation = fields.GetDouble("rotation");
+            ScaleFactor = fields.GetDouble("scale", 1d);
+        }
+    }
+
+    /// <summary>
+    /// A dimension measuring the distance between two points, drawn through a third.
+    /// </summary>
+    public sealed class AlignedDimension : Entity
+    {
+        public AlignedDimension()
+        {
+        }
+
+        public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimensionText, ObjectId dimensionStyle)
+        {
+            XLine1Point = xLine1Point;
+            XLine2Point = xLine2Point;
+            DimLinePoint = dimLinePoint;
+            DimensionText = dimensionText ?? string.Empty;
+            DimensionStyle = dimensionStyle;
+        }
+
+        public Point3d XLine1Point { get; set; }
+
+        public Point3d XLine2Point { get; set; }
+
+        public Point3d DimLinePoint { get; set; }
+
+        public string DimensionText { get; set; } = string.Empty;
+
+        public ObjectId DimensionStyle { get; set; }
+
+        public double Measurement => XLine1Point.DistanceTo(XLine2Point);
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            XLine1Point = XLine1Point.TransformBy(transform);
+            XLine2Point = XLine2Point.TransformBy(transform);
+            DimLinePoint = DimLinePoint.TransformBy(transform);
+        }
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            return new[] { XLine1Point, XLine2Point, DimLinePoint };
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("xline1", XLine1Point);
+            fields.Set("xline2", XLine2Point);
+            fields.Set("dimline", DimLinePoint);
+            fields.Set("text", DimensionText);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            XLine1Point = fields.GetPoint("xline1");
+            XLine2Point = fields.GetPoint("xline2");
+            DimLinePoint = fields.GetPoint("dimline");
+            DimensionText = fields.Get("text");
+        }
+    }
+}

@@ -16,7 +16,57 @@ namespace ZwSoft.ZwCAD.ApplicationServices
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
 
         public static Version Version => typeof(Application).Assembly.GetName().Version;
+
+        /// <summary>
+        /// The few system variables the stand-in keeps; any other name is refused.
+        /// </summary>
+        public static object GetSystemVariable(string name)
+        {
+            var document = DocumentManager.MdiActiveDocument;
+            var session = CadHost.CadHostSession.Current;
+            var path = document?.Database.Filename ?? string.Empty;
+            switch ((name ?? string.Empty).ToUpperInvariant())
+            {
+                case "CMDNAMES":
+                    return session?.ActiveCommand ?? string.Empty;
+                case "CMDACTIVE":
+                    return string.IsNullOrEmpty(session?.ActiveCommand) ? (short)0 : (short)1;
+                case "FILEDIA":
+                case "CMDDIA":
+                    return (short)1;
+                case "DWGNAME":
+                    return path.Length == 0 ? document?.Name ?? string.Empty : Path.GetFileName(path);
+                case "DWGPREFIX":
+                    return path.Length == 0 ? string.Empty : Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
+                default:
+                    throw new HostException(ErrorStatus.InvalidInput, name);
+            }
+        }
     }
+
+    public class CommandEventArgs : EventArgs
+    {
+        public CommandEventArgs(string globalCommandName)
+        {
+            GlobalCommandName = globalCommandName;
+        }
+
+        public string GlobalCommandName { get; }
+    }
+
+    public class UnknownCommandEventArgs : EventArgs
+    {
+        public UnknownCommandEventArgs(string globalCommandName)
+        {
+            GlobalCommandName = globalCommandName;
+        }
+
+        public string GlobalCommandName { get; }
+    }
+
+    public delegate void CommandEventHandler(object sender, CommandEventArgs e);
+
+    public delegate void UnknownCommandEventHandler(object sender, UnknownCommandEventArgs e);
 
     public sealed class DocumentCollection
     {
@@ -44,6 +94,16 @@ namespace ZwSoft.ZwCAD.ApplicationServices
             Editor = new Editor(this);
         }
 
+        public event CommandEventHandler CommandWillStart;
+
+        public event CommandEventHandler CommandEnded;
+
+        public event CommandEventHandler CommandCancelled;
+
+        public event CommandEventHandler CommandFailed;
+
+        public event UnknownCommandEventHandler UnknownCommand;
+
         public Database Database { get; }
 
         public Editor Editor { get; }
@@ -65,6 +125,16 @@ namespace ZwSoft.ZwCAD.ApplicationServices
         {
             CadHost.CadHostSession.Current?.Send(command);
         }
+
+        internal void RaiseCommandWillStart(string name) => CommandWillStart?.Invoke(this, new CommandEventArgs(name));
+
+        internal void RaiseCommandEnded(string name) => CommandEnded?.Invoke(this, new CommandEventArgs(name));
+
+        internal void RaiseCommandCancelled(string name) => CommandCancelled?.Invoke(this, new CommandEventArgs(name));
+
+        internal void RaiseCommandFailed(string name) => CommandFailed?.Invoke(this, new CommandEventArgs(name));
+
+        internal void RaiseUnknownCommand(string name) => UnknownCommand?.Invoke(this, new UnknownCommandEventArgs(name));
 
         internal void Renamed()
         {

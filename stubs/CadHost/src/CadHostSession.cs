@@ -44,6 +44,11 @@ namespace CadHost
         public bool IsBusy { get; private set; }
 
         /// <summary>
+        /// The name of the command that runs, empty between commands.
+        /// </summary>
+        public string ActiveCommand { get; private set; } = string.Empty;
+
+        /// <summary>
         /// Registers every command method of the assembly, then creates each class implementing
         /// IExtensionApplication and calls its Initialize.
         /// </summary>
@@ -205,21 +210,44 @@ namespace CadHost
             }
 
             var name = text.TrimStart('_', '.', '-', '\'').ToUpperInvariant();
+            var document = Document;
             Output.WriteLine("Command: " + text);
             IsBusy = true;
+            ActiveCommand = name;
             try
             {
-                if (_commands.TryGetValue(name, out var method))
+                if (_commands.TryGetValue(name, out var method) || NativeCommands.Has(name))
                 {
-                    Guard(() => Invoke(method));
+                    document?.RaiseCommandWillStart(name);
+                    var failed = !Guard(() =>
+                    {
+                        if (method != null)
+                        {
+                            Invoke(method);
+                        }
+                        else
+                        {
+                            NativeCommands.Run(this, name);
+                        }
+                    });
+                    if (failed)
+                    {
+                        document?.RaiseCommandFailed(name);
+                    }
+                    else
+                    {
+                        document?.RaiseCommandEnded(name);
+                    }
                 }
                 else
                 {
-                    Guard(() => NativeCommands.Run(this, name, text));
+                    document?.RaiseUnknownCommand(name);
+                    Write("\nUnknown command \"" + text + "\".");
                 }
             }
             finally
             {
+                ActiveCommand = string.Empty;
                 IsBusy = false;
                 Output.Flush();
             }
@@ -300,16 +328,21 @@ namespace CadHost
             method.Invoke(target, null);
         }
 
-        private void Guard(Action action)
+        /// <summary>
+        /// Runs the action and reports what it throws; false when it threw.
+        /// </summary>
+        private bool Guard(Action action)
         {
             try
             {
                 action();
+                return true;
             }
             catch (System.Exception exception)
             {
                 var inner = exception is TargetInvocationException && exception.InnerException != null ? exception.InnerException : exception;
                 Write("\nError: " + inner.GetType().Name + ": " + inner.Message);
+                return false;
             }
         }
 

@@ -170,6 +170,14 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         }
     }
 
+    public static class HostApplicationServices
+    {
+        /// <summary>
+        /// The active drawing's database.
+        /// </summary>
+        public static Database WorkingDatabase => ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database;
+    }
+
     public sealed class TransactionManager
     {
         private readonly Database _database;
@@ -219,18 +227,18 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         {
             if (id.IsNull)
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.NullObjectId);
+                throw new HostException(ErrorStatus.NullObjectId);
             }
 
             var dbObject = id.Database.Lookup(id.Value);
             if (dbObject == null)
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.UnknownHandle);
+                throw new HostException(ErrorStatus.UnknownHandle);
             }
 
             if (dbObject.IsErased && !openErased)
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.WasErased);
+                throw new HostException(ErrorStatus.WasErased);
             }
 
             return dbObject;
@@ -387,7 +395,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         {
             if (!File.Exists(fileName))
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.FileNotFound, fileName);
+                throw new HostException(ErrorStatus.FileNotFound, fileName);
             }
 
             ReadFromText(File.ReadAllText(fileName, Encoding.UTF8));
@@ -501,7 +509,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             var lines = (text ?? string.Empty).Replace("\r", string.Empty).Split('\n');
             if (lines.Length == 0 || lines[0].Trim() != FileHeader)
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Not a stand-in drawing file.");
+                throw new HostException(ErrorStatus.InvalidInput, "Not a stand-in drawing file.");
             }
 
             _objects.Clear();
@@ -668,7 +676,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         {
             if (!Types.TryGetValue(typeName, out var type))
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Unknown object type in drawing: " + typeName);
+                throw new HostException(ErrorStatus.InvalidInput, "Unknown object type in drawing: " + typeName);
             }
 
             return (DBObject)Activator.CreateInstance(type, true);

@@ -489,7 +489,7 @@ namespace ZwSoft.ZwCAD.EditorInput
             {
                 return entity.GeometricExtents;
             }
-            catch (Runtime.Exception)
+            catch (HostException)
             {
                 return null;
             }

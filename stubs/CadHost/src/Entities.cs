@@ -71,7 +71,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             var list = points.ToList();
             if (list.Count == 0)
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidExtents);
+                throw new HostException(ErrorStatus.InvalidExtents);
             }
 
             var extents = new Extents3d(list[0], list[0]);

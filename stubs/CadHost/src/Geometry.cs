@@ -17,6 +17,8 @@ namespace ZwSoft.ZwCAD.Geometry
             Y = y;
         }
 
+        public static Point2d Origin => new Point2d(0, 0);
+
         public double X { get; }
 
         public double Y { get; }

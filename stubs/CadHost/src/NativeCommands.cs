@@ -9,7 +9,14 @@ namespace CadHost
 {
     internal static class NativeCommands
     {
-        public static void Run(CadHostSession session, string name, string typed)
+        private static readonly HashSet<string> Names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "LAYER", "PLINE", "SAVEAS", "QSAVE", "SAVE" };
+
+        public static bool Has(string name)
+        {
+            return Names.Contains(name);
+        }
+
+        public static void Run(CadHostSession session, string name)
         {
             var document = session.Document;
             switch (name)
@@ -26,9 +33,6 @@ namespace CadHost
                 case "QSAVE":
                 case "SAVE":
                     SaveAs(session, document, string.IsNullOrEmpty(document.Database.Filename) ? null : document.Database.Filename);
-                    break;
-                default:
-                    session.Write("\nUnknown command \"" + typed + "\".");
                     break;
             }
         }

@@ -74,6 +74,7 @@ namespace ZwSoft.ZwCAD.Runtime
         UnknownHandle = 91
     }
 
+#if AUTOCAD
     public class Exception : System.Exception
     {
         public Exception(ErrorStatus errorStatus)
@@ -89,4 +90,25 @@ namespace ZwSoft.ZwCAD.Runtime
 
         public ErrorStatus ErrorStatus { get; }
     }
+#else
+    /// <summary>
+    /// The host's error. GstarCAD and ZWCAD code catches Exception with this namespace imported,
+    /// so here it does not take that name.
+    /// </summary>
+    public class CadException : System.Exception
+    {
+        public CadException(ErrorStatus errorStatus)
+            : this(errorStatus, errorStatus.ToString())
+        {
+        }
+
+        public CadException(ErrorStatus errorStatus, string message)
+            : base(message)
+        {
+            ErrorStatus = errorStatus;
+        }
+
+        public ErrorStatus ErrorStatus { get; }
+    }
+#endif
 }

@@ -28,7 +28,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
                 var record = FindRecord(key);
                 if (record == null)
                 {
-                    throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound, key);
+                    throw new HostException(ErrorStatus.KeyNotFound, key);
                 }
 
                 return record.ObjectId;
@@ -54,7 +54,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
             if (Has(record.Name))
             {
-                throw new Runtime.Exception(Runtime.ErrorStatus.DuplicateRecordName, record.Name);
+                throw new HostException(ErrorStatus.DuplicateRecordName, record.Name);
             }
 
             var id = Database.AddObject(record, ObjectId);

@@ -9,6 +9,7 @@ global using Autodesk.AutoCAD.EditorInput;
 global using Autodesk.AutoCAD.Geometry;
 global using Autodesk.AutoCAD.Runtime;
 global using Autodesk.AutoCAD.Windows;
+global using HostException = Autodesk.AutoCAD.Runtime.Exception;
 #elif GSTARCAD
 global using GrxCAD.ApplicationServices;
 global using GrxCAD.Colors;
@@ -17,6 +18,7 @@ global using GrxCAD.EditorInput;
 global using GrxCAD.Geometry;
 global using GrxCAD.Runtime;
 global using GrxCAD.Windows;
+global using HostException = GrxCAD.Runtime.CadException;
 #elif ZWCAD
 global using ZwSoft.ZwCAD.ApplicationServices;
 global using ZwSoft.ZwCAD.Colors;
@@ -25,4 +27,5 @@ global using ZwSoft.ZwCAD.EditorInput;
 global using ZwSoft.ZwCAD.Geometry;
 global using ZwSoft.ZwCAD.Runtime;
 global using ZwSoft.ZwCAD.Windows;
+global using HostException = ZwSoft.ZwCAD.Runtime.CadException;
 #endif

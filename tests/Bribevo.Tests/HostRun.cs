@@ -1,3 +1,5 @@
+extern alias gstar;
+
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,23 +9,26 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Bribevo.Host.AutoCAD;
-using CadHost;
+using Bribevo.Host.GstarCAD;
 
 namespace Bribevo.Tests
 {
     /// <summary>
-    /// Runs the stand-in AutoCAD as a user does: a drawing written by the test, the plug-in loaded
-    /// from its assembly, commands and answers typed, and the drawing saved with SAVEAS.
+    /// Runs a stand-in CAD host as a user does: a drawing written by the test, the host's plug-in
+    /// loaded from its assembly, commands and answers typed, and the drawing saved with SAVEAS. The
+    /// drawing file format is the same for every host, so the AutoCAD build writes and reads it.
     /// </summary>
-    internal sealed class AutoCadHostRun
+    internal sealed class HostRun
     {
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "bribevo-tests", Guid.NewGuid().ToString("N"));
         private readonly StringWriter _output = new StringWriter();
+        private readonly dynamic _session;
 
         /// <summary>
-        /// Layers with one line each, and layers with nothing on them.
+        /// Layers with one line each, and layers with nothing on them. The i-th line runs from
+        /// (10i, 0) to (10i + 5, 5(i + 1)), so no two are parallel.
         /// </summary>
-        public AutoCadHostRun(string[] usedLayers, params string[] emptyLayers)
+        public HostRun(string host, string[] usedLayers, params string[] emptyLayers)
         {
             Directory.CreateDirectory(_directory);
             var drawing = Path.Combine(_directory, "site.dwg");
@@ -39,7 +44,7 @@ namespace Bribevo.Tests
 
                 for (var i = 0; i < usedLayers.Length; i++)
                 {
-                    var id = space.AppendEntity(new Line(new Point3d(i * 10, 0, 0), new Point3d(i * 10 + 5, 5, 0)) { Layer = usedLayers[i] });
+                    var id = space.AppendEntity(new Line(new Point3d(i * 10, 0, 0), new Point3d(i * 10 + 5, 5 * (i + 1), 0)) { Layer = usedLayers[i] });
                     Handles[usedLayers[i]] = id.Handle.ToString();
                 }
 
@@ -47,12 +52,20 @@ namespace Bribevo.Tests
             }
 
             database.SaveAs(drawing, DwgVersion.Current);
-            Session = new CadHostSession(_output);
-            Session.OpenDrawing(drawing);
-            Session.LoadPlugin(typeof(AutoCadPluginApplication).Assembly.Location);
+            switch (host)
+            {
+                case "GstarCAD":
+                    _session = new gstar::CadHost.CadHostSession(_output, false);
+                    _session.OpenDrawing(drawing);
+                    _session.LoadPlugin(typeof(GcadCadPluginApplication).Assembly.Location);
+                    break;
+                default:
+                    _session = new CadHost.CadHostSession(_output, false);
+                    _session.OpenDrawing(drawing);
+                    _session.LoadPlugin(typeof(AutoCadPluginApplication).Assembly.Location);
+                    break;
+            }
         }
-
-        public CadHostSession Session { get; }
 
         /// <summary>
         /// The handle of the line drawn on each used layer.
@@ -61,11 +74,26 @@ namespace Bribevo.Tests
 
         public string Output => _output.ToString();
 
-        public AutoCadHostRun Type(params string[] lines)
+        public HostRun Type(params string[] lines)
         {
-            Session.Type(lines);
-            Session.RunPending();
+            _session.Type(lines);
+            _session.RunPending();
             return this;
+        }
+
+        /// <summary>
+        /// Adds answers without running them, for a prompt a dialog's button will ask.
+        /// </summary>
+        public void Queue(params string[] lines)
+        {
+            _session.Type(lines);
+        }
+
+        public string Save()
+        {
+            var path = Path.Combine(_directory, Guid.NewGuid().ToString("N") + ".dwg");
+            Type("SAVEAS " + path);
+            return path;
         }
 
         /// <summary>
@@ -73,10 +101,8 @@ namespace Bribevo.Tests
         /// </summary>
         public Dictionary<string, LayerTableRecord> SavedLayers()
         {
-            var path = Path.Combine(_directory, "saved.dwg");
-            Type("SAVEAS " + path);
             var database = new Database(false, true);
-            database.ReadDwgFile(path, FileShare.Read, false, null);
+            database.ReadDwgFile(Save(), FileShare.Read, false, null);
             using (var transaction = database.TransactionManager.StartTransaction())
             {
                 var table = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead);
@@ -95,6 +121,11 @@ namespace Bribevo.Tests
         public static void Click(Control parent, string name)
         {
             ((Button)parent.Controls.Find(name, true).Single()).PerformClick();
+        }
+
+        public static IEnumerable<Control> Descendants(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
         }
     }
 }

@@ -1,0 +1,33 @@
+using GrxCAD.Runtime;
+
+namespace Bribevo.Host.GstarCAD
+{
+    /// <summary>
+    /// The plug-in's start: GstarCAD creates this class when it loads the assembly. It builds the
+    /// host environment and the services that keep state, once, and shows the toolbox.
+    /// </summary>
+    public sealed class GcadCadPluginApplication : IExtensionApplication
+    {
+        internal static GcadCadHostEnvironment Environment { get; private set; }
+
+        internal static GcadCadToolboxPaletteService Toolbox { get; private set; }
+
+        internal static GcadCadSmartLayerService SmartLayer { get; private set; }
+
+        internal static GcadCadSmartLegendService SmartLegend { get; private set; }
+
+        public void Initialize()
+        {
+            Environment = new GcadCadHostEnvironment();
+            Toolbox = new GcadCadToolboxPaletteService(Environment);
+            SmartLayer = new GcadCadSmartLayerService(Environment);
+            SmartLegend = new GcadCadSmartLegendService(Environment);
+            Toolbox.ShowToolbox();
+        }
+
+        public void Terminate()
+        {
+            Toolbox?.HideToolbox();
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using GrxCAD.Runtime;
+
+namespace Bribevo.Host.GstarCAD
+{
+    /// <summary>
+    /// One GstarCAD command for each name the toolbox sends (BRIBEVO_GCAD_*), with the shared name
+    /// as a second name; each calls the service that carries the job.
+    /// </summary>
+    public sealed class GcadCadPluginCommands
+    {
+        [CommandMethod("BRIBEVO_GCAD_TOOLBOX")]
+        [CommandMethod("BRIBEVO_TOOLBOX")]
+        public void ShowToolbox() => GcadCadPluginApplication.Toolbox.ShowToolbox();
+
+        [CommandMethod("BRIBEVO_GCAD_TOOLBOX_HIDE")]
+        [CommandMethod("BRIBEVO_TOOLBOX_HIDE")]
+        public void HideToolbox() => GcadCadPluginApplication.Toolbox.HideToolbox();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER")]
+        [CommandMethod("BRIBEVO_LAYER")]
+        public void ShowLayerPanel() => GcadCadPluginApplication.SmartLayer.ShowPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_NATIVE")]
+        [CommandMethod("BRIBEVO_LAYER_NATIVE")]
+        public void OpenNativeLayerManager() => GcadCadPluginApplication.SmartLayer.Commands.OpenNativeManager();
+
+        [CommandMethod("BRIBEVO_GCAD_ENSURE_LAYERS")]
+        [CommandMethod("BRIBEVO_ENSURE_LAYERS")]
+        public void EnsureGeneralPlanLayers() => GcadCadPluginApplication.SmartLayer.Commands.EnsureGeneralPlanLayers();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_BUILDING")]
+        [CommandMethod("BRIBEVO_LAYER_BUILDING")]
+        public void EnsureSingleBuildingLayers() => GcadCadPluginApplication.SmartLayer.Commands.EnsureSingleBuildingLayers();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_DRAW")]
+        [CommandMethod("BRIBEVO_LAYER_DRAW")]
+        public void LayerDrawing() => GcadCadPluginApplication.SmartLayer.Commands.LayerDrawing();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_OFF")]
+        [CommandMethod("BRIBEVO_LAYER_OFF")]
+        public void TurnOffSelectedLayer() => GcadCadPluginApplication.SmartLayer.Commands.TurnOffSelectedLayer();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_ISOLATE")]
+        [CommandMethod("BRIBEVO_LAYER_ISOLATE")]
+        public void IsolateSelectedLayer() => GcadCadPluginApplication.SmartLayer.Commands.IsolateSelectedLayer();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_ONALL")]
+        [CommandMethod("BRIBEVO_LAYER_ONALL")]
+        public void TurnOnAllLayers() => GcadCadPluginApplication.SmartLayer.Commands.TurnOnAllLayers();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_LOCK")]
+        [CommandMethod("BRIBEVO_LAYER_LOCK")]
+        public void LockSelectedLayer() => GcadCadPluginApplication.SmartLayer.Commands.LockSelectedLayer();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_UNLOCK")]
+        [CommandMethod("BRIBEVO_LAYER_UNLOCK")]
+        public void UnlockSelectedLayer() => GcadCadPluginApplication.SmartLayer.Commands.UnlockSelectedLayer();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_UNLOCKALL")]
+        [CommandMethod("BRIBEVO_LAYER_UNLOCKALL")]
+        public void UnlockAllLayers() => GcadCadPluginApplication.SmartLayer.Commands.UnlockAllLayers();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_OUTPUT")]
+        [CommandMethod("BRIBEVO_LAYER_OUTPUT")]
+        public void OutputLayerReport() => GcadCadPluginApplication.SmartLayer.Commands.OutputLayerReport();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_CLEAN")]
+        [CommandMethod("BRIBEVO_LAYER_CLEAN")]
+        public void CleanUnusedLayers() => GcadCadPluginApplication.SmartLayer.Commands.CleanUnusedLayers();
+
+        [CommandMethod("BRIBEVO_GCAD_INDUSTRY_LEGEND")]
+        [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
+        public void ShowLegendPanel() => GcadCadPluginApplication.SmartLegend.ShowPanel();
+    }
+}

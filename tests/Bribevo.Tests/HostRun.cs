@@ -1,4 +1,5 @@
 extern alias gstar;
+extern alias zw;
 
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Bribevo.Host.AutoCAD;
 using Bribevo.Host.GstarCAD;
+using Bribevo.Host.ZWCAD;
 
 namespace Bribevo.Tests
 {
@@ -58,6 +60,11 @@ namespace Bribevo.Tests
                     _session = new gstar::CadHost.CadHostSession(_output, false);
                     _session.OpenDrawing(drawing);
                     _session.LoadPlugin(typeof(GcadCadPluginApplication).Assembly.Location);
+                    break;
+                case "ZWCAD":
+                    _session = new zw::CadHost.CadHostSession(_output, false);
+                    _session.OpenDrawing(drawing);
+                    _session.LoadPlugin(typeof(ZwCadPluginApplication).Assembly.Location);
                     break;
                 default:
                     _session = new CadHost.CadHostSession(_output, false);

@@ -17,6 +17,8 @@ namespace Bribevo.Tests
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
         [InlineData("GstarCAD", "BRIBEVO_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
+        [InlineData("ZWCAD", "BRIBEVO_")]
         public void LockLocksThePickedEntitysLayer(string host, string prefix)
         {
             var run = new HostRun(host, Used);
@@ -30,6 +32,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void UnlockAndUnlockAllClearLocks(string host, string prefix)
         {
             var run = new HostRun(host, Used);
@@ -44,6 +47,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void OffTurnsOffThePickedLayerAndOnAllTurnsEveryLayerBackOn(string host, string prefix)
         {
             var run = new HostRun(host, Used);
@@ -57,6 +61,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void IsolateLeavesOnlyThePickedLayerOn(string host, string prefix)
         {
             var run = new HostRun(host, Used);
@@ -70,6 +75,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void EnsureLayersAddsTheGeneralPlanAndSingleBuildingStandardLayers(string host, string prefix)
         {
             var run = new HostRun(host, Used);
@@ -83,6 +89,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void CleanPurgesOnlyUnusedNonStandardLayers(string host, string prefix)
         {
             var run = new HostRun(host, new[] { "ZT-道路", "临时-在用" }, "临时-空层", "ZT-围墙");
@@ -97,6 +104,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void OutputDrawsARowForEachStandardLayerAtThePickedPoint(string host, string prefix)
         {
             var run = new HostRun(host, Used, "临时");
@@ -109,6 +117,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void LayerDrawSwitchesToTheMatchedLayerAndStartsAPolyline(string host, string prefix)
         {
             var run = new HostRun(host, Used);
@@ -122,6 +131,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void NativeOpensTheHostLayerManager(string host, string prefix)
         {
             var run = new HostRun(host, Used);
@@ -134,6 +144,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_", "AutoCAD")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_", "GstarCAD")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_", "ZWCAD")]
         public void PanelButtonsRunTheLayerActions(string host, string prefix, string title)
         {
             var run = new HostRun(host, Used);
@@ -152,6 +163,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_", false)]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_", true)]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_", false)]
         public void ToolboxShowsTheHostLayoutAndRunsAClickedCommand(string host, string prefix, bool hasSmartTools)
         {
             var run = new HostRun(host, Used);
@@ -178,6 +190,7 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        [InlineData("ZWCAD", "BRIBEVO_ZW_")]
         public void LegendPanelInsertsTheChosenLegendAtThePickedPoint(string host, string prefix)
         {
             var run = new HostRun(host, Used);

@@ -1,0 +1,35 @@
+using Bribevo.Core.PersonalCenter;
+using ZwSoft.ZwCAD.Runtime;
+
+namespace Bribevo.Host.ZWCAD
+{
+    /// <summary>
+    /// The plug-in's start: ZWCAD creates this class when it loads the assembly. It builds the
+    /// host environment and the services that keep state, once, and shows the toolbox (Core's
+    /// toolbox window; ZWCAD has no palette of its own here).
+    /// </summary>
+    public sealed class ZwCadPluginApplication : IExtensionApplication
+    {
+        internal static ZwCadHostEnvironment Environment { get; private set; }
+
+        internal static PersonalCenterHostService PersonalCenter { get; private set; }
+
+        internal static ZwCadSmartLayerService SmartLayer { get; private set; }
+
+        internal static ZwCadSmartLegendService SmartLegend { get; private set; }
+
+        public void Initialize()
+        {
+            Environment = new ZwCadHostEnvironment();
+            PersonalCenter = new PersonalCenterHostService(Environment);
+            SmartLayer = new ZwCadSmartLayerService(Environment);
+            SmartLegend = new ZwCadSmartLegendService(Environment);
+            PersonalCenter.ShowToolbox();
+        }
+
+        public void Terminate()
+        {
+            PersonalCenter?.HideToolbox();
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using ZwSoft.ZwCAD.Runtime;
+
+namespace Bribevo.Host.ZWCAD
+{
+    /// <summary>
+    /// One ZWCAD command for each name the toolbox sends (BRIBEVO_ZW_*), with the shared name
+    /// as a second name; each calls the service that carries the job.
+    /// </summary>
+    public sealed class ZwCadPluginCommands
+    {
+        [CommandMethod("BRIBEVO_ZW_TOOLBOX")]
+        [CommandMethod("BRIBEVO_TOOLBOX")]
+        public void ShowToolbox() => ZwCadPluginApplication.PersonalCenter.ShowToolbox();
+
+        [CommandMethod("BRIBEVO_ZW_TOOLBOX_HIDE")]
+        [CommandMethod("BRIBEVO_TOOLBOX_HIDE")]
+        public void HideToolbox() => ZwCadPluginApplication.PersonalCenter.HideToolbox();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER")]
+        [CommandMethod("BRIBEVO_LAYER")]
+        public void ShowLayerPanel() => ZwCadPluginApplication.SmartLayer.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_NATIVE")]
+        [CommandMethod("BRIBEVO_LAYER_NATIVE")]
+        public void OpenNativeLayerManager() => ZwCadPluginApplication.SmartLayer.Commands.OpenNativeManager();
+
+        [CommandMethod("BRIBEVO_ZW_ENSURE_LAYERS")]
+        [CommandMethod("BRIBEVO_ENSURE_LAYERS")]
+        public void EnsureGeneralPlanLayers() => ZwCadPluginApplication.SmartLayer.Commands.EnsureGeneralPlanLayers();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_BUILDING")]
+        [CommandMethod("BRIBEVO_LAYER_BUILDING")]
+        public void EnsureSingleBuildingLayers() => ZwCadPluginApplication.SmartLayer.Commands.EnsureSingleBuildingLayers();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_DRAW")]
+        [CommandMethod("BRIBEVO_LAYER_DRAW")]
+        public void LayerDrawing() => ZwCadPluginApplication.SmartLayer.Commands.LayerDrawing();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_OFF")]
+        [CommandMethod("BRIBEVO_LAYER_OFF")]
+        public void TurnOffSelectedLayer() => ZwCadPluginApplication.SmartLayer.Commands.TurnOffSelectedLayer();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_ISOLATE")]
+        [CommandMethod("BRIBEVO_LAYER_ISOLATE")]
+        public void IsolateSelectedLayer() => ZwCadPluginApplication.SmartLayer.Commands.IsolateSelectedLayer();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_ONALL")]
+        [CommandMethod("BRIBEVO_LAYER_ONALL")]
+        public void TurnOnAllLayers() => ZwCadPluginApplication.SmartLayer.Commands.TurnOnAllLayers();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_LOCK")]
+        [CommandMethod("BRIBEVO_LAYER_LOCK")]
+        public void LockSelectedLayer() => ZwCadPluginApplication.SmartLayer.Commands.LockSelectedLayer();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_UNLOCK")]
+        [CommandMethod("BRIBEVO_LAYER_UNLOCK")]
+        public void UnlockSelectedLayer() => ZwCadPluginApplication.SmartLayer.Commands.UnlockSelectedLayer();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_UNLOCKALL")]
+        [CommandMethod("BRIBEVO_LAYER_UNLOCKALL")]
+        public void UnlockAllLayers() => ZwCadPluginApplication.SmartLayer.Commands.UnlockAllLayers();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_OUTPUT")]
+        [CommandMethod("BRIBEVO_LAYER_OUTPUT")]
+        public void OutputLayerReport() => ZwCadPluginApplication.SmartLayer.Commands.OutputLayerReport();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_CLEAN")]
+        [CommandMethod("BRIBEVO_LAYER_CLEAN")]
+        public void CleanUnusedLayers() => ZwCadPluginApplication.SmartLayer.Commands.CleanUnusedLayers();
+
+        [CommandMethod("BRIBEVO_ZW_INDUSTRY_LEGEND")]
+        [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
+        public void ShowLegendPanel() => ZwCadPluginApplication.SmartLegend.ShowPanel();
+    }
+}

@@ -14,6 +14,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static AutoCadInsertFrameService InsertFrame { get; private set; }
+
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
 
         public void Initialize()
@@ -21,6 +23,7 @@ namespace Bribevo.Host.AutoCAD
             Environment = new AutoCadHostEnvironment();
             Toolbox = new AutoCadToolboxPaletteService(Environment);
             SmartLayer = new AutoCadSmartLayerService(Environment);
+            InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
             Toolbox.ShowToolbox();
         }

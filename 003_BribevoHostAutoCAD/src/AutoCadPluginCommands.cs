@@ -55,5 +55,8 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
         public void ShowLegendPanel() => AutoCadPluginApplication.SmartLegend.ShowPanel();
+
+        [CommandMethod("BRIBEVO_INSERTFRAME")]
+        public void InsertFrame() => AutoCadPluginApplication.InsertFrame.ShowDialogAndInsert();
     }
 }

@@ -14,6 +14,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static GcadCadInsertFrameService InsertFrame { get; private set; }
+
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
 
         public void Initialize()
@@ -21,6 +23,7 @@ namespace Bribevo.Host.GstarCAD
             Environment = new GcadCadHostEnvironment();
             Toolbox = new GcadCadToolboxPaletteService(Environment);
             SmartLayer = new GcadCadSmartLayerService(Environment);
+            InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
             Toolbox.ShowToolbox();
         }

@@ -71,5 +71,9 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_INDUSTRY_LEGEND")]
         [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
         public void ShowLegendPanel() => GcadCadPluginApplication.SmartLegend.ShowPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_INSERTFRAME")]
+        [CommandMethod("BRIBEVO_INSERTFRAME")]
+        public void InsertFrame() => GcadCadPluginApplication.InsertFrame.ShowDialogAndInsert();
     }
 }

@@ -16,6 +16,8 @@ namespace Bribevo.Host.ZWCAD
 
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static ZwCadInsertFrameService InsertFrame { get; private set; }
+
         internal static ZwCadSmartLegendService SmartLegend { get; private set; }
 
         public void Initialize()
@@ -23,6 +25,7 @@ namespace Bribevo.Host.ZWCAD
             Environment = new ZwCadHostEnvironment();
             PersonalCenter = new PersonalCenterHostService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
+            InsertFrame = new ZwCadInsertFrameService(Environment);
             SmartLegend = new ZwCadSmartLegendService(Environment);
             PersonalCenter.ShowToolbox();
         }

@@ -71,5 +71,9 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_INDUSTRY_LEGEND")]
         [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
         public void ShowLegendPanel() => ZwCadPluginApplication.SmartLegend.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_INSERTFRAME")]
+        [CommandMethod("BRIBEVO_INSERTFRAME")]
+        public void InsertFrame() => ZwCadPluginApplication.InsertFrame.ShowDialogAndInsert();
     }
 }

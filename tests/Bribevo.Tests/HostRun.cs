@@ -130,6 +130,38 @@ namespace Bribevo.Tests
             ((Button)parent.Controls.Find(name, true).Single()).PerformClick();
         }
 
+        /// <summary>
+        /// Acts on the next modal dialog of the type once it shows (a timer ticks inside its
+        /// message loop).
+        /// </summary>
+        public static void WhenShown<T>(Action<T> act)
+            where T : Form
+        {
+            var timer = new Timer { Interval = 30 };
+            timer.Tick += (sender, args) =>
+            {
+                var dialog = Application.OpenForms.OfType<T>().LastOrDefault(form => form.Visible);
+                if (dialog != null)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                    act(dialog);
+                }
+            };
+            timer.Start();
+        }
+
+        public static void SetText(Control parent, string name, string text)
+        {
+            parent.Controls.Find(name, true).Single().Text = text;
+        }
+
+        public static void Choose(Control parent, string name, string itemText)
+        {
+            var combo = (ComboBox)parent.Controls.Find(name, true).Single();
+            combo.SelectedIndex = combo.Items.Cast<object>().Select(item => item.ToString()).ToList().FindIndex(text => text.StartsWith(itemText));
+        }
+
         public static IEnumerable<Control> Descendants(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));

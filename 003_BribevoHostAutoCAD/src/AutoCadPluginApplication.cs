@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.Runtime;
+using Bribevo.Core.PersonalCenter;
 
 namespace Bribevo.Host.AutoCAD
 {
@@ -14,6 +15,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static PersonalCenterHostService PersonalCenter { get; private set; }
+
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
 
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
@@ -23,6 +26,7 @@ namespace Bribevo.Host.AutoCAD
             Environment = new AutoCadHostEnvironment();
             Toolbox = new AutoCadToolboxPaletteService(Environment);
             SmartLayer = new AutoCadSmartLayerService(Environment);
+            PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
             Toolbox.ShowToolbox();

@@ -58,5 +58,17 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_INSERTFRAME")]
         public void InsertFrame() => AutoCadPluginApplication.InsertFrame.ShowDialogAndInsert();
+
+        [CommandMethod("BRIBEVO_DIALOG")]
+        public void ShowLegacyEntry() => AutoCadPluginApplication.PersonalCenter.ShowLegacyEntry();
+
+        [CommandMethod("BRIBEVO_LOGIN")]
+        public void ShowLoginDialog() => AutoCadPluginApplication.PersonalCenter.ShowLoginDialog();
+
+        [CommandMethod("BRIBEVO_LICENSE")]
+        public void ShowLicenseDialog() => AutoCadPluginApplication.PersonalCenter.ShowLicenseDialog();
+
+        [CommandMethod("BRIBEVO_MANUAL")]
+        public void ShowManualDialog() => AutoCadPluginApplication.PersonalCenter.ShowManualDialog();
     }
 }

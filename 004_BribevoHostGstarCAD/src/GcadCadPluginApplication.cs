@@ -1,4 +1,5 @@
 using GrxCAD.Runtime;
+using Bribevo.Core.PersonalCenter;
 
 namespace Bribevo.Host.GstarCAD
 {
@@ -14,6 +15,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static PersonalCenterHostService PersonalCenter { get; private set; }
+
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
 
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
@@ -23,6 +26,7 @@ namespace Bribevo.Host.GstarCAD
             Environment = new GcadCadHostEnvironment();
             Toolbox = new GcadCadToolboxPaletteService(Environment);
             SmartLayer = new GcadCadSmartLayerService(Environment);
+            PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
             Toolbox.ShowToolbox();

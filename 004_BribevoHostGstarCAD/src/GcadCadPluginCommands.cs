@@ -75,5 +75,21 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_INSERTFRAME")]
         [CommandMethod("BRIBEVO_INSERTFRAME")]
         public void InsertFrame() => GcadCadPluginApplication.InsertFrame.ShowDialogAndInsert();
+
+        [CommandMethod("BRIBEVO_GCAD_DIALOG")]
+        [CommandMethod("BRIBEVO_DIALOG")]
+        public void ShowLegacyEntry() => GcadCadPluginApplication.PersonalCenter.ShowLegacyEntry();
+
+        [CommandMethod("BRIBEVO_GCAD_LOGIN")]
+        [CommandMethod("BRIBEVO_LOGIN")]
+        public void ShowLoginDialog() => GcadCadPluginApplication.PersonalCenter.ShowLoginDialog();
+
+        [CommandMethod("BRIBEVO_GCAD_LICENSE")]
+        [CommandMethod("BRIBEVO_LICENSE")]
+        public void ShowLicenseDialog() => GcadCadPluginApplication.PersonalCenter.ShowLicenseDialog();
+
+        [CommandMethod("BRIBEVO_GCAD_MANUAL")]
+        [CommandMethod("BRIBEVO_MANUAL")]
+        public void ShowManualDialog() => GcadCadPluginApplication.PersonalCenter.ShowManualDialog();
     }
 }

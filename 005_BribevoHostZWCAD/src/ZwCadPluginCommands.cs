@@ -75,5 +75,21 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_INSERTFRAME")]
         [CommandMethod("BRIBEVO_INSERTFRAME")]
         public void InsertFrame() => ZwCadPluginApplication.InsertFrame.ShowDialogAndInsert();
+
+        [CommandMethod("BRIBEVO_ZW_DIALOG")]
+        [CommandMethod("BRIBEVO_DIALOG")]
+        public void ShowLegacyEntry() => ZwCadPluginApplication.PersonalCenter.ShowLegacyEntry();
+
+        [CommandMethod("BRIBEVO_ZW_LOGIN")]
+        [CommandMethod("BRIBEVO_LOGIN")]
+        public void ShowLoginDialog() => ZwCadPluginApplication.PersonalCenter.ShowLoginDialog();
+
+        [CommandMethod("BRIBEVO_ZW_LICENSE")]
+        [CommandMethod("BRIBEVO_LICENSE")]
+        public void ShowLicenseDialog() => ZwCadPluginApplication.PersonalCenter.ShowLicenseDialog();
+
+        [CommandMethod("BRIBEVO_ZW_MANUAL")]
+        [CommandMethod("BRIBEVO_MANUAL")]
+        public void ShowManualDialog() => ZwCadPluginApplication.PersonalCenter.ShowManualDialog();
     }
 }

@@ -151,6 +151,11 @@ namespace Bribevo.Tests
             timer.Start();
         }
 
+        public static string TextOf(Control parent, string name)
+        {
+            return parent.Controls.Find(name, true).Single().Text;
+        }
+
         public static void SetText(Control parent, string name, string text)
         {
             parent.Controls.Find(name, true).Single().Text = text;

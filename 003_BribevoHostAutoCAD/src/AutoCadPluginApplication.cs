@@ -15,6 +15,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static AutoCadTitleBlockService TitleBlock { get; private set; }
+
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
 
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
@@ -26,6 +28,7 @@ namespace Bribevo.Host.AutoCAD
             Environment = new AutoCadHostEnvironment();
             Toolbox = new AutoCadToolboxPaletteService(Environment);
             SmartLayer = new AutoCadSmartLayerService(Environment);
+            TitleBlock = new AutoCadTitleBlockService(Environment);
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);

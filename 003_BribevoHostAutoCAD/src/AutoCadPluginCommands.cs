@@ -4,11 +4,12 @@ namespace Bribevo.Host.AutoCAD
 {
     /// <summary>
     /// One AutoCAD command for each name the toolbox sends; each calls the service that carries
-    /// the job.
+    /// the job. BRIBEVO, which the panels send to return to the main modules, shows the toolbox.
     /// </summary>
     public sealed class AutoCadPluginCommands
     {
         [CommandMethod("BRIBEVO_TOOLBOX")]
+        [CommandMethod("BRIBEVO")]
         public void ShowToolbox() => AutoCadPluginApplication.Toolbox.ShowToolbox();
 
         [CommandMethod("BRIBEVO_TOOLBOX_HIDE")]
@@ -70,5 +71,20 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_MANUAL")]
         public void ShowManualDialog() => AutoCadPluginApplication.PersonalCenter.ShowManualDialog();
+
+        [CommandMethod("BRIBEVO_TITLEBLOCK")]
+        public void ShowTitleBlockPanel() => AutoCadPluginApplication.TitleBlock.ShowPanel();
+
+        [CommandMethod("BRIBEVO_TITLEBLOCK_RECOGNIZE")]
+        public void RecognizeFrames() => AutoCadPluginApplication.TitleBlock.RecognizeFrames();
+
+        [CommandMethod("BRIBEVO_TITLEBLOCK_EXTRACT")]
+        public void ExtractTitleBlockData() => AutoCadPluginApplication.TitleBlock.ExtractTitleBlockData();
+
+        [CommandMethod("BRIBEVO_TITLEBLOCK_FILL")]
+        public void FillDrawingNumbers() => AutoCadPluginApplication.TitleBlock.FillDrawingNumbers();
+
+        [CommandMethod("BRIBEVO_TITLEBLOCK_CATALOG")]
+        public void OutputDirectoryCatalog() => AutoCadPluginApplication.TitleBlock.OutputDirectoryCatalog();
     }
 }

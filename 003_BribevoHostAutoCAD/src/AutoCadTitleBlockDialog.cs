@@ -82,7 +82,7 @@ internal sealed class AutoCadTitleBlockDialog : TitleBlockDialogBase
             // Queues the command text on the active document rather than running it here, so it
             // runs after the dialog's handler returns. The trailing space acts as Enter to submit
             // the command. If no drawing is open, nothing is sent.
-            Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("BRIBEVO ", true, false, true);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("BRIBEVO ", true, false, true);
         }
 
         /// <summary>

@@ -15,6 +15,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static GcadCadTitleBlockService TitleBlock { get; private set; }
+
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
 
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
@@ -26,6 +28,7 @@ namespace Bribevo.Host.GstarCAD
             Environment = new GcadCadHostEnvironment();
             Toolbox = new GcadCadToolboxPaletteService(Environment);
             SmartLayer = new GcadCadSmartLayerService(Environment);
+            TitleBlock = new GcadCadTitleBlockService(Environment);
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);

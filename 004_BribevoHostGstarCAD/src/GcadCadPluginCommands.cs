@@ -4,12 +4,14 @@ namespace Bribevo.Host.GstarCAD
 {
     /// <summary>
     /// One GstarCAD command for each name the toolbox sends (BRIBEVO_GCAD_*), with the shared name
-    /// as a second name; each calls the service that carries the job.
+    /// as a second name; each calls the service that carries the job. BRIBEVO, which the panels
+    /// send to return to the main modules, shows the toolbox.
     /// </summary>
     public sealed class GcadCadPluginCommands
     {
         [CommandMethod("BRIBEVO_GCAD_TOOLBOX")]
         [CommandMethod("BRIBEVO_TOOLBOX")]
+        [CommandMethod("BRIBEVO")]
         public void ShowToolbox() => GcadCadPluginApplication.Toolbox.ShowToolbox();
 
         [CommandMethod("BRIBEVO_GCAD_TOOLBOX_HIDE")]
@@ -91,5 +93,29 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_MANUAL")]
         [CommandMethod("BRIBEVO_MANUAL")]
         public void ShowManualDialog() => GcadCadPluginApplication.PersonalCenter.ShowManualDialog();
+
+        [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK")]
+        public void ShowTitleBlockPanel() => GcadCadPluginApplication.TitleBlock.ShowPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_RECOGNIZE")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_RECOGNIZE")]
+        public void RecognizeFrames() => GcadCadPluginApplication.TitleBlock.RecognizeFrames();
+
+        [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_EXTRACT")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_EXTRACT")]
+        public void ExtractTitleBlockData() => GcadCadPluginApplication.TitleBlock.ExtractTitleBlockData();
+
+        [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_FILL")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_FILL")]
+        public void FillDrawingNumbers() => GcadCadPluginApplication.TitleBlock.FillDrawingNumbers();
+
+        [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_CATALOG")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_CATALOG")]
+        public void OutputDirectoryCatalog() => GcadCadPluginApplication.TitleBlock.OutputDirectoryCatalog();
+
+        [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_STORE_INFO")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_STORE_INFO")]
+        public void ShowTitleBlockStoreInfo() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.TitleBlock.BuildEntrySummary());
     }
 }

@@ -16,6 +16,8 @@ namespace Bribevo.Host.ZWCAD
 
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
 
+        internal static ZwCadTitleBlockService TitleBlock { get; private set; }
+
         internal static ZwCadInsertFrameService InsertFrame { get; private set; }
 
         internal static ZwCadSmartLegendService SmartLegend { get; private set; }
@@ -25,6 +27,7 @@ namespace Bribevo.Host.ZWCAD
             Environment = new ZwCadHostEnvironment();
             PersonalCenter = new PersonalCenterHostService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
+            TitleBlock = new ZwCadTitleBlockService(Environment);
             InsertFrame = new ZwCadInsertFrameService(Environment);
             SmartLegend = new ZwCadSmartLegendService(Environment);
             PersonalCenter.ShowToolbox();

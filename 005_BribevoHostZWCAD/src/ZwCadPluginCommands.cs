@@ -4,12 +4,14 @@ namespace Bribevo.Host.ZWCAD
 {
     /// <summary>
     /// One ZWCAD command for each name the toolbox sends (BRIBEVO_ZW_*), with the shared name
-    /// as a second name; each calls the service that carries the job.
+    /// as a second name; each calls the service that carries the job. BRIBEVO, which the panels
+    /// send to return to the main modules, shows the toolbox.
     /// </summary>
     public sealed class ZwCadPluginCommands
     {
         [CommandMethod("BRIBEVO_ZW_TOOLBOX")]
         [CommandMethod("BRIBEVO_TOOLBOX")]
+        [CommandMethod("BRIBEVO")]
         public void ShowToolbox() => ZwCadPluginApplication.PersonalCenter.ShowToolbox();
 
         [CommandMethod("BRIBEVO_ZW_TOOLBOX_HIDE")]
@@ -91,5 +93,29 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_MANUAL")]
         [CommandMethod("BRIBEVO_MANUAL")]
         public void ShowManualDialog() => ZwCadPluginApplication.PersonalCenter.ShowManualDialog();
+
+        [CommandMethod("BRIBEVO_ZW_TITLEBLOCK")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK")]
+        public void ShowTitleBlockPanel() => ZwCadPluginApplication.TitleBlock.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_RECOGNIZE")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_RECOGNIZE")]
+        public void RecognizeFrames() => ZwCadPluginApplication.TitleBlock.RecognizeFrames();
+
+        [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_EXTRACT")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_EXTRACT")]
+        public void ExtractTitleBlockData() => ZwCadPluginApplication.TitleBlock.ExtractTitleBlockData();
+
+        [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_FILL")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_FILL")]
+        public void FillDrawingNumbers() => ZwCadPluginApplication.TitleBlock.FillDrawingNumbers();
+
+        [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_CATALOG")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_CATALOG")]
+        public void OutputDirectoryCatalog() => ZwCadPluginApplication.TitleBlock.OutputDirectoryCatalog();
+
+        [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_STORE_INFO")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_STORE_INFO")]
+        public void ShowTitleBlockStoreInfo() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.TitleBlock.BuildEntrySummary());
     }
 }

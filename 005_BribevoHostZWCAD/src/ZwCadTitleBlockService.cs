@@ -342,6 +342,11 @@ namespace Bribevo.Host.ZWCAD
 
         public int OutputDirectoryCatalog()
         {
+            return OutputOrderedCatalog(SmartPrintOrderMode.ByFrameName);
+        }
+
+        private int OutputOrderedCatalog(SmartPrintOrderMode orderMode)
+        {
             IReadOnlyList<SmartPrintRecord> records = new TitleBlockExtractionStoreService().LoadRecords();
             if (records.Count == 0)
             {
@@ -362,7 +367,7 @@ namespace Bribevo.Host.ZWCAD
             }
 
             double textHeight = PromptForDouble(document.Editor, "请输入目录字高<350>", 350d);
-            IReadOnlyList<SmartPrintRecord> orderedRecords = new SmartPrintRuleService().Sort(records, SmartPrintOrderMode.ByFrameName);
+            IReadOnlyList<SmartPrintRecord> orderedRecords = new SmartPrintRuleService().Sort(records, orderMode);
             int outputCount = 0;
             using (document.LockDocument())
             {
@@ -706,7 +711,7 @@ namespace Bribevo.Host.ZWCAD
 
         public int OutputDirectoryCatalog(int orderIndex)
         {
-            return OutputDirectoryCatalog();
+            return OutputOrderedCatalog(MapOrderMode(orderIndex));
         }
 
         public TitleBlockDialogState GetDialogState()
@@ -999,7 +1004,7 @@ namespace Bribevo.Host.ZWCAD
                 Height = fallbackHeight
             };
             databaseText.Layer = layerName;
-            databaseText.Color = Color.FromColorIndex(ColorMethod.ByColor, colorIndex);
+            databaseText.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
             databaseText.HorizontalMode = TextHorizontalMode.TextCenter;
             databaseText.VerticalMode = TextVerticalMode.TextVerticalMid;
             databaseText.AlignmentPoint = position;
@@ -1289,7 +1294,7 @@ namespace Bribevo.Host.ZWCAD
             polyline.AddVertexAt(3, new Point2d(candidate.Frame.MinX, candidate.Frame.MaxY), 0d, 0d, 0d);
             polyline.Closed = true;
             polyline.Layer = frameLayerName;
-            polyline.Color = Color.FromColorIndex(ColorMethod.ByColor, FrameLayerColorIndex);
+            polyline.Color = Color.FromColorIndex(ColorMethod.ByAci, FrameLayerColorIndex);
             // The polyline must be appended and registered with the transaction before its
             // Database is set. WriteFrameMetadata returns early without one.
             modelSpace.AppendEntity(polyline);
@@ -1666,7 +1671,7 @@ namespace Bribevo.Host.ZWCAD
                 Height = textHeight
             };
             databaseText.Layer = layerName;
-            databaseText.Color = Color.FromColorIndex(ColorMethod.ByColor, colorIndex);
+            databaseText.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
             databaseText.HorizontalMode = TextHorizontalMode.TextCenter;
             databaseText.VerticalMode = TextVerticalMode.TextVerticalMid;
             databaseText.AlignmentPoint = position;
@@ -1685,7 +1690,7 @@ namespace Bribevo.Host.ZWCAD
                 Height = textHeight
             };
             databaseText.Layer = layerName;
-            databaseText.Color = Color.FromColorIndex(ColorMethod.ByColor, colorIndex);
+            databaseText.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
             databaseText.Position = position;
             // Left-justified text ignores AlignmentPoint. It is set equal to Position so that
             // CleanupFillTexts, which prefers a non-zero AlignmentPoint, still sees the real
@@ -1703,7 +1708,7 @@ namespace Bribevo.Host.ZWCAD
                 Height = textHeight
             };
             databaseText.Layer = layerName;
-            databaseText.Color = Color.FromColorIndex(ColorMethod.ByColor, colorIndex);
+            databaseText.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
             databaseText.Position = position;
             databaseText.Rotation = rotationRadians;
             modelSpace.AppendEntity(databaseText);

@@ -31,14 +31,8 @@ namespace Bribevo.Tests
         /// (10i, 0) to (10i + 5, 5(i + 1)), so no two are parallel.
         /// </summary>
         public HostRun(string host, string[] usedLayers, params string[] emptyLayers)
-        {
-            Directory.CreateDirectory(_directory);
-            var drawing = Path.Combine(_directory, "site.dwg");
-            var database = new Database(true, false);
-            using (var transaction = database.TransactionManager.StartTransaction())
+            : this(host, (layers, space, handles) =>
             {
-                var layers = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForWrite);
-                var space = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
                 foreach (var name in usedLayers.Concat(emptyLayers))
                 {
                     layers.Add(new LayerTableRecord { Name = name, Color = Color.FromColorIndex(ColorMethod.ByAci, 3) });
@@ -47,9 +41,25 @@ namespace Bribevo.Tests
                 for (var i = 0; i < usedLayers.Length; i++)
                 {
                     var id = space.AppendEntity(new Line(new Point3d(i * 10, 0, 0), new Point3d(i * 10 + 5, 5 * (i + 1), 0)) { Layer = usedLayers[i] });
-                    Handles[usedLayers[i]] = id.Handle.ToString();
+                    handles[usedLayers[i]] = id.Handle.ToString();
                 }
+            })
+        {
+        }
 
+        /// <summary>
+        /// A drawing the test draws into model space. Each run keeps its runtime data (stores,
+        /// settings) in a folder of its own.
+        /// </summary>
+        public HostRun(string host, Action<LayerTable, BlockTableRecord, Dictionary<string, string>> draw)
+        {
+            Directory.CreateDirectory(_directory);
+            Environment.SetEnvironmentVariable("PRINORO_RUNTIME_DATA_DIR", Path.Combine(_directory, "runtime-data"));
+            var drawing = Path.Combine(_directory, "site.dwg");
+            var database = new Database(true, false);
+            using (var transaction = database.TransactionManager.StartTransaction())
+            {
+                draw((LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForWrite), (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite), Handles);
                 transaction.Commit();
             }
 

@@ -14,14 +14,15 @@ namespace Bribevo.Core.Printing
     public sealed class SmartPrintJobExportService
     {
         /// <summary>
-        /// The default export is the text form.
+        /// The default export is the text form. A blank file name becomes smartprint_package.txt
+        /// (smartprint_package.json for the manifest).
         /// </summary>
-        public string ExportJobs(IReadOnlyList<SmartPrintJob> jobs, SmartPrintSettings settings, string fileName)
+        public string ExportJobs(IReadOnlyList<SmartPrintJob> jobs, SmartPrintSettings settings, string fileName = null)
         {
             return ExportTextManifest(jobs, settings, fileName);
         }
 
-        public string ExportJsonManifest(IReadOnlyList<SmartPrintJob> jobs, SmartPrintSettings settings, string fileName)
+        public string ExportJsonManifest(IReadOnlyList<SmartPrintJob> jobs, SmartPrintSettings settings, string fileName = null)
         {
             if (jobs == null)
             {
@@ -31,7 +32,7 @@ namespace Bribevo.Core.Printing
             var outputDirectory = GetOutputDirectory(settings);
             Directory.CreateDirectory(outputDirectory);
 
-            var safeFileName = SanitizeFileName(string.IsNullOrWhiteSpace(fileName) ? "print_jobs.json" : fileName);
+            var safeFileName = SanitizeFileName(string.IsNullOrWhiteSpace(fileName) ? "smartprint_package.json" : fileName);
             var path = Path.Combine(outputDirectory, safeFileName);
 
             var manifest = new SmartPrintJobManifest
@@ -72,7 +73,7 @@ namespace Bribevo.Core.Printing
             var outputDirectory = GetOutputDirectory(settings);
             Directory.CreateDirectory(outputDirectory);
 
-            var safeFileName = SanitizeFileName(string.IsNullOrWhiteSpace(fileName) ? "print_jobs.txt" : fileName);
+            var safeFileName = SanitizeFileName(string.IsNullOrWhiteSpace(fileName) ? "smartprint_package.txt" : fileName);
             var path = Path.Combine(outputDirectory, safeFileName);
 
             var builder = new StringBuilder();

@@ -6,18 +6,28 @@ namespace Bribevo.Core.Printing
     public enum SmartPrintRangeMode
     {
         AllRecognizedFrames = 0,
-        WindowSelection = 1
+        WindowSelection = 1,
+        Window = WindowSelection
     }
 
     /// <summary>
-    /// Each name gives the primary sweep first, then the secondary one.
+    /// Geometric names give the primary sweep first, then the secondary one. The ...To... names
+    /// are aliases with the same numbers. ByFrameName and BusinessRule order by drawing number;
+    /// PageArrangement and CadOrder keep the order the frames were found in.
     /// </summary>
     public enum SmartPrintOrderMode
     {
         TopBottomLeftRight = 0,
         LeftRightTopBottom = 1,
         BottomTopRightLeft = 2,
-        RightLeftBottomTop = 3
+        RightLeftBottomTop = 3,
+        RightToLeftTopToBottom = 4,
+        ByFrameName = 5,
+        BusinessRule = 6,
+        PageArrangement = 7,
+        CadOrder = 8,
+        TopToBottomLeftToRight = TopBottomLeftRight,
+        BottomToTopRightToLeft = BottomTopRightLeft
     }
 
     public enum SmartPrintSingleFileNameMode

@@ -86,7 +86,11 @@ namespace Bribevo.Core.Printing
         }
 
         /// <summary>
-        /// Mode names read primary axis then secondary. Unknown values fall back to top-to-bottom
+        /// Geometric mode names read primary axis then secondary; RightToLeftTopToBottom takes
+        /// columns from right to left, each from top to bottom. ByFrameName and BusinessRule order
+        /// by drawing number (natural order), then drawing name; ties keep the top-to-bottom,
+        /// left-to-right row order. PageArrangement and CadOrder keep the input order, which is the
+        /// order the frames were found in the drawing. Unknown values fall back to top-to-bottom
         /// rows, left to right. The list is rebuilt in place, and a copy is returned.
         /// </summary>
         public IReadOnlyList<SmartPrintRecord> Sort(IEnumerable<SmartPrintRecord> records, SmartPrintOrderMode orderMode)
@@ -108,6 +112,17 @@ namespace Bribevo.Core.Printing
                 case SmartPrintOrderMode.RightLeftBottomTop:
                     SortByColumns(list, leftToRight: false, topToBottom: false);
                     break;
+                case SmartPrintOrderMode.RightToLeftTopToBottom:
+                    SortByColumns(list, leftToRight: false, topToBottom: true);
+                    break;
+                case SmartPrintOrderMode.ByFrameName:
+                case SmartPrintOrderMode.BusinessRule:
+                    SortByRows(list, topToBottom: true, leftToRight: true);
+                    SortByDrawingNoThenName(list);
+                    break;
+                case SmartPrintOrderMode.PageArrangement:
+                case SmartPrintOrderMode.CadOrder:
+                    break;
                 default:
                     SortByRows(list, topToBottom: true, leftToRight: true);
                     break;
@@ -126,13 +141,7 @@ namespace Bribevo.Core.Printing
             var sorted = Sort(records, orderMode).ToList();
             sorted.Sort((a, b) =>
             {
-                var compare = CompareDrawingNo(a?.DrawingNo, b?.DrawingNo);
-                if (compare != 0)
-                {
-                    return compare;
-                }
-
-                compare = string.Compare(a?.DrawingName ?? string.Empty, b?.DrawingName ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+                var compare = CompareDrawingNoThenName(a, b);
                 if (compare != 0)
                 {
                     return compare;
@@ -428,6 +437,28 @@ namespace Bribevo.Core.Printing
                 group.Sort((a, b) => topToBottom ? b.Center.Y.CompareTo(a.Center.Y) : a.Center.Y.CompareTo(b.Center.Y));
                 records.AddRange(group);
             }
+        }
+
+        /// <summary>
+        /// OrderBy is stable, so records with the same drawing number and name keep the order they
+        /// came in.
+        /// </summary>
+        private static void SortByDrawingNoThenName(List<SmartPrintRecord> records)
+        {
+            var ordered = records.OrderBy(item => item, Comparer<SmartPrintRecord>.Create(CompareDrawingNoThenName)).ToList();
+            records.Clear();
+            records.AddRange(ordered);
+        }
+
+        private static int CompareDrawingNoThenName(SmartPrintRecord left, SmartPrintRecord right)
+        {
+            var compare = CompareDrawingNo(left?.DrawingNo, right?.DrawingNo);
+            if (compare != 0)
+            {
+                return compare;
+            }
+
+            return string.Compare(left?.DrawingName ?? string.Empty, right?.DrawingName ?? string.Empty, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace Bribevo.Core.Printing
     /// </summary>
     public sealed class SmartPrintPlanExportService
     {
-        public string ExportPlan(IReadOnlyList<SmartPrintPlanItem> planItems, SmartPrintSettings settings, string fileName)
+        public string ExportPlan(IReadOnlyList<SmartPrintPlanItem> planItems, SmartPrintSettings settings, string fileName = null)
         {
             // Uses the same fallback folder as the plan builder, so the listing lands beside the
             // planned outputs.

@@ -125,6 +125,23 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public bool IsWriteEnabled => true;
 
+        /// <summary>
+        /// Extended data: each application's name (code 1001) followed by its values.
+        /// </summary>
+        public ResultBuffer XData { get; set; }
+
+        /// <summary>
+        /// That application's part of the extended data, or null when it has none.
+        /// </summary>
+        public ResultBuffer GetXDataForApplication(string applicationName)
+        {
+            var values = (XData?.AsArray() ?? new TypedValue[0])
+                .SkipWhile(value => !(value.TypeCode == (short)DxfCode.ExtendedDataRegAppName && string.Equals(value.Value as string, applicationName, StringComparison.OrdinalIgnoreCase)))
+                .ToList();
+            var end = values.FindIndex(1, value => value.TypeCode == (short)DxfCode.ExtendedDataRegAppName);
+            return values.Count == 0 ? null : new ResultBuffer(end < 0 ? values.ToArray() : values.Take(end).ToArray());
+        }
+
         public void Erase()
         {
             Erase(true);
@@ -166,6 +183,94 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         }
 
         internal virtual void ReadFields(DrawingFields fields)
+        {
+        }
+
+        internal void WriteXData(DrawingFields fields)
+        {
+            if (XData != null)
+            {
+                fields.Set("xdata", string.Join(";", XData.AsArray().Select(value =>
+                    value.TypeCode.ToString(CultureInfo.InvariantCulture) + ":" + Uri.EscapeDataString(Convert.ToString(value.Value, CultureInfo.InvariantCulture) ?? string.Empty))));
+            }
+        }
+
+        internal void ReadXData(DrawingFields fields)
+        {
+            if (!fields.Has("xdata"))
+            {
+                return;
+            }
+
+            XData = new ResultBuffer(fields.Get("xdata").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(item =>
+            {
+                var code = short.Parse(item.Substring(0, item.IndexOf(':')), CultureInfo.InvariantCulture);
+                var text = Uri.UnescapeDataString(item.Substring(item.IndexOf(':') + 1));
+                object value = code >= 1040 && code <= 1042 ? double.Parse(text, CultureInfo.InvariantCulture)
+                    : code == 1070 ? short.Parse(text, CultureInfo.InvariantCulture)
+                    : code == 1071 ? int.Parse(text, CultureInfo.InvariantCulture)
+                    : (object)text;
+                return new TypedValue(code, value);
+            }).ToArray());
+        }
+    }
+
+    public enum DxfCode
+    {
+        Operator = -4,
+        Start = 0,
+        Text = 1,
+        LayerName = 8,
+        ExtendedDataAsciiString = 1000,
+        ExtendedDataRegAppName = 1001,
+        ExtendedDataReal = 1040,
+        ExtendedDataInteger16 = 1070,
+        ExtendedDataInteger32 = 1071
+    }
+
+    public struct TypedValue
+    {
+        public TypedValue(int typeCode, object value)
+        {
+            TypeCode = (short)typeCode;
+            Value = value;
+        }
+
+        public short TypeCode { get; }
+
+        public object Value { get; }
+    }
+
+    public sealed class ResultBuffer : IDisposable, IEnumerable<TypedValue>
+    {
+        private readonly List<TypedValue> _values = new List<TypedValue>();
+
+        public ResultBuffer(params TypedValue[] values)
+        {
+            _values.AddRange(values ?? new TypedValue[0]);
+        }
+
+        public void Add(TypedValue value)
+        {
+            _values.Add(value);
+        }
+
+        public TypedValue[] AsArray()
+        {
+            return _values.ToArray();
+        }
+
+        public IEnumerator<TypedValue> GetEnumerator()
+        {
+            return _values.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public void Dispose()
         {
         }
     }
@@ -494,6 +599,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
                 var fields = new DrawingFields();
                 pair.Value.WriteFields(fields);
+                pair.Value.WriteXData(fields);
                 builder.Append(pair.Value.GetType().Name)
                     .Append('\t').Append(pair.Key.ToString("X", CultureInfo.InvariantCulture))
                     .Append('\t').Append(pair.Value.OwnerId.Value.ToString("X", CultureInfo.InvariantCulture))
@@ -536,6 +642,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             foreach (var pair in loaded)
             {
                 pair.Key.ReadFields(pair.Value);
+                pair.Key.ReadXData(pair.Value);
                 (Lookup(pair.Key.OwnerId.Value))?.AttachLoadedChild(pair.Key);
             }
 

@@ -100,6 +100,19 @@ namespace ZwSoft.ZwCAD.EditorInput
         public Point3d BasePoint { get; set; }
     }
 
+    public sealed class PromptCornerOptions : PromptOptions
+    {
+        public PromptCornerOptions(string message, Point3d basePoint)
+            : base(message)
+        {
+            BasePoint = basePoint;
+        }
+
+        public Point3d BasePoint { get; set; }
+
+        public bool AllowNone { get; set; }
+    }
+
     public sealed class PromptEntityOptions : PromptOptions
     {
         private readonly List<Type> _allowedClasses = new List<Type>();
@@ -309,6 +322,14 @@ namespace ZwSoft.ZwCAD.EditorInput
 
                 WriteMessage("\nInvalid point.");
             }
+        }
+
+        /// <summary>
+        /// The opposite corner of a window from the options' base point.
+        /// </summary>
+        public PromptPointResult GetCorner(PromptCornerOptions options)
+        {
+            return GetPoint(new PromptPointOptions(options.Message) { AllowNone = options.AllowNone, UseBasePoint = true, BasePoint = options.BasePoint });
         }
 
         /// <summary>

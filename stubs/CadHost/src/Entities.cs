@@ -512,6 +512,8 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public double Rotation { get; set; }
 
+        public ObjectId TextStyleId { get; set; }
+
         public double ActualHeight => Text.Split('\n').Length * TextHeight * 1.5d;
 
         public override void TransformBy(Matrix3d transform)
@@ -613,9 +615,23 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public double Rotation { get; set; }
 
+        /// <summary>
+        /// Uniform scale; the stand-in scales X, Y and Z alike.
+        /// </summary>
         public double ScaleFactor { get; set; } = 1d;
 
+        public Scale3d ScaleFactors
+        {
+            get => new Scale3d(ScaleFactor);
+            set => ScaleFactor = value.X;
+        }
+
         public ObjectId BlockTableRecord { get; set; }
+
+        /// <summary>
+        /// The stand-in has no dynamic blocks: the block's own definition.
+        /// </summary>
+        public ObjectId DynamicBlockTableRecord => BlockTableRecord;
 
         public AttributeCollection AttributeCollection { get; }
 

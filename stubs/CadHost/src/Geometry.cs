@@ -68,6 +68,27 @@ namespace ZwSoft.ZwCAD.Geometry
         }
     }
 
+    public struct Scale3d
+    {
+        public Scale3d(double factor)
+            : this(factor, factor, factor)
+        {
+        }
+
+        public Scale3d(double x, double y, double z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+
+        public double X { get; }
+
+        public double Y { get; }
+
+        public double Z { get; }
+    }
+
     public struct Point3d
     {
         public Point3d(double x, double y, double z)
@@ -94,6 +115,14 @@ namespace ZwSoft.ZwCAD.Geometry
         {
             return matrix.Apply(this);
         }
+
+        public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+
+        public static bool operator !=(Point3d a, Point3d b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Point3d other && this == other;
+
+        public override int GetHashCode() => X.GetHashCode() ^ Y.GetHashCode() ^ Z.GetHashCode();
 
         public static Vector3d operator -(Point3d a, Point3d b)
         {

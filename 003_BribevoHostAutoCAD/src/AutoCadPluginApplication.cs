@@ -17,6 +17,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadTitleBlockService TitleBlock { get; private set; }
 
+        internal static AutoCadSmartPrintService SmartPrint { get; private set; }
+
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
 
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
@@ -29,6 +31,7 @@ namespace Bribevo.Host.AutoCAD
             Toolbox = new AutoCadToolboxPaletteService(Environment);
             SmartLayer = new AutoCadSmartLayerService(Environment);
             TitleBlock = new AutoCadTitleBlockService(Environment);
+            SmartPrint = new AutoCadSmartPrintService(Environment, TitleBlock, () => Toolbox.ShowToolbox());
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);

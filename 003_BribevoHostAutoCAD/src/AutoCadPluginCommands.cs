@@ -86,5 +86,39 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_TITLEBLOCK_CATALOG")]
         public void OutputDirectoryCatalog() => AutoCadPluginApplication.TitleBlock.OutputDirectoryCatalog();
+
+        [CommandMethod("BRIBEVO_SMARTPRINT")]
+        [CommandMethod("BRIBEVO_COMPAT_SMARTPRINT_SAMPLE")]
+        public void ShowSmartPrintPanel() => AutoCadPluginApplication.SmartPrint.ShowPanel();
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_SETTINGS")]
+        public void ShowSmartPrintSettings() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.BuildSettingsSummary(true));
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_SAVE")]
+        public void SaveSmartPrintSettings() => AutoCadPluginApplication.SmartPrint.SaveSettings(AutoCadPluginApplication.SmartPrint.LoadSettings());
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_OPENFOLDER")]
+        public void OpenSmartPrintFolder() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.OpenOutputFolder());
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_EXPORT")]
+        public void ExportSmartPrintPackage() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.ExportPackage());
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_PLAN")]
+        public void ExportSmartPrintPlan() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.ExportPlan());
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_EXECUTE")]
+        public void ExecuteSmartPrint() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.ExecutePrint());
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_SINGLE")]
+        public void ExportSingleSample() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.ExportSingleSample());
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_BATCH")]
+        public void ExportBatchSample() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.ExportBatchSample());
+
+        [CommandMethod("BRIBEVO_SMARTPRINT_NAMING")]
+        public void CycleNamingMode() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.CycleNamingMode());
+
+        [CommandMethod("BRIBEVO_TITLEBLOCK_SYNC")]
+        public void SyncTitleBlockStore() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.SyncTitleBlockStore());
     }
 }

@@ -15,7 +15,6 @@ using cadSymbolTable = Autodesk.AutoCAD.DatabaseServices.SymbolTable;
 using cadBlockTableRecord = Autodesk.AutoCAD.DatabaseServices.BlockTableRecord;
 using cadOpenMode = Autodesk.AutoCAD.DatabaseServices.OpenMode;
 using cadTransaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
-using cadAddRegAppTableRecord = Autodesk.AutoCAD.DatabaseServices.AddRegAppTableRecord;
 using cadRegAppTable = Autodesk.AutoCAD.DatabaseServices.RegAppTable;
 using cadTextHorizontalMode = Autodesk.AutoCAD.DatabaseServices.TextHorizontalMode;
 using cadTextVerticalMode = Autodesk.AutoCAD.DatabaseServices.TextVerticalMode;

@@ -11,7 +11,7 @@ using Bribevo.Cad.Abstractions;
 
 namespace Bribevo.Host.AutoCAD
 {
-    internal sealed class AutoCadSmartPrintService
+    internal sealed partial class AutoCadSmartPrintService
     {
         /// <summary>
         /// The field is static, so every service instance shares one dialog. A disposed dialog is
@@ -240,9 +240,9 @@ namespace Bribevo.Host.AutoCAD
         public string SyncTitleBlockStore()
         {
             var settings = LoadSettings();
-            // includeRecords makes the builder also return the frame records, and their count is
-            // reported. The jobs it returns are discarded.
-            new AutoCadSmartPrintJobBuilder().BuildJobs(settings, includeRecords: true, out var records);
+            // syncExtractionStore makes the builder save this scan's frame records to the
+            // extraction store and return them; their count is reported. The jobs are discarded.
+            new AutoCadSmartPrintJobBuilder().BuildJobs(settings, syncExtractionStore: true, out var records);
             var sync = new TitleBlockExtractionSyncService();
             return "已同步图签提取库。当前图框数: " + records.Count + Environment.NewLine + sync.BuildSummary();
         }

@@ -17,6 +17,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadTitleBlockService TitleBlock { get; private set; }
 
+        internal static GcadCadSmartPrintService SmartPrint { get; private set; }
+
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
 
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
@@ -29,6 +31,7 @@ namespace Bribevo.Host.GstarCAD
             Toolbox = new GcadCadToolboxPaletteService(Environment);
             SmartLayer = new GcadCadSmartLayerService(Environment);
             TitleBlock = new GcadCadTitleBlockService(Environment);
+            SmartPrint = new GcadCadSmartPrintService(Environment, TitleBlock, () => Toolbox.ShowToolbox());
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);

@@ -117,5 +117,51 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_STORE_INFO")]
         [CommandMethod("BRIBEVO_TITLEBLOCK_STORE_INFO")]
         public void ShowTitleBlockStoreInfo() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.TitleBlock.BuildEntrySummary());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT")]
+        [CommandMethod("BRIBEVO_SMARTPRINT")]
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_SMARTPRINT_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_SMARTPRINT_SAMPLE")]
+        public void ShowSmartPrintPanel() => GcadCadPluginApplication.SmartPrint.ShowPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_SETTINGS")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_SETTINGS")]
+        public void ShowSmartPrintSettings() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.BuildSettingsSummary(true));
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_SAVE")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_SAVE")]
+        public void SaveSmartPrintSettings() => GcadCadPluginApplication.SmartPrint.SaveSettings(GcadCadPluginApplication.SmartPrint.LoadSettings());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_OPENFOLDER")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_OPENFOLDER")]
+        public void OpenSmartPrintFolder() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.OpenOutputFolder());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_EXPORT")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_EXPORT")]
+        public void ExportSmartPrintPackage() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.ExportPackage());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_PLAN")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_PLAN")]
+        public void ExportSmartPrintPlan() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.ExportPlan());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_EXECUTE")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_EXECUTE")]
+        public void ExecuteSmartPrint() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.ExecutePrint());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_SINGLE")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_SINGLE")]
+        public void ExportSingleSample() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.ExportSingleSample());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_BATCH")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_BATCH")]
+        public void ExportBatchSample() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.ExportBatchSample());
+
+        [CommandMethod("BRIBEVO_GCAD_SMARTPRINT_NAMING")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_NAMING")]
+        public void CycleNamingMode() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.CycleNamingMode());
+
+        [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_SYNC")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_SYNC")]
+        public void SyncTitleBlockStore() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.SyncTitleBlockStore());
     }
 }

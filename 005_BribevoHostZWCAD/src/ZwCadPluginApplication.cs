@@ -18,6 +18,8 @@ namespace Bribevo.Host.ZWCAD
 
         internal static ZwCadTitleBlockService TitleBlock { get; private set; }
 
+        internal static ZwCadSmartPrintService SmartPrint { get; private set; }
+
         internal static ZwCadInsertFrameService InsertFrame { get; private set; }
 
         internal static ZwCadSmartLegendService SmartLegend { get; private set; }
@@ -28,6 +30,7 @@ namespace Bribevo.Host.ZWCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
             TitleBlock = new ZwCadTitleBlockService(Environment);
+            SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());
             InsertFrame = new ZwCadInsertFrameService(Environment);
             SmartLegend = new ZwCadSmartLegendService(Environment);
             PersonalCenter.ShowToolbox();

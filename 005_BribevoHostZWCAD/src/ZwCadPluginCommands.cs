@@ -117,5 +117,51 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_STORE_INFO")]
         [CommandMethod("BRIBEVO_TITLEBLOCK_STORE_INFO")]
         public void ShowTitleBlockStoreInfo() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.TitleBlock.BuildEntrySummary());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT")]
+        [CommandMethod("BRIBEVO_SMARTPRINT")]
+        [CommandMethod("BRIBEVO_ZW_COMPAT_SMARTPRINT_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_SMARTPRINT_SAMPLE")]
+        public void ShowSmartPrintPanel() => ZwCadPluginApplication.SmartPrint.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_SETTINGS")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_SETTINGS")]
+        public void ShowSmartPrintSettings() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.BuildSettingsSummary(true));
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_SAVE")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_SAVE")]
+        public void SaveSmartPrintSettings() => ZwCadPluginApplication.SmartPrint.SaveSettings(ZwCadPluginApplication.SmartPrint.LoadSettings());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_OPENFOLDER")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_OPENFOLDER")]
+        public void OpenSmartPrintFolder() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.OpenOutputFolder());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_EXPORT")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_EXPORT")]
+        public void ExportSmartPrintPackage() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.ExportPackage());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_PLAN")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_PLAN")]
+        public void ExportSmartPrintPlan() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.ExportPlan());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_EXECUTE")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_EXECUTE")]
+        public void ExecuteSmartPrint() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.ExecutePrint());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_SINGLE")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_SINGLE")]
+        public void ExportSingleSample() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.ExportSingleSample());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_BATCH")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_BATCH")]
+        public void ExportBatchSample() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.ExportBatchSample());
+
+        [CommandMethod("BRIBEVO_ZW_SMARTPRINT_NAMING")]
+        [CommandMethod("BRIBEVO_SMARTPRINT_NAMING")]
+        public void CycleNamingMode() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.CycleNamingMode());
+
+        [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_SYNC")]
+        [CommandMethod("BRIBEVO_TITLEBLOCK_SYNC")]
+        public void SyncTitleBlockStore() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.SyncTitleBlockStore());
     }
 }

@@ -11,7 +11,7 @@ using Bribevo.Core.Printing;
 
 namespace Bribevo.Host.ZWCAD
 {
-    internal sealed class ZwCadSmartPrintService
+    internal sealed partial class ZwCadSmartPrintService
     {
         private readonly ZwCadHostEnvironment _environment;
         private readonly ZwCadTitleBlockService _titleBlockService;

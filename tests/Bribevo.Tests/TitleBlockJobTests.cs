@@ -18,7 +18,7 @@ namespace Bribevo.Tests
         private static readonly string[] Names = { "总平面图", "一层平面图", "立面图" };
         private static readonly string[] Numbers = { "J-01", "J-02", "J-03" };
 
-        private static HostRun Sheets(string host)
+        internal static HostRun Sheets(string host)
         {
             return new HostRun(host, (layers, space, handles) =>
             {

@@ -17,11 +17,19 @@ namespace ZwSoft.ZwCAD.ApplicationServices
 
         public static Version Version => typeof(Application).Assembly.GetName().Version;
 
+        private static readonly System.Collections.Generic.Dictionary<string, object> SettableVariables =
+            new System.Collections.Generic.Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { ["BACKGROUNDPLOT"] = (short)2 };
+
         /// <summary>
         /// The few system variables the stand-in keeps; any other name is refused.
         /// </summary>
         public static object GetSystemVariable(string name)
         {
+            if (SettableVariables.TryGetValue(name ?? string.Empty, out var value))
+            {
+                return value;
+            }
+
             var document = DocumentManager.MdiActiveDocument;
             var session = CadHost.CadHostSession.Current;
             var path = document?.Database.Filename ?? string.Empty;
@@ -41,6 +49,16 @@ namespace ZwSoft.ZwCAD.ApplicationServices
                 default:
                     throw new HostException(ErrorStatus.InvalidInput, name);
             }
+        }
+
+        public static void SetSystemVariable(string name, object value)
+        {
+            if (!SettableVariables.ContainsKey(name ?? string.Empty))
+            {
+                throw new HostException(ErrorStatus.InvalidInput, name);
+            }
+
+            SettableVariables[name] = Convert.ToInt16(value);
         }
     }
 

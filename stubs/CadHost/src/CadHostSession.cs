@@ -35,6 +35,17 @@ namespace CadHost
 
         public static CadHostSession Current { get; private set; }
 
+        /// <summary>
+        /// The host this build stands in for.
+        /// </summary>
+#if AUTOCAD
+        public static string HostName => "AutoCAD";
+#elif GSTARCAD
+        public static string HostName => "GstarCAD";
+#else
+        public static string HostName => "ZWCAD";
+#endif
+
         public TextWriter Output { get; }
 
         public Document Document => Application.DocumentManager.MdiActiveDocument;

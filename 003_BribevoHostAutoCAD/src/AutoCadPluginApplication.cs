@@ -25,6 +25,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
 
+        internal static AutoCadSmartCloudService SmartCloud { get; private set; }
+
         public void Initialize()
         {
             Environment = new AutoCadHostEnvironment();
@@ -35,6 +37,7 @@ namespace Bribevo.Host.AutoCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
+            SmartCloud = new AutoCadSmartCloudService();
             Toolbox.ShowToolbox();
         }
 

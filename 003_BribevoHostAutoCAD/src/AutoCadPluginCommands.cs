@@ -120,5 +120,14 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_TITLEBLOCK_SYNC")]
         public void SyncTitleBlockStore() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(AutoCadPluginApplication.SmartPrint.SyncTitleBlockStore());
+
+        [CommandMethod("BRIBEVO_CLOUD")]
+        public void StartCloud() => AutoCadPluginApplication.SmartCloud.StartInteractive();
+
+        [CommandMethod("BRIBEVO_CLOUD_RECTANGLE")]
+        public void StartRectangleCloud() => AutoCadPluginApplication.SmartCloud.StartRectangleCloud();
+
+        [CommandMethod("BRIBEVO_CLOUD_CIRCLE")]
+        public void StartCircleCloud() => AutoCadPluginApplication.SmartCloud.StartCircleCloud();
     }
 }

@@ -25,6 +25,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
 
+        internal static GcadCadSmartCloudService SmartCloud { get; private set; }
+
         public void Initialize()
         {
             Environment = new GcadCadHostEnvironment();
@@ -35,6 +37,7 @@ namespace Bribevo.Host.GstarCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
+            SmartCloud = new GcadCadSmartCloudService();
             Toolbox.ShowToolbox();
         }
 

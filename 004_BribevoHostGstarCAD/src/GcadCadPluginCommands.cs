@@ -163,5 +163,17 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_TITLEBLOCK_SYNC")]
         [CommandMethod("BRIBEVO_TITLEBLOCK_SYNC")]
         public void SyncTitleBlockStore() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(GcadCadPluginApplication.SmartPrint.SyncTitleBlockStore());
+
+        [CommandMethod("BRIBEVO_GCAD_CLOUD")]
+        [CommandMethod("BRIBEVO_CLOUD")]
+        public void StartCloud() => GcadCadPluginApplication.SmartCloud.StartInteractive();
+
+        [CommandMethod("BRIBEVO_GCAD_CLOUD_RECTANGLE")]
+        [CommandMethod("BRIBEVO_CLOUD_RECTANGLE")]
+        public void StartRectangleCloud() => GcadCadPluginApplication.SmartCloud.StartRectangleCloud();
+
+        [CommandMethod("BRIBEVO_GCAD_CLOUD_CIRCLE")]
+        [CommandMethod("BRIBEVO_CLOUD_CIRCLE")]
+        public void StartCircleCloud() => GcadCadPluginApplication.SmartCloud.StartCircleCloud();
     }
 }

@@ -114,7 +114,7 @@ namespace Bribevo.Host.GstarCAD
 
         private void BeginNativeCloudFlow(SmartCloudDialogOptions options)
         {
-            Document document = Application.DocumentManager.MdiActiveDocument;
+            Document document = GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             Editor editor = document?.Editor;
             if (document == null || editor == null)
             {

@@ -24,6 +24,8 @@ namespace Bribevo.Host.ZWCAD
 
         internal static ZwCadSmartLegendService SmartLegend { get; private set; }
 
+        internal static ZwCadSmartCloudService SmartCloud { get; private set; }
+
         public void Initialize()
         {
             Environment = new ZwCadHostEnvironment();
@@ -33,6 +35,7 @@ namespace Bribevo.Host.ZWCAD
             SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());
             InsertFrame = new ZwCadInsertFrameService(Environment);
             SmartLegend = new ZwCadSmartLegendService(Environment);
+            SmartCloud = new ZwCadSmartCloudService();
             PersonalCenter.ShowToolbox();
         }
 

@@ -163,5 +163,17 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_TITLEBLOCK_SYNC")]
         [CommandMethod("BRIBEVO_TITLEBLOCK_SYNC")]
         public void SyncTitleBlockStore() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(ZwCadPluginApplication.SmartPrint.SyncTitleBlockStore());
+
+        [CommandMethod("BRIBEVO_ZW_CLOUD")]
+        [CommandMethod("BRIBEVO_CLOUD")]
+        public void StartCloud() => ZwCadPluginApplication.SmartCloud.StartInteractive();
+
+        [CommandMethod("BRIBEVO_ZW_CLOUD_RECTANGLE")]
+        [CommandMethod("BRIBEVO_CLOUD_RECTANGLE")]
+        public void StartRectangleCloud() => ZwCadPluginApplication.SmartCloud.StartRectangleCloud();
+
+        [CommandMethod("BRIBEVO_ZW_CLOUD_CIRCLE")]
+        [CommandMethod("BRIBEVO_CLOUD_CIRCLE")]
+        public void StartCircleCloud() => ZwCadPluginApplication.SmartCloud.StartCircleCloud();
     }
 }

@@ -209,8 +209,16 @@ namespace CadHost
                 return;
             }
 
+            if (text.StartsWith("(", StringComparison.Ordinal))
+            {
+                Output.WriteLine("Command: " + text);
+                Guard(() => new Lisp(this).Run(text));
+                Output.Flush();
+                return;
+            }
+
             var space = text.IndexOf(' ');
-            if (space > 0 && !text.StartsWith("(", StringComparison.Ordinal))
+            if (space > 0)
             {
                 lock (_inputLock)
                 {
@@ -230,6 +238,7 @@ namespace CadHost
                 if (_commands.TryGetValue(name, out var method) || NativeCommands.Has(name))
                 {
                     document?.RaiseCommandWillStart(name);
+                    var cancelled = false;
                     var failed = !Guard(() =>
                     {
                         if (method != null)
@@ -238,12 +247,16 @@ namespace CadHost
                         }
                         else
                         {
-                            NativeCommands.Run(this, name);
+                            cancelled = !NativeCommands.Run(this, name);
                         }
                     });
                     if (failed)
                     {
                         document?.RaiseCommandFailed(name);
+                    }
+                    else if (cancelled)
+                    {
+                        document?.RaiseCommandCancelled(name);
                     }
                     else
                     {
@@ -262,6 +275,26 @@ namespace CadHost
                 IsBusy = false;
                 Output.Flush();
             }
+        }
+
+        /// <summary>
+        /// Runs a command whose prompts take these answers first, as LISP's command function does.
+        /// </summary>
+        internal void RunWithAnswers(string command, IList<string> answers)
+        {
+            lock (_inputLock)
+            {
+                for (var i = answers.Count - 1; i >= 0; i--)
+                {
+                    _sent.AddFirst(answers[i]);
+                }
+            }
+
+            var busy = IsBusy;
+            var active = ActiveCommand;
+            Execute(command);
+            IsBusy = busy;
+            ActiveCommand = active;
         }
 
         /// <summary>

@@ -448,6 +448,20 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public ObjectId LinetypeTableId => FindRoot<LinetypeTable>();
 
+        /// <summary>
+        /// The root dictionary; the group dictionary is its "ACAD_GROUP" entry.
+        /// </summary>
+        public ObjectId NamedObjectsDictionaryId => FindRoot<DBDictionary>();
+
+        public ObjectId GroupDictionaryId
+        {
+            get
+            {
+                var root = (DBDictionary)Lookup(NamedObjectsDictionaryId.Value);
+                return root.Contains("ACAD_GROUP") ? root.GetAt("ACAD_GROUP") : root.SetAt("ACAD_GROUP", new DBDictionary());
+            }
+        }
+
         public ObjectId Clayer
         {
             get => Id(_clayer);
@@ -574,6 +588,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             _dimstyle = dimStyles.Add(new DimStyleTableRecord { Name = "Standard" }).Value;
             AddObject(new LinetypeTable(), ObjectId.Null);
             AddObject(new RegAppTable(), ObjectId.Null);
+            AddObject(new DBDictionary(), ObjectId.Null);
         }
 
         /// <summary>

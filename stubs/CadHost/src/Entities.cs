@@ -42,6 +42,26 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         TextTop = 3
     }
 
+    public enum AttachmentPoint
+    {
+        TopLeft = 1,
+        TopCenter = 2,
+        TopRight = 3,
+        MiddleLeft = 4,
+        MiddleCenter = 5,
+        MiddleRight = 6,
+        BottomLeft = 7,
+        BottomCenter = 8,
+        BottomRight = 9
+    }
+
+    public enum ContentType
+    {
+        NoneContent = 0,
+        BlockContent = 1,
+        MTextContent = 2
+    }
+
     public struct Extents3d
     {
         public Extents3d(Point3d min, Point3d max)
@@ -241,6 +261,13 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             Center = fields.GetPoint("center");
             Radius = fields.GetDouble("radius");
         }
+    }
+
+    /// <summary>
+    /// An ellipse; the plug-ins only test for the type.
+    /// </summary>
+    public sealed class Ellipse : Curve
+    {
     }
 
     /// <summary>
@@ -514,6 +541,8 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public ObjectId TextStyleId { get; set; }
 
+        public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
+
         public double ActualHeight => Text.Split('\n').Length * TextHeight * 1.5d;
 
         public override void TransformBy(Matrix3d transform)
@@ -761,6 +790,98 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             XLine2Point = fields.GetPoint("xline2");
             DimLinePoint = fields.GetPoint("dimline");
             DimensionText = fields.Get("text");
+        }
+    }
+
+    /// <summary>
+    /// A multileader: leader lines of vertices, and its text (which it owns, not the drawing).
+    /// </summary>
+    public sealed class MLeader : Entity
+    {
+        private readonly List<List<Point3d>> _lines = new List<List<Point3d>>();
+
+        public ContentType ContentType { get; set; }
+
+        public MText MText { get; set; }
+
+        public Point3d TextLocation { get; set; }
+
+        public double TextHeight { get; set; }
+
+        public bool EnableFrameText { get; set; }
+
+        public bool EnableLanding { get; set; }
+
+        public bool EnableDogleg { get; set; }
+
+        public double LandingGap { get; set; }
+
+        public double ArrowSize { get; set; }
+
+        public Colors.Color LeaderLineColor { get; set; }
+
+        public Colors.Color TextColor { get; set; }
+
+        public int AddLeader()
+        {
+            return 0;
+        }
+
+        public int AddLeaderLine(int leaderIndex)
+        {
+            _lines.Add(new List<Point3d>());
+            return _lines.Count - 1;
+        }
+
+        public void AddFirstVertex(int leaderLineIndex, Point3d point)
+        {
+            _lines[leaderLineIndex].Insert(0, point);
+        }
+
+        public void AddLastVertex(int leaderLineIndex, Point3d point)
+        {
+            _lines[leaderLineIndex].Add(point);
+        }
+
+        public override void TransformBy(Matrix3d transform)
+        {
+            TextLocation = TextLocation.TransformBy(transform);
+            foreach (var line in _lines)
+            {
+                for (var i = 0; i < line.Count; i++)
+                {
+                    line[i] = line[i].TransformBy(transform);
+                }
+            }
+        }
+
+        internal override IEnumerable<Point3d> DefiningPoints()
+        {
+            return _lines.SelectMany(line => line).Concat(new[] { TextLocation });
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("text", MText?.Contents ?? string.Empty);
+            fields.Set("textlocation", TextLocation);
+            fields.Set("textheight", TextHeight);
+            fields.Set("frame", EnableFrameText);
+            fields.Set("lines", string.Join("|", _lines.Select(line => string.Join(";", line.Select(point => DrawingFields.Format(point.X) + "," + DrawingFields.Format(point.Y) + "," + DrawingFields.Format(point.Z))))));
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            MText = new MText { Contents = fields.Get("text"), TextHeight = fields.GetDouble("textheight"), Location = fields.GetPoint("textlocation") };
+            ContentType = ContentType.MTextContent;
+            TextLocation = fields.GetPoint("textlocation");
+            TextHeight = fields.GetDouble("textheight");
+            EnableFrameText = fields.GetBool("frame");
+            foreach (var line in fields.Get("lines").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                _lines.Add(line.Split(';').Select(DrawingFields.ParsePoint).ToList());
+            }
         }
     }
 }

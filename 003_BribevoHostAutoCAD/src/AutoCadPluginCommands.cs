@@ -1,4 +1,6 @@
 using Autodesk.AutoCAD.Runtime;
+using Bribevo.Core;
+using Bribevo.Core.PersonalCenter;
 
 namespace Bribevo.Host.AutoCAD
 {
@@ -129,5 +131,20 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_CLOUD_CIRCLE")]
         public void StartCircleCloud() => AutoCadPluginApplication.SmartCloud.StartCircleCloud();
+
+        [CommandMethod("BRIBEVO_COMPAT_INFO")]
+        public void ShowCompatibilityRoadmap() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityRoadmapService().BuildRoadmap(AutoCadPluginApplication.Environment));
+
+        [CommandMethod("BRIBEVO_COMPAT_MATRIX")]
+        public void ShowCompatibilityMatrix() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityHostSupportReportService().BuildTextReport());
+
+        [CommandMethod("BRIBEVO_COMPAT_EXPORT")]
+        public void ExportCompatibilityReport() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityHostSupportReportService().ExportToDesktop());
+
+        [CommandMethod("BRIBEVO_COMPAT_MODULES")]
+        public void ShowCompatibilityModules() => AutoCadPluginApplication.Environment.MessageService.WriteMessage(new PersonalCenterRuntimeService(AutoCadPluginApplication.Environment).BuildLegacyEntryText());
+
+        [CommandMethod("BRIBEVO_COMPAT_TOOLBOX_SAMPLE")]
+        public void ShowToolboxSample() => AutoCadPluginApplication.Toolbox.ShowToolbox();
     }
 }

@@ -1,4 +1,6 @@
 using GrxCAD.Runtime;
+using Bribevo.Core;
+using Bribevo.Core.PersonalCenter;
 
 namespace Bribevo.Host.GstarCAD
 {
@@ -175,5 +177,25 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_CLOUD_CIRCLE")]
         [CommandMethod("BRIBEVO_CLOUD_CIRCLE")]
         public void StartCircleCloud() => GcadCadPluginApplication.SmartCloud.StartCircleCloud();
+
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_INFO")]
+        [CommandMethod("BRIBEVO_COMPAT_INFO")]
+        public void ShowCompatibilityRoadmap() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityRoadmapService().BuildRoadmap(GcadCadPluginApplication.Environment));
+
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_MATRIX")]
+        [CommandMethod("BRIBEVO_COMPAT_MATRIX")]
+        public void ShowCompatibilityMatrix() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityHostSupportReportService().BuildTextReport());
+
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_EXPORT")]
+        [CommandMethod("BRIBEVO_COMPAT_EXPORT")]
+        public void ExportCompatibilityReport() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityHostSupportReportService().ExportToDesktop());
+
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_MODULES")]
+        [CommandMethod("BRIBEVO_COMPAT_MODULES")]
+        public void ShowCompatibilityModules() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(new PersonalCenterRuntimeService(GcadCadPluginApplication.Environment).BuildLegacyEntryText());
+
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_TOOLBOX_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_TOOLBOX_SAMPLE")]
+        public void ShowToolboxSample() => GcadCadPluginApplication.Toolbox.ShowToolbox();
     }
 }

@@ -1,4 +1,6 @@
 using ZwSoft.ZwCAD.Runtime;
+using Bribevo.Core;
+using Bribevo.Core.PersonalCenter;
 
 namespace Bribevo.Host.ZWCAD
 {
@@ -175,5 +177,25 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_CLOUD_CIRCLE")]
         [CommandMethod("BRIBEVO_CLOUD_CIRCLE")]
         public void StartCircleCloud() => ZwCadPluginApplication.SmartCloud.StartCircleCloud();
+
+        [CommandMethod("BRIBEVO_ZW_COMPAT_INFO")]
+        [CommandMethod("BRIBEVO_COMPAT_INFO")]
+        public void ShowCompatibilityRoadmap() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityRoadmapService().BuildRoadmap(ZwCadPluginApplication.Environment));
+
+        [CommandMethod("BRIBEVO_ZW_COMPAT_MATRIX")]
+        [CommandMethod("BRIBEVO_COMPAT_MATRIX")]
+        public void ShowCompatibilityMatrix() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityHostSupportReportService().BuildTextReport());
+
+        [CommandMethod("BRIBEVO_ZW_COMPAT_EXPORT")]
+        [CommandMethod("BRIBEVO_COMPAT_EXPORT")]
+        public void ExportCompatibilityReport() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityHostSupportReportService().ExportToDesktop());
+
+        [CommandMethod("BRIBEVO_ZW_COMPAT_MODULES")]
+        [CommandMethod("BRIBEVO_COMPAT_MODULES")]
+        public void ShowCompatibilityModules() => ZwCadPluginApplication.Environment.MessageService.WriteMessage(new PersonalCenterRuntimeService(ZwCadPluginApplication.Environment).BuildLegacyEntryText());
+
+        [CommandMethod("BRIBEVO_ZW_COMPAT_TOOLBOX_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_TOOLBOX_SAMPLE")]
+        public void ShowToolboxSample() => ZwCadPluginApplication.PersonalCenter.ShowToolbox();
     }
 }

@@ -25,6 +25,10 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
 
+        internal static AutoCadIndustrialExplosionReliefService Relief { get; private set; }
+
+        internal static AutoCadSmartIndustryService SmartIndustry { get; private set; }
+
         internal static AutoCadSmartCloudService SmartCloud { get; private set; }
 
         public void Initialize()
@@ -37,6 +41,8 @@ namespace Bribevo.Host.AutoCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
+            Relief = new AutoCadIndustrialExplosionReliefService(Environment);
+            SmartIndustry = new AutoCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new AutoCadSmartCloudService();
             Toolbox.ShowToolbox();
         }

@@ -57,6 +57,7 @@ namespace Bribevo.Host.AutoCAD
         public void CleanUnusedLayers() => AutoCadPluginApplication.SmartLayer.Commands.CleanUnusedLayers();
 
         [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
+        [CommandMethod("BRIBEVO_COMPAT_LEGEND_SAMPLE")]
         public void ShowLegendPanel() => AutoCadPluginApplication.SmartLegend.ShowPanel();
 
         [CommandMethod("BRIBEVO_INSERTFRAME")]
@@ -146,5 +147,24 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_COMPAT_TOOLBOX_SAMPLE")]
         public void ShowToolboxSample() => AutoCadPluginApplication.Toolbox.ShowToolbox();
+
+        [CommandMethod("BRIBEVO_INDUSTRY")]
+        public void ShowIndustryPanel() => AutoCadPluginApplication.SmartIndustry.ShowPanel();
+
+        [CommandMethod("BRIBEVO_INDUSTRY_RELIEF")]
+        [CommandMethod("BRIBEVO_COMPAT_EXPLOSION_SAMPLE")]
+        public void ShowExplosionRelief() => AutoCadPluginApplication.SmartIndustry.OpenIndustrialRelief();
+
+        [CommandMethod("BRIBEVO_INDUSTRY_EXPLOSION_ZONE")]
+        public void InsertExplosionHazardZone() => AutoCadPluginApplication.SmartIndustry.OpenExplosionHazardZone();
+
+        [CommandMethod("BRIBEVO_INDUSTRY_EQUIPMENT_TAG")]
+        public void InsertEquipmentTag() => AutoCadPluginApplication.SmartIndustry.OpenEquipmentTagging();
+
+        [CommandMethod("BRIBEVO_INDUSTRY_PIPE_TAG")]
+        public void InsertPipelineNumber() => AutoCadPluginApplication.SmartIndustry.OpenPipelineNumbering();
+
+        [CommandMethod("BRIBEVO_INDUSTRY_NOZZLE")]
+        public void InsertNozzleOrientation() => AutoCadPluginApplication.SmartIndustry.OpenNozzleOrientation();
     }
 }

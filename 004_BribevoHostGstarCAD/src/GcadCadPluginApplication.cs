@@ -25,6 +25,10 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
 
+        internal static GcadCadIndustrialExplosionReliefService Relief { get; private set; }
+
+        internal static GcadCadSmartIndustryService SmartIndustry { get; private set; }
+
         internal static GcadCadSmartCloudService SmartCloud { get; private set; }
 
         public void Initialize()
@@ -37,6 +41,8 @@ namespace Bribevo.Host.GstarCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
+            Relief = new GcadCadIndustrialExplosionReliefService(Environment);
+            SmartIndustry = new GcadCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new GcadCadSmartCloudService();
             Toolbox.ShowToolbox();
         }

@@ -74,6 +74,8 @@ namespace Bribevo.Host.GstarCAD
 
         [CommandMethod("BRIBEVO_GCAD_INDUSTRY_LEGEND")]
         [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_LEGEND_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_LEGEND_SAMPLE")]
         public void ShowLegendPanel() => GcadCadPluginApplication.SmartLegend.ShowPanel();
 
         [CommandMethod("BRIBEVO_GCAD_INSERTFRAME")]
@@ -197,5 +199,31 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_COMPAT_TOOLBOX_SAMPLE")]
         [CommandMethod("BRIBEVO_COMPAT_TOOLBOX_SAMPLE")]
         public void ShowToolboxSample() => GcadCadPluginApplication.Toolbox.ShowToolbox();
+
+        [CommandMethod("BRIBEVO_GCAD_INDUSTRY")]
+        [CommandMethod("BRIBEVO_INDUSTRY")]
+        public void ShowIndustryPanel() => GcadCadPluginApplication.SmartIndustry.ShowPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_INDUSTRY_RELIEF")]
+        [CommandMethod("BRIBEVO_INDUSTRY_RELIEF")]
+        [CommandMethod("BRIBEVO_GCAD_COMPAT_EXPLOSION_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_EXPLOSION_SAMPLE")]
+        public void ShowExplosionRelief() => GcadCadPluginApplication.SmartIndustry.OpenIndustrialRelief();
+
+        [CommandMethod("BRIBEVO_GCAD_INDUSTRY_EXPLOSION_ZONE")]
+        [CommandMethod("BRIBEVO_INDUSTRY_EXPLOSION_ZONE")]
+        public void InsertExplosionHazardZone() => GcadCadPluginApplication.SmartIndustry.OpenExplosionHazardZone();
+
+        [CommandMethod("BRIBEVO_GCAD_INDUSTRY_EQUIPMENT_TAG")]
+        [CommandMethod("BRIBEVO_INDUSTRY_EQUIPMENT_TAG")]
+        public void InsertEquipmentTag() => GcadCadPluginApplication.SmartIndustry.OpenEquipmentTagging();
+
+        [CommandMethod("BRIBEVO_GCAD_INDUSTRY_PIPE_TAG")]
+        [CommandMethod("BRIBEVO_INDUSTRY_PIPE_TAG")]
+        public void InsertPipelineNumber() => GcadCadPluginApplication.SmartIndustry.OpenPipelineNumbering();
+
+        [CommandMethod("BRIBEVO_GCAD_INDUSTRY_NOZZLE")]
+        [CommandMethod("BRIBEVO_INDUSTRY_NOZZLE")]
+        public void InsertNozzleOrientation() => GcadCadPluginApplication.SmartIndustry.OpenNozzleOrientation();
     }
 }

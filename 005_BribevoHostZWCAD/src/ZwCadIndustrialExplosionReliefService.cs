@@ -61,7 +61,7 @@ namespace Bribevo.Host.ZWCAD
             // command with no change to the drawing.
             var point = _environment.DraftingService.PromptForPoint("请选择工业泄爆计算书插入点");
             if (point == null) return;
-            var document = Application.DocumentManager.MdiActiveDocument;
+            var document = ZwSoft.ZwCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             if (document == null) return;
             using (document.LockDocument())
             using (var transaction = document.Database.TransactionManager.StartTransaction())

@@ -24,6 +24,10 @@ namespace Bribevo.Host.ZWCAD
 
         internal static ZwCadSmartLegendService SmartLegend { get; private set; }
 
+        internal static ZwCadIndustrialExplosionReliefService Relief { get; private set; }
+
+        internal static ZwCadSmartIndustryService SmartIndustry { get; private set; }
+
         internal static ZwCadSmartCloudService SmartCloud { get; private set; }
 
         public void Initialize()
@@ -35,6 +39,8 @@ namespace Bribevo.Host.ZWCAD
             SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());
             InsertFrame = new ZwCadInsertFrameService(Environment);
             SmartLegend = new ZwCadSmartLegendService(Environment);
+            Relief = new ZwCadIndustrialExplosionReliefService(Environment);
+            SmartIndustry = new ZwCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new ZwCadSmartCloudService();
             PersonalCenter.ShowToolbox();
         }

@@ -74,6 +74,8 @@ namespace Bribevo.Host.ZWCAD
 
         [CommandMethod("BRIBEVO_ZW_INDUSTRY_LEGEND")]
         [CommandMethod("BRIBEVO_INDUSTRY_LEGEND")]
+        [CommandMethod("BRIBEVO_ZW_COMPAT_LEGEND_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_LEGEND_SAMPLE")]
         public void ShowLegendPanel() => ZwCadPluginApplication.SmartLegend.ShowPanel();
 
         [CommandMethod("BRIBEVO_ZW_INSERTFRAME")]
@@ -197,5 +199,31 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_COMPAT_TOOLBOX_SAMPLE")]
         [CommandMethod("BRIBEVO_COMPAT_TOOLBOX_SAMPLE")]
         public void ShowToolboxSample() => ZwCadPluginApplication.PersonalCenter.ShowToolbox();
+
+        [CommandMethod("BRIBEVO_ZW_INDUSTRY")]
+        [CommandMethod("BRIBEVO_INDUSTRY")]
+        public void ShowIndustryPanel() => ZwCadPluginApplication.SmartIndustry.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_INDUSTRY_RELIEF")]
+        [CommandMethod("BRIBEVO_INDUSTRY_RELIEF")]
+        [CommandMethod("BRIBEVO_ZW_COMPAT_EXPLOSION_SAMPLE")]
+        [CommandMethod("BRIBEVO_COMPAT_EXPLOSION_SAMPLE")]
+        public void ShowExplosionRelief() => ZwCadPluginApplication.SmartIndustry.OpenIndustrialRelief();
+
+        [CommandMethod("BRIBEVO_ZW_INDUSTRY_EXPLOSION_ZONE")]
+        [CommandMethod("BRIBEVO_INDUSTRY_EXPLOSION_ZONE")]
+        public void InsertExplosionHazardZone() => ZwCadPluginApplication.SmartIndustry.OpenExplosionHazardZone();
+
+        [CommandMethod("BRIBEVO_ZW_INDUSTRY_EQUIPMENT_TAG")]
+        [CommandMethod("BRIBEVO_INDUSTRY_EQUIPMENT_TAG")]
+        public void InsertEquipmentTag() => ZwCadPluginApplication.SmartIndustry.OpenEquipmentTagging();
+
+        [CommandMethod("BRIBEVO_ZW_INDUSTRY_PIPE_TAG")]
+        [CommandMethod("BRIBEVO_INDUSTRY_PIPE_TAG")]
+        public void InsertPipelineNumber() => ZwCadPluginApplication.SmartIndustry.OpenPipelineNumbering();
+
+        [CommandMethod("BRIBEVO_ZW_INDUSTRY_NOZZLE")]
+        [CommandMethod("BRIBEVO_INDUSTRY_NOZZLE")]
+        public void InsertNozzleOrientation() => ZwCadPluginApplication.SmartIndustry.OpenNozzleOrientation();
     }
 }

@@ -24,7 +24,7 @@ namespace Bribevo.Tests
     {
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "bribevo-tests", Guid.NewGuid().ToString("N"));
         private readonly StringWriter _output = new StringWriter();
-        private readonly dynamic _session;
+        private dynamic _session;
 
         /// <summary>
         /// Layers with one line each, and layers with nothing on them. The i-th line runs from
@@ -64,6 +64,20 @@ namespace Bribevo.Tests
             }
 
             database.SaveAs(drawing, DwgVersion.Current);
+            Start(host, drawing);
+        }
+
+        /// <summary>
+        /// Opens a drawing file that an earlier run saved, as a new run of the program.
+        /// </summary>
+        public HostRun(string host, string existingDrawing)
+        {
+            Directory.CreateDirectory(_directory);
+            Start(host, existingDrawing);
+        }
+
+        private void Start(string host, string drawing)
+        {
             switch (host)
             {
                 case "GstarCAD":

@@ -86,11 +86,43 @@ namespace ZwSoft.ZwCAD.ApplicationServices
 
     public delegate void UnknownCommandEventHandler(object sender, UnknownCommandEventArgs e);
 
+    public sealed class DocumentCollectionEventArgs : EventArgs
+    {
+        public DocumentCollectionEventArgs(Document document)
+        {
+            Document = document;
+        }
+
+        public Document Document { get; }
+    }
+
+    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
+
+    /// <summary>
+    /// The stand-in keeps one open document at a time.
+    /// </summary>
     public sealed class DocumentCollection
     {
+        public event DocumentCollectionEventHandler DocumentCreated;
+
         public Document MdiActiveDocument { get; internal set; }
 
         public int Count => MdiActiveDocument == null ? 0 : 1;
+
+        internal void Open(Document document)
+        {
+            MdiActiveDocument = document;
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
+        }
+
+        /// <summary>
+        /// A new run of the program starts with no document and no handlers.
+        /// </summary>
+        internal void Reset()
+        {
+            DocumentCreated = null;
+            MdiActiveDocument = null;
+        }
     }
 
     /// <summary>

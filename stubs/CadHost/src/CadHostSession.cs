@@ -31,6 +31,7 @@ namespace CadHost
             Output = output ?? TextWriter.Null;
             _interactive = interactive;
             Current = this;
+            Application.DocumentManager.Reset();
         }
 
         public static CadHostSession Current { get; private set; }
@@ -118,7 +119,7 @@ namespace CadHost
             }
 
             var document = new Document(database, name);
-            Application.DocumentManager.MdiActiveDocument = document;
+            Application.DocumentManager.Open(document);
             return document;
         }
 

@@ -22,6 +22,14 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         ForNotify = 2
     }
 
+    public enum FileOpenMode
+    {
+        OpenForReadAndReadShare = 1,
+        OpenForReadAndWriteNoShare = 2,
+        OpenForReadAndAllShare = 3,
+        OpenTryForReadShare = 4
+    }
+
     public enum DwgVersion
     {
         Current = 0,
@@ -190,26 +198,38 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         {
             if (XData != null)
             {
-                fields.Set("xdata", string.Join(";", XData.AsArray().Select(value =>
-                    value.TypeCode.ToString(CultureInfo.InvariantCulture) + ":" + Uri.EscapeDataString(Convert.ToString(value.Value, CultureInfo.InvariantCulture) ?? string.Empty))));
+                fields.Set("xdata", EncodeValues(XData));
             }
         }
 
         internal void ReadXData(DrawingFields fields)
         {
-            if (!fields.Has("xdata"))
+            if (fields.Has("xdata"))
             {
-                return;
+                XData = DecodeValues(fields.Get("xdata"));
             }
+        }
 
-            XData = new ResultBuffer(fields.Get("xdata").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(item =>
+        /// <summary>
+        /// "code:value;…", values escaped; reals (1040-1042, 40-59), 16-bit (70-79, 1070) and
+        /// 32-bit (90-99, 1071) integers come back typed, the rest as text.
+        /// </summary>
+        internal static string EncodeValues(ResultBuffer values)
+        {
+            return string.Join(";", values.AsArray().Select(value =>
+                value.TypeCode.ToString(CultureInfo.InvariantCulture) + ":" + Uri.EscapeDataString(Convert.ToString(value.Value, CultureInfo.InvariantCulture) ?? string.Empty)));
+        }
+
+        internal static ResultBuffer DecodeValues(string text)
+        {
+            return new ResultBuffer(text.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(item =>
             {
                 var code = short.Parse(item.Substring(0, item.IndexOf(':')), CultureInfo.InvariantCulture);
-                var text = Uri.UnescapeDataString(item.Substring(item.IndexOf(':') + 1));
-                object value = code >= 1040 && code <= 1042 ? double.Parse(text, CultureInfo.InvariantCulture)
-                    : code == 1070 ? short.Parse(text, CultureInfo.InvariantCulture)
-                    : code == 1071 ? int.Parse(text, CultureInfo.InvariantCulture)
-                    : (object)text;
+                var valueText = Uri.UnescapeDataString(item.Substring(item.IndexOf(':') + 1));
+                object value = (code >= 1040 && code <= 1042) || (code >= 40 && code <= 59) ? double.Parse(valueText, CultureInfo.InvariantCulture)
+                    : code == 1070 || (code >= 70 && code <= 79) ? short.Parse(valueText, CultureInfo.InvariantCulture)
+                    : code == 1071 || (code >= 90 && code <= 99) ? int.Parse(valueText, CultureInfo.InvariantCulture)
+                    : (object)valueText;
                 return new TypedValue(code, value);
             }).ToArray());
         }
@@ -519,6 +539,11 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
             ReadFromText(File.ReadAllText(fileName, Encoding.UTF8));
             Filename = Path.GetFullPath(fileName);
+        }
+
+        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
+        {
+            ReadDwgFile(fileName, FileShare.ReadWrite, allowCPConversion, password);
         }
 
         public void CloseInput(bool closeFile)

@@ -127,6 +127,24 @@ namespace ZwSoft.ZwCAD.DatabaseServices
     }
 
     /// <summary>
+    /// A record of typed values kept in a dictionary.
+    /// </summary>
+    public sealed class Xrecord : DBObject
+    {
+        public ResultBuffer Data { get; set; }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            fields.Set("data", Data == null ? string.Empty : EncodeValues(Data));
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            Data = DecodeValues(fields.Get("data"));
+        }
+    }
+
+    /// <summary>
     /// A named set of entities.
     /// </summary>
     public sealed class Group : DBObject

@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.Runtime;
+using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
 
 namespace Bribevo.Host.AutoCAD
@@ -21,6 +22,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
 
+        internal static AiChatHostService AiChat { get; private set; }
+
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
 
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
@@ -39,6 +42,7 @@ namespace Bribevo.Host.AutoCAD
             TitleBlock = new AutoCadTitleBlockService(Environment);
             SmartPrint = new AutoCadSmartPrintService(Environment, TitleBlock, () => Toolbox.ShowToolbox());
             PersonalCenter = new PersonalCenterHostService(Environment);
+            AiChat = new AiChatHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
             Relief = new AutoCadIndustrialExplosionReliefService(Environment);

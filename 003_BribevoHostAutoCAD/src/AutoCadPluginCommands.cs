@@ -166,5 +166,8 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_INDUSTRY_NOZZLE")]
         public void InsertNozzleOrientation() => AutoCadPluginApplication.SmartIndustry.OpenNozzleOrientation();
+
+        [CommandMethod("BRIBEVO_AICHAT")]
+        public void ShowAiChat() => AutoCadPluginApplication.AiChat.ShowPanel();
     }
 }

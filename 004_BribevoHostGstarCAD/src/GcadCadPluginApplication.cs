@@ -1,4 +1,5 @@
 using GrxCAD.Runtime;
+using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
 
 namespace Bribevo.Host.GstarCAD
@@ -21,6 +22,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
 
+        internal static AiChatHostService AiChat { get; private set; }
+
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
 
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
@@ -39,6 +42,7 @@ namespace Bribevo.Host.GstarCAD
             TitleBlock = new GcadCadTitleBlockService(Environment);
             SmartPrint = new GcadCadSmartPrintService(Environment, TitleBlock, () => Toolbox.ShowToolbox());
             PersonalCenter = new PersonalCenterHostService(Environment);
+            AiChat = new AiChatHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
             Relief = new GcadCadIndustrialExplosionReliefService(Environment);

@@ -225,5 +225,9 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_INDUSTRY_NOZZLE")]
         [CommandMethod("BRIBEVO_INDUSTRY_NOZZLE")]
         public void InsertNozzleOrientation() => GcadCadPluginApplication.SmartIndustry.OpenNozzleOrientation();
+
+        [CommandMethod("BRIBEVO_GCAD_AICHAT")]
+        [CommandMethod("BRIBEVO_AICHAT")]
+        public void ShowAiChat() => GcadCadPluginApplication.AiChat.ShowPanel();
     }
 }

@@ -1,3 +1,4 @@
+using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
 using ZwSoft.ZwCAD.Runtime;
 
@@ -13,6 +14,8 @@ namespace Bribevo.Host.ZWCAD
         internal static ZwCadHostEnvironment Environment { get; private set; }
 
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
+
+        internal static AiChatHostService AiChat { get; private set; }
 
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
 
@@ -34,6 +37,7 @@ namespace Bribevo.Host.ZWCAD
         {
             Environment = new ZwCadHostEnvironment();
             PersonalCenter = new PersonalCenterHostService(Environment);
+            AiChat = new AiChatHostService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
             TitleBlock = new ZwCadTitleBlockService(Environment);
             SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());

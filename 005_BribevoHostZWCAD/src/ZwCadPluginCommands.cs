@@ -225,5 +225,9 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_INDUSTRY_NOZZLE")]
         [CommandMethod("BRIBEVO_INDUSTRY_NOZZLE")]
         public void InsertNozzleOrientation() => ZwCadPluginApplication.SmartIndustry.OpenNozzleOrientation();
+
+        [CommandMethod("BRIBEVO_ZW_AICHAT")]
+        [CommandMethod("BRIBEVO_AICHAT")]
+        public void ShowAiChat() => ZwCadPluginApplication.AiChat.ShowPanel();
     }
 }

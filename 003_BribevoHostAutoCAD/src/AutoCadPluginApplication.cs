@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.Runtime;
 using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.SmartRender;
 
 namespace Bribevo.Host.AutoCAD
 {
@@ -24,6 +25,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AiChatHostService AiChat { get; private set; }
 
+        internal static SmartRenderHostService SmartRender { get; private set; }
+
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
 
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
@@ -43,6 +46,7 @@ namespace Bribevo.Host.AutoCAD
             SmartPrint = new AutoCadSmartPrintService(Environment, TitleBlock, () => Toolbox.ShowToolbox());
             PersonalCenter = new PersonalCenterHostService(Environment);
             AiChat = new AiChatHostService(Environment);
+            SmartRender = new SmartRenderHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
             Relief = new AutoCadIndustrialExplosionReliefService(Environment);

@@ -169,5 +169,8 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_AICHAT")]
         public void ShowAiChat() => AutoCadPluginApplication.AiChat.ShowPanel();
+
+        [CommandMethod("BRIBEVO_RENDER")]
+        public void OpenRenderPortal() => AutoCadPluginApplication.SmartRender.OpenPortal();
     }
 }

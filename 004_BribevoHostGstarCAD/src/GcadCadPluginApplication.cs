@@ -1,6 +1,7 @@
 using GrxCAD.Runtime;
 using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.SmartRender;
 
 namespace Bribevo.Host.GstarCAD
 {
@@ -24,6 +25,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static AiChatHostService AiChat { get; private set; }
 
+        internal static SmartRenderHostService SmartRender { get; private set; }
+
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
 
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
@@ -43,6 +46,7 @@ namespace Bribevo.Host.GstarCAD
             SmartPrint = new GcadCadSmartPrintService(Environment, TitleBlock, () => Toolbox.ShowToolbox());
             PersonalCenter = new PersonalCenterHostService(Environment);
             AiChat = new AiChatHostService(Environment);
+            SmartRender = new SmartRenderHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
             Relief = new GcadCadIndustrialExplosionReliefService(Environment);

@@ -229,5 +229,9 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_AICHAT")]
         [CommandMethod("BRIBEVO_AICHAT")]
         public void ShowAiChat() => GcadCadPluginApplication.AiChat.ShowPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_RENDER")]
+        [CommandMethod("BRIBEVO_RENDER")]
+        public void OpenRenderPortal() => GcadCadPluginApplication.SmartRender.OpenPortal();
     }
 }

@@ -1,5 +1,6 @@
 using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.SmartRender;
 using ZwSoft.ZwCAD.Runtime;
 
 namespace Bribevo.Host.ZWCAD
@@ -16,6 +17,8 @@ namespace Bribevo.Host.ZWCAD
         internal static PersonalCenterHostService PersonalCenter { get; private set; }
 
         internal static AiChatHostService AiChat { get; private set; }
+
+        internal static SmartRenderHostService SmartRender { get; private set; }
 
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
 
@@ -38,6 +41,7 @@ namespace Bribevo.Host.ZWCAD
             Environment = new ZwCadHostEnvironment();
             PersonalCenter = new PersonalCenterHostService(Environment);
             AiChat = new AiChatHostService(Environment);
+            SmartRender = new SmartRenderHostService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
             TitleBlock = new ZwCadTitleBlockService(Environment);
             SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());

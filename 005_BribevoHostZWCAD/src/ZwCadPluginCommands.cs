@@ -229,5 +229,9 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_AICHAT")]
         [CommandMethod("BRIBEVO_AICHAT")]
         public void ShowAiChat() => ZwCadPluginApplication.AiChat.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_RENDER")]
+        [CommandMethod("BRIBEVO_RENDER")]
+        public void OpenRenderPortal() => ZwCadPluginApplication.SmartRender.OpenPortal();
     }
 }

@@ -1,13 +1,15 @@
 using Autodesk.AutoCAD.Runtime;
 using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.Security;
 using Bribevo.Core.SmartRender;
 
 namespace Bribevo.Host.AutoCAD
 {
     /// <summary>
     /// The plug-in's start: AutoCAD creates this class when it loads the assembly. It builds the
-    /// host environment and the services that keep state, once, and shows the toolbox.
+    /// host environment and the services that keep state, once, starts the drawing-lock check
+    /// and shows the toolbox.
     /// </summary>
     public sealed class AutoCadPluginApplication : IExtensionApplication
     {
@@ -26,6 +28,10 @@ namespace Bribevo.Host.AutoCAD
         internal static AiChatHostService AiChat { get; private set; }
 
         internal static SmartRenderHostService SmartRender { get; private set; }
+
+        internal static AutoCadDrawingLockBridge DrawingLock { get; private set; }
+
+        internal static SmartSecurityHostService Security { get; private set; }
 
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
 
@@ -47,11 +53,14 @@ namespace Bribevo.Host.AutoCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             AiChat = new AiChatHostService(Environment);
             SmartRender = new SmartRenderHostService(Environment);
+            DrawingLock = new AutoCadDrawingLockBridge();
+            Security = new SmartSecurityHostService(Environment, DrawingLock);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
             Relief = new AutoCadIndustrialExplosionReliefService(Environment);
             SmartIndustry = new AutoCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new AutoCadSmartCloudService();
+            DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }
 

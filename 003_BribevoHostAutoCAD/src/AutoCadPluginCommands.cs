@@ -172,5 +172,17 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_RENDER")]
         public void OpenRenderPortal() => AutoCadPluginApplication.SmartRender.OpenPortal();
+
+        [CommandMethod("BRIBEVO_SECURITY")]
+        public void ShowSecurityPanel() => AutoCadPluginApplication.Security.ShowMainPanel();
+
+        [CommandMethod("BRIBEVO_SECURITY_DRAWING_ENCRYPT")]
+        public void ShowDrawingEncrypt() => AutoCadPluginApplication.Security.ShowDrawingEncryptDialog();
+
+        [CommandMethod("BRIBEVO_SECURITY_COMMERCIAL")]
+        public void ShowCommercialSummary() => AutoCadPluginApplication.Security.ShowCommercialSummary();
+
+        [CommandMethod("BRIBEVO_SECURITY_PROTECT")]
+        public void ShowProtectionSummary() => AutoCadPluginApplication.Security.ShowProtectionSummary();
     }
 }

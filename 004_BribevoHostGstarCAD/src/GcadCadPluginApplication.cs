@@ -1,13 +1,15 @@
 using GrxCAD.Runtime;
 using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.Security;
 using Bribevo.Core.SmartRender;
 
 namespace Bribevo.Host.GstarCAD
 {
     /// <summary>
     /// The plug-in's start: GstarCAD creates this class when it loads the assembly. It builds the
-    /// host environment and the services that keep state, once, and shows the toolbox.
+    /// host environment and the services that keep state, once, starts the drawing-lock check
+    /// and shows the toolbox.
     /// </summary>
     public sealed class GcadCadPluginApplication : IExtensionApplication
     {
@@ -26,6 +28,10 @@ namespace Bribevo.Host.GstarCAD
         internal static AiChatHostService AiChat { get; private set; }
 
         internal static SmartRenderHostService SmartRender { get; private set; }
+
+        internal static GcadCadDrawingLockBridge DrawingLock { get; private set; }
+
+        internal static SmartSecurityHostService Security { get; private set; }
 
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
 
@@ -47,11 +53,14 @@ namespace Bribevo.Host.GstarCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             AiChat = new AiChatHostService(Environment);
             SmartRender = new SmartRenderHostService(Environment);
+            DrawingLock = new GcadCadDrawingLockBridge();
+            Security = new SmartSecurityHostService(Environment, DrawingLock);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
             Relief = new GcadCadIndustrialExplosionReliefService(Environment);
             SmartIndustry = new GcadCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new GcadCadSmartCloudService();
+            DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }
 

@@ -233,5 +233,21 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_RENDER")]
         [CommandMethod("BRIBEVO_RENDER")]
         public void OpenRenderPortal() => GcadCadPluginApplication.SmartRender.OpenPortal();
+
+        [CommandMethod("BRIBEVO_GCAD_SECURITY")]
+        [CommandMethod("BRIBEVO_SECURITY")]
+        public void ShowSecurityPanel() => GcadCadPluginApplication.Security.ShowMainPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_SECURITY_DRAWING_ENCRYPT")]
+        [CommandMethod("BRIBEVO_SECURITY_DRAWING_ENCRYPT")]
+        public void ShowDrawingEncrypt() => GcadCadPluginApplication.Security.ShowDrawingEncryptDialog();
+
+        [CommandMethod("BRIBEVO_GCAD_SECURITY_COMMERCIAL")]
+        [CommandMethod("BRIBEVO_SECURITY_COMMERCIAL")]
+        public void ShowCommercialSummary() => GcadCadPluginApplication.Security.ShowCommercialSummary();
+
+        [CommandMethod("BRIBEVO_GCAD_SECURITY_PROTECT")]
+        [CommandMethod("BRIBEVO_SECURITY_PROTECT")]
+        public void ShowProtectionSummary() => GcadCadPluginApplication.Security.ShowProtectionSummary();
     }
 }

@@ -1,5 +1,6 @@
 using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.Security;
 using Bribevo.Core.SmartRender;
 using ZwSoft.ZwCAD.Runtime;
 
@@ -7,7 +8,8 @@ namespace Bribevo.Host.ZWCAD
 {
     /// <summary>
     /// The plug-in's start: ZWCAD creates this class when it loads the assembly. It builds the
-    /// host environment and the services that keep state, once, and shows the toolbox (Core's
+    /// host environment and the services that keep state, once, starts the drawing-lock check
+    /// and shows the toolbox (Core's
     /// toolbox window; ZWCAD has no palette of its own here).
     /// </summary>
     public sealed class ZwCadPluginApplication : IExtensionApplication
@@ -19,6 +21,10 @@ namespace Bribevo.Host.ZWCAD
         internal static AiChatHostService AiChat { get; private set; }
 
         internal static SmartRenderHostService SmartRender { get; private set; }
+
+        internal static ZwCadDrawingLockBridge DrawingLock { get; private set; }
+
+        internal static SmartSecurityHostService Security { get; private set; }
 
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
 
@@ -42,6 +48,8 @@ namespace Bribevo.Host.ZWCAD
             PersonalCenter = new PersonalCenterHostService(Environment);
             AiChat = new AiChatHostService(Environment);
             SmartRender = new SmartRenderHostService(Environment);
+            DrawingLock = new ZwCadDrawingLockBridge();
+            Security = new SmartSecurityHostService(Environment, DrawingLock);
             SmartLayer = new ZwCadSmartLayerService(Environment);
             TitleBlock = new ZwCadTitleBlockService(Environment);
             SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());
@@ -50,6 +58,7 @@ namespace Bribevo.Host.ZWCAD
             Relief = new ZwCadIndustrialExplosionReliefService(Environment);
             SmartIndustry = new ZwCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new ZwCadSmartCloudService();
+            DrawingLock.EnsureRuntimeMonitor();
             PersonalCenter.ShowToolbox();
         }
 

@@ -233,5 +233,21 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_RENDER")]
         [CommandMethod("BRIBEVO_RENDER")]
         public void OpenRenderPortal() => ZwCadPluginApplication.SmartRender.OpenPortal();
+
+        [CommandMethod("BRIBEVO_ZW_SECURITY")]
+        [CommandMethod("BRIBEVO_SECURITY")]
+        public void ShowSecurityPanel() => ZwCadPluginApplication.Security.ShowMainPanel();
+
+        [CommandMethod("BRIBEVO_ZW_SECURITY_DRAWING_ENCRYPT")]
+        [CommandMethod("BRIBEVO_SECURITY_DRAWING_ENCRYPT")]
+        public void ShowDrawingEncrypt() => ZwCadPluginApplication.Security.ShowDrawingEncryptDialog();
+
+        [CommandMethod("BRIBEVO_ZW_SECURITY_COMMERCIAL")]
+        [CommandMethod("BRIBEVO_SECURITY_COMMERCIAL")]
+        public void ShowCommercialSummary() => ZwCadPluginApplication.Security.ShowCommercialSummary();
+
+        [CommandMethod("BRIBEVO_ZW_SECURITY_PROTECT")]
+        [CommandMethod("BRIBEVO_SECURITY_PROTECT")]
+        public void ShowProtectionSummary() => ZwCadPluginApplication.Security.ShowProtectionSummary();
     }
 }

@@ -156,15 +156,21 @@ namespace Bribevo.Tests
 
         /// <summary>
         /// Acts on the next modal dialog of the type once it shows (a timer ticks inside its
-        /// message loop).
+        /// message loop). Disposing the returned timer stops waiting.
         /// </summary>
-        public static void WhenShown<T>(Action<T> act)
+        public static Timer WhenShown<T>(Action<T> act)
+            where T : Form
+        {
+            return WhenShown(form => true, act);
+        }
+
+        public static Timer WhenShown<T>(Func<T, bool> match, Action<T> act)
             where T : Form
         {
             var timer = new Timer { Interval = 30 };
             timer.Tick += (sender, args) =>
             {
-                var dialog = Application.OpenForms.OfType<T>().LastOrDefault(form => form.Visible);
+                var dialog = Application.OpenForms.OfType<T>().LastOrDefault(form => form.Visible && match(form));
                 if (dialog != null)
                 {
                     timer.Stop();
@@ -173,6 +179,7 @@ namespace Bribevo.Tests
                 }
             };
             timer.Start();
+            return timer;
         }
 
         public static string TextOf(Control parent, string name)

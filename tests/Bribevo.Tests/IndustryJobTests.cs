@@ -62,14 +62,11 @@ namespace Bribevo.Tests
             var list = (System.Windows.Forms.ListView)dialog.Controls.Find("legendListView", true).Single();
             list.Items.Cast<System.Windows.Forms.ListViewItem>().First(item => item.Text == "塔器").Selected = true;
             HostRun.Click(dialog, "favoriteButton");
-            HostRun.WhenShown<System.Windows.Forms.Form>(form =>
+            HostRun.WhenShown<System.Windows.Forms.Form>(form => form.Controls.Find("nameTextBox", false).Length == 1, form =>
             {
-                if (form.Controls.Find("nameTextBox", false).Length == 1)
-                {
-                    HostRun.SetText(form, "nameTextBox", "计量泵");
-                    HostRun.SetText(form, "codeTextBox", "P-900");
-                    HostRun.Click(form, "okButton");
-                }
+                HostRun.SetText(form, "nameTextBox", "计量泵");
+                HostRun.SetText(form, "codeTextBox", "P-900");
+                HostRun.Click(form, "okButton");
             });
             HostRun.Click(dialog, "addCustomButton");
             dialog.Close();

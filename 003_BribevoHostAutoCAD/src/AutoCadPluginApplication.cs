@@ -3,6 +3,7 @@ using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
 using Bribevo.Core.Security;
 using Bribevo.Core.SmartRender;
+using Bribevo.Core.Standards;
 
 namespace Bribevo.Host.AutoCAD
 {
@@ -33,6 +34,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static SmartSecurityHostService Security { get; private set; }
 
+        internal static SmartStandardHostService Standards { get; private set; }
+
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
 
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
@@ -55,6 +58,7 @@ namespace Bribevo.Host.AutoCAD
             SmartRender = new SmartRenderHostService(Environment);
             DrawingLock = new AutoCadDrawingLockBridge();
             Security = new SmartSecurityHostService(Environment, DrawingLock);
+            Standards = new SmartStandardHostService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
             Relief = new AutoCadIndustrialExplosionReliefService(Environment);

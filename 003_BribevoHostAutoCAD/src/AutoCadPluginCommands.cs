@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.Runtime;
 using Bribevo.Core;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.Standards;
 
 namespace Bribevo.Host.AutoCAD
 {
@@ -184,5 +185,35 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_SECURITY_PROTECT")]
         public void ShowProtectionSummary() => AutoCadPluginApplication.Security.ShowProtectionSummary();
+
+        [CommandMethod("BRIBEVO_STANDARD")]
+        public void ShowStandardsOverview() => AutoCadPluginApplication.Standards.ShowOverview();
+
+        [CommandMethod("BRIBEVO_STANDARD_COMMON")]
+        public void ShowStandardsCommon() => AutoCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Common);
+
+        [CommandMethod("BRIBEVO_STANDARD_FINE_CHEM")]
+        public void ShowStandardsFineChem() => AutoCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.FineChem);
+
+        [CommandMethod("BRIBEVO_STANDARD_INDUSTRY_TRADE")]
+        public void ShowStandardsIndustryTrade() => AutoCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.IndustryTrade);
+
+        [CommandMethod("BRIBEVO_STANDARD_PETROCHEM")]
+        public void ShowStandardsPetrochem() => AutoCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Petrochem);
+
+        [CommandMethod("BRIBEVO_STANDARD_PHARMA")]
+        public void ShowStandardsPharma() => AutoCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Pharma);
+
+        [CommandMethod("BRIBEVO_STANDARD_COAL_CHEM")]
+        public void ShowStandardsCoalChem() => AutoCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.CoalChem);
+
+        [CommandMethod("BRIBEVO_RULELIB_INIT")]
+        public void InitializeRuleLibrary() => AutoCadPluginApplication.Standards.InitializeRuleLibrary();
+
+        [CommandMethod("BRIBEVO_RULELIB_STATUS")]
+        public void ShowRuleLibraryStatus() => AutoCadPluginApplication.Standards.ShowRuleLibraryStatus();
+
+        [CommandMethod("BRIBEVO_PROJECT_STANDARD_STATUS")]
+        public void ShowProjectStandardStatus() => AutoCadPluginApplication.Standards.ShowProjectStandardStatus();
     }
 }

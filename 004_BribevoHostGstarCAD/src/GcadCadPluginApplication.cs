@@ -3,6 +3,7 @@ using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
 using Bribevo.Core.Security;
 using Bribevo.Core.SmartRender;
+using Bribevo.Core.Standards;
 
 namespace Bribevo.Host.GstarCAD
 {
@@ -33,6 +34,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static SmartSecurityHostService Security { get; private set; }
 
+        internal static SmartStandardHostService Standards { get; private set; }
+
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
 
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
@@ -55,6 +58,7 @@ namespace Bribevo.Host.GstarCAD
             SmartRender = new SmartRenderHostService(Environment);
             DrawingLock = new GcadCadDrawingLockBridge();
             Security = new SmartSecurityHostService(Environment, DrawingLock);
+            Standards = new SmartStandardHostService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
             Relief = new GcadCadIndustrialExplosionReliefService(Environment);

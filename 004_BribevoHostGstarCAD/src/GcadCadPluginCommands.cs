@@ -1,6 +1,7 @@
 using GrxCAD.Runtime;
 using Bribevo.Core;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.Standards;
 
 namespace Bribevo.Host.GstarCAD
 {
@@ -249,5 +250,45 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_SECURITY_PROTECT")]
         [CommandMethod("BRIBEVO_SECURITY_PROTECT")]
         public void ShowProtectionSummary() => GcadCadPluginApplication.Security.ShowProtectionSummary();
+
+        [CommandMethod("BRIBEVO_GCAD_STANDARD")]
+        [CommandMethod("BRIBEVO_STANDARD")]
+        public void ShowStandardsOverview() => GcadCadPluginApplication.Standards.ShowOverview();
+
+        [CommandMethod("BRIBEVO_GCAD_STANDARD_COMMON")]
+        [CommandMethod("BRIBEVO_STANDARD_COMMON")]
+        public void ShowStandardsCommon() => GcadCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Common);
+
+        [CommandMethod("BRIBEVO_GCAD_STANDARD_FINE_CHEM")]
+        [CommandMethod("BRIBEVO_STANDARD_FINE_CHEM")]
+        public void ShowStandardsFineChem() => GcadCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.FineChem);
+
+        [CommandMethod("BRIBEVO_GCAD_STANDARD_INDUSTRY_TRADE")]
+        [CommandMethod("BRIBEVO_STANDARD_INDUSTRY_TRADE")]
+        public void ShowStandardsIndustryTrade() => GcadCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.IndustryTrade);
+
+        [CommandMethod("BRIBEVO_GCAD_STANDARD_PETROCHEM")]
+        [CommandMethod("BRIBEVO_STANDARD_PETROCHEM")]
+        public void ShowStandardsPetrochem() => GcadCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Petrochem);
+
+        [CommandMethod("BRIBEVO_GCAD_STANDARD_PHARMA")]
+        [CommandMethod("BRIBEVO_STANDARD_PHARMA")]
+        public void ShowStandardsPharma() => GcadCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Pharma);
+
+        [CommandMethod("BRIBEVO_GCAD_STANDARD_COAL_CHEM")]
+        [CommandMethod("BRIBEVO_STANDARD_COAL_CHEM")]
+        public void ShowStandardsCoalChem() => GcadCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.CoalChem);
+
+        [CommandMethod("BRIBEVO_GCAD_RULELIB_INIT")]
+        [CommandMethod("BRIBEVO_RULELIB_INIT")]
+        public void InitializeRuleLibrary() => GcadCadPluginApplication.Standards.InitializeRuleLibrary();
+
+        [CommandMethod("BRIBEVO_GCAD_RULELIB_STATUS")]
+        [CommandMethod("BRIBEVO_RULELIB_STATUS")]
+        public void ShowRuleLibraryStatus() => GcadCadPluginApplication.Standards.ShowRuleLibraryStatus();
+
+        [CommandMethod("BRIBEVO_GCAD_PROJECT_STANDARD_STATUS")]
+        [CommandMethod("BRIBEVO_PROJECT_STANDARD_STATUS")]
+        public void ShowProjectStandardStatus() => GcadCadPluginApplication.Standards.ShowProjectStandardStatus();
     }
 }

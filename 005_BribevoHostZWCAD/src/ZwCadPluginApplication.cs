@@ -2,6 +2,7 @@ using Bribevo.Core.AiChat;
 using Bribevo.Core.PersonalCenter;
 using Bribevo.Core.Security;
 using Bribevo.Core.SmartRender;
+using Bribevo.Core.Standards;
 using ZwSoft.ZwCAD.Runtime;
 
 namespace Bribevo.Host.ZWCAD
@@ -25,6 +26,8 @@ namespace Bribevo.Host.ZWCAD
         internal static ZwCadDrawingLockBridge DrawingLock { get; private set; }
 
         internal static SmartSecurityHostService Security { get; private set; }
+
+        internal static SmartStandardHostService Standards { get; private set; }
 
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
 
@@ -50,6 +53,7 @@ namespace Bribevo.Host.ZWCAD
             SmartRender = new SmartRenderHostService(Environment);
             DrawingLock = new ZwCadDrawingLockBridge();
             Security = new SmartSecurityHostService(Environment, DrawingLock);
+            Standards = new SmartStandardHostService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
             TitleBlock = new ZwCadTitleBlockService(Environment);
             SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());

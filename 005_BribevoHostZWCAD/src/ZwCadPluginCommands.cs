@@ -1,6 +1,7 @@
 using ZwSoft.ZwCAD.Runtime;
 using Bribevo.Core;
 using Bribevo.Core.PersonalCenter;
+using Bribevo.Core.Standards;
 
 namespace Bribevo.Host.ZWCAD
 {
@@ -249,5 +250,45 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_SECURITY_PROTECT")]
         [CommandMethod("BRIBEVO_SECURITY_PROTECT")]
         public void ShowProtectionSummary() => ZwCadPluginApplication.Security.ShowProtectionSummary();
+
+        [CommandMethod("BRIBEVO_ZW_STANDARD")]
+        [CommandMethod("BRIBEVO_STANDARD")]
+        public void ShowStandardsOverview() => ZwCadPluginApplication.Standards.ShowOverview();
+
+        [CommandMethod("BRIBEVO_ZW_STANDARD_COMMON")]
+        [CommandMethod("BRIBEVO_STANDARD_COMMON")]
+        public void ShowStandardsCommon() => ZwCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Common);
+
+        [CommandMethod("BRIBEVO_ZW_STANDARD_FINE_CHEM")]
+        [CommandMethod("BRIBEVO_STANDARD_FINE_CHEM")]
+        public void ShowStandardsFineChem() => ZwCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.FineChem);
+
+        [CommandMethod("BRIBEVO_ZW_STANDARD_INDUSTRY_TRADE")]
+        [CommandMethod("BRIBEVO_STANDARD_INDUSTRY_TRADE")]
+        public void ShowStandardsIndustryTrade() => ZwCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.IndustryTrade);
+
+        [CommandMethod("BRIBEVO_ZW_STANDARD_PETROCHEM")]
+        [CommandMethod("BRIBEVO_STANDARD_PETROCHEM")]
+        public void ShowStandardsPetrochem() => ZwCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Petrochem);
+
+        [CommandMethod("BRIBEVO_ZW_STANDARD_PHARMA")]
+        [CommandMethod("BRIBEVO_STANDARD_PHARMA")]
+        public void ShowStandardsPharma() => ZwCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.Pharma);
+
+        [CommandMethod("BRIBEVO_ZW_STANDARD_COAL_CHEM")]
+        [CommandMethod("BRIBEVO_STANDARD_COAL_CHEM")]
+        public void ShowStandardsCoalChem() => ZwCadPluginApplication.Standards.ShowCategory(SmartStandardCategory.CoalChem);
+
+        [CommandMethod("BRIBEVO_ZW_RULELIB_INIT")]
+        [CommandMethod("BRIBEVO_RULELIB_INIT")]
+        public void InitializeRuleLibrary() => ZwCadPluginApplication.Standards.InitializeRuleLibrary();
+
+        [CommandMethod("BRIBEVO_ZW_RULELIB_STATUS")]
+        [CommandMethod("BRIBEVO_RULELIB_STATUS")]
+        public void ShowRuleLibraryStatus() => ZwCadPluginApplication.Standards.ShowRuleLibraryStatus();
+
+        [CommandMethod("BRIBEVO_ZW_PROJECT_STANDARD_STATUS")]
+        [CommandMethod("BRIBEVO_PROJECT_STANDARD_STATUS")]
+        public void ShowProjectStandardStatus() => ZwCadPluginApplication.Standards.ShowProjectStandardStatus();
     }
 }

@@ -16,9 +16,9 @@ namespace Bribevo.Core.Standards
     {
         private readonly ICadHostEnvironment _environment;
         private const string BundledRuleResourcePrefix = "Bribevo.Core.Assets.Standards.";
-        private const string DefaultDbFileName = "rule_lib.db";
-        private const string FineChemJsonFileName = "GB51283-2020_4.2.9_rules_data.json";
-        private const string FineChemTextFileName = "GB51283-2020_表4.2.9_审图规则_Codex.txt";
+        internal const string DefaultDbFileName = "rule_lib.db";
+        internal const string FineChemJsonFileName = "GB51283-2020_4.2.9_rules_data.json";
+        internal const string FineChemTextFileName = "GB51283-2020_表4.2.9_审图规则_Codex.txt";
         private const string GeneralPlanSchemaFileName = "general_plan_compliance_schema.sql";
         private const string SiteDbFileName = "SiteDb.db";
         private const string SiteDbBackupFileName = "SiteDb.before_remove_non_distance_gb50016_20260629_113014.db";
@@ -276,6 +276,15 @@ namespace Bribevo.Core.Standards
                 seeded.Add(DefaultDbFileName);
             }
 
+            // SiteDb.db feeds the general-plan distance review. Like rule_lib.db it is only created
+            // when missing, so a bundled or user-maintained copy is kept.
+            var siteDbPath = Path.Combine(targetDirectory, SiteDbFileName);
+            if (!File.Exists(siteDbPath))
+            {
+                CreateDefaultSiteDatabase(siteDbPath);
+                seeded.Add(SiteDbFileName);
+            }
+
             var jsonPath = Path.Combine(targetDirectory, FineChemJsonFileName);
             if (!File.Exists(jsonPath))
             {
@@ -330,6 +339,89 @@ namespace Bribevo.Core.Standards
 
                     transaction.Commit();
                 }
+            }
+        }
+
+        /// <summary>
+        /// SiteDb.db holds the standards offered to the distance review (ProjectStandard, one row
+        /// per seeded standard with its review group) and the fire-distance rules
+        /// (FireDistanceRule). A blank A/B condition column matches any object. The seeded rules
+        /// are the 10.0 m and 8.0 m defaults of the GB50016-2014 and GB51283-2020 clauses above.
+        /// </summary>
+        private static void CreateDefaultSiteDatabase(string databasePath)
+        {
+            var seeds = BuildDefaultStandardSeeds();
+            using (var connection = new SQLiteConnection("Data Source=" + databasePath + ";Version=3;"))
+            {
+                connection.Open();
+                using (var transaction = connection.BeginTransaction())
+                {
+                    ExecuteNonQuery(connection, transaction, "CREATE TABLE IF NOT EXISTS ProjectStandard(StandardId TEXT PRIMARY KEY, StandardCode TEXT, StandardName TEXT, GroupName TEXT, SortOrder INTEGER DEFAULT 0)");
+                    ExecuteNonQuery(connection, transaction, "CREATE TABLE IF NOT EXISTS FireDistanceRule(RulePk INTEGER PRIMARY KEY AUTOINCREMENT, StandardId TEXT NOT NULL, RuleTableName TEXT, ClauseNumber TEXT, ClauseContent TEXT, RuleCode TEXT, RuleText TEXT, EntityTypeA TEXT, EntityTypeB TEXT, FireClassA TEXT, FireClassB TEXT, FireResistA TEXT, FireResistB TEXT, HeightA TEXT, HeightB TEXT, RequiredDistance REAL DEFAULT 0)");
+                    var sortOrder = 1;
+                    foreach (var standard in seeds)
+                    {
+                        using (var command = connection.CreateCommand())
+                        {
+                            command.Transaction = transaction;
+                            command.CommandText = "INSERT OR REPLACE INTO ProjectStandard(StandardId, StandardCode, StandardName, GroupName, SortOrder) VALUES(@standardId, @standardCode, @standardName, @groupName, @sortOrder)";
+                            command.Parameters.AddWithValue("@standardId", standard.StandardId);
+                            command.Parameters.AddWithValue("@standardCode", standard.StandardCode);
+                            command.Parameters.AddWithValue("@standardName", standard.StandardName);
+                            command.Parameters.AddWithValue("@groupName", GetDistanceReviewGroup(standard.StandardId));
+                            command.Parameters.AddWithValue("@sortOrder", sortOrder++);
+                            command.ExecuteNonQuery();
+                        }
+                    }
+
+                    var rules = new[]
+                    {
+                        (StandardId: "GB50016-2014", ClauseId: "FIRE-BB-001", RuleCode: "FIRE-BUILD-BUILD", RuleText: "建筑与建筑防火间距", TypeB: "BUILD", Distance: 10.0),
+                        (StandardId: "GB50016-2014", ClauseId: "FIRE-BS-001", RuleCode: "FIRE-BUILD-STRUCT", RuleText: "建筑与构筑物防火间距", TypeB: "STRUCT", Distance: 8.0),
+                        (StandardId: "GB51283-2020", ClauseId: "4.2.9-01", RuleCode: "FIRE-BUILD-BUILD", RuleText: "建筑与建筑防火间距", TypeB: "BUILD", Distance: 10.0),
+                        (StandardId: "GB51283-2020", ClauseId: "4.2.9-01", RuleCode: "FIRE-BUILD-STRUCT", RuleText: "建筑与构筑物防火间距", TypeB: "STRUCT", Distance: 8.0)
+                    };
+                    foreach (var rule in rules)
+                    {
+                        var clause = seeds.First(item => item.StandardId == rule.StandardId).Clauses.First(item => item.ClauseId == rule.ClauseId);
+                        using (var command = connection.CreateCommand())
+                        {
+                            command.Transaction = transaction;
+                            command.CommandText = "INSERT INTO FireDistanceRule(StandardId, RuleTableName, ClauseNumber, ClauseContent, RuleCode, RuleText, EntityTypeA, EntityTypeB, FireClassA, FireClassB, FireResistA, FireResistB, HeightA, HeightB, RequiredDistance) VALUES(@standardId, @ruleTableName, @clauseNumber, @clauseContent, @ruleCode, @ruleText, @entityTypeA, @entityTypeB, '', '', '', '', '', '', @requiredDistance)";
+                            command.Parameters.AddWithValue("@standardId", rule.StandardId);
+                            command.Parameters.AddWithValue("@ruleTableName", clause.SectionTitle);
+                            command.Parameters.AddWithValue("@clauseNumber", clause.ClauseId);
+                            command.Parameters.AddWithValue("@clauseContent", clause.ClauseBody);
+                            command.Parameters.AddWithValue("@ruleCode", rule.RuleCode);
+                            command.Parameters.AddWithValue("@ruleText", rule.RuleText);
+                            command.Parameters.AddWithValue("@entityTypeA", "BUILD");
+                            command.Parameters.AddWithValue("@entityTypeB", rule.TypeB);
+                            command.Parameters.AddWithValue("@requiredDistance", rule.Distance);
+                            command.ExecuteNonQuery();
+                        }
+                    }
+
+                    transaction.Commit();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The distance review lists the general fire and building codes as COMMON, the internal
+        /// guide as GUIDE and every other standard as PROFESSIONAL.
+        /// </summary>
+        private static string GetDistanceReviewGroup(string standardId)
+        {
+            switch (standardId)
+            {
+                case "GB50016-2014":
+                case "GB55037-2022":
+                case "GB50352-2019":
+                    return "COMMON";
+                case "JX_GUIDE":
+                    return "GUIDE";
+                default:
+                    return "PROFESSIONAL";
             }
         }
 
@@ -567,9 +659,22 @@ namespace Bribevo.Core.Standards
             }
         }
 
-        private string GetRuleRuntimeDirectory()
+        /// <summary>
+        /// The "standards" folder under the runtime data folder. It is not created here.
+        /// </summary>
+        public string GetRuleRuntimeDirectory()
         {
             return Path.Combine(SmartPrintConfigurationCatalog.GetRuntimeDataDirectory(), "standards");
+        }
+
+        public string GetRuleDatabasePath()
+        {
+            return Path.Combine(GetRuleRuntimeDirectory(), DefaultDbFileName);
+        }
+
+        public string GetSiteDatabasePath()
+        {
+            return Path.Combine(GetRuleRuntimeDirectory(), SiteDbFileName);
         }
 
         /// <summary>
@@ -597,7 +702,7 @@ namespace Bribevo.Core.Standards
             yield return SiteDbFileName;
         }
 
-        private static string GetCategoryTitle(SmartStandardCategory category)
+        internal static string GetCategoryTitle(SmartStandardCategory category)
         {
             switch (category)
             {

@@ -29,6 +29,8 @@ namespace Bribevo.Host.ZWCAD
 
         internal static SmartStandardHostService Standards { get; private set; }
 
+        internal static ZwCadSmartStairService SmartStair { get; private set; }
+
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
 
         internal static ZwCadTitleBlockService TitleBlock { get; private set; }
@@ -54,6 +56,7 @@ namespace Bribevo.Host.ZWCAD
             DrawingLock = new ZwCadDrawingLockBridge();
             Security = new SmartSecurityHostService(Environment, DrawingLock);
             Standards = new SmartStandardHostService(Environment);
+            SmartStair = new ZwCadSmartStairService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
             TitleBlock = new ZwCadTitleBlockService(Environment);
             SmartPrint = new ZwCadSmartPrintService(Environment, TitleBlock, () => PersonalCenter.ShowToolbox());

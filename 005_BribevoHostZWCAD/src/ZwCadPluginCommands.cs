@@ -290,5 +290,9 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_PROJECT_STANDARD_STATUS")]
         [CommandMethod("BRIBEVO_PROJECT_STANDARD_STATUS")]
         public void ShowProjectStandardStatus() => ZwCadPluginApplication.Standards.ShowProjectStandardStatus();
+
+        [CommandMethod("BRIBEVO_ZW_STAIR")]
+        [CommandMethod("BRIBEVO_STAIR")]
+        public void ShowStairPanel() => ZwCadPluginApplication.SmartStair.ShowPanel();
     }
 }

@@ -36,6 +36,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static SmartStandardHostService Standards { get; private set; }
 
+        internal static AutoCadSmartGeneralPlanService GeneralPlan { get; private set; }
+
         internal static AutoCadInsertFrameService InsertFrame { get; private set; }
 
         internal static AutoCadSmartLegendService SmartLegend { get; private set; }
@@ -59,6 +61,7 @@ namespace Bribevo.Host.AutoCAD
             DrawingLock = new AutoCadDrawingLockBridge();
             Security = new SmartSecurityHostService(Environment, DrawingLock);
             Standards = new SmartStandardHostService(Environment);
+            GeneralPlan = new AutoCadSmartGeneralPlanService(Environment);
             InsertFrame = new AutoCadInsertFrameService(Environment);
             SmartLegend = new AutoCadSmartLegendService(Environment);
             Relief = new AutoCadIndustrialExplosionReliefService(Environment);

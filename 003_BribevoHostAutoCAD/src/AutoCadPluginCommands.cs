@@ -215,5 +215,65 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_PROJECT_STANDARD_STATUS")]
         public void ShowProjectStandardStatus() => AutoCadPluginApplication.Standards.ShowProjectStandardStatus();
+
+        [CommandMethod("BRIBEVO_REVIEW")]
+        public void ShowGeneralPlanPanel() => AutoCadPluginApplication.GeneralPlan.ShowPanel();
+
+        [CommandMethod("BRIBEVO_DATA_PRE_RECOGNIZE")]
+        public void PreRecognizeLayers() => AutoCadPluginApplication.GeneralPlan.RunPreRecognize();
+
+        [CommandMethod("BRIBEVO_LAYER_CHECK")]
+        public void ShowLayerDiagnostics() => AutoCadPluginApplication.GeneralPlan.RunLayerCheck();
+
+        [CommandMethod("BRIBEVO_INDEX")]
+        public void ShowEconomicIndicators() => AutoCadPluginApplication.GeneralPlan.RunIndex();
+
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK")]
+        public void MarkBuilding() => AutoCadPluginApplication.GeneralPlan.RunBuildMark();
+
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_EXISTING")]
+        public void MarkExistingBuilding() => AutoCadPluginApplication.GeneralPlan.RunExistingBuildMark();
+
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_CONVERT")]
+        public void ConvertExistingBuildings() => AutoCadPluginApplication.GeneralPlan.RunBuildConvert();
+
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_SUMMARY")]
+        public void ShowMarkSummary() => AutoCadPluginApplication.GeneralPlan.RunMarkSummary();
+
+        [CommandMethod("BRIBEVO_ZT_TEXT_LAYER_PICK")]
+        public void PickTextLayer() => AutoCadPluginApplication.GeneralPlan.RunPickTextLayer();
+
+        [CommandMethod("BRIBEVO_ZT_BUILD_SUMMARY")]
+        public void ShowBuildSummary() => AutoCadPluginApplication.GeneralPlan.RunBuildSummary();
+
+        [CommandMethod("BRIBEVO_ZT_EXPORT_SUMMARY")]
+        public void ExportSummaryReport() => AutoCadPluginApplication.GeneralPlan.Commands.ExportSummaryReport();
+
+        [CommandMethod("BRIBEVO_ZT_INSERT_SUMMARY")]
+        public void InsertSummaryIntoDrawing() => AutoCadPluginApplication.GeneralPlan.Commands.InsertSummaryIntoDrawing();
+
+        [CommandMethod("BRIBEVO_ZT_WORKFLOW")]
+        public void RunSummaryWorkflow() => AutoCadPluginApplication.GeneralPlan.Commands.RunSummaryWorkflow();
+
+        [CommandMethod("BRIBEVO_FIRE")]
+        public void ShowDistanceReview() => AutoCadPluginApplication.GeneralPlan.RunFire();
+
+        [CommandMethod("BRIBEVO_RETREAT")]
+        public void RunRetreatReview() => AutoCadPluginApplication.GeneralPlan.RunRetreat();
+
+        [CommandMethod("BRIBEVO_SPACING_CHECK")]
+        public void RunSpacingCheck() => AutoCadPluginApplication.GeneralPlan.RunSpacingCheck();
+
+        [CommandMethod("BRIBEVO_ALL")]
+        public void RunAllReviews() => AutoCadPluginApplication.GeneralPlan.RunAll();
+
+        [CommandMethod("BRIBEVO_CUSTOM_LAYER")]
+        public void CreateOrSwitchCustomLayer() => AutoCadPluginApplication.GeneralPlan.RunCustomLayer();
+
+        [CommandMethod("BRIBEVO_PROJECT_STANDARD")]
+        public void ConfigureProjectStandard() => AutoCadPluginApplication.GeneralPlan.RunProjectStandard();
+
+        [CommandMethod("BRIBEVO_SETTING")]
+        public void ShowGeneralPlanSettings() => AutoCadPluginApplication.GeneralPlan.RunSettings();
     }
 }

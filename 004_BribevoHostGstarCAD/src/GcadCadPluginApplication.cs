@@ -36,6 +36,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static SmartStandardHostService Standards { get; private set; }
 
+        internal static GcadCadSmartGeneralPlanService GeneralPlan { get; private set; }
+
         internal static GcadCadInsertFrameService InsertFrame { get; private set; }
 
         internal static GcadCadSmartLegendService SmartLegend { get; private set; }
@@ -59,6 +61,7 @@ namespace Bribevo.Host.GstarCAD
             DrawingLock = new GcadCadDrawingLockBridge();
             Security = new SmartSecurityHostService(Environment, DrawingLock);
             Standards = new SmartStandardHostService(Environment);
+            GeneralPlan = new GcadCadSmartGeneralPlanService(Environment);
             InsertFrame = new GcadCadInsertFrameService(Environment);
             SmartLegend = new GcadCadSmartLegendService(Environment);
             Relief = new GcadCadIndustrialExplosionReliefService(Environment);

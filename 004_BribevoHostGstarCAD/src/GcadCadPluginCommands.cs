@@ -290,5 +290,85 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_GCAD_PROJECT_STANDARD_STATUS")]
         [CommandMethod("BRIBEVO_PROJECT_STANDARD_STATUS")]
         public void ShowProjectStandardStatus() => GcadCadPluginApplication.Standards.ShowProjectStandardStatus();
+
+        [CommandMethod("BRIBEVO_GCAD_REVIEW")]
+        [CommandMethod("BRIBEVO_REVIEW")]
+        public void ShowGeneralPlanPanel() => GcadCadPluginApplication.GeneralPlan.ShowPanel();
+
+        [CommandMethod("BRIBEVO_GCAD_DATA_PRE_RECOGNIZE")]
+        [CommandMethod("BRIBEVO_DATA_PRE_RECOGNIZE")]
+        public void PreRecognizeLayers() => GcadCadPluginApplication.GeneralPlan.RunPreRecognize();
+
+        [CommandMethod("BRIBEVO_GCAD_LAYER_CHECK")]
+        [CommandMethod("BRIBEVO_LAYER_CHECK")]
+        public void ShowLayerDiagnostics() => GcadCadPluginApplication.GeneralPlan.RunLayerCheck();
+
+        [CommandMethod("BRIBEVO_GCAD_INDEX")]
+        [CommandMethod("BRIBEVO_INDEX")]
+        public void ShowEconomicIndicators() => GcadCadPluginApplication.GeneralPlan.RunIndex();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_BUILD_MARK")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK")]
+        public void MarkBuilding() => GcadCadPluginApplication.GeneralPlan.RunBuildMark();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_BUILD_MARK_EXISTING")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_EXISTING")]
+        public void MarkExistingBuilding() => GcadCadPluginApplication.GeneralPlan.RunExistingBuildMark();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_BUILD_MARK_CONVERT")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_CONVERT")]
+        public void ConvertExistingBuildings() => GcadCadPluginApplication.GeneralPlan.RunBuildConvert();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_BUILD_MARK_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_SUMMARY")]
+        public void ShowMarkSummary() => GcadCadPluginApplication.GeneralPlan.RunMarkSummary();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_TEXT_LAYER_PICK")]
+        [CommandMethod("BRIBEVO_ZT_TEXT_LAYER_PICK")]
+        public void PickTextLayer() => GcadCadPluginApplication.GeneralPlan.RunPickTextLayer();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_BUILD_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_SUMMARY")]
+        public void ShowBuildSummary() => GcadCadPluginApplication.GeneralPlan.RunBuildSummary();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_EXPORT_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_EXPORT_SUMMARY")]
+        public void ExportSummaryReport() => GcadCadPluginApplication.GeneralPlan.Commands.ExportSummaryReport();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_INSERT_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_INSERT_SUMMARY")]
+        public void InsertSummaryIntoDrawing() => GcadCadPluginApplication.GeneralPlan.Commands.InsertSummaryIntoDrawing();
+
+        [CommandMethod("BRIBEVO_GCAD_ZT_WORKFLOW")]
+        [CommandMethod("BRIBEVO_ZT_WORKFLOW")]
+        public void RunSummaryWorkflow() => GcadCadPluginApplication.GeneralPlan.Commands.RunSummaryWorkflow();
+
+        [CommandMethod("BRIBEVO_GCAD_FIRE")]
+        [CommandMethod("BRIBEVO_FIRE")]
+        public void ShowDistanceReview() => GcadCadPluginApplication.GeneralPlan.RunFire();
+
+        [CommandMethod("BRIBEVO_GCAD_RETREAT")]
+        [CommandMethod("BRIBEVO_RETREAT")]
+        public void RunRetreatReview() => GcadCadPluginApplication.GeneralPlan.RunRetreat();
+
+        [CommandMethod("BRIBEVO_GCAD_SPACING_CHECK")]
+        [CommandMethod("BRIBEVO_SPACING_CHECK")]
+        public void RunSpacingCheck() => GcadCadPluginApplication.GeneralPlan.RunSpacingCheck();
+
+        [CommandMethod("BRIBEVO_GCAD_ALL")]
+        [CommandMethod("BRIBEVO_ALL")]
+        public void RunAllReviews() => GcadCadPluginApplication.GeneralPlan.RunAll();
+
+        [CommandMethod("BRIBEVO_GCAD_CUSTOM_LAYER")]
+        [CommandMethod("BRIBEVO_CUSTOM_LAYER")]
+        public void CreateOrSwitchCustomLayer() => GcadCadPluginApplication.GeneralPlan.RunCustomLayer();
+
+        [CommandMethod("BRIBEVO_GCAD_PROJECT_STANDARD")]
+        [CommandMethod("BRIBEVO_PROJECT_STANDARD")]
+        public void ConfigureProjectStandard() => GcadCadPluginApplication.GeneralPlan.RunProjectStandard();
+
+        [CommandMethod("BRIBEVO_GCAD_SETTING")]
+        [CommandMethod("BRIBEVO_SETTING")]
+        public void ShowGeneralPlanSettings() => GcadCadPluginApplication.GeneralPlan.RunSettings();
     }
 }

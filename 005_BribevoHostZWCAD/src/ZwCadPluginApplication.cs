@@ -29,6 +29,8 @@ namespace Bribevo.Host.ZWCAD
 
         internal static SmartStandardHostService Standards { get; private set; }
 
+        internal static ZwCadSmartGeneralPlanService GeneralPlan { get; private set; }
+
         internal static ZwCadSmartStairService SmartStair { get; private set; }
 
         internal static ZwCadSmartLayerService SmartLayer { get; private set; }
@@ -56,6 +58,7 @@ namespace Bribevo.Host.ZWCAD
             DrawingLock = new ZwCadDrawingLockBridge();
             Security = new SmartSecurityHostService(Environment, DrawingLock);
             Standards = new SmartStandardHostService(Environment);
+            GeneralPlan = new ZwCadSmartGeneralPlanService(Environment);
             SmartStair = new ZwCadSmartStairService(Environment);
             SmartLayer = new ZwCadSmartLayerService(Environment);
             TitleBlock = new ZwCadTitleBlockService(Environment);

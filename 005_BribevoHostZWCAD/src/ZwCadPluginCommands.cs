@@ -294,5 +294,85 @@ namespace Bribevo.Host.ZWCAD
         [CommandMethod("BRIBEVO_ZW_STAIR")]
         [CommandMethod("BRIBEVO_STAIR")]
         public void ShowStairPanel() => ZwCadPluginApplication.SmartStair.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_REVIEW")]
+        [CommandMethod("BRIBEVO_REVIEW")]
+        public void ShowGeneralPlanPanel() => ZwCadPluginApplication.GeneralPlan.ShowPanel();
+
+        [CommandMethod("BRIBEVO_ZW_DATA_PRE_RECOGNIZE")]
+        [CommandMethod("BRIBEVO_DATA_PRE_RECOGNIZE")]
+        public void PreRecognizeLayers() => ZwCadPluginApplication.GeneralPlan.RunPreRecognize();
+
+        [CommandMethod("BRIBEVO_ZW_LAYER_CHECK")]
+        [CommandMethod("BRIBEVO_LAYER_CHECK")]
+        public void ShowLayerDiagnostics() => ZwCadPluginApplication.GeneralPlan.RunLayerCheck();
+
+        [CommandMethod("BRIBEVO_ZW_INDEX")]
+        [CommandMethod("BRIBEVO_INDEX")]
+        public void ShowEconomicIndicators() => ZwCadPluginApplication.GeneralPlan.RunIndex();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_BUILD_MARK")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK")]
+        public void MarkBuilding() => ZwCadPluginApplication.GeneralPlan.RunBuildMark();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_BUILD_MARK_EXISTING")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_EXISTING")]
+        public void MarkExistingBuilding() => ZwCadPluginApplication.GeneralPlan.RunExistingBuildMark();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_BUILD_MARK_CONVERT")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_CONVERT")]
+        public void ConvertExistingBuildings() => ZwCadPluginApplication.GeneralPlan.RunBuildConvert();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_BUILD_MARK_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_MARK_SUMMARY")]
+        public void ShowMarkSummary() => ZwCadPluginApplication.GeneralPlan.RunMarkSummary();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_TEXT_LAYER_PICK")]
+        [CommandMethod("BRIBEVO_ZT_TEXT_LAYER_PICK")]
+        public void PickTextLayer() => ZwCadPluginApplication.GeneralPlan.RunPickTextLayer();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_BUILD_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_BUILD_SUMMARY")]
+        public void ShowBuildSummary() => ZwCadPluginApplication.GeneralPlan.RunBuildSummary();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_EXPORT_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_EXPORT_SUMMARY")]
+        public void ExportSummaryReport() => ZwCadPluginApplication.GeneralPlan.Commands.ExportSummaryReport();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_INSERT_SUMMARY")]
+        [CommandMethod("BRIBEVO_ZT_INSERT_SUMMARY")]
+        public void InsertSummaryIntoDrawing() => ZwCadPluginApplication.GeneralPlan.Commands.InsertSummaryIntoDrawing();
+
+        [CommandMethod("BRIBEVO_ZW_ZT_WORKFLOW")]
+        [CommandMethod("BRIBEVO_ZT_WORKFLOW")]
+        public void RunSummaryWorkflow() => ZwCadPluginApplication.GeneralPlan.Commands.RunSummaryWorkflow();
+
+        [CommandMethod("BRIBEVO_ZW_FIRE")]
+        [CommandMethod("BRIBEVO_FIRE")]
+        public void ShowDistanceReview() => ZwCadPluginApplication.GeneralPlan.RunFire();
+
+        [CommandMethod("BRIBEVO_ZW_RETREAT")]
+        [CommandMethod("BRIBEVO_RETREAT")]
+        public void RunRetreatReview() => ZwCadPluginApplication.GeneralPlan.RunRetreat();
+
+        [CommandMethod("BRIBEVO_ZW_SPACING_CHECK")]
+        [CommandMethod("BRIBEVO_SPACING_CHECK")]
+        public void RunSpacingCheck() => ZwCadPluginApplication.GeneralPlan.RunSpacingCheck();
+
+        [CommandMethod("BRIBEVO_ZW_ALL")]
+        [CommandMethod("BRIBEVO_ALL")]
+        public void RunAllReviews() => ZwCadPluginApplication.GeneralPlan.RunAll();
+
+        [CommandMethod("BRIBEVO_ZW_CUSTOM_LAYER")]
+        [CommandMethod("BRIBEVO_CUSTOM_LAYER")]
+        public void CreateOrSwitchCustomLayer() => ZwCadPluginApplication.GeneralPlan.RunCustomLayer();
+
+        [CommandMethod("BRIBEVO_ZW_PROJECT_STANDARD")]
+        [CommandMethod("BRIBEVO_PROJECT_STANDARD")]
+        public void ConfigureProjectStandard() => ZwCadPluginApplication.GeneralPlan.RunProjectStandard();
+
+        [CommandMethod("BRIBEVO_ZW_SETTING")]
+        [CommandMethod("BRIBEVO_SETTING")]
+        public void ShowGeneralPlanSettings() => ZwCadPluginApplication.GeneralPlan.RunSettings();
     }
 }

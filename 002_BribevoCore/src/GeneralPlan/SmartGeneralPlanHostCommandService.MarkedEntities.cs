@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Bribevo.Cad.Abstractions;
-using Bribevo.Core.Desktop;
 
 namespace Bribevo.Core.GeneralPlan
 {

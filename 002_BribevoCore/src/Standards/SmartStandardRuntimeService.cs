@@ -581,20 +581,28 @@ namespace Bribevo.Core.Standards
 
         private GeneralPlanPreferenceRecord LoadCurrentPreference()
         {
-            var drawingName = _environment.CurrentDrawingName ?? string.Empty;
-            var drawingPath = NormalizeDrawingPathSafe(_environment.CurrentDrawingPath ?? string.Empty);
-            // The raw key upper-cases the trimmed drawing name and uses the normalized,
-            // upper-cased path. Two spellings of the same drawing that differ only in case or
-            // surrounding spaces therefore map to one key.
-            var rawKey = _environment.Platform + "|" + drawingPath + "|" + drawingName.Trim().ToUpperInvariant();
-
             // With no path and no name there is nothing to identify the drawing. An empty record
             // is returned so the report shows "(empty)" fields instead of a shared key built from
             // the platform alone.
-            if (string.IsNullOrWhiteSpace(drawingPath) && string.IsNullOrWhiteSpace(drawingName))
+            if (string.IsNullOrWhiteSpace(NormalizeDrawingPathSafe(_environment.CurrentDrawingPath)) && string.IsNullOrWhiteSpace(_environment.CurrentDrawingName))
             {
                 return new GeneralPlanPreferenceRecord();
             }
+
+            return _preferenceStore.LoadByDrawing(BuildDrawingKey(_environment.Platform, _environment.CurrentDrawingName, _environment.CurrentDrawingPath));
+        }
+
+        /// <summary>
+        /// The per-drawing key of every general-plan store, shared with the general-plan service.
+        /// </summary>
+        internal static string BuildDrawingKey(HostCadPlatform platform, string currentDrawingName, string currentDrawingPath)
+        {
+            var drawingName = currentDrawingName ?? string.Empty;
+            var drawingPath = NormalizeDrawingPathSafe(currentDrawingPath ?? string.Empty);
+            // The raw key upper-cases the trimmed drawing name and uses the normalized,
+            // upper-cased path. Two spellings of the same drawing that differ only in case or
+            // surrounding spaces therefore map to one key.
+            var rawKey = platform + "|" + drawingPath + "|" + drawingName.Trim().ToUpperInvariant();
 
             using (var sha256 = SHA256.Create())
             {
@@ -604,8 +612,7 @@ namespace Bribevo.Core.Standards
                 // upper-case hex digits, 64 bits of the hash. The preference store is looked up by
                 // this exact string, so any change to the raw key format, the case or the length
                 // detaches every saved drawing preference.
-                var drawingKey = _environment.Platform + "|" + BitConverter.ToString(hash).Replace("-", string.Empty).Substring(0, 16);
-                return _preferenceStore.LoadByDrawing(drawingKey);
+                return platform + "|" + BitConverter.ToString(hash).Replace("-", string.Empty).Substring(0, 16);
             }
         }
 

@@ -1,5 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Bribevo.Core.GeneralPlan;
 using Bribevo.Core.Ui;
 using Xunit;
 
@@ -42,6 +46,52 @@ namespace Bribevo.Tests
             Assert.Contains("- 已用标准图层: 1", run.Output);
             Assert.Contains("- 非标准已用层: 1", run.Output);
             Assert.Contains("总图设置 未配置 LISP 路径。", run.Output);
+        }
+    
+
+        [Fact]
+        public void MarkingAnExistingBuildingStoresItsEntryAndTheIndicatorsTakeItsOutlineArea()
+        {
+            var run = new HostRun("ZWCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-建筑" });
+                var outline = new Polyline { Closed = true, Layer = "ZT-建筑" };
+                outline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                outline.AddVertexAt(1, new Point2d(20000, 0), 0, 0, 0);
+                outline.AddVertexAt(2, new Point2d(20000, 10000), 0, 0, 0);
+                outline.AddVertexAt(3, new Point2d(0, 10000), 0, 0, 0);
+                handles["outline"] = space.AppendEntity(outline).Handle.ToString();
+                handles["name"] = space.AppendEntity(new DBText { TextString = "1#办公楼", Position = new Point3d(8000, 5000, 0), Height = 500 }).Handle.ToString();
+            });
+
+            run.Type("BRIBEVO_ZW_ZT_BUILD_MARK_EXISTING", "ESC");
+            Assert.Contains("现状转标记已取消。", run.Output);
+
+            using (HostRun.WhenShown<SmartGeneralPlanBuildingEntryDialog>(dialog =>
+            {
+                var numbers = HostRun.Descendants(dialog).OfType<NumericUpDown>().ToList();
+                numbers[0].Value = 3;
+                numbers[2].Value = 2;
+                numbers[3].Value = 3;
+                var fireCategory = HostRun.Descendants(dialog).OfType<ComboBox>().ElementAt(1);
+                fireCategory.SelectedItem = fireCategory.Items.Cast<object>().First(item => item.ToString().StartsWith("丙"));
+                HostRun.Descendants(dialog).OfType<Button>().Single(button => button.Text == "确定").PerformClick();
+            }))
+            {
+                run.Type("BRIBEVO_ZW_ZT_BUILD_MARK_EXISTING", run.Handles["outline"], run.Handles["name"]);
+            }
+
+            Assert.Contains("建筑物录入已保存: 1#办公楼 | 总层数: 3 | 标准层: 2-3", run.Output);
+            Assert.Contains("防火类别: 丙", run.Output);
+            Assert.Contains("已登记现状标记: 1#办公楼 | 图层: ZT-建筑", run.Output);
+
+            run.Type("BRIBEVO_ZW_INDEX");
+            var indicators = HostRun.OpenForm<SmartGeneralPlanEconomicIndicatorDialog>();
+            var rows = ((IEnumerable<GeneralPlanEconomicIndicatorItem>)HostRun.Descendants(indicators).OfType<DataGridView>().Single().DataSource).ToList();
+            indicators.Close();
+            var building = rows.First(row => row.BuildingName == "1#办公楼");
+            Assert.Equal(20000d * 10000d, building.OccupiedArea);
+            Assert.Equal(3 * building.OccupiedArea, building.TotalBuildingArea);
         }
     }
 }

@@ -93,5 +93,50 @@ namespace Bribevo.Tests
             Assert.Equal(20000d * 10000d, building.OccupiedArea);
             Assert.Equal(3 * building.OccupiedArea, building.TotalBuildingArea);
         }
+    
+
+        [Fact]
+        public void FireSpacingReportsTheMarkedPairThatStandsTooClose()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-丙类厂房" });
+                foreach (var (name, left) in new[] { ("1#厂房", 0d), ("2#厂房", 26000d) })
+                {
+                    var outline = new Polyline { Closed = true, Layer = "ZT-丙类厂房" };
+                    outline.AddVertexAt(0, new Point2d(left, 0), 0, 0, 0);
+                    outline.AddVertexAt(1, new Point2d(left + 20000, 0), 0, 0, 0);
+                    outline.AddVertexAt(2, new Point2d(left + 20000, 10000), 0, 0, 0);
+                    outline.AddVertexAt(3, new Point2d(left, 10000), 0, 0, 0);
+                    handles[name] = space.AppendEntity(outline).Handle.ToString();
+                    handles[name + "文字"] = space.AppendEntity(new DBText { TextString = name, Position = new Point3d(left + 8000, 5000, 0), Height = 500 }).Handle.ToString();
+                }
+            });
+
+            foreach (var name in new[] { "1#厂房", "2#厂房" })
+            {
+                using (HostRun.WhenShown<SmartGeneralPlanBuildingEntryDialog>(dialog => HostRun.Descendants(dialog).OfType<Button>().Single(button => button.Text == "确定").PerformClick()))
+                {
+                    run.Type("BRIBEVO_ZT_BUILD_MARK_EXISTING", run.Handles[name], run.Handles[name + "文字"]);
+                }
+            }
+
+            using (HostRun.WhenShown<SmartGeneralPlanDistanceReviewDialog>(dialog =>
+            {
+                HostRun.Descendants(dialog).OfType<CheckedListBox>().First().SetItemChecked(0, true);
+                HostRun.Descendants(dialog).OfType<Button>().Single(button => button.Text == "开始核查").PerformClick();
+            }))
+            {
+                run.Type("BRIBEVO_FIRE");
+            }
+
+            Assert.Contains("- 当前识别对象: 建筑 2 个", run.Output);
+            Assert.Contains("- 防火间距违规: 1 条", run.Output);
+            var checklist = HostRun.OpenForm<SmartGeneralPlanFireChecklistDialog>();
+            var rows = HostRun.Descendants(checklist).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
+                .Select(row => string.Join("|", row.Cells.Cast<DataGridViewCell>().Select(cell => cell.FormattedValue))).ToList();
+            checklist.Close();
+            Assert.StartsWith("1|1#厂房|2#厂房|6|10|", Assert.Single(rows));
+        }
     }
 }

@@ -5,6 +5,29 @@ using System.Linq;
 using Bribevo.Cad.Abstractions;
 using Bribevo.Core.Printing;
 using Bribevo.Core.Ui;
+// The one title-block service of the three hosts: the AutoCAD and GstarCAD projects compile
+// this file with their define, which picks the host API and the host's own type names.
+#if AUTOCAD
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
+using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
+using ZwCadHostEnvironment = Bribevo.Host.AutoCAD.AutoCadHostEnvironment;
+using ZwCadTitleBlockDialog = Bribevo.Host.AutoCAD.AutoCadTitleBlockDialog;
+#elif GSTARCAD
+using GrxCAD.ApplicationServices;
+using GrxCAD.Colors;
+using GrxCAD.DatabaseServices;
+using GrxCAD.EditorInput;
+using GrxCAD.Geometry;
+using Document = GrxCAD.ApplicationServices.Document;
+using Polyline = GrxCAD.DatabaseServices.Polyline;
+using ZwCadHostEnvironment = Bribevo.Host.GstarCAD.GcadCadHostEnvironment;
+using ZwCadTitleBlockDialog = Bribevo.Host.GstarCAD.GcadCadTitleBlockDialog;
+#else
 using ZwSoft.ZwCAD.ApplicationServices;
 using ZwSoft.ZwCAD.Colors;
 using ZwSoft.ZwCAD.DatabaseServices;
@@ -12,11 +35,24 @@ using ZwSoft.ZwCAD.EditorInput;
 using ZwSoft.ZwCAD.Geometry;
 using Document = ZwSoft.ZwCAD.ApplicationServices.Document;
 using Polyline = ZwSoft.ZwCAD.DatabaseServices.Polyline;
+#endif
 using WinForms = System.Windows.Forms;
 
+#if AUTOCAD
+namespace Bribevo.Host.AutoCAD
+#elif GSTARCAD
+namespace Bribevo.Host.GstarCAD
+#else
 namespace Bribevo.Host.ZWCAD
+#endif
 {
+#if AUTOCAD
+    internal sealed class AutoCadTitleBlockService
+#elif GSTARCAD
+    internal sealed class GcadCadTitleBlockService
+#else
     internal sealed class ZwCadTitleBlockService
+#endif
     {
         private static ZwCadTitleBlockDialog _dialog;
         private readonly ZwCadHostEnvironment _environment;
@@ -54,7 +90,13 @@ namespace Bribevo.Host.ZWCAD
         private string _drawingNameExtractionPreview = string.Empty;
         private string _drawingNoExtractionPreview = string.Empty;
 
+#if AUTOCAD
+        public AutoCadTitleBlockService(ZwCadHostEnvironment environment)
+#elif GSTARCAD
+        public GcadCadTitleBlockService(ZwCadHostEnvironment environment)
+#else
         public ZwCadTitleBlockService(ZwCadHostEnvironment environment)
+#endif
         {
             // A null environment falls back to a default host environment, so members used on
             // _environment are never null references here.

@@ -3,13 +3,21 @@ using System.Collections.Generic;
 using System.Text;
 using Bribevo.Core.Printing;
 
+#if AUTOCAD
+namespace Bribevo.Host.AutoCAD
+#else
 namespace Bribevo.Host.ZWCAD
+#endif
 {
     /// <summary>
     /// The toolbox's single output, batch output and naming-mode jobs, as GstarCAD's print service
-    /// has them.
+    /// has them. The AutoCAD project builds this file too, under its define.
     /// </summary>
+#if AUTOCAD
+    internal sealed partial class AutoCadSmartPrintService
+#else
     internal sealed partial class ZwCadSmartPrintService
+#endif
     {
         public string ExportSingleSample()
         {

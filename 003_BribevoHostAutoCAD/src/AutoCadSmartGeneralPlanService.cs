@@ -1,20 +1,46 @@
 using Bribevo.Core.GeneralPlan;
 
+#if GSTARCAD
+using AutoCadHostEnvironment = Bribevo.Host.GstarCAD.GcadCadHostEnvironment;
+using AutoCadSmartGeneralPlanDialog = Bribevo.Host.GstarCAD.GcadCadSmartGeneralPlanDialog;
+#elif ZWCAD
+using AutoCadHostEnvironment = Bribevo.Host.ZWCAD.ZwCadHostEnvironment;
+using AutoCadSmartGeneralPlanDialog = Bribevo.Host.ZWCAD.ZwCadSmartGeneralPlanDialog;
+#endif
+
+#if GSTARCAD
+namespace Bribevo.Host.GstarCAD
+#elif ZWCAD
+namespace Bribevo.Host.ZWCAD
+#else
 namespace Bribevo.Host.AutoCAD
+#endif
 {
     /// <summary>
-    /// The general-plan hub on AutoCAD. Each step runs Core's general-plan service; spacing check,
+    /// The general-plan hub of each host (GstarCAD and ZWCAD build this file under their define). Each step runs Core's general-plan service; spacing check,
     /// run-all and settings exist only as the LISP route, which reports when its script is not
     /// configured.
     /// </summary>
+#if GSTARCAD
+    internal sealed class GcadCadSmartGeneralPlanService
+#elif ZWCAD
+    internal sealed class ZwCadSmartGeneralPlanService
+#else
     internal sealed class AutoCadSmartGeneralPlanService
+#endif
     {
         /// <summary>
         /// One hub shared by every service instance; recreated only after it has been disposed.
         /// </summary>
         private static AutoCadSmartGeneralPlanDialog _dialog;
 
+#if GSTARCAD
+        public GcadCadSmartGeneralPlanService(AutoCadHostEnvironment environment)
+#elif ZWCAD
+        public ZwCadSmartGeneralPlanService(AutoCadHostEnvironment environment)
+#else
         public AutoCadSmartGeneralPlanService(AutoCadHostEnvironment environment)
+#endif
         {
             Commands = new SmartGeneralPlanHostCommandService(environment);
             LispRoute = new SmartGeneralPlanCommandService(environment, SmartGeneralPlanCommandService.ResolveDefaultLispPath());

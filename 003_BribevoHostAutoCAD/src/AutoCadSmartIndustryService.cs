@@ -1,11 +1,36 @@
 using Bribevo.Core.Industry;
 
+#if GSTARCAD
+using AutoCadHostEnvironment = Bribevo.Host.GstarCAD.GcadCadHostEnvironment;
+using AutoCadIndustrialExplosionReliefService = Bribevo.Host.GstarCAD.GcadCadIndustrialExplosionReliefService;
+using AutoCadSmartLegendService = Bribevo.Host.GstarCAD.GcadCadSmartLegendService;
+using AutoCadSmartIndustryDialog = Bribevo.Host.GstarCAD.GcadCadSmartIndustryDialog;
+#elif ZWCAD
+using AutoCadHostEnvironment = Bribevo.Host.ZWCAD.ZwCadHostEnvironment;
+using AutoCadIndustrialExplosionReliefService = Bribevo.Host.ZWCAD.ZwCadIndustrialExplosionReliefService;
+using AutoCadSmartLegendService = Bribevo.Host.ZWCAD.ZwCadSmartLegendService;
+using AutoCadSmartIndustryDialog = Bribevo.Host.ZWCAD.ZwCadSmartIndustryDialog;
+#endif
+
+#if GSTARCAD
+namespace Bribevo.Host.GstarCAD
+#elif ZWCAD
+namespace Bribevo.Host.ZWCAD
+#else
 namespace Bribevo.Host.AutoCAD
+#endif
 {
     /// <summary>
-    /// The industry hub on AutoCAD: each tool opens through the service that carries it.
+    /// The industry hub of each host (GstarCAD and ZWCAD build this file under their define): each
+    /// tool opens through the service that carries it.
     /// </summary>
+#if GSTARCAD
+    internal sealed class GcadCadSmartIndustryService
+#elif ZWCAD
+    internal sealed class ZwCadSmartIndustryService
+#else
     internal sealed class AutoCadSmartIndustryService
+#endif
     {
         /// <summary>
         /// One hub shared by every service instance; recreated only after it has been disposed.
@@ -15,7 +40,13 @@ namespace Bribevo.Host.AutoCAD
         private readonly AutoCadSmartLegendService _legendService;
         private readonly SmartIndustryHostAnnotationService _annotationService;
 
+#if GSTARCAD
+        public GcadCadSmartIndustryService(AutoCadHostEnvironment environment, AutoCadIndustrialExplosionReliefService reliefService, AutoCadSmartLegendService legendService)
+#elif ZWCAD
+        public ZwCadSmartIndustryService(AutoCadHostEnvironment environment, AutoCadIndustrialExplosionReliefService reliefService, AutoCadSmartLegendService legendService)
+#else
         public AutoCadSmartIndustryService(AutoCadHostEnvironment environment, AutoCadIndustrialExplosionReliefService reliefService, AutoCadSmartLegendService legendService)
+#endif
         {
             _reliefService = reliefService;
             _legendService = legendService;

@@ -48,6 +48,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartCloudService SmartCloud { get; private set; }
 
+        internal static AutoCadSmartStairService SmartStair { get; private set; }
+
         public void Initialize()
         {
             Environment = new AutoCadHostEnvironment();
@@ -67,6 +69,7 @@ namespace Bribevo.Host.AutoCAD
             Relief = new AutoCadIndustrialExplosionReliefService(Environment);
             SmartIndustry = new AutoCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new AutoCadSmartCloudService();
+            SmartStair = new AutoCadSmartStairService(Environment);
             DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }

@@ -275,5 +275,8 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_SETTING")]
         public void ShowGeneralPlanSettings() => AutoCadPluginApplication.GeneralPlan.RunSettings();
+
+        [CommandMethod("BRIBEVO_STAIR")]
+        public void ShowStairPanel() => AutoCadPluginApplication.SmartStair.ShowPanel();
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Bribevo.Cad.Abstractions.Models;
 
 namespace Bribevo.Host.AutoCAD
 {

@@ -1,7 +1,17 @@
 using System;
 using System.Runtime.Serialization;
+#if AUTOCAD
+using StairProfile = Bribevo.Host.AutoCAD.AutoCadSmartStairProfile;
+#else
+using StairProfile = Bribevo.Host.GstarCAD.GcadCadSmartStairProfile;
+#endif
 
+// AutoCAD builds this file too, under its define, as AutoCadSmartStairProfile.
+#if AUTOCAD
+namespace Bribevo.Host.AutoCAD
+#else
 namespace Bribevo.Host.GstarCAD
+#endif
 {
     #region 配置模型 / 业务规则 / 数据处理 / 插入 / 保存面板
 
@@ -12,7 +22,11 @@ namespace Bribevo.Host.GstarCAD
     /// 分别保存分层参数；同时提供参数规范化和派生值计算。</para>
     /// </summary>
     [DataContract]
+#if AUTOCAD
+    internal sealed class AutoCadSmartStairProfile
+#else
     internal sealed class GcadCadSmartStairProfile
+#endif
     {
         /// <summary>
         /// This 100 is used as the lower bound for beam width, wall thickness and column sizes, as
@@ -20,6 +34,15 @@ namespace Bribevo.Host.GstarCAD
         /// thickness in Normalize. Changing it shifts all of these together.
         /// </summary>
         private const double AxisToWallOffset = 100.0;
+
+        /// <summary>
+        /// The level keys, as NormalizeLevelKey accepts them.
+        /// </summary>
+        public const string FloorFirst = "First";
+        public const string FloorSecond = "Second";
+        public const string FloorStandard = "Standard";
+        public const string FloorTop = "Top";
+        public const string FloorMachine = "Machine";
 
         /// <summary>
         /// 标记将CAD中的填充图案分解为线段。
@@ -105,21 +128,21 @@ namespace Bribevo.Host.GstarCAD
         /// 
         /// <para>返回值始终是一个全新对象。</para>
         /// </summary>
-        public static GcadCadSmartStairProfile CreateDefault()
+        public static StairProfile CreateDefault()
         {
             // A fresh instance starts with the "First" level and no stored level sets. Normalize
             // therefore copies the shared defaults into the First level instead of loading from
             // it.
-            return Normalize(new GcadCadSmartStairProfile());
+            return Normalize(new StairProfile());
         }
 
         // 将用户输入参数规范化为内部可执行的标准参数集合。
         // 这一步不做绘图，只整理数据范围、默认值和上下层参数。
-        public static GcadCadSmartStairProfile Normalize(GcadCadSmartStairProfile profile)
+        public static StairProfile Normalize(StairProfile profile)
         {
             // A null input is replaced by a new default object, so the result is never null. In
             // every other case the same instance is changed in place and returned.
-            profile = profile ?? new GcadCadSmartStairProfile();
+            profile = profile ?? new StairProfile();
             profile.DetailScale = NormalizeText(profile.DetailScale, "1:25");
             profile.DrawingType = NormalizeText(profile.DrawingType, "楼梯剖面详图");
             profile.RunType = NormalizeText(profile.RunType, "双跑");

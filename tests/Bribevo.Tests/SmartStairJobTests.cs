@@ -12,6 +12,15 @@ namespace Bribevo.Tests
             HostRun.Descendants(dialog).OfType<Button>().Single(button => button.Text == text).PerformClick();
         }
 
+        /// <summary>
+        /// Sets a parameter as the editor's property grid does.
+        /// </summary>
+        private static void Edit(Form dialog, string name, object value)
+        {
+            var profile = HostRun.Descendants(dialog).OfType<PropertyGrid>().Single().SelectedObject;
+            System.ComponentModel.TypeDescriptor.GetProperties(profile)[name].SetValue(profile, value);
+        }
+
         [Fact]
         public void ZwCadInsertsCheckedStairDetailsAtThePickedPointAndRemembersTheNext()
         {
@@ -27,5 +36,71 @@ namespace Bribevo.Tests
             Assert.NotEmpty(drawn);
             Assert.Contains(drawn, line => line.Contains("5000"));
         }
+
+        private static Form OpenEditor(HostRun run, string command)
+        {
+            run.Type(command);
+            return Application.OpenForms.Cast<Form>().Last(form => form.Visible && form.Text.EndsWith("智慧楼梯剖面"));
+        }
+
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_STAIR")]
+        public void GeneratesTheStairFromTheEditedProfileAtThePickedPoint(string host, string command)
+        {
+            var run = new HostRun(host, new[] { "ZT-道路" });
+            var dialog = OpenEditor(run, command);
+            Edit(dialog, "LeftRunHeight", 1500d);
+            Edit(dialog, "RightRunHeight", 1500d);
+            Edit(dialog, "LeftStepCount", 9);
+            Edit(dialog, "RightStepCount", 9);
+            run.Queue("5000,5000");
+            Press(dialog, "生成详图");
+            dialog.Close();
+
+            // 18 risers of 167 make the 3000 floor height: the runs' and the total's dimensions.
+            var dimensions = File.ReadAllLines(run.Save()).Where(line => line.StartsWith("AlignedDimension\t")).ToList();
+            Assert.Equal(2, dimensions.Count(line => line.EndsWith("text=167x9=1500")));
+            Assert.Contains(dimensions, line => line.EndsWith("text=3000") && line.Contains("xline1=4800,5400"));
+        }
+
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_STAIR")]
+        public void TheProfileIsSavedReloadedResetAndExported(string host, string command)
+        {
+            var run = new HostRun(host, new[] { "ZT-道路" });
+            var dialog = OpenEditor(run, command);
+            Edit(dialog, "LeftStepCount", 9);
+            Press(dialog, "保存参数");
+            dialog.Close();
+
+            dialog = OpenEditor(run, command);
+            Assert.Equal(9, Value(dialog, "LeftStepCount"));
+            var path = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N") + ".txt");
+            using (HostRun.WhenShown<Form>(form => form.Text == "Save As", form => SaveAs(form, path)))
+            {
+                Press(dialog, "导出参数");
+            }
+
+            Assert.Contains("踢面总数: 20", File.ReadAllText(path));
+            Press(dialog, "恢复默认");
+            Assert.Equal(11, Value(dialog, "LeftStepCount"));
+            dialog.Close();
+        }
+
+        /// <summary>
+        /// Answers the save-file dialog with the path, as a user types it.
+        /// </summary>
+        private static void SaveAs(Form fileDialog, string path)
+        {
+            HostRun.Descendants(fileDialog).OfType<ComboBox>().Single(combo => combo.GetType() == typeof(ComboBox) && combo.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            HostRun.Descendants(fileDialog).OfType<Button>().Single(button => button.Text == "Save").PerformClick();
+        }
+
+        private static object Value(Form dialog, string name)
+        {
+            var profile = HostRun.Descendants(dialog).OfType<PropertyGrid>().Single().SelectedObject;
+            return System.ComponentModel.TypeDescriptor.GetProperties(profile)[name].GetValue(profile);
+        }
+
     }
 }

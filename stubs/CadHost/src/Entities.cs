@@ -271,6 +271,68 @@ namespace ZwSoft.ZwCAD.DatabaseServices
     }
 
     /// <summary>
+    /// An arc, as far as the plug-ins read it.
+    /// </summary>
+    public sealed class Arc : Curve
+    {
+        public Point3d Center { get; set; }
+
+        public double Radius { get; set; }
+    }
+
+    /// <summary>
+    /// A table; the plug-ins only name the type.
+    /// </summary>
+    public sealed class Table : Entity
+    {
+    }
+
+    public enum HatchPatternType
+    {
+        UserDefined = 0,
+        PreDefined = 1,
+        CustomDefined = 2
+    }
+
+    /// <summary>
+    /// A hatch: its pattern and how it is laid; it has no boundary loops here.
+    /// </summary>
+    public sealed class Hatch : Entity
+    {
+        public string PatternName { get; private set; } = string.Empty;
+
+        public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
+
+        public double PatternScale { get; set; } = 1d;
+
+        public double PatternAngle { get; set; }
+
+        public void SetHatchPattern(HatchPatternType patternType, string patternName)
+        {
+            PatternType = patternType;
+            PatternName = patternName ?? string.Empty;
+        }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("pattern", PatternName);
+            fields.Set("patterntype", (int)PatternType);
+            fields.Set("patternscale", PatternScale);
+            fields.Set("patternangle", PatternAngle);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            PatternName = fields.Get("pattern");
+            PatternType = (HatchPatternType)(int)fields.GetDouble("patterntype", 1);
+            PatternScale = fields.GetDouble("patternscale", 1);
+            PatternAngle = fields.GetDouble("patternangle");
+        }
+    }
+
+    /// <summary>
     /// A lightweight polyline of 2D vertices; bulges are kept but arcs are measured by their chords.
     /// </summary>
     public sealed class Polyline : Curve
@@ -759,6 +821,14 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         public string DimensionText { get; set; } = string.Empty;
 
         public ObjectId DimensionStyle { get; set; }
+
+        public int Dimtfill { get; set; }
+
+        public Colors.Color Dimclrd { get; set; }
+
+        public Colors.Color Dimclre { get; set; }
+
+        public Colors.Color Dimclrt { get; set; }
 
         public double Measurement => XLine1Point.DistanceTo(XLine2Point);
 

@@ -34,6 +34,19 @@ namespace ZwSoft.ZwCAD.Geometry
         }
     }
 
+    public struct Vector2d
+    {
+        public Vector2d(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public double X { get; }
+
+        public double Y { get; }
+    }
+
     public struct Vector3d
     {
         public Vector3d(double x, double y, double z)

@@ -179,8 +179,48 @@ namespace ZwSoft.ZwCAD.DatabaseServices
     {
     }
 
+    /// <summary>
+    /// A dimension style: the settings the plug-ins set, kept as given.
+    /// </summary>
     public sealed class DimStyleTableRecord : SymbolTableRecord
     {
+        public double Dimscale { get; set; } = 1d;
+
+        public double Dimtxt { get; set; } = 2.5;
+
+        public double Dimasz { get; set; } = 2.5;
+
+        public double Dimexo { get; set; }
+
+        public double Dimexe { get; set; }
+
+        public double Dimdle { get; set; }
+
+        public double Dimgap { get; set; }
+
+        public int Dimtad { get; set; }
+
+        public int Dimjust { get; set; }
+
+        public int Dimdec { get; set; }
+
+        public int Dimtmove { get; set; }
+
+        public bool Dimtih { get; set; }
+
+        public bool Dimtoh { get; set; }
+
+        public bool Dimse1 { get; set; }
+
+        public bool Dimse2 { get; set; }
+
+        public ObjectId Dimblk { get; set; }
+
+        public ObjectId Dimblk1 { get; set; }
+
+        public ObjectId Dimblk2 { get; set; }
+
+        public ObjectId Dimtxsty { get; set; }
     }
 
     public sealed class LinetypeTable : SymbolTable

@@ -1,12 +1,26 @@
+// GstarCAD builds this file too, under its define.
+#if GSTARCAD
+using GrxCAD.Colors;
+using GrxCAD.DatabaseServices;
+using GrxCAD.Geometry;
+using AutoCadSmartStairProfile = Bribevo.Host.GstarCAD.GcadCadSmartStairProfile;
+#else
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+#endif
 using System;
 using System.Collections.Generic;
 
+#if GSTARCAD
+namespace Bribevo.Host.GstarCAD
+{
+    internal sealed partial class GcadCadSmartStairService
+#else
 namespace Bribevo.Host.AutoCAD
 {
     internal sealed partial class AutoCadSmartStairService
+#endif
     {
         private static partial class OpenSourceSectionRenderer
         {

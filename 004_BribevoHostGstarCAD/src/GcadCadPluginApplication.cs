@@ -48,6 +48,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartCloudService SmartCloud { get; private set; }
 
+        internal static GcadCadSmartStairService SmartStair { get; private set; }
+
         public void Initialize()
         {
             Environment = new GcadCadHostEnvironment();
@@ -67,6 +69,7 @@ namespace Bribevo.Host.GstarCAD
             Relief = new GcadCadIndustrialExplosionReliefService(Environment);
             SmartIndustry = new GcadCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new GcadCadSmartCloudService();
+            SmartStair = new GcadCadSmartStairService(Environment);
             DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }

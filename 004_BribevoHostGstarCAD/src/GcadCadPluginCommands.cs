@@ -181,6 +181,10 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_CLOUD_CIRCLE")]
         public void StartCircleCloud() => GcadCadPluginApplication.SmartCloud.StartCircleCloud();
 
+        [CommandMethod("BRIBEVO_GCAD_STAIR")]
+        [CommandMethod("BRIBEVO_STAIR")]
+        public void ShowStairPanel() => GcadCadPluginApplication.SmartStair.ShowPanel();
+
         [CommandMethod("BRIBEVO_GCAD_COMPAT_INFO")]
         [CommandMethod("BRIBEVO_COMPAT_INFO")]
         public void ShowCompatibilityRoadmap() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityRoadmapService().BuildRoadmap(GcadCadPluginApplication.Environment));

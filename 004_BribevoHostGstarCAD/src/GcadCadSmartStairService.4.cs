@@ -766,7 +766,7 @@ namespace Bribevo.Host.GstarCAD
                     stepCount,
                     -treadWidth,
                     riserHeight,
-                    startWithVerticalRise: false);
+                    includeFinalVertical: false);
 
                 List<Point2d> closedOutline = new List<Point2d>
                 {
@@ -825,7 +825,7 @@ namespace Bribevo.Host.GstarCAD
                     stepCount,
                     -treadWidth,
                     -riserHeight,
-                    startWithVerticalRise: true);
+                    includeFinalVertical: true);
                 Point2d beamLandingCorner = ascendingStepOutline[ascendingStepOutline.Count - 1];
                 Point2d beamStepCorner = ascendingStepOutline[0];
                 Point2d beamBottomOuter;

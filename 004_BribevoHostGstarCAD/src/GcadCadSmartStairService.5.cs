@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
-using Bribevo.Core.SmartStair;
 using GrxCAD.DatabaseServices;
 using GrxCAD.EditorInput;
 using GrxCAD.Geometry;
@@ -209,7 +208,7 @@ namespace Bribevo.Host.GstarCAD
                 Point3d basePoint,
                 Matrix3d rotation,
                 IList<Point2d> points,
-                bool closed,
+                bool isClosed,
                 string layerName,
                 short colorIndex)
             {
@@ -230,7 +229,7 @@ namespace Bribevo.Host.GstarCAD
                     polyline.AddVertexAt(index, new Point2d(basePoint.X + point.X, basePoint.Y + point.Y), 0d, 0d, 0d);
                 }
 
-                polyline.Closed = closed;
+                polyline.Closed = isClosed;
                 polyline.Layer = layerName;
                 polyline.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
                 // The rotation is applied after layer and colour are set and before the entity is

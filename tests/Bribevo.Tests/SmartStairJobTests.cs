@@ -45,6 +45,7 @@ namespace Bribevo.Tests
 
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_STAIR")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_STAIR")]
         public void GeneratesTheStairFromTheEditedProfileAtThePickedPoint(string host, string command)
         {
             var run = new HostRun(host, new[] { "ZT-道路" });
@@ -65,6 +66,7 @@ namespace Bribevo.Tests
 
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_STAIR")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_STAIR")]
         public void TheProfileIsSavedReloadedResetAndExported(string host, string command)
         {
             var run = new HostRun(host, new[] { "ZT-道路" });
@@ -84,6 +86,48 @@ namespace Bribevo.Tests
             Assert.Contains("踢面总数: 20", File.ReadAllText(path));
             Press(dialog, "恢复默认");
             Assert.Equal(11, Value(dialog, "LeftStepCount"));
+            dialog.Close();
+        }
+
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_STAIR")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_STAIR")]
+        public void DrawsTheOpenSourceSectionAtThePickedPoint(string host, string command)
+        {
+            var run = new HostRun(host, new[] { "ZT-道路" });
+            var dialog = OpenEditor(run, command);
+            run.Queue("2000,3000");
+            Press(dialog, "开源剖面");
+            Assert.Equal("已生成 1 个楼梯详图。", HostRun.TextOf(dialog, "statusLabel"));
+            dialog.Close();
+
+            // The floor and top level lines of the default 3300 section, from 400 left of the point.
+            var drawn = File.ReadAllLines(run.Save());
+            Assert.Contains(drawn, line => line.StartsWith("Line\t") && line.EndsWith("start=1600,3000,0\tend=8680,3000,0"));
+            Assert.Contains(drawn, line => line.StartsWith("Line\t") && line.EndsWith("start=1600,6300,0\tend=8680,6300,0"));
+            Assert.Contains(drawn, line => line.StartsWith("DBText\t") && line.Contains("text=开源楼梯剖面"));
+        }
+
+        [Fact]
+        public void EachLevelKeepsItsOwnParametersAndAZeroStepCountIsRaisedToOne()
+        {
+            var run = new HostRun("AutoCAD", new[] { "ZT-道路" });
+            var dialog = OpenEditor(run, "BRIBEVO_STAIR");
+            HostRun.Choose(dialog, "levelComboBox", "二层");
+            Edit(dialog, "LeftStepCount", 9);
+            HostRun.Choose(dialog, "levelComboBox", "首层");
+            Assert.Equal(11, Value(dialog, "LeftStepCount"));
+            Edit(dialog, "LeftStepCount", 0);
+            HostRun.Choose(dialog, "levelComboBox", "二层");
+            Assert.Equal(9, Value(dialog, "LeftStepCount"));
+            Press(dialog, "保存参数");
+            dialog.Close();
+
+            // The saved profile reopens on the level last shown: 9 + 11 steps make 20 risers of 183.
+            dialog = OpenEditor(run, "BRIBEVO_STAIR");
+            Assert.Contains("h=183 b=280 | 踢面=20 | H=3660mm", HostRun.TextOf(dialog, "statusLabel"));
+            HostRun.Choose(dialog, "levelComboBox", "首层");
+            Assert.Equal(1, Value(dialog, "LeftStepCount"));
             dialog.Close();
         }
 

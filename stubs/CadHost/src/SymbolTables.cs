@@ -221,6 +221,15 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         public ObjectId Dimblk2 { get; set; }
 
         public ObjectId Dimtxsty { get; set; }
+
+        /// <summary>
+        /// The arrow blocks by name, as GstarCAD sets them.
+        /// </summary>
+        public string Dimblks { get; set; } = string.Empty;
+
+        public string Dimblk1s { get; set; } = string.Empty;
+
+        public string Dimblk2s { get; set; } = string.Empty;
     }
 
     public sealed class LinetypeTable : SymbolTable

@@ -50,6 +50,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartStairService SmartStair { get; private set; }
 
+        internal static AutoCadSmartWindowService SmartWindow { get; private set; }
+
         public void Initialize()
         {
             Environment = new AutoCadHostEnvironment();
@@ -70,6 +72,7 @@ namespace Bribevo.Host.AutoCAD
             SmartIndustry = new AutoCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new AutoCadSmartCloudService();
             SmartStair = new AutoCadSmartStairService(Environment);
+            SmartWindow = new AutoCadSmartWindowService(Environment);
             DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }

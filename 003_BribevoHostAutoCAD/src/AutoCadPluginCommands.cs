@@ -278,5 +278,8 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_STAIR")]
         public void ShowStairPanel() => AutoCadPluginApplication.SmartStair.ShowPanel();
+
+        [CommandMethod("BRIBEVO_MCCZ")]
+        public void ShowWindowPanel() => AutoCadPluginApplication.SmartWindow.ShowPanel();
     }
 }

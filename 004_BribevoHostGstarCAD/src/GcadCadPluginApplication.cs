@@ -50,6 +50,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartStairService SmartStair { get; private set; }
 
+        internal static GcadCadSmartWindowService SmartWindow { get; private set; }
+
         public void Initialize()
         {
             Environment = new GcadCadHostEnvironment();
@@ -70,6 +72,7 @@ namespace Bribevo.Host.GstarCAD
             SmartIndustry = new GcadCadSmartIndustryService(Environment, Relief, SmartLegend);
             SmartCloud = new GcadCadSmartCloudService();
             SmartStair = new GcadCadSmartStairService(Environment);
+            SmartWindow = new GcadCadSmartWindowService(Environment);
             DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }

@@ -185,6 +185,10 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_STAIR")]
         public void ShowStairPanel() => GcadCadPluginApplication.SmartStair.ShowPanel();
 
+        [CommandMethod("BRIBEVO_GCAD_MCCZ")]
+        [CommandMethod("BRIBEVO_MCCZ")]
+        public void ShowWindowPanel() => GcadCadPluginApplication.SmartWindow.ShowPanel();
+
         [CommandMethod("BRIBEVO_GCAD_COMPAT_INFO")]
         [CommandMethod("BRIBEVO_COMPAT_INFO")]
         public void ShowCompatibilityRoadmap() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityRoadmapService().BuildRoadmap(GcadCadPluginApplication.Environment));

@@ -144,7 +144,7 @@ namespace Bribevo.Host.GstarCAD
 
                 if (!currentItem.ParametersLocked)
                 {
-                    templateChanged |= WindowTemplateRuntimeBridge.TryApplyBoundOrMatchedTemplate(currentItem, library, overrideExisting: true);
+                    templateChanged |= WindowTemplateRuntimeBridge.TryApplyBoundOrMatchedTemplate(currentItem, library, useRuleFallback: true);
                 }
                 else
                 {
@@ -201,7 +201,7 @@ namespace Bribevo.Host.GstarCAD
                     return false;
                 }
 
-                library.Upsert(dialog.ResultEntry, overrideExisting: true);
+                library.Upsert(dialog.ResultEntry, overwriteSameRule: true);
 
                 var resolvedEntry = library.FindByRule(
                     dialog.ResultEntry.WindowStyle,

@@ -158,6 +158,43 @@ namespace ZwSoft.ZwCAD.EditorInput
         public bool UseDefaultValue { get; set; }
     }
 
+    /// <summary>
+    /// A selection filter of entity type names (DXF code 0), any of which admits an entity; the
+    /// OR brackets around them are accepted.
+    /// </summary>
+    public sealed class SelectionFilter
+    {
+        private static readonly Dictionary<string, string> DxfNames = new Dictionary<string, string>
+        {
+            ["Line"] = "LINE",
+            ["Polyline"] = "LWPOLYLINE",
+            ["Circle"] = "CIRCLE",
+            ["Arc"] = "ARC",
+            ["Ellipse"] = "ELLIPSE",
+            ["DBText"] = "TEXT",
+            ["MText"] = "MTEXT",
+            ["AttributeReference"] = "ATTRIB",
+            ["BlockReference"] = "INSERT",
+            ["AlignedDimension"] = "DIMENSION",
+            ["MLeader"] = "MULTILEADER",
+            ["Hatch"] = "HATCH",
+            ["Table"] = "ACAD_TABLE"
+        };
+
+        private readonly List<string> _typeNames;
+
+        public SelectionFilter(TypedValue[] values)
+        {
+            _typeNames = (values ?? new TypedValue[0]).Where(value => value.TypeCode == (short)DxfCode.Start).Select(value => Convert.ToString(value.Value)).ToList();
+        }
+
+        internal bool Admits(Entity entity)
+        {
+            return entity != null && (_typeNames.Count == 0
+                || (DxfNames.TryGetValue(entity.GetType().Name, out var name) && _typeNames.Contains(name, StringComparer.OrdinalIgnoreCase)));
+        }
+    }
+
     public sealed class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
@@ -429,6 +466,21 @@ namespace ZwSoft.ZwCAD.EditorInput
         public PromptSelectionResult GetSelection()
         {
             return GetSelection(new PromptSelectionOptions());
+        }
+
+        /// <summary>
+        /// As above; the entities the filter does not admit are dropped from the answer.
+        /// </summary>
+        public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
+        {
+            var result = GetSelection(options);
+            if (result.Status != PromptStatus.OK || filter == null)
+            {
+                return result;
+            }
+
+            var ids = result.Value.Cast<SelectedObject>().Select(item => item.ObjectId).Where(id => filter.Admits(FindEntity(id.Handle.ToString()))).ToList();
+            return ids.Count == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
 
         public PromptResult GetString(PromptStringOptions options)

@@ -281,10 +281,69 @@ namespace ZwSoft.ZwCAD.DatabaseServices
     }
 
     /// <summary>
-    /// A table; the plug-ins only name the type.
+    /// A table of text cells, as the plug-ins read it. In the drawing file it is `rows=`,
+    /// `columns=` and `cells=`, the cells' texts row by row separated by `|`.
     /// </summary>
     public sealed class Table : Entity
     {
+        private string[,] _texts = new string[0, 0];
+
+        public TableCount Rows => new TableCount(_texts.GetLength(0));
+
+        public TableCount Columns => new TableCount(_texts.GetLength(1));
+
+        public TableCells Cells => new TableCells(_texts);
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("rows", Rows.Count);
+            fields.Set("columns", Columns.Count);
+            fields.Set("cells", string.Join("|", _texts.Cast<string>()));
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            _texts = new string[(int)fields.GetDouble("rows"), (int)fields.GetDouble("columns")];
+            var cells = fields.Get("cells").Split('|');
+            for (var i = 0; i < _texts.Length && i < cells.Length; i++)
+            {
+                _texts[i / _texts.GetLength(1), i % _texts.GetLength(1)] = cells[i];
+            }
+        }
+
+        public sealed class TableCount
+        {
+            internal TableCount(int count)
+            {
+                Count = count;
+            }
+
+            public int Count { get; }
+        }
+
+        public sealed class TableCells
+        {
+            private readonly string[,] _texts;
+
+            internal TableCells(string[,] texts)
+            {
+                _texts = texts;
+            }
+
+            public TableCell this[int row, int column] => new TableCell(_texts[row, column]);
+        }
+
+        public sealed class TableCell
+        {
+            internal TableCell(string text)
+            {
+                TextString = text;
+            }
+
+            public string TextString { get; }
+        }
     }
 
     public enum HatchPatternType

@@ -52,6 +52,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartWindowService SmartWindow { get; private set; }
 
+        internal static AutoCadSmartSingleBuildingService SingleBuilding { get; private set; }
+
         public void Initialize()
         {
             Environment = new AutoCadHostEnvironment();
@@ -73,6 +75,7 @@ namespace Bribevo.Host.AutoCAD
             SmartCloud = new AutoCadSmartCloudService();
             SmartStair = new AutoCadSmartStairService(Environment);
             SmartWindow = new AutoCadSmartWindowService(Environment);
+            SingleBuilding = new AutoCadSmartSingleBuildingService(Environment);
             DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }

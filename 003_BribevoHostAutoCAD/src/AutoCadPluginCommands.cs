@@ -281,5 +281,8 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_MCCZ")]
         public void ShowWindowPanel() => AutoCadPluginApplication.SmartWindow.ShowPanel();
+
+        [CommandMethod("BRIBEVO_SINGLEBUILDING")]
+        public void ShowSingleBuildingPanel() => AutoCadPluginApplication.SingleBuilding.ShowPanel();
     }
 }

@@ -52,6 +52,8 @@ namespace Bribevo.Host.GstarCAD
 
         internal static GcadCadSmartWindowService SmartWindow { get; private set; }
 
+        internal static GcadCadSmartSingleBuildingService SingleBuilding { get; private set; }
+
         public void Initialize()
         {
             Environment = new GcadCadHostEnvironment();
@@ -73,6 +75,7 @@ namespace Bribevo.Host.GstarCAD
             SmartCloud = new GcadCadSmartCloudService();
             SmartStair = new GcadCadSmartStairService(Environment);
             SmartWindow = new GcadCadSmartWindowService(Environment);
+            SingleBuilding = new GcadCadSmartSingleBuildingService(Environment);
             DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }

@@ -189,6 +189,10 @@ namespace Bribevo.Host.GstarCAD
         [CommandMethod("BRIBEVO_MCCZ")]
         public void ShowWindowPanel() => GcadCadPluginApplication.SmartWindow.ShowPanel();
 
+        [CommandMethod("BRIBEVO_GCAD_SINGLEBUILDING")]
+        [CommandMethod("BRIBEVO_SINGLEBUILDING")]
+        public void ShowSingleBuildingPanel() => GcadCadPluginApplication.SingleBuilding.ShowPanel();
+
         [CommandMethod("BRIBEVO_GCAD_COMPAT_INFO")]
         [CommandMethod("BRIBEVO_COMPAT_INFO")]
         public void ShowCompatibilityRoadmap() => GcadCadPluginApplication.Environment.MessageService.WriteMessage(new CompatibilityRoadmapService().BuildRoadmap(GcadCadPluginApplication.Environment));

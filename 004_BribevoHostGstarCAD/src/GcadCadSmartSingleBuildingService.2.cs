@@ -11,7 +11,6 @@ using GrxCAD.Colors;
 using GrxCAD.DatabaseServices;
 using GrxCAD.EditorInput;
 using GrxCAD.Geometry;
-using Bribevo.Cad.Abstractions.Contracts;
 using Application = GrxCAD.ApplicationServices.Application;
 using Color = GrxCAD.Colors.Color;
 

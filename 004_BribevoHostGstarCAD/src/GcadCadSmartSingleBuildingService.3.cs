@@ -7,9 +7,6 @@ using GrxCAD.Colors;
 using GrxCAD.DatabaseServices;
 using GrxCAD.Geometry;
 using GrxCAD.EditorInput;
-using Bribevo.Cad.Abstractions.Automation;
-using Bribevo.Cad.Abstractions.Services;
-using Bribevo.Core.Models;
 
 namespace Bribevo.Host.GstarCAD
 {

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using GmcadApp = GrxCAD.Forms.Application;
 using GrxCAD.Colors;
 using GrxCAD.DatabaseServices;
 using GrxCAD.Geometry;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Bribevo.Core.Kernel;
 using Bribevo.Cad.Abstractions;
 using GrxCAD.ApplicationServices;
 using GrxCAD.Colors;

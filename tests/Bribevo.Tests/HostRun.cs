@@ -78,6 +78,8 @@ namespace Bribevo.Tests
 
         private void Start(string host, string drawing)
         {
+            // Settings kept in the user's local application data stay in this run's folder too.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_directory, "local-data"));
             switch (host)
             {
                 case "GstarCAD":

@@ -304,6 +304,8 @@ namespace ZwSoft.ZwCAD.EditorInput
     {
         private readonly Document _document;
 
+        private ViewTableRecord _view = new ViewTableRecord();
+
         internal Editor(Document document)
         {
             _document = document;
@@ -314,6 +316,20 @@ namespace ZwSoft.ZwCAD.EditorInput
         public void WriteMessage(string message)
         {
             CadHost.CadHostSession.Current?.Write(message);
+        }
+
+        public ViewTableRecord GetCurrentView()
+        {
+            return new ViewTableRecord { CenterPoint = _view.CenterPoint, Width = _view.Width, Height = _view.Height };
+        }
+
+        /// <summary>
+        /// The window has no picture here: the view it now shows is reported as a message.
+        /// </summary>
+        public void SetCurrentView(ViewTableRecord view)
+        {
+            _view = new ViewTableRecord { CenterPoint = view.CenterPoint, Width = view.Width, Height = view.Height };
+            WriteMessage(string.Format(CultureInfo.InvariantCulture, "\nView: center {0:0.###},{1:0.###} size {2:0.###} x {3:0.###}", view.CenterPoint.X, view.CenterPoint.Y, view.Width, view.Height));
         }
 
         public void WriteMessage(string message, params object[] parameter)

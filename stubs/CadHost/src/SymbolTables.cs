@@ -232,6 +232,18 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         public string Dimblk2s { get; set; } = string.Empty;
     }
 
+    /// <summary>
+    /// A view: what the drawing window shows, by its centre and size.
+    /// </summary>
+    public sealed class ViewTableRecord : SymbolTableRecord
+    {
+        public Point2d CenterPoint { get; set; }
+
+        public double Width { get; set; } = 1000d;
+
+        public double Height { get; set; } = 1000d;
+    }
+
     public sealed class LinetypeTable : SymbolTable
     {
     }

@@ -54,6 +54,8 @@ namespace Bribevo.Host.AutoCAD
 
         internal static AutoCadSmartSingleBuildingService SingleBuilding { get; private set; }
 
+        internal static AutoCadSmartColorPlanModelService ColorPlan { get; private set; }
+
         public void Initialize()
         {
             Environment = new AutoCadHostEnvironment();
@@ -76,6 +78,7 @@ namespace Bribevo.Host.AutoCAD
             SmartStair = new AutoCadSmartStairService(Environment);
             SmartWindow = new AutoCadSmartWindowService(Environment);
             SingleBuilding = new AutoCadSmartSingleBuildingService(Environment);
+            ColorPlan = new AutoCadSmartColorPlanModelService(Environment);
             DrawingLock.EnsureRuntimeMonitor();
             Toolbox.ShowToolbox();
         }

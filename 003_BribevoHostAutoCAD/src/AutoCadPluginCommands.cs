@@ -284,5 +284,8 @@ namespace Bribevo.Host.AutoCAD
 
         [CommandMethod("BRIBEVO_SINGLEBUILDING")]
         public void ShowSingleBuildingPanel() => AutoCadPluginApplication.SingleBuilding.ShowPanel();
+
+        [CommandMethod("BRIBEVO_COLORPLAN")]
+        public void ShowColorPlanPanel() => AutoCadPluginApplication.ColorPlan.ShowPanel();
     }
 }

@@ -375,10 +375,10 @@ namespace Bribevo.Host.AutoCAD
                 });
             }
 
-            SnapCenterlineEndpoints(centerlines, state.CenterlineIntersectionToleranceMeters);
+            SnapCenterlineEndpoints(centerlines, (double)state.CenterlineIntersectionToleranceMeters);
             // The half width has a floor of 0.01, so a zero or negative road width still gives a
             // non-degenerate offset. Example: a 7 m road gives 3.5 on each side.
-            var halfWidth = Math.Max(0.01, state.RoadWidthMeters / 2.0);
+            var halfWidth = Math.Max(0.01, (double)state.RoadWidthMeters / 2.0);
             var result = new List<PlotPolygonRecord>();
             foreach (var centerline in centerlines)
             {
@@ -548,11 +548,11 @@ namespace Bribevo.Host.AutoCAD
                     var candidate = TryBuildCandidateArea(
                         entity,
                         category,
-                        Math.Max(1.0, state.CenterlineIntersectionToleranceMeters));
+                        Math.Max(1.0, (double)state.CenterlineIntersectionToleranceMeters));
                     if (candidate != null)
                     {
                         if (boundary.Intersects(candidate.OuterRing)
-                            && !(Math.Abs(candidate.Area) < state.MinimumParcelAreaSquareMeters))
+                            && !(Math.Abs(candidate.Area) < (double)state.MinimumParcelAreaSquareMeters))
                         {
                             // Text-based guessing runs only in this engine mode, only for
                             // candidates still marked ignore, and only when text inside the parcel
@@ -616,8 +616,8 @@ namespace Bribevo.Host.AutoCAD
             // The snap and closure tolerance is at least 1, at least the centerline tolerance, and
             // at least 0.35 × road width. Example: centerline tolerance 0.5 and width 12 give
             // max(1, 1, 4.2) = 4.2.
-            var tolerance = Math.Max(1.0, state.CenterlineIntersectionToleranceMeters);
-            tolerance = Math.Max(tolerance, Math.Max(1.0, state.RoadWidthMeters * 0.35));
+            var tolerance = Math.Max(1.0, (double)state.CenterlineIntersectionToleranceMeters);
+            tolerance = Math.Max(tolerance, Math.Max(1.0, (double)state.RoadWidthMeters * 0.35));
             var result = new List<CandidateArea>();
             // Paths are snapped and joined only within the same layer, compared
             // case-insensitively, so edges on different road layers are never merged into one
@@ -629,8 +629,8 @@ namespace Bribevo.Host.AutoCAD
                 result.AddRange(BuildOpenRoadAreasForLayer(
                     layerPaths,
                     tolerance,
-                    state.MinimumParcelAreaSquareMeters,
-                    state.RoadWidthMeters));
+                    (double)state.MinimumParcelAreaSquareMeters,
+                    (double)state.RoadWidthMeters));
             }
 
             if (result.Count > 0)

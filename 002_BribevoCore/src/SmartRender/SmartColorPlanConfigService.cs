@@ -203,9 +203,9 @@ namespace Bribevo.Core.SmartRender
             // MakeRelativeUri resolves against the parent folder.
             var baseDirectory = EnsureDirectorySeparator(System.IO.Path.GetFullPath(EnsureDirectorySeparator(GetProgramDirectory())));
 
-            if (!System.IO.Path.IsPathRooted(normalizedAbsolutePath))
+            if (!System.IO.Path.IsPathRooted(absolutePath))
             {
-                return NormalizeSeparators(normalizedAbsolutePath);
+                return NormalizeSeparators(absolutePath);
             }
 
             try

@@ -195,6 +195,8 @@ namespace Bribevo.Core.SmartRender
             // The bitmap shader repeats the texture in canvas pixels, so texture scale does not
             // follow drawing scale.
             paint.Shader = SKShader.CreateBitmap(bitmap, SKShaderTileMode.Repeat, SKShaderTileMode.Repeat);
+            // The paint's alpha scales the shader, so it is made opaque for the texture to show.
+            paint.Color = SKColors.White;
             return paint;
         }
 
@@ -508,9 +510,9 @@ namespace Bribevo.Core.SmartRender
 
         private static string MapPlotCategoryToMaterialCategory(string plotCategory)
         {
-            if (IsRoadCategory(plotCategory)) return CategoryRoad;
+            if (IsRoadCategory(plotCategory)) return "路面";
             if (IsGreenCategory(plotCategory)) return "草皮";
-            if (IsWaterCategory(plotCategory)) return CategoryWater;
+            if (IsWaterCategory(plotCategory)) return "水面";
             if (IsBuildingCategory(plotCategory)) return string.Empty;
             return string.Empty;
         }

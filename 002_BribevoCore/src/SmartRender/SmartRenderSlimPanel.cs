@@ -9,7 +9,7 @@ namespace Bribevo.Core.SmartRender
     /// Values are display and selection strings; the pixel presets hold only digits, so they can be
     /// parsed as sizes.
     /// </summary>
-    internal static class CanvasPresets
+    public static class CanvasPresets
     {
         public const string A0 = "A0";
         public const string A1 = "A1";
@@ -30,7 +30,7 @@ namespace Bribevo.Core.SmartRender
     /// These strings serve as both the shown label and the value compared, so changing the wording
     /// changes the match.
     /// </summary>
-    internal static class BackgroundModes
+    public static class BackgroundModes
     {
         public const string White = "纯白色";
         public const string Transparent = "透明背景";
@@ -39,7 +39,7 @@ namespace Bribevo.Core.SmartRender
     /// <summary>
     /// Same string-as-identifier rule as the other mode tables here.
     /// </summary>
-    internal static class RecognitionEngineModes
+    public static class RecognitionEngineModes
     {
         public const string Centerline = "道路中心线模式";
         public const string Bpoly = "全域 BPOLY 自动构面模式";
@@ -48,7 +48,7 @@ namespace Bribevo.Core.SmartRender
     /// <summary>
     /// The three range choices are told apart only by their text.
     /// </summary>
-    internal static class ExportRangeModes
+    public static class ExportRangeModes
     {
         public const string Global = "整体图纸全局范围";
         public const string Rectangle = "鼠标手动框选矩形范围";

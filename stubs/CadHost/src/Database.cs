@@ -88,6 +88,11 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             return _database.TransactionManager.GetObject(this, mode, false);
         }
 
+        public DBObject GetObject(OpenMode mode, bool openErased)
+        {
+            return _database.TransactionManager.GetObject(this, mode, openErased);
+        }
+
         public bool Equals(ObjectId other) => _handle == other._handle && ReferenceEquals(_database, other._database);
 
         public override bool Equals(object obj) => obj is ObjectId other && Equals(other);
@@ -117,6 +122,16 @@ namespace ZwSoft.ZwCAD.DatabaseServices
     /// Base of every database-resident object. Objects joined to a database get a handle; the
     /// stand-in has no open/close state, so opening modes are not enforced.
     /// </summary>
+    /// <summary>
+    /// Objects handed back by a geometry operation; they belong to no drawing until added.
+    /// </summary>
+    public sealed class DBObjectCollection : List<DBObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
     public abstract class DBObject : IDisposable
     {
         public ObjectId ObjectId { get; private set; }

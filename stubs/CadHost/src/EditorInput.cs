@@ -318,6 +318,23 @@ namespace ZwSoft.ZwCAD.EditorInput
             CadHost.CadHostSession.Current?.Write(message);
         }
 
+        /// <summary>
+        /// The objects chosen before a command, as the user sees them highlighted.
+        /// </summary>
+        public void SetImpliedSelection(ObjectId[] selectedObjects)
+        {
+            ImpliedSelection = selectedObjects ?? new ObjectId[0];
+        }
+
+        internal ObjectId[] ImpliedSelection { get; private set; } = new ObjectId[0];
+
+        /// <summary>
+        /// The stand-in draws no picture, so there is nothing to regenerate.
+        /// </summary>
+        public void Regen()
+        {
+        }
+
         public ViewTableRecord GetCurrentView()
         {
             return new ViewTableRecord { CenterPoint = _view.CenterPoint, Width = _view.Width, Height = _view.Height };

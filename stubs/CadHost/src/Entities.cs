@@ -21,6 +21,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         ByLayer = -1,
         LineWeight000 = 0,
         LineWeight025 = 25,
+        LineWeight030 = 30,
         LineWeight050 = 50
     }
 
@@ -179,6 +180,19 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         public virtual Point3d EndPoint { get; set; }
 
         public virtual bool Closed { get; set; }
+
+        public double StartParam => 0d;
+
+        /// <summary>
+        /// A line runs from 0 to 1 and a polyline from 0 to its number of segments; a curve the
+        /// stand-in does not trace has no parameters.
+        /// </summary>
+        public virtual double EndParam => throw new HostException(ErrorStatus.NotImplementedYet);
+
+        public virtual Point3d GetPointAtParameter(double parameter)
+        {
+            throw new HostException(ErrorStatus.NotImplementedYet);
+        }
     }
 
     public sealed class Line : Curve
@@ -194,6 +208,13 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         }
 
         public double Length => StartPoint.DistanceTo(EndPoint);
+
+        public override double EndParam => 1d;
+
+        public override Point3d GetPointAtParameter(double parameter)
+        {
+            return new Point3d(StartPoint.X + (EndPoint.X - StartPoint.X) * parameter, StartPoint.Y + (EndPoint.Y - StartPoint.Y) * parameter, StartPoint.Z + (EndPoint.Z - StartPoint.Z) * parameter);
+        }
 
         public override void TransformBy(Matrix3d transform)
         {
@@ -268,6 +289,44 @@ namespace ZwSoft.ZwCAD.DatabaseServices
     /// </summary>
     public sealed class Ellipse : Curve
     {
+        public Point3d Center { get; set; }
+    }
+
+    /// <summary>
+    /// A spline; the plug-ins only test for the type and move it.
+    /// </summary>
+    public sealed class Spline : Curve
+    {
+    }
+
+    /// <summary>
+    /// A 3D polyline: its vertices, each an object of the drawing.
+    /// </summary>
+    public sealed class Polyline3d : Curve, IEnumerable<ObjectId>
+    {
+        private readonly List<ObjectId> _vertices = new List<ObjectId>();
+
+        public IEnumerator<ObjectId> GetEnumerator()
+        {
+            return _vertices.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public sealed class PolylineVertex3d : Entity
+    {
+        public Point3d Position { get; set; }
+    }
+
+    /// <summary>
+    /// An object of an application that is not loaded; the plug-ins only test for the type.
+    /// </summary>
+    public sealed class ProxyEntity : Entity
+    {
     }
 
     /// <summary>
@@ -278,6 +337,13 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         public Point3d Center { get; set; }
 
         public double Radius { get; set; }
+
+        /// <summary>
+        /// Radians, counter-clockwise from the X axis.
+        /// </summary>
+        public double StartAngle { get; set; }
+
+        public double EndAngle { get; set; }
     }
 
     /// <summary>
@@ -478,6 +544,83 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         public void SetPointAt(int index, Point2d point)
         {
             _vertices[index] = point;
+        }
+
+        public LineSegment3d GetLineSegmentAt(int index)
+        {
+            return new LineSegment3d(GetPoint3dAt(index), GetPoint3dAt((index + 1) % _vertices.Count));
+        }
+
+        public override double EndParam => Closed ? _vertices.Count : Math.Max(0, _vertices.Count - 1);
+
+        /// <summary>
+        /// Parameter i is vertex i; between vertices the point runs along the chord.
+        /// </summary>
+        public override Point3d GetPointAtParameter(double parameter)
+        {
+            var index = Math.Min((int)Math.Floor(parameter), Math.Max(0, (int)EndParam - 1));
+            var start = _vertices[index];
+            var end = _vertices[(index + 1) % _vertices.Count];
+            var t = parameter - index;
+            return To3d(new Point2d(start.X + (end.X - start.X) * t, start.Y + (end.Y - start.Y) * t));
+        }
+
+        /// <summary>
+        /// The polyline moved sideways by the distance, to the left of its direction for a positive
+        /// one; corners are mitred. Arcs are offset by their chords.
+        /// </summary>
+        public DBObjectCollection GetOffsetCurves(double distance)
+        {
+            var count = _vertices.Count;
+            var segments = Closed ? count : count - 1;
+            var lines = new List<(Point2d Start, Point2d End)>();
+            for (var i = 0; i < segments; i++)
+            {
+                var a = _vertices[i];
+                var b = _vertices[(i + 1) % count];
+                var length = a.GetDistanceTo(b);
+                var nx = -(b.Y - a.Y) / length * distance;
+                var ny = (b.X - a.X) / length * distance;
+                lines.Add((new Point2d(a.X + nx, a.Y + ny), new Point2d(b.X + nx, b.Y + ny)));
+            }
+
+            var offset = new Polyline { Closed = Closed, Layer = Layer, Elevation = Elevation };
+            for (var i = 0; i < count; i++)
+            {
+                Point2d point;
+                if (!Closed && i == 0)
+                {
+                    point = lines[0].Start;
+                }
+                else if (!Closed && i == count - 1)
+                {
+                    point = lines[segments - 1].End;
+                }
+                else
+                {
+                    point = Intersect(lines[(i - 1 + segments) % segments], lines[i % segments]);
+                }
+
+                offset.AddVertexAt(i, point, 0, 0, 0);
+            }
+
+            return new DBObjectCollection { offset };
+        }
+
+        private static Point2d Intersect((Point2d Start, Point2d End) first, (Point2d Start, Point2d End) second)
+        {
+            var d1x = first.End.X - first.Start.X;
+            var d1y = first.End.Y - first.Start.Y;
+            var d2x = second.End.X - second.Start.X;
+            var d2y = second.End.Y - second.Start.Y;
+            var cross = d1x * d2y - d1y * d2x;
+            if (Math.Abs(cross) < 1e-12)
+            {
+                return first.End;
+            }
+
+            var t = ((second.Start.X - first.Start.X) * d2y - (second.Start.Y - first.Start.Y) * d2x) / cross;
+            return new Point2d(first.Start.X + d1x * t, first.Start.Y + d1y * t);
         }
 
         public override void TransformBy(Matrix3d transform)

@@ -156,6 +156,21 @@ namespace ZwSoft.ZwCAD.Geometry
     /// <summary>
     /// Affine transform as a 3x4 matrix (rotation/scale part and translation).
     /// </summary>
+    public sealed class LineSegment3d
+    {
+        public LineSegment3d(Point3d startPoint, Point3d endPoint)
+        {
+            StartPoint = startPoint;
+            EndPoint = endPoint;
+        }
+
+        public Point3d StartPoint { get; }
+
+        public Point3d EndPoint { get; }
+
+        public double Length => StartPoint.DistanceTo(EndPoint);
+    }
+
     public struct Matrix3d
     {
         private readonly double[] _m;

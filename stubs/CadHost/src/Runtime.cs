@@ -71,7 +71,8 @@ namespace ZwSoft.ZwCAD.Runtime
         WasErased = 84,
         InvalidExtents = 141,
         FileNotFound = 4,
-        UnknownHandle = 91
+        UnknownHandle = 91,
+        NotImplementedYet = 2
     }
 
 #if AUTOCAD

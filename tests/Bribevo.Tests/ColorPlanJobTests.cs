@@ -91,6 +91,12 @@ namespace Bribevo.Tests
             Assert.Contains("压平完成，已处理 4 个图元。", log);
             Assert.Equal(new[] { "ZT-建筑:建筑", "ZT-建筑:建筑", "ZT-绿地:绿化", "ZT-道路:道路" }, parcels);
 
+            // The building standing in the road is cut out of it as a hole.
+            var saved = System.Xml.Linq.XDocument.Load(Path.Combine(Environment.GetEnvironmentVariable("PRINORO_RUNTIME_DATA_DIR"), "smart-color-plan.xml"));
+            var holes = saved.Descendants("PlotPolygon").Where(polygon => (string)polygon.Element("PlotType") != "建筑").ToDictionary(polygon => (string)polygon.Element("LayerName"), polygon => polygon.Element("Holes").Elements("PlotRing").Count());
+            Assert.Equal(1, holes["ZT-道路"]);
+            Assert.Equal(0, holes["ZT-绿地"]);
+
             // The merged PSD is the canvas asked for, with a layer each for road, green, the
             // unclassified range outline, the buildings' shadow and the buildings.
             var psdPath = log.Split('\n').Select(line => line.Trim()).Single(line => line.Contains("合并 PSD: ")).Split(new[] { "合并 PSD: " }, StringSplitOptions.None)[1];

@@ -5,16 +5,20 @@ using Bribevo.Core.Printing;
 
 #if AUTOCAD
 namespace Bribevo.Host.AutoCAD
+#elif GSTARCAD
+namespace Bribevo.Host.GstarCAD
 #else
 namespace Bribevo.Host.ZWCAD
 #endif
 {
     /// <summary>
-    /// The toolbox's single output, batch output and naming-mode jobs, as GstarCAD's print service
-    /// has them. The AutoCAD project builds this file too, under its define.
+    /// The toolbox's single output, batch output and naming-mode jobs. The AutoCAD and GstarCAD
+    /// projects build this file too, under their defines.
     /// </summary>
 #if AUTOCAD
     internal sealed partial class AutoCadSmartPrintService
+#elif GSTARCAD
+    internal sealed partial class GcadCadSmartPrintService
 #else
     internal sealed partial class ZwCadSmartPrintService
 #endif

@@ -1,15 +1,40 @@
+#if GSTARCAD
+using GrxCAD.ApplicationServices;
+using AutoCadSmartGeneralPlanService = Bribevo.Host.GstarCAD.GcadCadSmartGeneralPlanService;
+#elif ZWCAD
+using ZwSoft.ZwCAD.ApplicationServices;
+using AutoCadSmartGeneralPlanService = Bribevo.Host.ZWCAD.ZwCadSmartGeneralPlanService;
+#else
 using Autodesk.AutoCAD.ApplicationServices;
+#endif
 using Bribevo.Core.Ui;
 
+// GstarCAD and ZWCAD build this file too, under their define.
+#if GSTARCAD
+namespace Bribevo.Host.GstarCAD
+#elif ZWCAD
+namespace Bribevo.Host.ZWCAD
+#else
 namespace Bribevo.Host.AutoCAD
+#endif
 {
     /// <summary>
     /// Host-specific dialog: all layout and buttons come from the shared base, this class only
     /// supplies the adapter.
     /// </summary>
+#if GSTARCAD
+    internal sealed class GcadCadSmartGeneralPlanDialog : SmartGeneralPlanDialogBase
+    {
+        public GcadCadSmartGeneralPlanDialog(AutoCadSmartGeneralPlanService service)
+#elif ZWCAD
+    internal sealed class ZwCadSmartGeneralPlanDialog : SmartGeneralPlanDialogBase
+    {
+        public ZwCadSmartGeneralPlanDialog(AutoCadSmartGeneralPlanService service)
+#else
     internal sealed class AutoCadSmartGeneralPlanDialog : SmartGeneralPlanDialogBase
     {
         public AutoCadSmartGeneralPlanDialog(AutoCadSmartGeneralPlanService service)
+#endif
             : base(new Adapter(service))
         {
         }

@@ -1,16 +1,30 @@
 using System.Collections.Generic;
 using Bribevo.Core.Industry.Legend;
 using Bribevo.Core.Ui;
+#if ZWCAD
+using GcadCadSmartLegendService = Bribevo.Host.ZWCAD.ZwCadSmartLegendService;
+#endif
 
+// ZWCAD builds this file too, under its define.
+#if ZWCAD
+namespace Bribevo.Host.ZWCAD
+#else
 namespace Bribevo.Host.GstarCAD
+#endif
 {
     /// <summary>
     /// Host-side legend dialog for GstarCAD. The shared base form gets all data through the nested
     /// adapter, which forwards each call unchanged to one service instance.
     /// </summary>
+#if ZWCAD
+    internal sealed class ZwCadSmartLegendDialog : IndustrialLegendDialogBase
+    {
+        public ZwCadSmartLegendDialog(GcadCadSmartLegendService service)
+#else
     internal sealed class GcadCadSmartLegendDialog : IndustrialLegendDialogBase
     {
         public GcadCadSmartLegendDialog(GcadCadSmartLegendService service)
+#endif
             : base(new Adapter(service))
         {
         }
@@ -79,7 +93,11 @@ namespace Bribevo.Host.GstarCAD
             /// </summary>
             public string GetHostName()
             {
+#if ZWCAD
+                return "ZWCAD";
+#else
                 return "GstarCAD";
+#endif
             }
         }
     }

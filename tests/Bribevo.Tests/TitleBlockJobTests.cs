@@ -16,7 +16,7 @@ namespace Bribevo.Tests
     public class TitleBlockJobTests
     {
         private static readonly string[] Names = { "总平面图", "一层平面图", "立面图" };
-        private static readonly string[] Numbers = { "J-01", "J-02", "J-03" };
+        private static readonly string[] Numbers = { "J-03", "J-01", "J-02" };
 
         internal static HostRun Sheets(string host)
         {
@@ -69,12 +69,29 @@ namespace Bribevo.Tests
                 "29000,4500", "33000,5500", "29000,2500", "34000,3500", "37000,2500", "41000,3500");
 
             var records = new TitleBlockExtractionStoreService().LoadRecords();
-            Assert.Equal(Numbers, records.Select(record => record.DrawingNo).OrderBy(number => number).ToArray());
+            Assert.Equal(Numbers.OrderBy(number => number), records.Select(record => record.DrawingNo).OrderBy(number => number));
             Assert.All(records, record => Assert.Equal("1号楼", record.SingleName));
-            Assert.Contains(records, record => record.DrawingNo == "J-02" && record.DrawingName == "一层平面图");
+            Assert.Contains(records, record => record.DrawingNo == "J-01" && record.DrawingName == "一层平面图");
 
             run.Type("BRIBEVO_ZW_TITLEBLOCK_STORE_INFO");
             Assert.Contains("去重记录数: 3", run.Output);
+        }
+
+        [Fact]
+        public void FillWritesEachSheetsOwnNumberAndName()
+        {
+            var run = Sheets("ZWCAD");
+            run.Type("BRIBEVO_ZW_TITLEBLOCK_RECOGNIZE");
+            var frame = FrameHandles(run)[0];
+            run.Type("BRIBEVO_ZW_TITLEBLOCK_EXTRACT", frame, "29000,4500", "33000,5500", "29000,2500", "34000,3500", "37000,2500", "41000,3500");
+            run.Type("BRIBEVO_ZW_TITLEBLOCK_FILL", frame, "37000,6000", "41000,7000", "29000,6000", "33000,7000", "29000,8000", "33000,9000", "350");
+
+            var texts = File.ReadAllLines(run.Save()).Where(line => line.StartsWith("DBText\t") && line.Contains("layer=BRIBEVO_图签填充")).ToList();
+            for (var i = 0; i < 3; i++)
+            {
+                Assert.Contains(texts, line => line.Contains("text=" + Numbers[i] + "\t") && line.Contains("align=" + (i * 50000 + 39000) + ",6500,0"));
+                Assert.Contains(texts, line => line.Contains("text=" + Names[i] + "\t") && line.Contains("align=" + (i * 50000 + 31000) + ",6500,0"));
+            }
         }
 
         [Fact]
@@ -110,7 +127,7 @@ namespace Bribevo.Tests
             Assert.Contains(texts, line => line.Contains("text=05\t") && line.Contains("align=141000,6500,0"));
             Assert.Contains(texts, line => line.Contains("text=07\t") && line.Contains("align=41000,6500,0"));
             var catalog = texts.Where(line => line.Contains("text=0") && line.Contains("  ")).Select(line => line.Split('\t').First(field => field.StartsWith("text=")).Substring(5)).ToList();
-            Assert.Equal(new[] { "01  J-03  立面图  1号楼", "02  J-02  一层平面图  1号楼", "03  J-01  总平面图  1号楼" }, catalog);
+            Assert.Equal(new[] { "01  J-02  立面图  1号楼", "02  J-01  一层平面图  1号楼", "03  J-03  总平面图  1号楼" }, catalog);
         }
     }
 }

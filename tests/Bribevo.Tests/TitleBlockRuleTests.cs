@@ -26,7 +26,7 @@ namespace Bribevo.Tests
             Assert.Equal("abcd", order(SmartPrintOrderMode.TopToBottomLeftToRight));
             Assert.Equal("dcba", order(SmartPrintOrderMode.BottomToTopRightToLeft));
             Assert.Equal("bdac", order(SmartPrintOrderMode.RightToLeftTopToBottom));
-            Assert.Equal("dcba", order(SmartPrintOrderMode.ByFrameName));
+            Assert.Equal("abcd", order(SmartPrintOrderMode.ByFrameName));
             Assert.Equal("dcba", order(SmartPrintOrderMode.BusinessRule));
             Assert.Equal("cadb", order(SmartPrintOrderMode.CadOrder));
             Assert.Equal(SmartPrintRangeMode.WindowSelection, SmartPrintRangeMode.Window);

@@ -12,8 +12,8 @@ namespace Bribevo.Core.Printing
 
     /// <summary>
     /// Geometric names give the primary sweep first, then the secondary one. The ...To... names
-    /// are aliases with the same numbers. ByFrameName and BusinessRule order by drawing number;
-    /// PageArrangement and CadOrder keep the order the frames were found in.
+    /// are aliases with the same numbers. ByFrameName orders by frame name, BusinessRule by
+    /// drawing number; PageArrangement and CadOrder keep the order the frames were found in.
     /// </summary>
     public enum SmartPrintOrderMode
     {

@@ -87,11 +87,11 @@ namespace Bribevo.Core.Printing
 
         /// <summary>
         /// Geometric mode names read primary axis then secondary; RightToLeftTopToBottom takes
-        /// columns from right to left, each from top to bottom. ByFrameName and BusinessRule order
-        /// by drawing number (natural order), then drawing name; ties keep the top-to-bottom,
-        /// left-to-right row order. PageArrangement and CadOrder keep the input order, which is the
-        /// order the frames were found in the drawing. Unknown values fall back to top-to-bottom
-        /// rows, left to right. The list is rebuilt in place, and a copy is returned.
+        /// columns from right to left, each from top to bottom. ByFrameName orders by declared frame
+        /// name, BusinessRule by drawing number (natural order), then drawing name; ties keep the
+        /// top-to-bottom, left-to-right row order. PageArrangement and CadOrder keep the input
+        /// order, which is the order the frames were found in the drawing. Unknown values fall back
+        /// to top-to-bottom rows, left to right. The list is rebuilt in place, and a copy is returned.
         /// </summary>
         public IReadOnlyList<SmartPrintRecord> Sort(IEnumerable<SmartPrintRecord> records, SmartPrintOrderMode orderMode)
         {
@@ -116,6 +116,9 @@ namespace Bribevo.Core.Printing
                     SortByColumns(list, leftToRight: false, topToBottom: true);
                     break;
                 case SmartPrintOrderMode.ByFrameName:
+                    SortByRows(list, topToBottom: true, leftToRight: true);
+                    list = list.OrderBy(item => item.DeclaredFrameName ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToList();
+                    break;
                 case SmartPrintOrderMode.BusinessRule:
                     SortByRows(list, topToBottom: true, leftToRight: true);
                     SortByDrawingNoThenName(list);

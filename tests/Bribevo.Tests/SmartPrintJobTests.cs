@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -90,7 +91,11 @@ namespace Bribevo.Tests
             var package = File.ReadAllLines(Path.Combine(output, "smartprint_package.txt"));
             Assert.Contains("Count: 3", package);
             Assert.Contains(package, line => line.StartsWith("01.") && line.EndsWith("_A2.pdf"));
-            Assert.True(File.Exists(Path.Combine(output, "smartprint_package.json")));
+            using (var json = File.OpenRead(Path.Combine(output, "smartprint_package.json")))
+            {
+                var manifest = (SmartPrintJobManifest)new DataContractJsonSerializer(typeof(SmartPrintJobManifest)).ReadObject(json);
+                Assert.Equal(new[] { "A2", "A3", "A3" }, manifest.Jobs.Select(job => job.FrameName));
+            }
             var plan = File.ReadAllLines(Path.Combine(output, "smartprint_plan.txt"));
             Assert.Contains(plan, line => line.StartsWith("01.") && line.EndsWith("01_01_01_A2.pdf"));
         }

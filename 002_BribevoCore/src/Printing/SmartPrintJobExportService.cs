@@ -48,7 +48,7 @@ namespace Bribevo.Core.Printing
                 OpenAfterPublish = settings != null && settings.OpenAfterPublish,
                 RangeMode = settings == null ? string.Empty : settings.RangeMode.ToString(),
                 OrderMode = settings == null ? string.Empty : settings.OrderMode.ToString(),
-                Jobs = jobs
+                Jobs = new List<SmartPrintJob>(jobs)
             };
 
             // File.Create overwrites any earlier manifest with the same name.
@@ -157,6 +157,6 @@ namespace Bribevo.Core.Printing
 
         public string OrderMode { get; set; }
 
-        public IReadOnlyList<SmartPrintJob> Jobs { get; set; }
+        public List<SmartPrintJob> Jobs { get; set; }
     }
 }

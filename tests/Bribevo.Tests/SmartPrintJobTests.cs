@@ -135,9 +135,14 @@ namespace Bribevo.Tests
         public void ADrawingWithoutFramesReportsThatNothingWasFound()
         {
             var run = new HostRun("GstarCAD", new[] { "ZT-道路" });
-            run.Type("BRIBEVO_GCAD_SMARTPRINT_EXPORT");
+            run.Type("BRIBEVO_GCAD_SMARTPRINT_EXPORT", "BRIBEVO_GCAD_SMARTPRINT");
+            var panel = HostRun.OpenForm<SmartPrintDialogBase>();
+            HostRun.Click(panel, "exportButton");
+            var result = HostRun.TextOf(panel, "resultTextBox");
+            panel.Close();
 
             Assert.Contains("未找到可打印的智慧图签识别框。", run.Output);
+            Assert.Equal("未找到可打印的智慧图签识别框。", result);
         }
     }
 }

@@ -306,10 +306,23 @@ namespace Bribevo.Core.Ui
             return textBox;
         }
 
-        private static void AddButton(Control parent, string name, string text, int x, int y, Action action, int width = 132)
+        /// <summary>
+        /// A failing action shows its message in 执行结果, and the panel goes on.
+        /// </summary>
+        private void AddButton(Control parent, string name, string text, int x, int y, Action action, int width = 132)
         {
             var button = new Button { Name = name, Text = text, Location = new Point(x, y), Size = new Size(width, 30) };
-            button.Click += (_, __) => action();
+            button.Click += (_, __) =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    ShowResult(ex.Message);
+                }
+            };
             parent.Controls.Add(button);
         }
     }

@@ -67,6 +67,7 @@ namespace Bribevo.Tests
             run.Type("BRIBEVO_ZW_TITLEBLOCK_RECOGNIZE");
             run.Type("BRIBEVO_ZW_TITLEBLOCK_EXTRACT", FrameHandles(run)[0],
                 "29000,4500", "33000,5500", "29000,2500", "34000,3500", "37000,2500", "41000,3500");
+            run.Type("BRIBEVO_ZW_TITLEBLOCK_SYNC");
 
             var records = new TitleBlockExtractionStoreService().LoadRecords();
             Assert.Equal(Numbers.OrderBy(number => number), records.Select(record => record.DrawingNo).OrderBy(number => number));

@@ -15,7 +15,11 @@ namespace Bribevo.Core.Printing
 
         public string SaveCurrentRecords(IEnumerable<SmartPrintRecord> records)
         {
-            return _storeService.SaveRecords(records ?? Array.Empty<SmartPrintRecord>(), null);
+            // Stored fields fill what the scan left blank, so frames saved again keep their
+            // extracted number, name and single name.
+            var currentRecords = new List<SmartPrintRecord>(records ?? Array.Empty<SmartPrintRecord>());
+            _storeService.EnrichRecords(currentRecords);
+            return _storeService.SaveRecords(currentRecords, null);
         }
 
         public string BuildSummary()

@@ -552,7 +552,7 @@ internal sealed class ZwCadSmartPrintExecutor
 
     /// <summary>
     /// A configured device name wins for both formats; the default depends on whether DWF was
-    /// chosen.
+    /// chosen. The legacy default HC_输出PDF.pc3 is no ZWCAD device and counts as blank for PDF.
     /// </summary>
     private static string ResolveDeviceName(SmartPrintSettings settings)
     {
@@ -564,6 +564,7 @@ internal sealed class ZwCadSmartPrintExecutor
         }
 
         return string.IsNullOrWhiteSpace(settings.PdfDeviceName)
+            || string.Equals(settings.PdfDeviceName.Trim(), "HC_输出PDF.pc3", StringComparison.OrdinalIgnoreCase)
             ? "YC_输出PDF.pc3"
             : settings.PdfDeviceName;
     }

@@ -37,7 +37,6 @@ namespace Bribevo.Tests
             var output = Path.Combine(Path.GetTempPath(), "bribevo-tests", System.Guid.NewGuid().ToString("N"));
             var settings = SmartPrintSettings.CreateDefault();
             settings.OutputDirectory = output;
-            settings.PdfDeviceName = string.Empty;
             settings.MergePdf = merge;
             settings.OrderMode = SmartPrintOrderMode.RightToLeftTopToBottom;
             new SmartPrintSettingsService(SmartPrintConfigurationCatalog.GetDefaultSettingsPath()).Save(settings);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -137,6 +138,46 @@ namespace Bribevo.Tests
                 .Select(row => string.Join("|", row.Cells.Cast<DataGridViewCell>().Select(cell => cell.FormattedValue))).ToList();
             checklist.Close();
             Assert.StartsWith("1|1#厂房|2#厂房|6|10|", Assert.Single(rows));
+        }
+
+        [Fact]
+        public void RetreatMeasuresBuildingsInsideTheBoundaryToItsOutline()
+        {
+            var run = new HostRun("GstarCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-用地红线" });
+                layers.Add(new LayerTableRecord { Name = "ZT-建筑主体" });
+                // A 100 m × 80 m boundary; the buildings stand 10 m, 20 m and 4 m inside it.
+                foreach (var (name, layer, left, bottom, right, top) in new[]
+                {
+                    ("用地红线", "ZT-用地红线", 0d, 0d, 100000d, 80000d),
+                    ("1#办公楼", "ZT-建筑主体", 10000d, 10000d, 30000d, 20000d),
+                    ("2#仓库", "ZT-建筑主体", 40000d, 20000d, 60000d, 40000d),
+                    ("3#车间", "ZT-建筑主体", 70000d, 50000d, 96000d, 76000d)
+                })
+                {
+                    var outline = new Polyline { Closed = true, Layer = layer };
+                    outline.AddVertexAt(0, new Point2d(left, bottom), 0, 0, 0);
+                    outline.AddVertexAt(1, new Point2d(right, bottom), 0, 0, 0);
+                    outline.AddVertexAt(2, new Point2d(right, top), 0, 0, 0);
+                    outline.AddVertexAt(3, new Point2d(left, top), 0, 0, 0);
+                    handles[name] = space.AppendEntity(outline).Handle.ToString();
+                    handles[name + "文字"] = space.AppendEntity(new DBText { TextString = name, Layer = layer, Position = new Point3d(left + 2000, bottom + 2000, 0), Height = 500 }).Handle.ToString();
+                }
+            });
+
+            foreach (var name in new[] { "用地红线", "1#办公楼", "2#仓库", "3#车间" })
+            {
+                using (HostRun.WhenShown<SmartGeneralPlanBuildingEntryDialog>(dialog => HostRun.Descendants(dialog).OfType<Button>().Single(button => button.Text == "确定").PerformClick()))
+                {
+                    run.Type("BRIBEVO_GCAD_ZT_BUILD_MARK_EXISTING", run.Handles[name], run.Handles[name + "文字"]);
+                }
+            }
+
+            run.Type("BRIBEVO_GCAD_RETREAT", "BRIBEVO_GCAD_ZT_EXPORT_SUMMARY");
+            Assert.Contains("- 违规问题: 1 条", run.Output);
+            var report = File.ReadAllText(run.Output.Split('\n').Last(line => line.StartsWith("智慧总图汇总已导出: ")).Substring(11).Trim());
+            Assert.Contains("Retreat | RETREAT-BUILD-REDLINE | Warning | 3#车间 | 3#车间 ↔ 用地红线 | 4/5m", report);
         }
     }
 }

@@ -327,9 +327,9 @@ namespace Bribevo.Core.GeneralPlan
         }
 
         /// <summary>
-        /// Each source is compared only with its single nearest target by box gap. At most one
-        /// issue is produced per source per call, and only when that nearest gap falls below the
-        /// limit.
+        /// Each source is compared only with its single nearest target by outline distance. At
+        /// most one issue is produced per source per call, and only when that nearest gap falls
+        /// below the limit.
         /// </summary>
         private static List<GeneralPlanReviewIssueRecord> BuildLegacyRetreatPairIssues(
             IReadOnlyList<GeneralPlanMarkedEntityRecord> sources,
@@ -348,14 +348,12 @@ namespace Bribevo.Core.GeneralPlan
 
             foreach (var source in sources)
             {
-                var sourceBox = GeneralPlanBoundingBox.From(source);
                 GeneralPlanMarkedEntityRecord nearestTarget = null;
                 var nearestGap = double.MaxValue;
 
                 foreach (var target in targets)
                 {
-                    var targetBox = GeneralPlanBoundingBox.From(target);
-                    var gap = CalculateBoxDistance(sourceBox, targetBox) * unitFactor;
+                    var gap = CalculateRecordDistance(source, target) * unitFactor;
                     // A candidate has to be closer by more than 0.0001 m to replace the current
                     // one. Among near-equal gaps the first target in the list is kept.
                     if (gap + 0.0001d >= nearestGap)

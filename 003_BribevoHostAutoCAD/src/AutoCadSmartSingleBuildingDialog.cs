@@ -27,7 +27,7 @@ namespace Bribevo.Host.AutoCAD
     {
         private readonly Service _service;
         private readonly PropertyGrid _projectGrid = new PropertyGrid { Name = "projectGrid", Dock = DockStyle.Fill, PropertySort = PropertySort.Alphabetical };
-        private readonly DataGridView _rowsGrid = new DataGridView { Name = "rowsGrid", Dock = DockStyle.Fill };
+        private readonly DataGridView _rowsGrid = new DataGridView { Name = "rowsGrid", Dock = DockStyle.Fill, AllowUserToAddRows = false };
         private readonly PropertyGrid _aiGrid = new PropertyGrid { Name = "aiGrid", Dock = DockStyle.Fill, PropertySort = PropertySort.Alphabetical };
         private readonly TextBox _resultTextBox = new TextBox { Name = "resultTextBox", Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both };
         private readonly DataGridView _issuesGrid = new DataGridView { Name = "issuesGrid", Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
@@ -55,6 +55,7 @@ namespace Bribevo.Host.AutoCAD
             evacuationSplit.Panel2.Controls.Add(_rowsGrid);
             evacuation.Controls.Add(evacuationSplit);
             evacuation.Controls.Add(Buttons(
+                ("新增行", () => _rows.AddNew()),
                 ("保存", () => Run(() => _service.SaveState(CurrentState()), "已保存。")),
                 ("标记疏散路径", () => Run(() => _service.MarkEvacuationPath(CurrentState()), "疏散路径已标记。")),
                 ("生成计算表", () => Run(() => _service.GenerateCalculationTable(CurrentState()), "计算表已生成。"))));

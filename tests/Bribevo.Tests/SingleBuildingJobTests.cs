@@ -70,13 +70,23 @@ namespace Bribevo.Tests
             return Application.OpenForms.Cast<Form>().Last(form => form.Visible && form.Text.EndsWith("智慧单体"));
         }
 
+        /// <summary>
+        /// Adds a row as a user does: 新增行, then each value typed into the grid's last row and
+        /// the cell left.
+        /// </summary>
         private static void AddRow(Form dialog, string floor, string function, double area)
         {
-            var row = ((IBindingList)Named<DataGridView>(dialog, "rowsGrid").DataSource).AddNew();
-            var properties = TypeDescriptor.GetProperties(row);
-            properties["Floor"].SetValue(row, floor);
-            properties["Function"].SetValue(row, function);
-            properties["ActualArea"].SetValue(row, area);
+            Press(dialog, "新增行");
+            var grid = Named<DataGridView>(dialog, "rowsGrid");
+            var row = grid.Rows[grid.Rows.Count - 1];
+            foreach (var (column, value) in new[] { ("Floor", floor), ("Function", function), ("ActualArea", area.ToString()) })
+            {
+                grid.CurrentCell = row.Cells[column];
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = value;
+            }
+
+            grid.CurrentCell = grid.Rows[0].Cells[0];
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 // Stand-in for the AI providers (not a real provider): a loopback HTTP server speaking the
 // OpenAI-compatible chat-completions protocol of AiChatRuntimeService. Its reply is computed from
-// the request: it restates the last user message and counts the messages and images.
+// the request: it restates the last user message and counts the messages and images, or, to a
+// request for a JSON review with "issues", lists one issue for each space of the drawing sent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +16,7 @@ namespace AiProvider
     /// <summary>
     /// Loopback chat-completions server bound to 127.0.0.1 only. POST to a path ending in
     /// "chat/completions" with "Authorization: Bearer &lt;key&gt;" answers 200 with one choice whose
-    /// content is "收到: " + last user text + "（共 N 条消息，M 张图片）".
+    /// content is "收到: " + last user text + "（共 N 条消息，M 张图片）", or the review of <see cref="Review"/>.
     /// </summary>
     public sealed class AiProviderServer : IDisposable
     {
@@ -164,13 +165,49 @@ namespace AiProvider
                         ["message"] = new Dictionary<string, object>
                         {
                             ["role"] = "assistant",
-                            ["content"] = "收到: " + lastUserText + "（共 " + messages.Length + " 条消息，" + imageCount + " 张图片）"
+                            ["content"] = Review(lastUserText) ?? "收到: " + lastUserText + "（共 " + messages.Length + " 条消息，" + imageCount + " 张图片）"
                         },
                         ["finish_reason"] = "stop"
                     }
                 }
             };
             Reply(context, 200, reply);
+        }
+
+        /// <summary>
+        /// A message that asks for a JSON review with "issues" and ends with the drawing as a JSON
+        /// line holding building_model gets that review: one issue for each space, with the first
+        /// handle it contains, its name and its door count. Null for any other message.
+        /// </summary>
+        private string Review(string text)
+        {
+            int start = text.LastIndexOf("\n{", StringComparison.Ordinal);
+            var drawing = text.Contains("\"issues\"") && start >= 0 ? _serializer.DeserializeObject(text.Substring(start + 1)) as IDictionary<string, object> : null;
+            object model = null, spaces = null;
+            if (drawing == null || !drawing.TryGetValue("building_model", out model) || !(model is IDictionary<string, object> building) || !building.TryGetValue("spaces", out spaces)) return null;
+
+            var issues = new List<object>();
+            foreach (var item in spaces as object[] ?? new object[0])
+            {
+                var space = (IDictionary<string, object>)item;
+                var handles = (object[])space["contained_handles"];
+                issues.Add(new Dictionary<string, object>
+                {
+                    ["handle"] = handles.Length > 0 ? handles[0] : null,
+                    ["component_type"] = "空间",
+                    ["space_name"] = space["space_name"],
+                    ["is_mandatory_clause"] = false,
+                    ["objective_fact"] = space["room_id"] + " 有门 " + ((object[])space["door_handles"]).Length + " 个。",
+                    ["problem"] = "请核对" + space["space_name"] + "的疏散门数量与宽度。",
+                    ["suggest"] = "对照疏散计算复核该空间的出口。"
+                });
+            }
+
+            return _serializer.Serialize(new Dictionary<string, object>
+            {
+                ["summary"] = new Dictionary<string, object> { ["audit_scope"] = "空间 " + issues.Count + " 个", ["total_issues"] = issues.Count },
+                ["issues"] = issues
+            });
         }
 
         private static Dictionary<string, object> Error(string message, string type)

@@ -162,8 +162,15 @@ namespace Bribevo.Tests
                 provider.Start();
                 SetReviewSetting(dialog, "Endpoint", provider.ChatCompletionsUrl);
                 Press(dialog, "AI审图");
-                Assert.StartsWith("收到: ", HostRun.TextOf(dialog, "resultTextBox"));
             }
+
+            // The stand-in lists an issue for each room, with its outline, and the local path
+            // finding is merged in.
+            var issues = Named<DataGridView>(dialog, "issuesGrid");
+            var listed = issues.Rows.Cast<DataGridViewRow>().Select(row => row.Cells["Handle"].Value + " " + row.Cells["SpaceName"].Value).ToList();
+            Assert.Contains(run.Handles["wall"] + " 办公室", listed);
+            Assert.Contains(listed, item => item.EndsWith(" 会议室"));
+            Assert.Contains(listed, item => item.EndsWith(" 疏散路径"));
 
             // A reply in the requested format gets the local findings merged in; the path's
             // distance finding is one, and locating it zooms to the path.
@@ -173,7 +180,6 @@ namespace Bribevo.Tests
                 Press(dialog, "AI审图");
             }
 
-            var issues = Named<DataGridView>(dialog, "issuesGrid");
             var path = issues.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells["ComponentType"].Value == "疏散路径");
             issues.CurrentCell = path.Cells[0];
             Press(dialog, "定位问题");

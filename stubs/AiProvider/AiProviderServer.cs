@@ -181,10 +181,13 @@ namespace AiProvider
         /// </summary>
         private string Review(string text)
         {
-            int start = text.LastIndexOf("\n{", StringComparison.Ordinal);
+            var start = text.LastIndexOf("\n{", StringComparison.Ordinal);
             var drawing = text.Contains("\"issues\"") && start >= 0 ? _serializer.DeserializeObject(text.Substring(start + 1)) as IDictionary<string, object> : null;
             object model = null, spaces = null;
-            if (drawing == null || !drawing.TryGetValue("building_model", out model) || !(model is IDictionary<string, object> building) || !building.TryGetValue("spaces", out spaces)) return null;
+            if (drawing == null || !drawing.TryGetValue("building_model", out model) || !(model is IDictionary<string, object> building) || !building.TryGetValue("spaces", out spaces))
+            {
+                return null;
+            }
 
             var issues = new List<object>();
             foreach (var item in spaces as object[] ?? new object[0])

@@ -122,8 +122,8 @@ public sealed class SmartStandardRuleManagerDialog : Form
     private void BuildLayout()
     {
         SuspendLayout();
-        Controls.Add(BuildTopPanel());
         Controls.Add(BuildMainTabs());
+        Controls.Add(BuildTopPanel());
         Controls.Add(BuildFooterPanel());
         ResumeLayout(false);
     }

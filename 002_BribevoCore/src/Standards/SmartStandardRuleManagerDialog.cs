@@ -212,13 +212,14 @@ public sealed class SmartStandardRuleManagerDialog : Form
     {
         var page = new TabPage("规则文件");
         // The left list panel keeps its width on resize, and the editor side grows or shrinks
-        // instead.
+        // instead. The distances on this tab are set once the dialog shows: before that the splits
+        // have no size yet and a distance would be clamped to it.
         var split = new SplitContainer
         {
             Dock = DockStyle.Fill,
-            FixedPanel = FixedPanel.Panel1,
-            SplitterDistance = 300
+            FixedPanel = FixedPanel.Panel1
         };
+        Shown += (_, _) => split.SplitterDistance = 300;
 
         split.Panel1.Controls.Add(BuildDocumentLeftPanel());
         split.Panel2.Controls.Add(BuildDocumentRightPanel());
@@ -271,13 +272,15 @@ public sealed class SmartStandardRuleManagerDialog : Form
     private Control BuildDocumentRightPanel()
     {
         // Panel2, which holds the manual-entry form, keeps its height when the window is resized,
-        // and the editor absorbs the change.
-        var split = new SplitContainer
+        // and the editor absorbs the change. Its distance is set before that of the editor split
+        // inside Panel1, so that one is set at Panel1's final height.
+        SplitContainer split = null;
+        Shown += (_, _) => split.SplitterDistance = 560;
+        split = new SplitContainer
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
             FixedPanel = FixedPanel.Panel2,
-            SplitterDistance = 560,
             Panel1 =
             {
                 Controls = { BuildEditorPanel() }
@@ -354,9 +357,9 @@ public sealed class SmartStandardRuleManagerDialog : Form
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
-            FixedPanel = FixedPanel.Panel2,
-            SplitterDistance = 300
+            FixedPanel = FixedPanel.Panel2
         };
+        Shown += (_, _) => split.SplitterDistance = 300;
 
         split.Panel1.Controls.Add(_editorTextBox);
 

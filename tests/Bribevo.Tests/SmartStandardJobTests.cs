@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Bribevo.Core.PersonalCenter;
@@ -17,14 +18,26 @@ namespace Bribevo.Tests
         {
             var run = new HostRun(host, new[] { "ZT-道路" });
             string selected = null;
+            var reachableTabs = 0;
+            Size list = Size.Empty, preview = Size.Empty, entry = Size.Empty;
             HostRun.WhenShown<SmartStandardRuleManagerDialog>(dialog =>
             {
                 selected = HostRun.Descendants(dialog).OfType<ComboBox>().First().Text;
+                // A click on the middle of a tab's header lands on the tab control, not on a panel over it.
+                var tabs = HostRun.Descendants(dialog).OfType<TabControl>().Single();
+                reachableTabs = Enumerable.Range(0, tabs.TabCount).Select(tabs.GetTabRect)
+                    .Count(tab => dialog.GetChildAtPoint(new Point(tabs.Left + tab.X + tab.Width / 2, tabs.Top + tab.Y + tab.Height / 2)) == tabs);
+                list = HostRun.Descendants(dialog).OfType<ListBox>().Single().Size;
+                // The rule list's panel: the list itself hides while the chosen file has no rules.
+                preview = HostRun.Descendants(dialog).OfType<TextBox>().Single(box => box.ReadOnly && box.WordWrap && box.Dock == DockStyle.Fill).Parent.Size;
+                entry = HostRun.Descendants(dialog).OfType<GroupBox>().Single(box => box.Text == "手工条文录入").Size;
                 dialog.Close();
             });
             run.Type(command);
 
             Assert.Contains(title, selected);
+            Assert.Equal(4, reachableTabs);
+            Assert.True(list.Width >= 250 && preview.Height >= 100 && entry.Height >= 200, $"file list {list}, rule list {preview}, manual entry {entry}");
         }
 
         [Theory]

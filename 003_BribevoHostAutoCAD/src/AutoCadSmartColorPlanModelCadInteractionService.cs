@@ -18,9 +18,10 @@ namespace Bribevo.Host.AutoCAD
     {
         /// <summary>
         /// Every entity on this layer in any non-external block is erased by ClearTemporaryPreview,
-        /// so user geometry must never be placed on it.
+        /// so user geometry must never be placed on it. Recognition and the sheet-frame scan skip
+        /// it.
         /// </summary>
-        private const string TemporaryLayerName = "BRIBEVO_COLORPLAN_TEMP";
+        internal const string TemporaryLayerName = "BRIBEVO_COLORPLAN_TEMP";
 
         public SmartColorPlanPrecheckResult RunDrawingPrecheck()
         {

@@ -537,7 +537,8 @@ namespace Bribevo.Host.AutoCAD
             foreach (ObjectId id in currentSpace)
             {
                 var entity = transaction.GetObject(id, OpenMode.ForRead, false) as Entity;
-                if (entity == null || entity.IsErased || IsHiddenByLayer(entity, transaction, state.IgnoreFrozenLayers))
+                if (entity == null || entity.IsErased || IsHiddenByLayer(entity, transaction, state.IgnoreFrozenLayers)
+                    || string.Equals(entity.Layer, AutoCadSmartColorPlanModelCadInteractionService.TemporaryLayerName, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

@@ -1063,7 +1063,8 @@ namespace Bribevo.Host.AutoCAD
                     foreach (ObjectId objectId in modelSpace)
                     {
                         Entity entity = transaction.GetObject(objectId, OpenMode.ForRead) as Entity;
-                        if (entity == null || entity.IsErased)
+                        if (entity == null || entity.IsErased
+                            || string.Equals(entity.Layer, AutoCadSmartColorPlanModelCadInteractionService.TemporaryLayerName, StringComparison.OrdinalIgnoreCase))
                         {
                             continue;
                         }

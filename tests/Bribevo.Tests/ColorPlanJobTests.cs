@@ -30,7 +30,8 @@ namespace Bribevo.Tests
 
         /// <summary>
         /// A road area with a building standing in it, a green area and a second building, each on
-        /// its standard layer; the whole is nearly square, so no sheet frame matches its extents.
+        /// its standard layer; the whole spans an A1 sheet at 1:100, so the range outline drawn
+        /// around it must not be taken for a sheet frame or a parcel.
         /// </summary>
         private static HostRun SitePlan()
         {
@@ -43,8 +44,8 @@ namespace Bribevo.Tests
 
                 space.AppendEntity(Box(0, 0, 61000, 31000, "ZT-道路"));
                 space.AppendEntity(Box(10000, 5000, 17000, 13000, "ZT-建筑"));
-                space.AppendEntity(Box(70000, 0, 23000, 29000, "ZT-绿地"));
-                space.AppendEntity(Box(35000, 66000, 19000, 11000, "ZT-建筑"));
+                space.AppendEntity(Box(61100, 0, 23000, 29000, "ZT-绿地"));
+                space.AppendEntity(Box(35000, 48400, 19000, 11000, "ZT-建筑"));
             });
         }
 
@@ -79,7 +80,6 @@ namespace Bribevo.Tests
             tabs.SelectedIndex = 2;
             Press(dialog, "识别预览");
             var parcels = HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
-                .Where(row => (bool)row.Cells[0].Value)
                 .Select(row => row.Cells[6].Value + ":" + row.Cells[3].Value)
                 .OrderBy(text => text)
                 .ToList();
@@ -98,14 +98,14 @@ namespace Bribevo.Tests
             Assert.Equal(0, holes["ZT-绿地"]);
 
             // The merged PSD is the canvas asked for, with a layer each for road, green, the
-            // unclassified range outline, the buildings' shadow and the buildings.
+            // buildings' shadow and the buildings.
             var psdPath = log.Split('\n').Select(line => line.Trim()).Single(line => line.Contains("合并 PSD: ")).Split(new[] { "合并 PSD: " }, StringSplitOptions.None)[1];
             var psd = File.ReadAllBytes(psdPath);
             Assert.Equal("8BPS", System.Text.Encoding.ASCII.GetString(psd, 0, 4));
             Assert.Equal(300, ReadInt(psd, 14, 4));
             Assert.Equal(400, ReadInt(psd, 18, 4));
-            Assert.Equal(5, (short)ReadInt(psd, 42, 2));
-            Assert.Contains("导出图层数: 5", log);
+            Assert.Equal(4, (short)ReadInt(psd, 42, 2));
+            Assert.Contains("导出图层数: 4", log);
         }
 
         [Fact]

@@ -140,8 +140,8 @@ namespace Bribevo.Core.SmartRender
 
         /// <summary>
         /// Returns planar R, G, B, A arrays in row-major order, one byte per pixel each, as raw PSD
-        /// channel data needs. GetPixel is called for every pixel, so the cost grows with pixel
-        /// count.
+        /// channel data needs. The pixels are read in one call; per-pixel reads cross into the
+        /// native library each time and take minutes on a large canvas.
         /// </summary>
         private static byte[][] ExtractChannels(SKBitmap bitmap)
         {
@@ -151,18 +151,14 @@ namespace Bribevo.Core.SmartRender
             var blue = new byte[pixelCount];
             var alpha = new byte[pixelCount];
 
-            var index = 0;
-            for (var y = 0; y < bitmap.Height; y++)
+            var pixels = bitmap.Pixels;
+            for (var index = 0; index < pixelCount; index++)
             {
-                for (var x = 0; x < bitmap.Width; x++)
-                {
-                    var color = bitmap.GetPixel(x, y);
-                    red[index] = color.Red;
-                    green[index] = color.Green;
-                    blue[index] = color.Blue;
-                    alpha[index] = color.Alpha;
-                    index++;
-                }
+                var color = pixels[index];
+                red[index] = color.Red;
+                green[index] = color.Green;
+                blue[index] = color.Blue;
+                alpha[index] = color.Alpha;
             }
             return new[] { red, green, blue, alpha };
         }

@@ -717,13 +717,10 @@ namespace Bribevo.Core.SmartRender
 
         private static bool IsBitmapEmpty(SKBitmap bitmap)
         {
-            for (int y = 0; y < bitmap.Height; y++)
+            foreach (var color in bitmap.Pixels)
             {
-                for (int x = 0; x < bitmap.Width; x++)
-                {
-                    if (bitmap.GetPixel(x, y).Alpha != 0)
-                        return false;
-                }
+                if (color.Alpha != 0)
+                    return false;
             }
 
             return true;

@@ -18,10 +18,18 @@ namespace Bribevo.Host.AutoCAD
     {
         /// <summary>
         /// Every entity on this layer in any non-external block is erased by ClearTemporaryPreview,
-        /// so user geometry must never be placed on it. Recognition and the sheet-frame scan skip
-        /// it.
+        /// so user geometry must never be placed on it.
         /// </summary>
-        internal const string TemporaryLayerName = "BRIBEVO_COLORPLAN_TEMP";
+        private const string TemporaryLayerName = "BRIBEVO_COLORPLAN_TEMP";
+
+        /// <summary>
+        /// The preview's own entities, which ClearTemporaryPreview erases and which recognition and
+        /// the sheet-frame scan skip.
+        /// </summary>
+        internal static bool IsTemporaryPreview(Entity entity)
+        {
+            return string.Equals(entity.Layer, TemporaryLayerName, StringComparison.OrdinalIgnoreCase);
+        }
 
         public SmartColorPlanPrecheckResult RunDrawingPrecheck()
         {
@@ -275,7 +283,7 @@ namespace Bribevo.Host.AutoCAD
                                 continue;
                             }
 
-                            if (string.Equals(entity.Layer, TemporaryLayerName, StringComparison.OrdinalIgnoreCase))
+                            if (IsTemporaryPreview(entity))
                             {
                                 entity.Erase();
                             }

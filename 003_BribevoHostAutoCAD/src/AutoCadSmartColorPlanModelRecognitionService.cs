@@ -538,7 +538,7 @@ namespace Bribevo.Host.AutoCAD
             {
                 var entity = transaction.GetObject(id, OpenMode.ForRead, false) as Entity;
                 if (entity == null || entity.IsErased || IsHiddenByLayer(entity, transaction, state.IgnoreFrozenLayers)
-                    || string.Equals(entity.Layer, AutoCadSmartColorPlanModelCadInteractionService.TemporaryLayerName, StringComparison.OrdinalIgnoreCase))
+                    || AutoCadSmartColorPlanModelCadInteractionService.IsTemporaryPreview(entity))
                 {
                     continue;
                 }

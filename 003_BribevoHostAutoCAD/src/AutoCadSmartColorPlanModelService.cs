@@ -1064,7 +1064,7 @@ namespace Bribevo.Host.AutoCAD
                     {
                         Entity entity = transaction.GetObject(objectId, OpenMode.ForRead) as Entity;
                         if (entity == null || entity.IsErased
-                            || string.Equals(entity.Layer, AutoCadSmartColorPlanModelCadInteractionService.TemporaryLayerName, StringComparison.OrdinalIgnoreCase))
+                            || AutoCadSmartColorPlanModelCadInteractionService.IsTemporaryPreview(entity))
                         {
                             continue;
                         }

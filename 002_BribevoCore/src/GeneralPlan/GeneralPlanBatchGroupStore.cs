@@ -63,15 +63,18 @@ namespace Bribevo.Core.GeneralPlan
         }
 
         /// <summary>
-        /// File.Create truncates the existing file, so an exception during serialization can leave
-        /// it partly written.
+        /// The list is serialized in memory first, so an exception during serialization leaves the
+        /// existing file as it was.
         /// </summary>
         private void SaveAll(IReadOnlyList<GeneralPlanBatchGroupRecord> records)
         {
             var directory = Path.GetDirectoryName(_path);
             if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
-            using (var stream = File.Create(_path))
+            using (var stream = new MemoryStream())
+            {
                 new DataContractJsonSerializer(typeof(List<GeneralPlanBatchGroupRecord>)).WriteObject(stream, (records ?? Array.Empty<GeneralPlanBatchGroupRecord>()).ToList());
+                File.WriteAllBytes(_path, stream.ToArray());
+            }
         }
     }
 }

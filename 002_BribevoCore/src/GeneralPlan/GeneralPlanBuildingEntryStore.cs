@@ -112,8 +112,11 @@ namespace Bribevo.Core.GeneralPlan
         {
             var directory = Path.GetDirectoryName(_path);
             if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
-            using (var stream = File.Create(_path))
+            using (var stream = new MemoryStream())
+            {
                 new DataContractJsonSerializer(typeof(List<GeneralPlanBuildingEntryRecord>)).WriteObject(stream, (records ?? Array.Empty<GeneralPlanBuildingEntryRecord>()).ToList());
+                File.WriteAllBytes(_path, stream.ToArray());
+            }
         }
     }
 }

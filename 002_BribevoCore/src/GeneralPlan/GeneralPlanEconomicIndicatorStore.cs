@@ -96,9 +96,12 @@ namespace Bribevo.Core.GeneralPlan
         {
             var directory = Path.GetDirectoryName(_path);
             if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
-            using (var stream = File.Create(_path))
+            using (var stream = new MemoryStream())
+            {
                 new DataContractJsonSerializer(typeof(List<GeneralPlanEconomicIndicatorItem>))
                     .WriteObject(stream, (items ?? Array.Empty<GeneralPlanEconomicIndicatorItem>()).ToList());
+                File.WriteAllBytes(_path, stream.ToArray());
+            }
         }
     }
 }

@@ -149,10 +149,11 @@ namespace Bribevo.Core.GeneralPlan
                 Directory.CreateDirectory(directory);
             }
 
-            using (var stream = File.Create(_path))
+            using (var stream = new MemoryStream())
             {
                 var serializer = new DataContractJsonSerializer(typeof(List<GeneralPlanPreferenceRecord>));
                 serializer.WriteObject(stream, (records ?? Array.Empty<GeneralPlanPreferenceRecord>()).ToList());
+                File.WriteAllBytes(_path, stream.ToArray());
             }
         }
     }

@@ -94,6 +94,49 @@ namespace Bribevo.Tests
             Assert.Equal(20000d * 10000d, building.OccupiedArea);
             Assert.Equal(3 * building.OccupiedArea, building.TotalBuildingArea);
         }
+
+        [Fact]
+        public void LoweringTheFloorCountInTheMarkSummaryCountsNoStandardFloorsAboveTheTop()
+        {
+            var run = new HostRun("ZWCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-建筑" });
+                var outline = new Polyline { Closed = true, Layer = "ZT-建筑" };
+                outline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                outline.AddVertexAt(1, new Point2d(100, 0), 0, 0, 0);
+                outline.AddVertexAt(2, new Point2d(100, 10), 0, 0, 0);
+                outline.AddVertexAt(3, new Point2d(0, 10), 0, 0, 0);
+                handles["outline"] = space.AppendEntity(outline).Handle.ToString();
+                handles["name"] = space.AppendEntity(new DBText { TextString = "1#办公楼", Position = new Point3d(40, 5, 0), Height = 2 }).Handle.ToString();
+            });
+            using (HostRun.WhenShown<SmartGeneralPlanBuildingEntryDialog>(dialog =>
+            {
+                var numbers = HostRun.Descendants(dialog).OfType<NumericUpDown>().ToList();
+                numbers[0].Value = 8;
+                numbers[2].Value = 2;
+                numbers[3].Value = 8;
+                HostRun.Descendants(dialog).OfType<Button>().Single(button => button.Text == "确定").PerformClick();
+            }))
+            {
+                run.Type("BRIBEVO_ZW_ZT_BUILD_MARK_EXISTING", run.Handles["outline"], run.Handles["name"]);
+            }
+
+            // The stored standard range stays 2-8 while the building now has 5 floors.
+            run.Type("BRIBEVO_ZW_ZT_BUILD_MARK_SUMMARY");
+            var summary = HostRun.OpenForm<SmartGeneralPlanMarkSummaryDialog>();
+            ((DataGridView)summary.Controls.Find("itemsGrid", true).Single()).Rows[0].Cells[3].Value = 5;
+            HostRun.Click(summary, "confirmButton");
+            summary.Close();
+
+            run.Type("BRIBEVO_ZW_INDEX");
+            var indicators = HostRun.OpenForm<SmartGeneralPlanEconomicIndicatorDialog>();
+            var rows = ((IEnumerable<GeneralPlanEconomicIndicatorItem>)HostRun.Descendants(indicators).OfType<DataGridView>().Single().DataSource).ToList();
+            indicators.Close();
+            var building = rows.First(row => row.BuildingName == "1#办公楼");
+            Assert.Equal(5, building.FloorCount);
+            Assert.Equal(1000d, building.StandardFloorArea);
+            Assert.Equal(5000d, building.TotalBuildingArea);
+        }
     
 
         [Fact]

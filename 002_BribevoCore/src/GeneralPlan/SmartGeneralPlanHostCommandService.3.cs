@@ -93,9 +93,10 @@ namespace Bribevo.Core.GeneralPlan
                 for (var floorNumber = standardFloorStart; floorNumber <= standardFloorEnd; floorNumber++)
                 {
                     // Floors 1 to 3 and the top floor already have their own area columns, so they
-                    // are skipped here to avoid counting them twice. For example, with a range of
-                    // 2 to 8 and 8 floors, floors 4 to 7 count as 4 standard floors.
-                    if (floorNumber <= 3 || floorNumber == floorCount)
+                    // are skipped here to avoid counting them twice; floors above the top, left by a
+                    // range that outlived a lower floor count, do not exist. For example, with a
+                    // range of 2 to 8 and 8 floors, floors 4 to 7 count as 4 standard floors.
+                    if (floorNumber <= 3 || floorNumber >= floorCount)
                     {
                         continue;
                     }

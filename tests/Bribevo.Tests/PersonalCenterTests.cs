@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Bribevo.Core.PersonalCenter;
 using Xunit;
 
@@ -10,12 +14,88 @@ namespace Bribevo.Tests
 {
     public class PersonalCenterTests
     {
+        /// <summary>
+        /// A loopback mail server: while it lives the store's mail settings point at it, and it
+        /// keeps the six-digit code of the last mail it took.
+        /// </summary>
+        private sealed class MailCatcher : IDisposable
+        {
+            private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+            private volatile string _lastCode;
+
+            public MailCatcher()
+            {
+                _listener.Start();
+                Environment.SetEnvironmentVariable("BRIBEVO_SMTP_HOST", "127.0.0.1");
+                Environment.SetEnvironmentVariable("BRIBEVO_SMTP_PORT", ((IPEndPoint)_listener.LocalEndpoint).Port.ToString());
+                Environment.SetEnvironmentVariable("BRIBEVO_SMTP_FROM", "noreply@example.com");
+                new Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            public string LastCode => _lastCode;
+
+            private void Serve()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (var client = _listener.AcceptTcpClient())
+                        using (var stream = client.GetStream())
+                        {
+                            var reader = new StreamReader(stream, Encoding.ASCII);
+                            var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+                            writer.WriteLine("220 ready");
+                            var data = new System.Collections.Generic.List<string>();
+                            var inData = false;
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
+                            {
+                                if (inData && line != ".")
+                                {
+                                    data.Add(line);
+                                    continue;
+                                }
+
+                                if (inData)
+                                {
+                                    // The body is the base64 text after the headers' blank line.
+                                    var body = Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(data.SkipWhile(text => text.Length > 0))));
+                                    _lastCode = Regex.Match(body, @"\d{6}").Value;
+                                    inData = false;
+                                }
+
+                                inData = line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase);
+                                writer.WriteLine(inData ? "354 go on" : line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase) ? "221 bye" : "250 ok");
+                            }
+                        }
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }
+
+            public void Dispose()
+            {
+                _listener.Stop();
+                foreach (var name in new[] { "BRIBEVO_SMTP_HOST", "BRIBEVO_SMTP_PORT", "BRIBEVO_SMTP_FROM" })
+                {
+                    Environment.SetEnvironmentVariable(name, null);
+                }
+            }
+        }
+
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
         [InlineData("ZWCAD", "BRIBEVO_ZW_")]
-        public void LoginRegistersWithTheReportedCodeThenLogsInAndRefusesAWrongPassword(string host, string prefix)
+        public void LoginRegistersWithTheMailedCodeThenLogsInAndRefusesAWrongPassword(string host, string prefix)
         {
+            using var mail = new MailCatcher();
             var run = new HostRun(host, new[] { "ZT-道路" });
             var email = "u" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
             var statuses = new System.Collections.Generic.List<string>();
@@ -23,8 +103,7 @@ namespace Bribevo.Tests
             {
                 HostRun.SetText(dialog, "emailTextBox", email);
                 HostRun.Click(dialog, "requestCodeButton");
-                var code = Regex.Match(HostRun.TextOf(dialog, "statusLabel"), @"\d{6}").Value;
-                HostRun.SetText(dialog, "codeTextBox", code);
+                HostRun.SetText(dialog, "codeTextBox", mail.LastCode);
                 HostRun.SetText(dialog, "passwordTextBox", "pass-1");
                 HostRun.SetText(dialog, "confirmPasswordTextBox", "pass-1");
                 HostRun.Click(dialog, "registerButton");
@@ -91,7 +170,13 @@ namespace Bribevo.Tests
         {
             var store = new PersonalCenterAccountStore();
             var email = "r" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
-            Assert.True(store.TryRequestRegisterVerificationCode(email, out var code, out _));
+            // Without a mail server no code is handed out.
+            Assert.False(store.TryRequestRegisterVerificationCode(email, out var code, out _));
+            Assert.Equal(string.Empty, code);
+
+            using var mail = new MailCatcher();
+            Assert.True(store.TryRequestRegisterVerificationCode(email, out code, out _));
+            Assert.Equal(mail.LastCode, code);
             var wrong = code == "000000" ? "111111" : "000000";
             Assert.False(store.TryRegister(email, wrong, "p", "p", out _));
 

@@ -93,7 +93,9 @@ namespace Bribevo.Core.PersonalCenter
             }
             else
             {
-                message = mailMessage + " 测试验证码：" + verificationCode;
+                verificationCode = string.Empty;
+                message = mailMessage + "请稍后重试。";
+                return false;
             }
 
             return true;

@@ -129,8 +129,8 @@ namespace Bribevo.Core.PersonalCenter
         }
 
         /// <summary>
-        /// When no mail server is configured the store's message carries the code itself; it is
-        /// shown as it is.
+        /// The code goes out by mail only; when no mail server is configured or sending fails, the
+        /// store's message says so and is shown as it is.
         /// </summary>
         private void RequestCode()
         {

@@ -59,8 +59,13 @@ namespace Bribevo.Core.PersonalCenter
             ToolboxLayoutDefinition layout = _service.GetToolboxLayout();
             EnsureDefaultExpandedStates(layout.Sections);
             _root.SuspendLayout();
-            // Clear removes the old section panels without disposing them.
+            // Clear removes the old section panels, which are then disposed.
+            Control[] oldSections = _root.Controls.Cast<Control>().ToArray();
             _root.Controls.Clear();
+            foreach (Control oldSection in oldSections)
+            {
+                oldSection.Dispose();
+            }
             foreach (ToolboxSectionDefinition section in layout.Sections)
             {
                 _root.Controls.Add(BuildSection(section));
@@ -158,7 +163,7 @@ namespace Bribevo.Core.PersonalCenter
                     // the section was built. The rebuild then redraws every section with the new
                     // state.
                     _expandedStates[section.Title] = !_expandedStates[section.Title];
-                    ReloadLayout();
+                    BeginInvoke(new Action(ReloadLayout));
                 };
                 panel.Controls.Add(expandButton);
 

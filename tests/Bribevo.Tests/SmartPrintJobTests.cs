@@ -65,6 +65,16 @@ namespace Bribevo.Tests
             Assert.Equal(new[] { "420x297" }, PageSizes(Path.Combine(output, "03_03_03_A3.pdf")));
         }
 
+        [Fact]
+        public void TheModeAfterTheFullOneNamesFilesWithoutTheSequence()
+        {
+            var (run, output) = Sheets("AutoCAD", "BRIBEVO_");
+            run.Type("BRIBEVO_SMARTPRINT_NAMING", "BRIBEVO_SMARTPRINT_EXECUTE");
+
+            var files = Directory.GetFiles(output, "*.pdf").Select(Path.GetFileName).OrderBy(name => name).ToArray();
+            Assert.Equal(new[] { "01_01_A2.pdf", "02_02_A3.pdf", "03_03_A3.pdf" }, files);
+        }
+
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]

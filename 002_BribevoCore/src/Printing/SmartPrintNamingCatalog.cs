@@ -27,10 +27,9 @@ namespace Bribevo.Core.Printing
         {
             switch (mode)
             {
-                // This mode's label omits the sequence, but its default pattern still begins with
-                // {序号}.
+                // This mode's label omits the sequence, and so does its default pattern.
                 case SmartPrintSingleFileNameMode.DrawingNoNameFrame:
-                    return "{序号}_{图号}_{图名}_{图幅}";
+                    return "{图号}_{图名}_{图幅}";
                 case SmartPrintSingleFileNameMode.DrawingNoName:
                     return "{图号}_{图名}";
                 case SmartPrintSingleFileNameMode.SequenceOnly:

@@ -76,7 +76,7 @@ namespace Bribevo.Core.Printing
         /// </summary>
         private static SmartPrintPaperMatch ResolveDeclared(SmartPrintRecord record, double cadLong, double cadShort)
         {
-            if (string.IsNullOrWhiteSpace(record.DeclaredFrameName))
+            if (string.IsNullOrWhiteSpace(record.DeclaredFrameName) && record.DeclaredScaleDenominator <= 0d)
             {
                 return null;
             }

@@ -95,8 +95,9 @@ namespace Bribevo.Core.Printing
             }
             finally
             {
-                // Removes the temporary file if saving or the replace step failed part way.
-                if (File.Exists(outputPath))
+                // Removes the temporary file if saving or the replace step failed part way, but keeps
+                // it when the original is already gone so the cropped output is not lost.
+                if (File.Exists(outputPath) && File.Exists(pdfPath))
                 {
                     File.Delete(outputPath);
                 }

@@ -216,7 +216,7 @@ namespace Bribevo.Core.SmartRender
                 // MakeRelativeUri escapes characters such as spaces as %20, so the result is
                 // unescaped back into a file path.
                 var relativePath = Uri.UnescapeDataString(relativeUri.ToString().Replace('/', System.IO.Path.DirectorySeparatorChar));
-                if (!relativePath.StartsWith("..", StringComparison.Ordinal))
+                if (!relativeUri.IsAbsoluteUri && !relativePath.StartsWith("..", StringComparison.Ordinal))
                 {
                     return NormalizeSeparators(relativePath);
                 }

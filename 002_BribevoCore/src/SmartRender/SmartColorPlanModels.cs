@@ -161,7 +161,8 @@ namespace Bribevo.Core.SmartRender
         public int CanvasHeightPixels { get; set; }
 
         /// <summary>
-        /// Null or fewer than three points: the extents of the parcels.
+        /// Null or fewer than three points: the extents of the parcels, or with no parcels those
+        /// of the CAD layer geometries.
         /// </summary>
         public List<GeometryPoint> ExportBoundary { get; set; }
 

@@ -56,7 +56,14 @@ namespace Bribevo.Core.SmartRender
             string deliveryDirectory = Path.Combine(outputDirectory, deliveryDirectoryName);
             Directory.CreateDirectory(deliveryDirectory);
             string outputPath = Path.Combine(deliveryDirectory, BuildSafeFileName(request.DrawingName) + "_彩平_合并.psd");
-            RenderBounds bounds = RenderBounds.FromBoundary(request.ExportBoundary, request.PlotPolygons);
+            IReadOnlyList<GeometryPoint> boundsSource = request.ExportBoundary;
+            if ((boundsSource == null || boundsSource.Count < 3) && request.PlotPolygons.Count == 0)
+                boundsSource = request.LayerGeometries
+                    .Where(item => item != null)
+                    .SelectMany(item => item.Points ?? new List<GeometryPoint>())
+                    .Where(point => point != null)
+                    .ToList();
+            RenderBounds bounds = RenderBounds.FromBoundary(boundsSource, request.PlotPolygons);
             var layerBuckets = new List<LayerRenderBucket>();
             var textureCache = new Dictionary<string, SKBitmap>(StringComparer.OrdinalIgnoreCase);
             var random = new Random();
@@ -973,10 +980,10 @@ namespace Bribevo.Core.SmartRender
             {
                 var pi = polygon[i];
                 var pj = polygon[j];
-                // Standard even-odd ray casting; the denominator floor only guards division, since
-                // the Y test already excludes horizontal edges.
+                // Standard even-odd ray casting; the Y test already excludes horizontal edges, so
+                // the denominator is never zero.
                 bool intersects = ((pi.Y > point.Y) != (pj.Y > point.Y)) &&
-                                  (point.X < (((pj.X - pi.X) * (point.Y - pi.Y)) / Math.Max(1e-9, (pj.Y - pi.Y))) + pi.X);
+                                  (point.X < (((pj.X - pi.X) * (point.Y - pi.Y)) / (pj.Y - pi.Y)) + pi.X);
                 if (intersects)
                     inside = !inside;
                 j = i;
@@ -1015,9 +1022,9 @@ namespace Bribevo.Core.SmartRender
             public static RenderBounds FromBoundary(IReadOnlyList<GeometryPoint> boundary, IReadOnlyList<PlotPolygon> polygons)
             {
                 // An export boundary with fewer than three points is ignored and the extent falls
-                // back to the outer rings of all plots; holes and CAD layer geometries never widen
-                // it.
-                IEnumerable<GeometryPoint> sourcePoints = boundary != null && boundary.Count >= 3
+                // back to the outer rings of all plots; with no plots, any boundary points given
+                // are used. Holes never widen it.
+                IEnumerable<GeometryPoint> sourcePoints = boundary != null && (boundary.Count >= 3 || (polygons.Count == 0 && boundary.Count > 0))
                     ? boundary
                     : polygons.SelectMany(item => PlotPolygon.Normalize(item).OuterRing ?? new List<GeometryPoint>());
 

@@ -40,6 +40,39 @@ namespace Bribevo.Tests
             Assert.True(list.Width >= 250 && preview.Height >= 100 && entry.Height >= 200, $"file list {list}, rule list {preview}, manual entry {entry}");
         }
 
+        [Fact]
+        public void CancellingTheUnsavedPromptOfACategoryChangeKeepsTheTypedEdits()
+        {
+            var run = new HostRun("AutoCAD", new[] { "ZT-道路" });
+            string typed = null, kept = null, category = null;
+            HostRun.WhenShown<SmartStandardRuleManagerDialog>(dialog =>
+            {
+                var editor = HostRun.Descendants(dialog).OfType<TextBox>().Single(box => box.Parent is SplitterPanel);
+                editor.Text = typed = editor.Text + "\r\n自定义条文";
+                var categories = HostRun.Descendants(dialog).OfType<ComboBox>().First();
+                using (Answer("Cancel"))
+                {
+                    categories.SelectedIndex = 0;
+                }
+
+                kept = editor.Text;
+                category = categories.Text;
+                using (Answer("No"))
+                {
+                    dialog.Close();
+                }
+            });
+            run.Type("BRIBEVO_STANDARD_FINE_CHEM");
+
+            Assert.Equal("精细化工", category);
+            Assert.Equal(typed, kept);
+        }
+
+        private static Timer Answer(string button)
+        {
+            return HostRun.WhenShown<Form>(form => form.Text == "智慧规范", prompt => HostRun.Descendants(prompt).OfType<Button>().Single(item => item.Text == button).PerformClick());
+        }
+
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]

@@ -1124,11 +1124,13 @@ public sealed class SmartStandardRuleManagerDialog : Form
             return;
         }
 
-        // SelectCategory reselects the old entry with the flag set, so this handler is not
-        // re-entered. It also runs LoadDocuments for that category again.
+        // The old entry is reselected with the flag set, so this handler is not re-entered and
+        // the editor keeps its content.
         if (!EnsureChangesHandled())
         {
-            SelectCategory(_currentCategory);
+            _isInternalUpdate = true;
+            _categoryComboBox.SelectedIndex = _categoryComboBox.Items.Cast<CategoryItem>().ToList().FindIndex(entry => entry.Category == _currentCategory);
+            _isInternalUpdate = false;
             return;
         }
 
@@ -1216,6 +1218,11 @@ public sealed class SmartStandardRuleManagerDialog : Form
         if (_currentDocument is null)
         {
             MessageBox.Show(this, "请先选择规则文件。", "智慧规范", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+
+        if (!EnsureChangesHandled())
+        {
             return;
         }
 
@@ -1898,6 +1905,11 @@ public sealed class SmartStandardRuleManagerDialog : Form
     /// </summary>
     private void ReloadCurrentCategory()
     {
+        if (!EnsureChangesHandled())
+        {
+            return;
+        }
+
         LoadDocuments(_currentCategory, _currentDocument?.FileName);
         SetMessage("已刷新智慧规范平台。");
     }

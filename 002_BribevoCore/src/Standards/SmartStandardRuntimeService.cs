@@ -92,8 +92,8 @@ namespace Bribevo.Core.Standards
 
         /// <summary>
         /// This is idempotent and is called before every library report. It creates the runtime
-        /// directory, restores bundled files that are missing or differ, and seeds missing
-        /// defaults.
+        /// directory, restores bundled files that are missing or (databases aside) differ, and
+        /// seeds missing defaults.
         /// </summary>
         public void EnsureRuleLibraryReady()
         {
@@ -193,8 +193,8 @@ namespace Bribevo.Core.Standards
                 }
 
                 var targetPath = Path.Combine(targetDirectory, fileName);
-                // In non-forced mode this also means a bundled file that a user edited locally is
-                // restored to the embedded content, because any byte difference counts.
+                // In non-forced mode an existing bundled database is kept as is, so local rule
+                // edits survive; other bundled files are restored when any byte differs.
                 if (!ShouldWriteBundledFile(assembly, resourceName, targetPath, forceOverwrite))
                 {
                     continue;
@@ -230,15 +230,21 @@ namespace Bribevo.Core.Standards
         }
 
         /// <summary>
-        /// Rewriting is needed when forced, when the target is missing, or when its bytes differ
-        /// from the embedded resource. A missing resource stream means nothing can be written, so
-        /// false is returned. The comparison reads both copies fully into memory.
+        /// Rewriting is needed when forced, when the target is missing, or, for files other than
+        /// databases, when its bytes differ from the embedded resource. A missing resource stream
+        /// means nothing can be written, so false is returned. The comparison reads both copies
+        /// fully into memory.
         /// </summary>
         private static bool ShouldWriteBundledFile(Assembly assembly, string resourceName, string targetPath, bool forceOverwrite)
         {
             if (forceOverwrite || !File.Exists(targetPath))
             {
                 return true;
+            }
+
+            if (string.Equals(Path.GetExtension(targetPath), ".db", StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
             }
 
             using (var resourceStream = assembly.GetManifestResourceStream(resourceName))

@@ -140,6 +140,26 @@ namespace Bribevo.Tests
     
 
         [Fact]
+        public void AnAreaTypedDigitByDigitIntoTheIndicatorGridIsKeptAndSummed()
+        {
+            var indicators = new SmartGeneralPlanEconomicIndicatorDialog(_ => { }, _ => { });
+            indicators.LoadItems(new[] { new GeneralPlanEconomicIndicatorItem { BuildingName = "1#办公楼", FirstFloorArea = 1000 } });
+            indicators.Show();
+            var grid = HostRun.Descendants(indicators).OfType<DataGridView>().Single();
+            grid.CurrentCell = grid.Rows[0].Cells[9];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = "1";
+            grid.EditingControl.Text = "12";
+            grid.EndEdit();
+            Application.DoEvents();
+            var rows = ((IEnumerable<GeneralPlanEconomicIndicatorItem>)grid.DataSource).ToList();
+            indicators.Close();
+
+            Assert.Equal(12d, rows[0].MachineRoomArea);
+            Assert.Equal(1012d, rows.Single(row => row.IsSummaryRow).TotalBuildingArea);
+        }
+
+        [Fact]
         public void FireSpacingReportsTheMarkedPairThatStandsTooClose()
         {
             var run = new HostRun("AutoCAD", (layers, space, handles) =>

@@ -92,9 +92,17 @@ public sealed class SmartGeneralPlanEconomicIndicatorDialog : Form
         _grid.Columns.Add(CreateTextColumn(nameof(GeneralPlanEconomicIndicatorItem.FloorCount), "层数", 56, false));
         _grid.CellFormatting += GridOnCellFormatting;
         _grid.CellParsing += GridOnCellParsing;
-        // Any committed cell change recomputes every row total and the summary, so edits show up
-        // in the totals immediately.
-        _grid.CellValueChanged += (_, _) => RebuildSummaryRow();
+        // A committed cell change outside an active edit recomputes every row total and the
+        // summary; changes committed while a cell is still being edited are recomputed once the
+        // edit ends.
+        _grid.CellValueChanged += (_, _) =>
+        {
+            if (!_grid.IsCurrentCellInEditMode)
+            {
+                RebuildSummaryRow();
+            }
+        };
+        _grid.CellEndEdit += (_, _) => BeginInvoke(new Action(RebuildSummaryRow));
         // Committing as soon as the cell is dirty makes CellValueChanged fire while the user is
         // still in the cell, instead of only after leaving it.
         _grid.CurrentCellDirtyStateChanged += (_, _) =>

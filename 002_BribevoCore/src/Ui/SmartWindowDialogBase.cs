@@ -96,6 +96,7 @@ namespace Bribevo.Core.Ui
                     _grid.CurrentCell = _grid.Rows[0].Cells[0];
                 }
 
+                _loading = false;
                 LoadEditorFromCurrentItem();
                 _statusLabel.Text = "已加载 " + _items.Count.ToString(CultureInfo.InvariantCulture) + " 条门窗数据，可继续编辑参数或批量出详图。";
             }

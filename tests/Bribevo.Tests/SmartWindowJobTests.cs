@@ -76,6 +76,24 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_MCCZ")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_MCCZ")]
+        public void AnEditRightAfterExtractingKeepsTheRowsOpeningSize(string host, string command)
+        {
+            var run = Schedule(host);
+            var dialog = OpenPanel(run, command);
+            run.Queue("");
+            Press(dialog, "一键提取所有门窗数据");
+            var transomLabel = HostRun.Descendants(dialog).OfType<Label>().Single(label => label.Text == "亮子高");
+            transomLabel.Parent.Controls.OfType<TextBox>().Single(box => box.Top == transomLabel.Top).Text = "300";
+            dialog.Close();
+
+            dialog = OpenPanel(run, command);
+            Assert.Equal(1500d, Grid(dialog).Rows[0].Cells[2].Value);
+            dialog.Close();
+        }
+
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_MCCZ")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_MCCZ")]
         public void TheCurrentWindowGoesIntoTheTemplateLibraryThatTheManagerLists(string host, string command)
         {
             var run = Schedule(host);

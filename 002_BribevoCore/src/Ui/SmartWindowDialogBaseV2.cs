@@ -66,8 +66,9 @@ namespace Bribevo.Core.Ui
 
                 RebuildWinNoList();
                 EnsureGridSelection();
-                // _loading is still true here, so this call returns at once. The editor is then
-                // filled by the selection events raised after the flag is cleared.
+                // The flag is cleared before this call so the editor is filled from the item
+                // selected after the rebuild.
+                _loading = false;
                 LoadEditorFromCurrentItem();
                 _statusLabel.Text = string.Format("已加载 {0} 条门窗数据，当前母版库 {1} 条。",
                     _items.Count,

@@ -224,7 +224,7 @@ namespace Bribevo.Core.Windows
             {
                 return "否";
             }
-            if (raw.Contains("有亮") || raw.Contains("亮子") ||
+            if ((!raw.Contains("无亮") && (raw.Contains("有亮") || raw.Contains("亮子"))) ||
                 string.Equals(raw, "是", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(raw, "Y", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(raw, "1", StringComparison.OrdinalIgnoreCase) ||

@@ -52,5 +52,22 @@ namespace Bribevo.Tests
             Assert.False(WindowTemplateRuntimeBridge.TryApplyBoundOrMatchedTemplate(tied, library, true));
             Assert.Equal(string.Empty, tied.TemplateBindID);
         }
+
+        [Fact]
+        public void AnUnreadableLibraryFileIsNotReplacedWhenATemplateIsAdded()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "bribevo-tests", Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("PRINORO_RUNTIME_DATA_DIR", directory);
+            Directory.CreateDirectory(directory);
+            var path = Path.Combine(directory, "bribevo-window-template-library.json");
+            const string halfWritten = "[{\"TemplateId\":\"mine\",\"TemplateName\":\"我的母版\"";
+            File.WriteAllText(path, halfWritten);
+            var library = new WindowTemplateLibraryService();
+
+            // The built-ins are still there to read, but the file that could not be read is kept.
+            Assert.NotNull(library.FindByRule("双开", "推拉", "否"));
+            Assert.Throws<IOException>(() => library.Upsert(new WindowTemplateLibraryEntry { TemplateName = "新母版" }, true));
+            Assert.Equal(halfWritten, File.ReadAllText(path));
+        }
     }
 }

@@ -35,6 +35,11 @@ namespace Bribevo.Core.Windows
         private readonly string _path = Path.Combine(SmartPrintConfigurationCatalog.GetRuntimeDataDirectory(), "bribevo-window-template-library.json");
 
         /// <summary>
+        /// Set when the last read of the file failed, so that Save does not replace it.
+        /// </summary>
+        private bool _unreadable;
+
+        /// <summary>
         /// Every call rereads the file, drops stored built-ins, re-adds fresh built-ins and
         /// normalizes. Edits to built-in entries therefore never persist, and deleted built-ins
         /// reappear.
@@ -46,10 +51,16 @@ namespace Bribevo.Core.Windows
 
         /// <summary>
         /// Stores exactly the given list after Normalize. Built-ins are not added here; they are
-        /// merged back in on the next Load. A null list writes an empty array.
+        /// merged back in on the next Load. A null list writes an empty array. After a failed read
+        /// it throws and leaves the file as it is, since the list was built without its entries.
         /// </summary>
         public void Save(List<WindowTemplateLibraryEntry> items)
         {
+            if (_unreadable)
+            {
+                throw new IOException("母版库文件无法读取，未保存: " + _path);
+            }
+
             string dir = Path.GetDirectoryName(_path);
             if (!string.IsNullOrWhiteSpace(dir))
             {
@@ -340,11 +351,13 @@ namespace Bribevo.Core.Windows
         }
 
         /// <summary>
-        /// Any read or parse failure yields an empty list. The next Save then replaces the
-        /// unreadable file with whatever the caller writes.
+        /// A missing file yields an empty list. Any read or parse failure also yields an empty list,
+        /// so the built-ins can still be used, and marks the file unreadable, so that Save never
+        /// replaces it with a list built from that empty one.
         /// </summary>
         private List<WindowTemplateLibraryEntry> LoadRawEntries()
         {
+            _unreadable = false;
             try
             {
                 if (!File.Exists(_path))
@@ -360,6 +373,7 @@ namespace Bribevo.Core.Windows
             }
             catch
             {
+                _unreadable = true;
                 return new List<WindowTemplateLibraryEntry>();
             }
         }

@@ -156,6 +156,8 @@ namespace Bribevo.Core.Windows
             SetValue(item, "WindowStyle", WindowTemplateLibraryCatalog.NormalizeWindowStyle(template.WindowStyle));
             SetValue(item, "OpenMode", WindowTemplateLibraryCatalog.NormalizeOpenMode(template.OpenMode));
             SetValue(item, "HasTransom", hasTransom ? "是" : "否");
+            SetValue(item, "HoleW", holeW);
+            SetValue(item, "HoleH", holeH);
             SetValue(item, "TemplateBindID", template.TemplateId ?? string.Empty);
             SetValue(item, "TemplateId", template.TemplateId ?? string.Empty);
             SetValue(item, "DetailDwgPath", template.FilePath ?? string.Empty);

@@ -140,8 +140,15 @@ namespace Bribevo.Host.AutoCAD
             }
 
             // AdjustAlignment recomputes the insertion point from the alignment point; without it,
-            // centred text keeps a stale position until regeneration.
-            dbText.AdjustAlignment(Application.DocumentManager.MdiActiveDocument.Database);
+            // centred text keeps a stale position until regeneration. Nothing is drawn without an
+            // open document.
+            var document = Application.DocumentManager.MdiActiveDocument;
+            if (document == null)
+            {
+                return;
+            }
+
+            dbText.AdjustAlignment(document.Database);
             AppendEntity(dbText);
         }
 
@@ -174,12 +181,10 @@ namespace Bribevo.Host.AutoCAD
                     new Point3d(pointB.X, pointB.Y, 0),
                     new Point3d(dimensionLinePoint.X, dimensionLinePoint.Y, 0),
                     string.Empty,
-                    document.Database.Dimstyle)
-                {
-                    Layer = layerName,
-                    Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex)
-                };
+                    document.Database.Dimstyle);
                 dimension.SetDatabaseDefaults();
+                dimension.Layer = layerName;
+                dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
 
                 currentSpace.AppendEntity(dimension);
                 transaction.AddNewlyCreatedDBObject(dimension, true);

@@ -323,6 +323,13 @@ public sealed class AutoCadSelectionService : ICadSelectionService
             return;
         }
 
+        // Non-constant attribute definitions hold only default values; the attribute references
+        // on the block reference carry the actual text.
+        if (entity is AttributeDefinition { Constant: false })
+        {
+            return;
+        }
+
         if (entity is DBText text)
         {
             fragments.Add(new TextFragment(text.Position.TransformBy(transform), text.TextString ?? string.Empty));
@@ -367,7 +374,7 @@ public sealed class AutoCadSelectionService : ICadSelectionService
         // Block geometry is defined in the block's own coordinates, so the reference's
         // BlockTransform is applied before the outer transform. Nested blocks get the product of
         // all enclosing transforms and end up in world coordinates.
-        var worldTransform = blockReference.BlockTransform * transform;
+        var worldTransform = transform * blockReference.BlockTransform;
         foreach (ObjectId objectId in block)
         {
             if (transaction.GetObject(objectId, OpenMode.ForRead, false) is not Entity childEntity)

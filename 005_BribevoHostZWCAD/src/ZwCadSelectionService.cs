@@ -327,6 +327,10 @@ namespace Bribevo.Host.ZWCAD
 
             switch (entity)
             {
+                case AttributeDefinition definition when !definition.Constant:
+                    // Non-constant attribute definitions hold only default values; the attribute
+                    // references on the block reference carry the actual text.
+                    break;
                 case DBText text:
                     fragments.Add(new TextFragment(text.Position.TransformBy(transform), text.TextString ?? string.Empty));
                     break;
@@ -357,7 +361,7 @@ namespace Bribevo.Host.ZWCAD
                     // The block's own transform is applied before the outer one, so nested text
                     // positions end up in the coordinates of the outermost reference. Without
                     // this, text inside a nested block would sort by its local block coordinates.
-                    Matrix3d nextTransform = blockReference.BlockTransform * transform;
+                    Matrix3d nextTransform = transform * blockReference.BlockTransform;
                     foreach (ObjectId objectId in blockRecord)
                     {
                         Entity childEntity = transaction.GetObject(objectId, OpenMode.ForRead, false) as Entity;

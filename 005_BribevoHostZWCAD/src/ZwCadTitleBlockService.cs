@@ -1599,6 +1599,13 @@ namespace Bribevo.Host.ZWCAD
                 return;
             }
 
+            // Non-constant attribute definitions hold only default values; the attribute references
+            // on the block reference carry the actual text.
+            if (entity is AttributeDefinition attributeDefinition && !attributeDefinition.Constant)
+            {
+                return;
+            }
+
             if (entity is DBText dbText)
             {
                 items.Add(new TextItem(dbText.Position.TransformBy(transform), dbText.TextString));
@@ -1635,7 +1642,7 @@ namespace Bribevo.Host.ZWCAD
 
             // The order matters. The child's block transform is applied first, then the
             // accumulated parent transform, so points travel from block space out to model space.
-            Matrix3d nestedTransform = blockReference.BlockTransform * transform;
+            Matrix3d nestedTransform = transform * blockReference.BlockTransform;
             foreach (ObjectId childId in block)
             {
                 var child = transaction.GetObject(childId, OpenMode.ForRead, false) as Entity;

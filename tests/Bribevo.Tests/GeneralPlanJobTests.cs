@@ -160,6 +160,37 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void MarkingTakesTheNameFromABlocksAttributeNotItsDefault()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-建筑" });
+                var outline = new Polyline { Closed = true, Layer = "ZT-建筑" };
+                outline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                outline.AddVertexAt(1, new Point2d(20000, 0), 0, 0, 0);
+                outline.AddVertexAt(2, new Point2d(20000, 10000), 0, 0, 0);
+                outline.AddVertexAt(3, new Point2d(0, 10000), 0, 0, 0);
+                handles["outline"] = space.AppendEntity(outline).Handle.ToString();
+
+                // A name block: its attribute's default is 名称, the reference's value 1#办公楼.
+                var blocks = (BlockTable)space.Database.TransactionManager.TopTransaction.GetObject(space.Database.BlockTableId, OpenMode.ForWrite);
+                var block = new BlockTableRecord { Name = "建筑名称" };
+                var blockId = blocks.Add(block);
+                block.AppendEntity(new AttributeDefinition { TextString = "名称", Height = 500 });
+                var name = new BlockReference(new Point3d(8000, 5000, 0), blockId);
+                handles["name"] = space.AppendEntity(name).Handle.ToString();
+                name.AttributeCollection.AppendAttribute(new AttributeReference { Tag = "NAME", TextString = "1#办公楼", Position = new Point3d(8000, 5000, 0), Height = 500 });
+            });
+
+            using (HostRun.WhenShown<SmartGeneralPlanBuildingEntryDialog>(dialog => HostRun.Descendants(dialog).OfType<Button>().Single(button => button.Text == "确定").PerformClick()))
+            {
+                run.Type("BRIBEVO_ZT_BUILD_MARK_EXISTING", run.Handles["outline"], run.Handles["name"]);
+            }
+
+            Assert.Contains("已登记现状标记: 1#办公楼 | 图层: ZT-建筑", run.Output);
+        }
+
+        [Fact]
         public void FireSpacingReportsTheMarkedPairThatStandsTooClose()
         {
             var run = new HostRun("AutoCAD", (layers, space, handles) =>

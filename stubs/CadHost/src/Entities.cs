@@ -769,6 +769,26 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         }
     }
 
+    /// <summary>
+    /// An attribute's definition in a block; a constant one is drawn as plain text of the block.
+    /// </summary>
+    public sealed class AttributeDefinition : DBText
+    {
+        public bool Constant { get; set; }
+
+        internal override void WriteFields(DrawingFields fields)
+        {
+            base.WriteFields(fields);
+            fields.Set("constant", Constant);
+        }
+
+        internal override void ReadFields(DrawingFields fields)
+        {
+            base.ReadFields(fields);
+            Constant = fields.GetBool("constant");
+        }
+    }
+
     public sealed class AttributeReference : DBText
     {
         public string Tag { get; set; } = string.Empty;

@@ -344,7 +344,7 @@ namespace Bribevo.Host.AutoCAD
                 QueueNativeRevCloudConversion(
                     seedFlowRequest.Document,
                     seedFlowRequest.SeedEntityHandle,
-                    DefaultScaleDenominator);
+                    seedFlowRequest.ScaleDenominator);
             }
 
             if (completedRequest != null)
@@ -629,8 +629,9 @@ namespace Bribevo.Host.AutoCAD
                 ArrowSize = 0.0
             };
 
-            // Colors are set after SetDatabaseDefaults so that the defaults do not override them.
+            // Layer and colors are set after SetDatabaseDefaults so that the defaults do not override them.
             mleader.SetDatabaseDefaults();
+            mleader.Layer = request.AnnotationLayerName;
             mleader.ColorIndex = (int)request.ColorIndex;
             mleader.LeaderLineColor = Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, request.ColorIndex);
             mleader.TextColor = Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, request.ColorIndex);

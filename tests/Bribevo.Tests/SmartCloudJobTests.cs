@@ -45,6 +45,24 @@ namespace Bribevo.Tests
             Assert.DoesNotContain(lines, line => line.StartsWith(circle ? "Circle\t" : "Polyline\t") && line.Contains("layer=0"));
         }
 
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
+        public void CloudArcsFollowTheChosenScale(string host, string prefix)
+        {
+            var run = new HostRun(host, new[] { "ZT-道路" });
+            HostRun.WhenShown<SmartCloudDialog>(dialog =>
+            {
+                HostRun.SetText(dialog, "scaleTextBox", "20");
+                Fill(dialog, false);
+            });
+            run.Type(prefix + "CLOUD", "0,0", "1000,600", "2000,300");
+
+            // At 1:20 the arcs are 100 to 300 long, so each 1000 side takes five and each 600 side three.
+            var cloud = File.ReadAllLines(run.Save()).Single(line => line.StartsWith("Polyline\t") && line.Contains("layer=BRIBEVO-云线-校对"));
+            Assert.Equal(16, cloud.Substring(cloud.IndexOf("vertices=")).Split(';').Count(vertex => vertex.Length > 0));
+        }
+
         [Fact]
         public void CancellingTheDialogOrThePickDrawsNothing()
         {

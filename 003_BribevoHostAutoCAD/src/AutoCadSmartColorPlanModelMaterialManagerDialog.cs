@@ -155,7 +155,18 @@ namespace Bribevo.Host.AutoCAD
             // Layout is suspended while every card is removed and rebuilt, so the panel reflows
             // once instead of once per card.
             _previewPanel.SuspendLayout();
+            var removedCards = _previewPanel.Controls.Cast<Control>().ToList();
             _previewPanel.Controls.Clear();
+            // Removed cards may include the one whose click started this refresh, so their
+            // disposal waits until the current message has been handled.
+            if (IsHandleCreated)
+            {
+                BeginInvoke(new Action(() => DisposeCards(removedCards)));
+            }
+            else
+            {
+                DisposeCards(removedCards);
+            }
 
             // Category names are matched case-insensitively, so an item still appears if its
             // category differs from the tab title only in letter case.
@@ -355,6 +366,21 @@ namespace Bribevo.Host.AutoCAD
             using (var image = Image.FromStream(fileStream))
             {
                 return new Bitmap(image);
+            }
+        }
+
+        private static void DisposeCards(List<Control> cards)
+        {
+            foreach (var card in cards)
+            {
+                foreach (var picture in card.Controls.OfType<PictureBox>().ToList())
+                {
+                    var image = picture.Image;
+                    picture.Image = null;
+                    image?.Dispose();
+                }
+
+                card.Dispose();
             }
         }
 

@@ -594,7 +594,8 @@ namespace Bribevo.Host.AutoCAD
                 }
 
                 var category = GetCategoryForEntity(entity, categoryByLayer);
-                if (!string.Equals(category, "道路", StringComparison.OrdinalIgnoreCase) || IsClosedEntity(entity))
+                if (!string.Equals(category, "道路", StringComparison.OrdinalIgnoreCase) || IsClosedEntity(entity)
+                    || TryBuildCandidateArea(entity, category, Math.Max(1.0, (double)state.CenterlineIntersectionToleranceMeters)) != null)
                 {
                     continue;
                 }
@@ -692,15 +693,15 @@ namespace Bribevo.Host.AutoCAD
                     continue;
                 }
 
-                // The pair is checked against the bare seed, not the chained workingRing. Paths
-                // already chained onto the ring are consumed, yet only seed.Handle and the partner
-                // end up in pairHandles.
-                var closingPath = FindBestOpenRoadPair(seed, remaining);
+                // The pair is checked against the chained workingRing, and every handle on the
+                // ring plus the partner ends up in pairHandles.
+                var ringPath = new OpenPathCandidate { Handle = seed.Handle, LayerName = seed.LayerName, Category = seed.Category, Points = workingRing };
+                var closingPath = FindBestOpenRoadPair(ringPath, remaining);
                 if (closingPath != null)
                 {
                     remaining.Remove(closingPath);
-                    var ring = BuildPairedRoadRing(seed.Points, closingPath.Points);
-                    var pairHandles = new List<string> { seed.Handle, closingPath.Handle };
+                    var ring = BuildPairedRoadRing(workingRing, closingPath.Points);
+                    var pairHandles = handles.Concat(new[] { closingPath.Handle }).ToList();
                     AddRoadAreaIfValid(result, seed.LayerName, seed.Category, ring, pairHandles, minimumArea);
                     continue;
                 }
@@ -1728,11 +1729,11 @@ namespace Bribevo.Host.AutoCAD
             {
                 // Example: a 90° arc needs 6 segments, which is raised to 12, giving 13 points. A
                 // 270° arc gives 18 segments.
-                var segments = Math.Max(12, (int)Math.Ceiling(Math.Abs(arc.EndAngle - arc.StartAngle) / (Math.PI / 12.0)));
+                var segments = Math.Max(12, (int)Math.Ceiling(arc.TotalAngle / (Math.PI / 12.0)));
                 var result = new List<GeometryPoint>();
                 for (var i = 0; i <= segments; i++)
                 {
-                    var angle = arc.StartAngle + (arc.EndAngle - arc.StartAngle) * i / segments;
+                    var angle = arc.StartAngle + arc.TotalAngle * i / segments;
                     result.Add(new GeometryPoint(
                         arc.Center.X + arc.Radius * Math.Cos(angle),
                         arc.Center.Y + arc.Radius * Math.Sin(angle)));

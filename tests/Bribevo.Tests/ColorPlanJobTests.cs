@@ -109,6 +109,27 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void AnOpenRoadOutlineEndingAtItsStartIsOneParcel()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-道路" });
+                var outline = Box(0, 0, 61000, 31000, "ZT-道路");
+                outline.Closed = false;
+                outline.AddVertexAt(5, new Point2d(0, 0.5), 0, 0, 0);
+                space.AppendEntity(outline);
+            });
+            var dialog = OpenPanel(run);
+            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
+            Press(dialog, "识别预览");
+            var roads = HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
+                .Count(row => (string)row.Cells[6].Value == "ZT-道路");
+            dialog.Close();
+
+            Assert.Equal(1, roads);
+        }
+
+        [Fact]
         public void KeywordMatchClassifiesTheLayersByName()
         {
             var run = SitePlan();

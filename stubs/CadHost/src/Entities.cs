@@ -344,6 +344,11 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         public double StartAngle { get; set; }
 
         public double EndAngle { get; set; }
+
+        /// <summary>
+        /// The swept angle, counter-clockwise from start to end, in [0, 2π).
+        /// </summary>
+        public double TotalAngle => ((EndAngle - StartAngle) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
     }
 
     /// <summary>

@@ -650,13 +650,16 @@ namespace Bribevo.Host.AutoCAD
                 _state = normalized;
                 PersistConfiguration();
 
+                List<ParcelResultRow> manualRows = normalized.ParcelResults == null
+                    ? new List<ParcelResultRow>()
+                    : normalized.ParcelResults.ToList();
                 AutoCadSmartColorPlanRecognitionResult recognition =
                     _recognitionService.Recognize(normalized, range.BoundaryPoints);
                 ApplyRecognitionResult(recognition);
                 // Manual edits come from the rows the caller passed in, taken before recognition
                 // replaced _state.ParcelResults. They are re-applied onto the fresh rows so user
                 // overrides survive a re-run.
-                ApplyManualParcelEdits(normalized.ParcelResults);
+                ApplyManualParcelEdits(manualRows);
                 WriteRunLog("Recognition polygons=" + recognition.PlotPolygons.Count
                     + ", unrecognized=" + recognition.UnrecognizedCount
                     + ", messages=" + string.Join(" | ", recognition.Messages));

@@ -109,6 +109,31 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void AnExcludedParcelStaysExcludedWhenGenerating()
+        {
+            var run = SitePlan();
+            var dialog = OpenPanel(run);
+            var settings = ((PropertyGrid)HostRun.Descendants(dialog).Single(control => control.Name == "settingsGrid")).SelectedObject;
+            Set(settings, "CanvasWidthPixels", 400m);
+            Set(settings, "CanvasHeightPixels", 300m);
+            Set(settings, "RandomVegetationEnabled", false);
+            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
+            Press(dialog, "识别预览");
+            var grid = HostRun.Descendants(dialog).OfType<DataGridView>().Single(control => control.Name == "parcelsGrid");
+            grid.ClearSelection();
+            grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[6].Value == "ZT-绿地").Selected = true;
+            Press(dialog, "排除渲染");
+            Press(dialog, "生成彩平");
+            var green = grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[6].Value == "ZT-绿地");
+            var renderState = (string)green.Cells[4].Value;
+            dialog.Close();
+
+            Assert.Equal("已排除渲染", renderState);
+            var saved = System.Xml.Linq.XDocument.Load(Path.Combine(Environment.GetEnvironmentVariable("PRINORO_RUNTIME_DATA_DIR"), "smart-color-plan.xml"));
+            Assert.Equal("忽略", (string)saved.Descendants("PlotPolygon").Single(polygon => (string)polygon.Element("LayerName") == "ZT-绿地").Element("PlotType"));
+        }
+
+        [Fact]
         public void AnOpenRoadOutlineEndingAtItsStartIsOneParcel()
         {
             var run = new HostRun("AutoCAD", (layers, space, handles) =>

@@ -634,9 +634,10 @@ namespace Bribevo.Host.AutoCAD
                 var canonicalMedia = ResolveCanonicalMediaName(plotSettings, validator, job, settings, effectiveDeviceName, mediaCache);
                 if (!string.IsNullOrWhiteSpace(canonicalMedia))
                 {
-                    // On native DWG To PDF the medium was already set during probing. Only the
+                    // On native DWG To PDF, when probing already set the medium, only the
                     // lists are refreshed here.
-                    if (IsNativeDwgToPdfDevice(effectiveDeviceName))
+                    if (IsNativeDwgToPdfDevice(effectiveDeviceName) &&
+                        string.Equals(GetPlotSettingsCanonicalMediaName(plotSettings), canonicalMedia, StringComparison.OrdinalIgnoreCase))
                     {
                         // AutoCAD has already moved DWG To PDF to the requested custom size.
                         // Reapplying SetCanonicalMediaName() recreates the device and can discard that size.
@@ -2779,10 +2780,9 @@ namespace Bribevo.Host.AutoCAD
                 return false;
             }
 
-            // The parse uses the current culture, unlike the invariant culture in
-            // FormatPaperNumber.
-            return double.TryParse(match.Groups["width"].Value, out widthMm) &&
-                double.TryParse(match.Groups["height"].Value, out heightMm);
+            // The parse uses the invariant culture, like FormatPaperNumber.
+            return double.TryParse(match.Groups["width"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out widthMm) &&
+                double.TryParse(match.Groups["height"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out heightMm);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -704,10 +705,9 @@ namespace Bribevo.Host.GstarCAD
                 return false;
             }
 
-            // double.TryParse uses the current culture, so a decimal point is read according to
-            // that culture.
-            return double.TryParse(match.Groups["width"].Value, out widthMm)
-                && double.TryParse(match.Groups["height"].Value, out heightMm);
+            // The invariant culture reads the decimal point whatever the current culture.
+            return double.TryParse(match.Groups["width"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out widthMm)
+                && double.TryParse(match.Groups["height"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out heightMm);
         }
 
         private static string TryResolveClosestMediaName(PlotSettingsValidator validator, PlotSettings plotSettings, double widthMm, double heightMm)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -544,10 +545,10 @@ internal sealed class ZwCadSmartPrintExecutor
             return false;
         }
 
-        // Parsing uses the current culture, while the pattern only accepts '.' as the decimal
+        // Parsing uses the invariant culture, as the pattern only accepts '.' as the decimal
         // separator.
-        return double.TryParse(match.Groups["width"].Value, out widthMm)
-            && double.TryParse(match.Groups["height"].Value, out heightMm);
+        return double.TryParse(match.Groups["width"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out widthMm)
+            && double.TryParse(match.Groups["height"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out heightMm);
     }
 
     /// <summary>

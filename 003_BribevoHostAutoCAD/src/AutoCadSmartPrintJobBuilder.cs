@@ -256,7 +256,7 @@ namespace Bribevo.Host.AutoCAD
             }
             else if (entity is MText mText)
             {
-                text = mText.Contents;
+                text = mText.Text;
                 location = mText.Location;
             }
             else
@@ -470,15 +470,17 @@ namespace Bribevo.Host.AutoCAD
                 Math.Max(first.Value.Y, second.Value.Y));
 
             var filtered = new List<SmartPrintRecord>();
+            Matrix3d wcsToUcs = editor.CurrentUserCoordinateSystem.Inverse();
             foreach (var record in records)
             {
+                Point3d center = new Point3d(record.Center.X, record.Center.Y, 0d).TransformBy(wcsToUcs);
                 // A frame is kept when its centre falls inside the picked rectangle, edges
                 // included. A frame only partly covered by the window is selected or dropped
                 // depending on where its centre lies.
-                if (record.Center.X >= min.X &&
-                    record.Center.X <= max.X &&
-                    record.Center.Y >= min.Y &&
-                    record.Center.Y <= max.Y)
+                if (center.X >= min.X &&
+                    center.X <= max.X &&
+                    center.Y >= min.Y &&
+                    center.Y <= max.Y)
                 {
                     filtered.Add(record);
                 }

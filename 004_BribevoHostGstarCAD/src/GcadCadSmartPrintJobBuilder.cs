@@ -281,7 +281,7 @@ namespace Bribevo.Host.GstarCAD
                 var mtext = entity as MText;
                 if (mtext != null)
                 {
-                    text = mtext.Contents;
+                    text = mtext.Text;
                     position = mtext.Location;
                 }
             }
@@ -445,11 +445,13 @@ namespace Bribevo.Host.GstarCAD
             var minPoint = new Point2d(Math.Min(firstPointResult.Value.X, secondPointResult.Value.X), Math.Min(firstPointResult.Value.Y, secondPointResult.Value.Y));
             var maxPoint = new Point2d(Math.Max(firstPointResult.Value.X, secondPointResult.Value.X), Math.Max(firstPointResult.Value.Y, secondPointResult.Value.Y));
             var filtered = new List<SmartPrintRecord>();
+            var wcsToUcs = editor.CurrentUserCoordinateSystem.Inverse();
             foreach (var record in records)
             {
+                var center = new Point3d(record.Center.X, record.Center.Y, 0d).TransformBy(wcsToUcs);
                 // A frame is selected when its centre lies in the window, even if part of the
                 // frame sticks out.
-                if (record.Center.X >= minPoint.X && record.Center.X <= maxPoint.X && record.Center.Y >= minPoint.Y && record.Center.Y <= maxPoint.Y)
+                if (center.X >= minPoint.X && center.X <= maxPoint.X && center.Y >= minPoint.Y && center.Y <= maxPoint.Y)
                 {
                     filtered.Add(record);
                 }

@@ -10,9 +10,11 @@ using ZcadBlockTableRecord = ZwSoft.ZwCAD.DatabaseServices.BlockTableRecord;
 using ZcadDBText = ZwSoft.ZwCAD.DatabaseServices.DBText;
 using ZcadEntity = ZwSoft.ZwCAD.DatabaseServices.Entity;
 using ZcadExtents3d = ZwSoft.ZwCAD.DatabaseServices.Extents3d;
+using ZcadMatrix3d = ZwSoft.ZwCAD.Geometry.Matrix3d;
 using ZcadMText = ZwSoft.ZwCAD.DatabaseServices.MText;
 using ZcadObjectId = ZwSoft.ZwCAD.DatabaseServices.ObjectId;
 using ZcadPoint2d = ZwSoft.ZwCAD.Geometry.Point2d;
+using ZcadPoint3d = ZwSoft.ZwCAD.Geometry.Point3d;
 using ZcadPolyline = ZwSoft.ZwCAD.DatabaseServices.Polyline;
 using ZcadPromptCornerOptions = ZwSoft.ZwCAD.EditorInput.PromptCornerOptions;
 using ZcadPromptPointResult = ZwSoft.ZwCAD.EditorInput.PromptPointResult;
@@ -417,12 +419,14 @@ internal sealed class ZwCadSmartPrintJobBuilder
         ZcadPoint2d min = new ZcadPoint2d(Math.Min(first.Value.X, second.Value.X), Math.Min(first.Value.Y, second.Value.Y));
         ZcadPoint2d max = new ZcadPoint2d(Math.Max(first.Value.X, second.Value.X), Math.Max(first.Value.Y, second.Value.Y));
         List<SmartPrintRecord> filtered = new List<SmartPrintRecord>();
+        ZcadMatrix3d wcsToUcs = editor.CurrentUserCoordinateSystem.Inverse();
 
         foreach (SmartPrintRecord record in records)
         {
+            ZcadPoint3d center = new ZcadPoint3d(record.Center.X, record.Center.Y, 0d).TransformBy(wcsToUcs);
             // A frame is kept when its centre lies inside the picked window, even if parts of it
             // extend outside.
-            if (record.Center.X >= min.X && record.Center.X <= max.X && record.Center.Y >= min.Y && record.Center.Y <= max.Y)
+            if (center.X >= min.X && center.X <= max.X && center.Y >= min.Y && center.Y <= max.Y)
             {
                 filtered.Add(record);
             }

@@ -313,6 +313,11 @@ namespace ZwSoft.ZwCAD.EditorInput
 
         public Document Document => _document;
 
+        /// <summary>
+        /// The stand-in has no user coordinate systems: the current one is the world's.
+        /// </summary>
+        public Matrix3d CurrentUserCoordinateSystem => Matrix3d.Identity;
+
         public void WriteMessage(string message)
         {
             CadHost.CadHostSession.Current?.Write(message);

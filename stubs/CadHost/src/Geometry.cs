@@ -237,6 +237,28 @@ namespace ZwSoft.ZwCAD.Geometry
             return new Matrix3d(r);
         }
 
+        public Matrix3d Inverse()
+        {
+            var m = M;
+            var det = m[0] * (m[5] * m[10] - m[6] * m[9]) - m[1] * (m[4] * m[10] - m[6] * m[8]) + m[2] * (m[4] * m[9] - m[5] * m[8]);
+            var r = new double[12];
+            r[0] = (m[5] * m[10] - m[6] * m[9]) / det;
+            r[1] = (m[2] * m[9] - m[1] * m[10]) / det;
+            r[2] = (m[1] * m[6] - m[2] * m[5]) / det;
+            r[4] = (m[6] * m[8] - m[4] * m[10]) / det;
+            r[5] = (m[0] * m[10] - m[2] * m[8]) / det;
+            r[6] = (m[2] * m[4] - m[0] * m[6]) / det;
+            r[8] = (m[4] * m[9] - m[5] * m[8]) / det;
+            r[9] = (m[1] * m[8] - m[0] * m[9]) / det;
+            r[10] = (m[0] * m[5] - m[1] * m[4]) / det;
+            for (var row = 0; row < 3; row++)
+            {
+                r[row * 4 + 3] = -(r[row * 4] * m[3] + r[row * 4 + 1] * m[7] + r[row * 4 + 2] * m[11]);
+            }
+
+            return new Matrix3d(r);
+        }
+
         internal Point3d Apply(Point3d p)
         {
             var m = M;

@@ -74,7 +74,7 @@ namespace Bribevo.Host.AutoCAD
                     {
                         continue;
                     }
-                    var entity = transaction.GetObject(id, OpenMode.ForRead, false) as Entity;
+                    var entity = transaction.GetObject(id, OpenMode.ForRead, true) as Entity;
                     if (entity == null || entity.IsErased)
                     {
                         continue;

@@ -189,15 +189,15 @@ namespace Bribevo.Host.AutoCAD
                 return;
             }
 
-            // On duplicate handles the first room in list order wins, so a handle inside nested or
-            // overlapping rooms is assigned to the earlier room. With outline rooms that is the
-            // larger one.
+            // On duplicate handles the room with the smallest bounds wins, so a handle inside nested
+            // or overlapping rooms is assigned to the innermost room; ties keep the earlier room.
             var lookup = new Dictionary<string, AiReviewEnclosedRoom>(StringComparer.OrdinalIgnoreCase);
             foreach (var room in rooms)
             {
                 foreach (var handle in room.contained_handles ?? new List<string>())
                 {
-                    if (!string.IsNullOrWhiteSpace(handle) && !lookup.ContainsKey(handle))
+                    if (!string.IsNullOrWhiteSpace(handle)
+                        && (!lookup.TryGetValue(handle, out var existing) || GetRoomBoundsArea(room) < GetRoomBoundsArea(existing)))
                     {
                         lookup[handle] = room;
                     }
@@ -227,6 +227,16 @@ namespace Bribevo.Host.AutoCAD
                     }
                 }
             }
+        }
+
+        private static double GetRoomBoundsArea(AiReviewEnclosedRoom room)
+        {
+            if (room?.bounds == null)
+            {
+                return double.MaxValue;
+            }
+
+            return (room.bounds.MaxX - room.bounds.MinX) * (room.bounds.MaxY - room.bounds.MinY);
         }
 
         /// <summary>

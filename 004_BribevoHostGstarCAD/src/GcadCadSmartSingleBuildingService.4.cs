@@ -166,14 +166,15 @@ namespace Bribevo.Host.GstarCAD
                 return;
             }
 
-            // The first room that lists a handle wins; later rooms containing the same handle are
-            // ignored, so the order of the rooms list decides ownership of shared entities.
+            // On duplicate handles the room with the smallest bounds wins, so a handle inside nested
+            // or overlapping rooms is assigned to the innermost room; ties keep the earlier room.
             var roomMap = new Dictionary<string, AiReviewEnclosedRoom>(StringComparer.OrdinalIgnoreCase);
             foreach (var room in rooms)
             {
                 foreach (var handle in room.contained_handles ?? new List<string>())
                 {
-                    if (!string.IsNullOrWhiteSpace(handle) && !roomMap.ContainsKey(handle))
+                    if (!string.IsNullOrWhiteSpace(handle)
+                        && (!roomMap.TryGetValue(handle, out var existing) || GetRoomBoundsArea(room) < GetRoomBoundsArea(existing)))
                     {
                         roomMap[handle] = room;
                     }
@@ -206,6 +207,16 @@ namespace Bribevo.Host.GstarCAD
                     entity.semantic_space_confirmed = true;
                 }
             }
+        }
+
+        private static double GetRoomBoundsArea(AiReviewEnclosedRoom room)
+        {
+            if (room?.bounds == null)
+            {
+                return double.MaxValue;
+            }
+
+            return (room.bounds.MaxX - room.bounds.MinX) * (room.bounds.MaxY - room.bounds.MinY);
         }
 
         private static List<AiReviewEnclosedRoom> BuildAiReviewEnclosedRooms(

@@ -39,9 +39,9 @@ namespace Bribevo.Tests
 
         /// <summary>
         /// Two rooms with their names, a stair of five treads and two exit doors, each kind on a
-        /// layer of its own.
+        /// layer of its own; optionally a building outline around them all.
         /// </summary>
-        private static HostRun FloorPlan(string host)
+        private static HostRun FloorPlan(string host, bool buildingOutline = false)
         {
             return new HostRun(host, (layers, space, handles) =>
             {
@@ -61,6 +61,10 @@ namespace Bribevo.Tests
 
                 handles["door"] = space.AppendEntity(new Line(new Point3d(1000, 0, 0), new Point3d(2000, 0, 0)) { Layer = "A-DOOR" }).Handle.ToString();
                 space.AppendEntity(new Line(new Point3d(9000, 0, 0), new Point3d(10000, 0, 0)) { Layer = "A-DOOR" });
+                if (buildingOutline)
+                {
+                    space.AppendEntity(Box(-1000, 16000, "A-WALL"));
+                }
             });
         }
 
@@ -205,6 +209,25 @@ namespace Bribevo.Tests
             Assert.Equal(new[] { "1000", "2500(5000)", "250", "1m/百人", "2.5" }, table.Skip(table.IndexOf("商业") + 1).Take(5));
             Assert.Equal(new[] { "600", "2500(5000)", "0", "-", @"住宅按最小净\\P宽校核" }, table.Skip(table.IndexOf("住宅") + 1).Take(5));
             Assert.Equal(new[] { "260", "2500(5000)", "200", @"1.3m/百\\P人", "2.6" }, table.Skip(table.IndexOf(@"歌舞娱乐放\\P映游艺场所") + 1).Take(5));
+        }
+
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_SINGLEBUILDING")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_SINGLEBUILDING")]
+        public void AnEntityBelongsToTheInnermostOutlineAroundIt(string host, string command)
+        {
+            var run = FloorPlan(host, buildingOutline: true);
+            var dialog = OpenPanel(run, command);
+            MarkPathAndPickLayers(run, dialog);
+            Press(dialog, "导出JSON");
+            var exported = Named<TextBox>(dialog, "resultTextBox").Text.Split(new[] { "\r\n" }, StringSplitOptions.None)[1];
+            dialog.Close();
+
+            // The building outline is the largest, PL-1; the office's name lies in the office,
+            // PL-2, not in the building around it.
+            var json = File.ReadAllText(exported);
+            Assert.Contains("\"room_id\":\"PL-2\",\"space_name\":\"办公室\"", json);
+            Assert.Matches("\"handle\":\"" + run.Handles["text"] + "\",[^{}]*\"room_id\":\"PL-2\"", json);
         }
 
         /// <summary>

@@ -463,6 +463,10 @@ namespace Bribevo.Host.AutoCAD
                 conclusion += checkedItems;
             }
 
+            int issueCount;
+            int mandatoryCount;
+            var hasIssues = (int.TryParse(totalIssues, NumberStyles.Integer, CultureInfo.InvariantCulture, out issueCount) && issueCount > 0)
+                || (int.TryParse(GetJsonValue(summaryDict, "mandatory_issue_count"), NumberStyles.Integer, CultureInfo.InvariantCulture, out mandatoryCount) && mandatoryCount > 0);
             return new AiReviewIssueRow
             {
                 RowType = "审查结论",
@@ -471,7 +475,7 @@ namespace Bribevo.Host.AutoCAD
                 Problem = conclusion,
                 ClauseNumber = string.IsNullOrWhiteSpace(appliedStandards) ? "审查完成" : appliedStandards,
                 StandardName = keyNote,
-                Suggest = "暂无确凿问题，按图纸原件归档复核。"
+                Suggest = hasIssues ? "存在问题项，按问题项整改后复核。" : "暂无确凿问题，按图纸原件归档复核。"
             };
         }
 

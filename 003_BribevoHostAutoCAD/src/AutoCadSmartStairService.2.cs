@@ -187,7 +187,7 @@ namespace Bribevo.Host.AutoCAD
                 // The block's own transform is applied first and the parent's accumulated
                 // transform second. This lets children of nested blocks land in the coordinates of
                 // the outermost space.
-                var combinedTransform = blockReference.BlockTransform * transform;
+                var combinedTransform = transform * blockReference.BlockTransform;
                 var childIndex = 0;
                 foreach (ObjectId childId in definition)
                 {
@@ -510,7 +510,7 @@ private static List<AutoCadSmartStairService.StairItem> Normalize(List<AutoCadSm
                     TreadCount = Math.Max((int)Sanitize(item.TreadCount, 10), 2),
                     LandingWidth = Sanitize(item.LandingWidth, 1200),
                     BeamWidth = Sanitize(item.BeamWidth, 200),
-                    BeamHeight = 400,
+                    BeamHeight = Sanitize(item.BeamHeight, 300),
                     IsChecked = item.IsChecked,
                     UpdatedTime = string.IsNullOrWhiteSpace(item.UpdatedTime) ? now : item.UpdatedTime
                 })

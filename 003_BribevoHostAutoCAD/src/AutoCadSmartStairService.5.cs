@@ -714,9 +714,16 @@ namespace Bribevo.Host.AutoCAD
 
             private static void DrawSectionWindow(BlockTableRecord space, Transaction transaction, ObjectIdCollection ids, Point3d basePoint, Matrix3d rotation, StairSectionGeometry geometry, AutoCadSmartStairProfile profile)
             {
-                // A null window side defaults to Right, and any value other than Left also places
-                // the window on the right wall.
-                bool toLeft = (profile.SectionWindowSide ?? "Right").Trim().Equals("Left", StringComparison.OrdinalIgnoreCase);
+                // The window is drawn only when its side is Left or Right, matching the walls that
+                // get a window opening.
+                string side = (profile.SectionWindowSide ?? string.Empty).Trim();
+                if (!side.Equals("Left", StringComparison.OrdinalIgnoreCase)
+                    && !side.Equals("Right", StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+
+                bool toLeft = side.Equals("Left", StringComparison.OrdinalIgnoreCase);
                 double windowHeight = Math.Max(300d, profile.SectionWindowHeight);
                 double windowOffset = Math.Max(0d, profile.SectionWindowOffset);
                 double windowInsideEdgeX = toLeft ? -200d : geometry.TotalWidth;

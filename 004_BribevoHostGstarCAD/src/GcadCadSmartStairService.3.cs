@@ -823,12 +823,16 @@ namespace Bribevo.Host.GstarCAD
                 StairSectionGeometry geometry,
                 GcadCadSmartStairProfile profile)
             {
-                // A null window side counts as right, but any other text that is not "Left" also
-                // draws on the right wall. AppendSectionOpeningRange cuts a wall gap only for
-                // "Left" or "Right", so the two can disagree.
-                var leftWall = (profile.SectionWindowSide ?? "Right")
-                    .Trim()
-                    .Equals("Left", StringComparison.OrdinalIgnoreCase);
+                // A null or unknown window side draws no window. This matches
+                // AppendSectionOpeningRange, so no symbol appears without its wall gap.
+                var side = (profile.SectionWindowSide ?? string.Empty).Trim();
+                if (!side.Equals("Left", StringComparison.OrdinalIgnoreCase) &&
+                    !side.Equals("Right", StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+
+                var leftWall = side.Equals("Left", StringComparison.OrdinalIgnoreCase);
                 var height = Math.Max(300d, profile.SectionWindowHeight);
                 var offset = Math.Max(0d, profile.SectionWindowOffset);
 

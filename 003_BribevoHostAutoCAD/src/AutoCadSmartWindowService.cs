@@ -1155,7 +1155,7 @@ namespace Bribevo.Host.AutoCAD
 
                 // The child transform is applied first and then the parent's, so nested block
                 // texts land at their true position in the drawing.
-                var childTransform = block.BlockTransform * transform;
+                var childTransform = transform * block.BlockTransform;
                 foreach (ObjectId childId in blockDefinition)
                 {
                     var child = transaction.GetObject(childId, OpenMode.ForRead, false) as Entity;
@@ -1221,7 +1221,7 @@ namespace Bribevo.Host.AutoCAD
                     return;
                 }
 
-                var childTransform = block.BlockTransform * transform;
+                var childTransform = transform * block.BlockTransform;
                 foreach (ObjectId childId in blockDefinition)
                 {
                     var child = transaction.GetObject(childId, OpenMode.ForRead, false) as Entity;
@@ -2602,8 +2602,9 @@ namespace Bribevo.Host.AutoCAD
             }
 
             /// <summary>
-            /// With no positive leaf widths, the usable width is split equally. Otherwise the
-            /// positive widths share it in proportion: 600 and 900 over 1400 give 560 and 840.
+            /// With no positive leaf widths, the usable width is split equally. Otherwise a leaf
+            /// without a width gets an equal share and the positive widths share the rest in
+            /// proportion: 600 and 900 over 1400 give 560 and 840.
             /// </summary>
             private static List<double> ResolveLeafWidths(SmartWindowItem item, int leafCount, double usableWidth)
             {
@@ -2611,9 +2612,11 @@ namespace Bribevo.Host.AutoCAD
                 var sum = widths.Take(leafCount).Where(value => value > 0d).Sum();
                 if (sum > 0d)
                 {
+                    var missing = widths.Take(leafCount).Count(value => value <= 0d);
+                    var filledWidth = usableWidth * (leafCount - missing) / leafCount;
                     return widths
                         .Take(leafCount)
-                        .Select(value => value > 0d ? usableWidth * (value / sum) : usableWidth / leafCount)
+                        .Select(value => value > 0d ? filledWidth * (value / sum) : usableWidth / leafCount)
                         .ToList();
                 }
 
@@ -3030,6 +3033,8 @@ namespace Bribevo.Host.AutoCAD
                 dimension.Dimclre = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, DimLayerColor);
                 dimension.Dimclrt = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, TableTextColor);
                 dimension.SetDatabaseDefaults();
+                dimension.Layer = DimLayerName;
+                dimension.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, DimLayerColor);
                 space.AppendEntity(dimension);
                 transaction.AddNewlyCreatedDBObject(dimension, true);
             }

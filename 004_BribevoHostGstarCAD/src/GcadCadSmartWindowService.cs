@@ -1010,7 +1010,7 @@ namespace Bribevo.Host.GstarCAD
                     return;
                 }
 
-                var nextTransform = block.BlockTransform * transform;
+                var nextTransform = transform * block.BlockTransform;
                 foreach (ObjectId objectId in definition)
                 {
                     var nested = transaction.GetObject(objectId, OpenMode.ForRead, false) as Entity;
@@ -1088,7 +1088,7 @@ namespace Bribevo.Host.GstarCAD
                     return;
                 }
 
-                var nextTransform = block.BlockTransform * transform;
+                var nextTransform = transform * block.BlockTransform;
                 foreach (ObjectId objectId in definition)
                 {
                     var nested = transaction.GetObject(objectId, OpenMode.ForRead, false) as Entity;
@@ -2711,8 +2711,10 @@ namespace Bribevo.Host.GstarCAD
                 var sum = values.Take(leafCount).Where(value => value > 0).Sum();
                 if (sum > 0)
                 {
+                    var missing = values.Take(leafCount).Count(value => value <= 0);
+                    var filledWidth = usableWidth * (leafCount - missing) / leafCount;
                     return values.Take(leafCount)
-                        .Select(value => value > 0 ? usableWidth * (value / sum) : usableWidth / leafCount)
+                        .Select(value => value > 0 ? filledWidth * (value / sum) : usableWidth / leafCount)
                         .ToList();
                 }
 

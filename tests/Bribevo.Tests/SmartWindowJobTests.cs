@@ -94,6 +94,29 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_MCCZ")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_MCCZ")]
+        public void ADoubleWindowWithOnlyTheLeftLeafWidthSetIsDrawnWithBothLeaves(string host, string command)
+        {
+            var run = Schedule(host);
+            var dialog = OpenPanel(run, command);
+            run.Queue("");
+            Press(dialog, "一键提取所有门窗数据");
+            Grid(dialog).Rows[0].Cells[4].Value = "双开";
+            var label = HostRun.Descendants(dialog).OfType<Label>().Single(control => control.Text == "左扇宽");
+            label.Parent.Controls[label.Parent.Controls.GetChildIndex(label) + 1].Text = "600";
+            run.Queue("10000,0");
+            Press(dialog, "一键批量插入所有详图");
+            dialog.Close();
+
+            // The unset right leaf takes half the 1500 hole and the set one the rest: two segments
+            // of 750, none of zero length.
+            var dimensions = File.ReadAllLines(run.Save()).Where(line => line.StartsWith("AlignedDimension\t")).ToList();
+            Assert.Equal(2, dimensions.Count(line => line.EndsWith("text=750")));
+            Assert.DoesNotContain(dimensions, line => line.EndsWith("text=0"));
+        }
+
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_MCCZ")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_MCCZ")]
         public void TheCurrentWindowGoesIntoTheTemplateLibraryThatTheManagerLists(string host, string command)
         {
             var run = Schedule(host);

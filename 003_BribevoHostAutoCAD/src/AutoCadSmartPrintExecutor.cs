@@ -2790,13 +2790,10 @@ namespace Bribevo.Host.AutoCAD
         /// </summary>
         private static string ResolveDeviceName(SmartPrintSettings settings, PlotterAssetProfile plotterProfile)
         {
-            // For DWF output, PdfDeviceName is reused as the DWF device when it is set. Otherwise
-            // it is "DWF6 ePlot.pc3".
+            // DWF output always uses "DWF6 ePlot.pc3"; PdfDeviceName applies to PDF only.
             if (string.Equals(settings.OutputFormat ?? "PDF", "DWF", StringComparison.OrdinalIgnoreCase))
             {
-                return string.IsNullOrWhiteSpace(settings.PdfDeviceName)
-                    ? "DWF6 ePlot.pc3"
-                    : settings.PdfDeviceName;
+                return "DWF6 ePlot.pc3";
             }
 
             // A configured "BRIBEVO_输出PDF.pc3" is redirected to the profile's device name.

@@ -801,11 +801,10 @@ namespace Bribevo.Host.GstarCAD
 
         private static string ResolveDeviceName(SmartPrintSettings settings, PlotterAssetProfile plotterProfile)
         {
-            // DWF falls back to the DWF6 device when no device is configured, but a configured
-            // PdfDeviceName is used for DWF as well.
+            // DWF always prefers the DWF6 device; a configured PdfDeviceName applies to PDF only.
             if (string.Equals(settings.OutputFormat ?? "PDF", "DWF", StringComparison.OrdinalIgnoreCase))
             {
-                return string.IsNullOrWhiteSpace(settings.PdfDeviceName) ? "DWF6 ePlot.pc3" : settings.PdfDeviceName;
+                return "DWF6 ePlot.pc3";
             }
 
             return string.IsNullOrWhiteSpace(settings.PdfDeviceName) ? plotterProfile.DeviceName : settings.PdfDeviceName;

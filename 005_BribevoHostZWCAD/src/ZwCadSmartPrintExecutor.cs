@@ -552,16 +552,14 @@ internal sealed class ZwCadSmartPrintExecutor
     }
 
     /// <summary>
-    /// A configured device name wins for both formats; the default depends on whether DWF was
-    /// chosen. The legacy default HC_输出PDF.pc3 is no ZWCAD device and counts as blank for PDF.
+    /// DWF always plots on DWF6 ePlot.pc3; for PDF a configured device name wins. The legacy
+    /// default HC_输出PDF.pc3 is no ZWCAD device and counts as blank for PDF.
     /// </summary>
     private static string ResolveDeviceName(SmartPrintSettings settings)
     {
         if (string.Equals(settings.OutputFormat, "DWF", StringComparison.OrdinalIgnoreCase))
         {
-            return string.IsNullOrWhiteSpace(settings.PdfDeviceName)
-                ? "DWF6 ePlot.pc3"
-                : settings.PdfDeviceName;
+            return "DWF6 ePlot.pc3";
         }
 
         return string.IsNullOrWhiteSpace(settings.PdfDeviceName)

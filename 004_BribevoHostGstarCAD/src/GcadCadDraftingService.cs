@@ -144,8 +144,14 @@ namespace Bribevo.Host.GstarCAD
             }
 
             // This recomputes the geometry from the alignment modes. It needs an open document,
-            // because MdiActiveDocument is used here without a null check.
-            entity.AdjustAlignment(Application.DocumentManager.MdiActiveDocument.Database);
+            // so nothing is drawn when none is open.
+            var document = Application.DocumentManager.MdiActiveDocument;
+            if (document == null)
+            {
+                return;
+            }
+
+            entity.AdjustAlignment(document.Database);
             AppendEntity(entity);
         }
 
@@ -179,11 +185,11 @@ namespace Bribevo.Host.GstarCAD
                     new Point3d(dimensionLinePoint.X, dimensionLinePoint.Y, 0),
                     string.Empty,
                     document.Database.Dimstyle);
+                // Called before Layer and Color are set, so those two values are not overwritten
+                // by the database defaults.
+                dimension.SetDatabaseDefaults();
                 dimension.Layer = layerName;
                 dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
-                // Called after Layer and Color are set, so those two values may be overwritten by
-                // the database defaults.
-                dimension.SetDatabaseDefaults();
                 blockTableRecord.AppendEntity(dimension);
                 transaction.AddNewlyCreatedDBObject(dimension, true);
                 transaction.Commit();

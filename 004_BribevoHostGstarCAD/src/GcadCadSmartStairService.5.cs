@@ -519,6 +519,9 @@ namespace Bribevo.Host.GstarCAD
                     new Point3d(basePoint.X + dimLinePoint.X, basePoint.Y + dimLinePoint.Y, 0d),
                     string.Empty,
                     dimensionStyleId);
+                // Database defaults are set first, so the layer, colour and overrides below are not
+                // reset by them.
+                dimension.SetDatabaseDefaults();
                 dimension.Layer = DimLayerName;
                 dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, 3);
                 // Blank or whitespace text leaves the measured value in place rather than an empty
@@ -531,9 +534,6 @@ namespace Bribevo.Host.GstarCAD
                 dimension.Dimclrd = Color.FromColorIndex(ColorMethod.ByBlock, 0);
                 dimension.Dimclre = Color.FromColorIndex(ColorMethod.ByBlock, 0);
                 dimension.Dimclrt = Color.FromColorIndex(ColorMethod.ByAci, 7);
-                // SetDatabaseDefaults is called after the custom overrides, so any property it
-                // resets to the database default replaces the value set above.
-                dimension.SetDatabaseDefaults();
                 // Points carry the base-point offset before rotation, the same convention as
                 // AppendPolyline.
                 dimension.TransformBy(rotation);

@@ -46,8 +46,19 @@ namespace Bribevo.Host.GstarCAD
             using (document.LockDocument())
             using (var transaction = document.Database.TransactionManager.StartTransaction())
             {
-                var firstLine = transaction.GetObject(firstLineId, OpenMode.ForWrite, false) as Line;
-                var secondLine = transaction.GetObject(secondLineId, OpenMode.ForWrite, false) as Line;
+                Line firstLine;
+                Line secondLine;
+                try
+                {
+                    firstLine = transaction.GetObject(firstLineId, OpenMode.ForWrite, false) as Line;
+                    secondLine = transaction.GetObject(secondLineId, OpenMode.ForWrite, false) as Line;
+                }
+                catch (CadException ex) when (ex.ErrorStatus == ErrorStatus.OnLockedLayer)
+                {
+                    editor.WriteMessage("\n所选直线位于锁定图层上，命令已终止。");
+                    return;
+                }
+
                 if (firstLine == null || secondLine == null)
                 {
                     editor.WriteMessage("\n所选对象不是 LINE 实体，命令已终止。");

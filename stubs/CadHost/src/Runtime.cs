@@ -72,7 +72,8 @@ namespace ZwSoft.ZwCAD.Runtime
         InvalidExtents = 141,
         FileNotFound = 4,
         UnknownHandle = 91,
-        NotImplementedYet = 2
+        NotImplementedYet = 2,
+        OnLockedLayer = 38
     }
 
 #if AUTOCAD

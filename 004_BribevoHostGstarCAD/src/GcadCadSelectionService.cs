@@ -321,6 +321,13 @@ namespace Bribevo.Host.GstarCAD
                 return;
             }
 
+            // Non-constant attribute definitions hold only default values; the attribute references
+            // on the block reference carry the actual text.
+            if (entity is AttributeDefinition attributeDefinition && !attributeDefinition.Constant)
+            {
+                return;
+            }
+
             if (entity is DBText dbText)
             {
                 fragments.Add(new TextFragment(dbText.Position.TransformBy(transform), dbText.TextString ?? string.Empty));
@@ -366,7 +373,7 @@ namespace Bribevo.Host.GstarCAD
             // Block transform is applied before the parent's, so nested text lands in world
             // coordinates; e.g. an inner offset (10,0) inside an outer offset (100,0) yields x =
             // 110.
-            var childTransform = blockReference.BlockTransform * transform;
+            var childTransform = transform * blockReference.BlockTransform;
             foreach (ObjectId childId in blockTableRecord)
             {
                 var child = transaction.GetObject(childId, OpenMode.ForRead, false) as Entity;

@@ -294,9 +294,8 @@ namespace Bribevo.Host.GstarCAD
             if (nativeConversionRequest != null)
             {
                 // Runs outside the lock because it sends a command string to the document. The arc
-                // lengths come from DefaultScaleDenominator, not from the request's
-                // ScaleDenominator, so the arc size is always the default-scale size.
-                QueueNativeRevCloudConversion(nativeConversionRequest.Document, nativeConversionRequest.SeedEntityHandle, DefaultScaleDenominator);
+                // lengths come from the request's ScaleDenominator, so the arcs match the label scale.
+                QueueNativeRevCloudConversion(nativeConversionRequest.Document, nativeConversionRequest.SeedEntityHandle, nativeConversionRequest.ScaleDenominator);
             }
 
             if (completedRequest != null)

@@ -62,7 +62,7 @@ namespace Bribevo.Host.GstarCAD
                     if (!TryGetObjectIdFromHandle(document.Database, handleText, out objectId))
                         continue;
 
-                    var entity = transaction.GetObject(objectId, OpenMode.ForRead, false) as Entity;
+                    var entity = transaction.GetObject(objectId, OpenMode.ForRead, true) as Entity;
                     if (entity == null || entity.IsErased)
                         continue;
 

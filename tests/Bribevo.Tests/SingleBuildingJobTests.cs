@@ -230,6 +230,31 @@ namespace Bribevo.Tests
             Assert.Matches("\"handle\":\"" + run.Handles["text"] + "\",[^{}]*\"room_id\":\"PL-2\"", json);
         }
 
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_SINGLEBUILDING")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_SINGLEBUILDING")]
+        public void LocatingAnIssueSkipsAnEntityErasedSinceTheReview(string host, string command)
+        {
+            var run = FloorPlan(host);
+            var dialog = OpenPanel(run, command);
+            MarkPathAndPickLayers(run, dialog);
+            SetReviewSetting(dialog, "ApiKey", "sk-test");
+            using (var provider = new ReviewProvider("{\"summary\":\"审图完成\",\"issues\":[{\"handle\":\"" + run.Handles["wall"] + "," + run.Handles["door"] + "\",\"problem\":\"门洞复核\"}]}"))
+            {
+                SetReviewSetting(dialog, "Endpoint", provider.Url);
+                Press(dialog, "AI审图");
+            }
+
+            // The office outline is turned into a revision cloud, which erases it; the issue is
+            // still located by its door.
+            run.Type("REVCLOUD", "", run.Handles["wall"], "");
+            var issues = Named<DataGridView>(dialog, "issuesGrid");
+            issues.CurrentCell = issues.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells["Problem"].Value == "门洞复核").Cells[0];
+            Press(dialog, "定位问题");
+            Assert.Equal("已定位: 门洞复核", HostRun.TextOf(dialog, "statusLabel"));
+            dialog.Close();
+        }
+
         /// <summary>
         /// A chat-completions provider on this machine that answers every request with the given
         /// review, as a model that keeps to the requested format does.

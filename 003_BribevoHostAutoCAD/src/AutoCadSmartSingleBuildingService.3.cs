@@ -106,7 +106,7 @@ internal sealed partial class AutoCadSmartSingleBuildingService
             // Fixed-seat halls take the entered headcount plus 10%, rounded up, e.g. 500 seats
             // give 550 and 101 give 112. This applies only when a positive count was entered.
             // Otherwise the area-based estimate below is used unchanged.
-            return (int)Math.Ceiling(row.People * 1.1);
+            return (int)Math.Ceiling(row.People * 1.1m);
         }
 
         if (row.People > 0)

@@ -26,7 +26,7 @@ namespace Bribevo.Host.GstarCAD
                 // Fixed-seat venues scale a positive entered head count by 1.1 and round up, so
                 // 200 seats give 220 and 101 seats give 112 (111.1 rounded up). This branch must
                 // stay ahead of the plain row.People check, or the uplift would never apply.
-                return (int)Math.Ceiling(row.People * 1.1);
+                return (int)Math.Ceiling(row.People * 1.1m);
             }
 
             if (row.People > 0)

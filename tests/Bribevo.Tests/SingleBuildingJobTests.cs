@@ -255,6 +255,25 @@ namespace Bribevo.Tests
             dialog.Close();
         }
 
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_SINGLEBUILDING")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_SINGLEBUILDING")]
+        public void FixedSeatsCountTenPercentMorePeople(string host, string command)
+        {
+            var run = FloorPlan(host);
+            var dialog = OpenPanel(run, command);
+            AddRow(dialog, "二层", "剧场", 500);
+            var grid = Named<DataGridView>(dialog, "rowsGrid");
+            grid.Rows[grid.Rows.Count - 1].Cells["People"].Value = 200;
+            run.Queue("0,-20000");
+            Press(dialog, "生成计算表");
+            dialog.Close();
+
+            // 200 seats give 220 people.
+            var table = File.ReadAllLines(run.Save()).Where(line => line.Contains("layer=BRIBEVO-UNIT-TABLE-TEXT")).Select(line => line.Split('\t').Single(field => field.StartsWith("contents=")).Substring(9)).ToList();
+            Assert.Equal("220", table[table.IndexOf("剧场") + 3]);
+        }
+
         /// <summary>
         /// A chat-completions provider on this machine that answers every request with the given
         /// review, as a model that keeps to the requested format does.

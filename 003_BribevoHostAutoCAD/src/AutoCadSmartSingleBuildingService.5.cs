@@ -29,7 +29,7 @@ namespace Bribevo.Host.AutoCAD
             {
                 values.Add("图元截断");
             }
-            else if (entity.Width <= 0 || entity.Height <= 0 || entity.Length <= 0)
+            else if (entity.Width <= 0 || entity.Height <= 0)
             {
                 values.Add("断线重叠");
             }

@@ -30,7 +30,7 @@ namespace Bribevo.Host.GstarCAD
             {
                 states.Add("图元截断");
             }
-            else if (entity.Width <= 0 || entity.Height <= 0 || entity.Length <= 0)
+            else if (entity.Width <= 0 || entity.Height <= 0)
             {
                 states.Add("断线重叠");
             }

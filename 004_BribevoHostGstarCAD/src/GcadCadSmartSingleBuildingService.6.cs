@@ -396,6 +396,11 @@ namespace Bribevo.Host.GstarCAD
                 resultText += checkedItems;
             }
 
+            int issueTotal;
+            int mandatoryTotal;
+            bool hasIssues = (int.TryParse(totalIssues, NumberStyles.Integer, CultureInfo.InvariantCulture, out issueTotal) && issueTotal > 0)
+                || (int.TryParse(GetJsonValue(summary, "mandatory_issue_count"), NumberStyles.Integer, CultureInfo.InvariantCulture, out mandatoryTotal) && mandatoryTotal > 0);
+
             return new AiReviewIssueRow
             {
                 RowType = "审查结论",
@@ -404,7 +409,7 @@ namespace Bribevo.Host.GstarCAD
                 Problem = resultText,
                 ClauseNumber = string.IsNullOrWhiteSpace(applied) ? "审查完成" : applied,
                 StandardName = keyNote,
-                Suggest = "暂无确凿问题，按图纸原件归档复核。"
+                Suggest = hasIssues ? "存在问题项，请按问题项逐条整改后复核。" : "暂无确凿问题，按图纸原件归档复核。"
             };
         }
 

@@ -177,11 +177,11 @@ namespace Bribevo.Host.AutoCAD
 
             var fireCompartmentFindingCount = (localRuleFindings ?? Array.Empty<AiReviewLocalRuleFinding>()).Count(item => item != null && string.Equals(item.category, "防火分区面积", StringComparison.OrdinalIgnoreCase) && string.Equals(item.status, "FAIL", StringComparison.OrdinalIgnoreCase));
             // Only FAIL findings count here. When rule is null no area findings were produced, so
-            // the status still shows PASS and the text says the limit could not be resolved.
-            AddLocalCheck(checks, "防火分区面积", fireCompartmentFindingCount == 0 ? "PASS" : "FAIL", rule == null ? "未能解析防火分区面积限值。" : "已按项目类型解析防火分区面积限值 " + rule.FireCompartmentAreaLimit.ToString("0.##", CultureInfo.InvariantCulture) + "m²，发现超限项 " + fireCompartmentFindingCount.ToString(CultureInfo.InvariantCulture) + " 条。");
+            // the status shows WARN and the text says the limit could not be resolved.
+            AddLocalCheck(checks, "防火分区面积", rule == null ? "WARN" : fireCompartmentFindingCount == 0 ? "PASS" : "FAIL", rule == null ? "未能解析防火分区面积限值。" : "已按项目类型解析防火分区面积限值 " + rule.FireCompartmentAreaLimit.ToString("0.##", CultureInfo.InvariantCulture) + "m²，发现超限项 " + fireCompartmentFindingCount.ToString(CultureInfo.InvariantCulture) + " 条。");
 
             var evacuationDistanceFindingCount = (localRuleFindings ?? Array.Empty<AiReviewLocalRuleFinding>()).Count(item => item != null && string.Equals(item.category, "疏散距离", StringComparison.OrdinalIgnoreCase) && string.Equals(item.status, "FAIL", StringComparison.OrdinalIgnoreCase));
-            AddLocalCheck(checks, "疏散距离", evacuationDistanceFindingCount == 0 ? "PASS" : "FAIL", rule == null ? "未能解析疏散距离限值。" : "已按项目类型解析疏散距离限值 " + rule.DistanceLimit.ToString("0.##", CultureInfo.InvariantCulture) + "m，发现超限项 " + evacuationDistanceFindingCount.ToString(CultureInfo.InvariantCulture) + " 条。");
+            AddLocalCheck(checks, "疏散距离", rule == null ? "WARN" : evacuationDistanceFindingCount == 0 ? "PASS" : "FAIL", rule == null ? "未能解析疏散距离限值。" : "已按项目类型解析疏散距离限值 " + rule.DistanceLimit.ToString("0.##", CultureInfo.InvariantCulture) + "m，发现超限项 " + evacuationDistanceFindingCount.ToString(CultureInfo.InvariantCulture) + " 条。");
 
             var evacuationWidthFindingCount = (localRuleFindings ?? Array.Empty<AiReviewLocalRuleFinding>()).Count(item => item != null && string.Equals(item.category, "疏散宽度", StringComparison.OrdinalIgnoreCase) && string.Equals(item.status, "FAIL", StringComparison.OrdinalIgnoreCase));
             // This check does not depend on rule; a missing rule produces no width findings and

@@ -72,12 +72,12 @@ namespace Bribevo.Host.GstarCAD
 
             var fireAreaFails = (localRuleFindings ?? new List<AiReviewLocalRuleFinding>())
                 .Count(item => item != null && string.Equals(item.category, "防火分区面积", StringComparison.OrdinalIgnoreCase) && string.Equals(item.status, "FAIL", StringComparison.OrdinalIgnoreCase));
-            // The status depends only on the FAIL count. When rule is null, BuildLocalRuleFindings
-            // adds no area findings, so the count is zero.
+            // When rule is null, BuildLocalRuleFindings adds no area findings, so the row gives
+            // WARN; otherwise the status depends only on the FAIL count.
             AddLocalCheck(
                 checks,
                 "防火分区面积",
-                fireAreaFails == 0 ? "PASS" : "FAIL",
+                rule == null ? "WARN" : fireAreaFails == 0 ? "PASS" : "FAIL",
                 rule == null
                     ? "未能解析防火分区面积限值。"
                     : "已按项目类型解析防火分区面积限值 " + rule.FireCompartmentAreaLimit.ToString("0.##", CultureInfo.InvariantCulture) + "m²，发现超限项 " + fireAreaFails.ToString(CultureInfo.InvariantCulture) + " 条。");
@@ -87,7 +87,7 @@ namespace Bribevo.Host.GstarCAD
             AddLocalCheck(
                 checks,
                 "疏散距离",
-                evacuationDistanceFails == 0 ? "PASS" : "FAIL",
+                rule == null ? "WARN" : evacuationDistanceFails == 0 ? "PASS" : "FAIL",
                 rule == null
                     ? "未能解析疏散距离限值。"
                     : "已按项目类型解析疏散距离限值 " + rule.DistanceLimit.ToString("0.##", CultureInfo.InvariantCulture) + "m，发现超限项 " + evacuationDistanceFails.ToString(CultureInfo.InvariantCulture) + " 条。");

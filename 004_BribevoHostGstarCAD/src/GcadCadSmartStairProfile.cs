@@ -290,7 +290,7 @@ namespace Bribevo.Host.GstarCAD
             // Run heights were clamped to at least 0, so "<= 0" means unset. If both are unset,
             // the floor height is split in two. For example, 3300 gives 1650 and 1650. Math.Round
             // rounds halves to even, so 3301 gives 1650 on the left and 1651 on the right. After
-            // this block both heights are positive.
+            // this block at least one height is positive.
             if (profile.LeftRunHeight <= 0.0 && profile.RightRunHeight <= 0.0)
             {
                 profile.LeftRunHeight = Math.Round(profile.TotalFloorHeight * 0.5, 0);
@@ -298,13 +298,12 @@ namespace Bribevo.Host.GstarCAD
             }
             else if (profile.LeftRunHeight <= 0.0)
             {
-                // A single unset run takes the other run's height, so both runs end up the same
-                // height.
-                profile.LeftRunHeight = profile.RightRunHeight;
+                // A single unset run stays at zero, so the profile is treated as single-run.
+                profile.LeftRunHeight = 0.0;
             }
             else if (profile.RightRunHeight <= 0.0)
             {
-                profile.RightRunHeight = profile.LeftRunHeight;
+                profile.RightRunHeight = 0.0;
             }
 
             // Riser height is run height divided by step count, rounded to whole units. For
@@ -313,8 +312,8 @@ namespace Bribevo.Host.GstarCAD
             profile.LeftRiserHeight = Math.Round(profile.LeftRunHeight / Math.Max(profile.LeftStepCount, 1), 0);
             profile.RightRiserHeight = Math.Round(profile.RightRunHeight / Math.Max(profile.RightStepCount, 1), 0);
             // Step counts are at least 1 and flight widths at least 500 here, so usability depends
-            // only on the run heights. After the block above both are positive. Neither flag is
-            // set inside Normalize, and a stored single-run type is turned into double-run.
+            // only on the run heights. After the block above at least one is positive. One usable
+            // run gives single-run; with two, a stored single-run type is turned into double-run.
             bool leftRunInactive = profile.HasUsableLeftRun() && !profile.HasUsableRightRun();
             bool rightRunInactive = profile.HasUsableRightRun() && !profile.HasUsableLeftRun();
             if (leftRunInactive || rightRunInactive)

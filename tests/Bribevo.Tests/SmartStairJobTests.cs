@@ -131,6 +131,21 @@ namespace Bribevo.Tests
             dialog.Close();
         }
 
+        [Fact]
+        public void ARunSetToZeroHeightMakesASingleRunStair()
+        {
+            var run = new HostRun("AutoCAD", new[] { "ZT-道路" });
+            var dialog = OpenEditor(run, "BRIBEVO_STAIR");
+            Edit(dialog, "RightRunHeight", 0d);
+            Press(dialog, "保存参数");
+            dialog.Close();
+
+            // Only the left run of 11 risers of 150 is left: 1650 high.
+            dialog = OpenEditor(run, "BRIBEVO_STAIR");
+            Assert.Contains("单跑 | h=150 b=280 | 踢面=11 | H=1650mm", HostRun.TextOf(dialog, "statusLabel"));
+            dialog.Close();
+        }
+
         /// <summary>
         /// Answers the save-file dialog with the path, as a user types it.
         /// </summary>

@@ -236,7 +236,7 @@ namespace Bribevo.Host.GstarCAD
 
                 // The block's own transform is applied before the parent's, which places nested
                 // children correctly in world space.
-                var nestedTransform = reference.BlockTransform * transform;
+                var nestedTransform = transform * reference.BlockTransform;
                 var index = 0;
                 foreach (ObjectId objectId in blockDef)
                 {
@@ -619,7 +619,7 @@ namespace Bribevo.Host.GstarCAD
                     TreadCount = Math.Max((int)Sanitize(item.TreadCount, 10d), 2),
                     LandingWidth = Sanitize(item.LandingWidth, 1200d),
                     BeamWidth = Sanitize(item.BeamWidth, 200d),
-                    BeamHeight = 400d,
+                    BeamHeight = Sanitize(item.BeamHeight, 300d),
                     IsChecked = item.IsChecked,
                     UpdatedTime = string.IsNullOrWhiteSpace(item.UpdatedTime) ? now : item.UpdatedTime
                 })

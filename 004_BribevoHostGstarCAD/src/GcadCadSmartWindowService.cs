@@ -3108,6 +3108,8 @@ namespace Bribevo.Host.GstarCAD
                 dimension.Dimclre = Color.FromColorIndex(ColorMethod.ByAci, DimLayerColor);
                 dimension.Dimclrt = Color.FromColorIndex(ColorMethod.ByAci, TableTextColor);
                 dimension.SetDatabaseDefaults();
+                dimension.Layer = DimLayerName;
+                dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, DimLayerColor);
                 space.AppendEntity(dimension);
                 transaction.AddNewlyCreatedDBObject(dimension, true);
             }

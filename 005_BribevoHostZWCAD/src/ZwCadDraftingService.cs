@@ -103,7 +103,13 @@ namespace Bribevo.Host.ZWCAD
                 dbText.Position = new Point3d(position.X, position.Y, 0.0);
             }
 
-            dbText.AdjustAlignment(Application.DocumentManager.MdiActiveDocument.Database);
+            var document = Application.DocumentManager.MdiActiveDocument;
+            if (document == null)
+            {
+                return;
+            }
+
+            dbText.AdjustAlignment(document.Database);
             AppendEntity(dbText);
         }
 
@@ -131,10 +137,10 @@ namespace Bribevo.Host.ZWCAD
                     }
 
                     var dimension = new AlignedDimension(new Point3d(pointA.X, pointA.Y, 0.0), new Point3d(pointB.X, pointB.Y, 0.0), new Point3d(dimensionLinePoint.X, dimensionLinePoint.Y, 0.0), string.Empty, document.Database.Dimstyle);
+                    dimension.SetDatabaseDefaults();
                     dimension.Layer = layerName;
                     dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex);
                     var entity = dimension;
-                    entity.SetDatabaseDefaults();
                     blockTableRecord.AppendEntity(entity);
                     transaction.AddNewlyCreatedDBObject(entity, true);
                     transaction.Commit();

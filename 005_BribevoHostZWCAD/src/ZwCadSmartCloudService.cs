@@ -609,6 +609,7 @@ namespace Bribevo.Host.ZWCAD
                 ArrowSize = 0.0
             };
             leader.SetDatabaseDefaults();
+            leader.Layer = request.AnnotationLayerName;
             leader.ColorIndex = request.ColorIndex;
             leader.LeaderLineColor = Color.FromColorIndex(ColorMethod.ByAci, request.ColorIndex);
             // The colors are set after SetDatabaseDefaults so the defaults do not replace them.

@@ -521,6 +521,11 @@ internal sealed class ZwCadSmartPrintExecutor
             {
                 return PlotRotation.Degrees090;
             }
+
+            if (jobIsVertical == mediaIsVertical)
+            {
+                return PlotRotation.Degrees000;
+            }
         }
 
         // Without a parsable media size, portrait frames are always rotated and landscape frames

@@ -17,11 +17,11 @@ namespace Bribevo.Tests
     /// </summary>
     public class SmartPrintJobTests
     {
-        private static (HostRun Run, string Output) Sheets(string host, string prefix, bool merge = false)
+        private static (HostRun Run, string Output) Sheets(string host, string prefix, bool merge = false, (double, double)[] sizes = null)
         {
+            sizes = sizes ?? new[] { (42000d, 29700d), (42000d, 29700d), (59400d, 42000d) };
             var run = new HostRun(host, (layers, space, handles) =>
             {
-                var sizes = new[] { (42000d, 29700d), (42000d, 29700d), (59400d, 42000d) };
                 var x = 0d;
                 foreach (var (width, height) in sizes)
                 {
@@ -63,6 +63,15 @@ namespace Bribevo.Tests
             Assert.Equal(new[] { "01_01_01_A2.pdf", "02_02_02_A3.pdf", "03_03_03_A3.pdf" }, files);
             Assert.Equal(new[] { "594x420" }, PageSizes(Path.Combine(output, "01_01_01_A2.pdf")));
             Assert.Equal(new[] { "420x297" }, PageSizes(Path.Combine(output, "03_03_03_A3.pdf")));
+        }
+
+        [Fact]
+        public void APortraitFrameIsPlottedUprightOnPortraitMedia()
+        {
+            var (run, output) = Sheets("ZWCAD", "BRIBEVO_ZW_", sizes: new[] { (29700d, 42000d) });
+            run.Type("BRIBEVO_ZW_SMARTPRINT_EXECUTE");
+
+            Assert.Equal(new[] { "297x420" }, PageSizes(Directory.GetFiles(output, "*.pdf").Single()));
         }
 
         [Fact]

@@ -249,7 +249,7 @@ internal sealed class ZwCadSmartPrintJobBuilder
         }
         else if (entity is ZcadMText mText)
         {
-            text = mText.Contents;
+            text = mText.Text;
             position = new ZcadPoint2d(mText.Location.X, mText.Location.Y);
         }
 

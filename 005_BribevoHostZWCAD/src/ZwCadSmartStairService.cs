@@ -251,6 +251,7 @@ namespace Bribevo.Host.ZWCAD
         {
             private readonly string _path = Path.Combine(SmartPrintConfigurationCatalog.GetRuntimeDataDirectory(), "smartstair-items.json");
             private readonly string _layoutPath = Path.Combine(SmartPrintConfigurationCatalog.GetRuntimeDataDirectory(), "smartstair-layout.json");
+            private bool _loadFailed;
 
             public List<StairItem> Load()
             {
@@ -266,12 +267,16 @@ namespace Bribevo.Host.ZWCAD
                         var serializer = new DataContractJsonSerializer(typeof(List<StairItem>));
                         // Loaded items pass through Normalize, so callers always receive sanitized
                         // values.
-                        return Normalize(serializer.ReadObject(stream) as List<StairItem> ?? new List<StairItem>());
+                        var loaded = Normalize(serializer.ReadObject(stream) as List<StairItem> ?? new List<StairItem>());
+                        _loadFailed = false;
+                        return loaded;
                     }
                 }
                 catch
                 {
-                    // Any read or parse failure yields an empty list without a message.
+                    // Any read or parse failure yields an empty list without a message. The next
+                    // save first keeps a copy of the unread file.
+                    _loadFailed = true;
                     return new List<StairItem>();
                 }
             }
@@ -282,6 +287,12 @@ namespace Bribevo.Host.ZWCAD
                 if (!string.IsNullOrWhiteSpace(directory))
                 {
                     Directory.CreateDirectory(directory);
+                }
+
+                if (_loadFailed && File.Exists(_path))
+                {
+                    File.Copy(_path, _path + ".bak", true);
+                    _loadFailed = false;
                 }
 
                 // File.Create truncates any existing file before writing.

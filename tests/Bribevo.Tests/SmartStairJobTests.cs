@@ -37,6 +37,22 @@ namespace Bribevo.Tests
             Assert.Contains(drawn, line => line.Contains("5000"));
         }
 
+        [Fact]
+        public void ZwCadKeepsAnUnreadableStairListWhenAStairIsAdded()
+        {
+            var run = new HostRun("ZWCAD", new[] { "ZT-道路" });
+            // A list cut short, as a broken-off write leaves it.
+            var items = Path.Combine(System.Environment.GetEnvironmentVariable("PRINORO_RUNTIME_DATA_DIR"), "smartstair-items.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(items));
+            File.WriteAllText(items, "[{\"StairNo\":\"LT-07\",\"FloorHeight\":3000");
+            run.Type("BRIBEVO_ZW_STAIR");
+            var dialog = Application.OpenForms.Cast<Form>().Last(form => form.Visible && form.Text.EndsWith("智慧楼梯"));
+            Press(dialog, "新增楼梯");
+            dialog.Close();
+
+            Assert.Contains("LT-07", File.ReadAllText(items + ".bak"));
+        }
+
         private static Form OpenEditor(HostRun run, string command)
         {
             run.Type(command);

@@ -23,15 +23,15 @@ namespace Bribevo.Core.GeneralPlan
             // A null drawing name falls back to "MODEL" before the extension is stripped, so the
             // name part is never null here.
             string rawName = Path.GetFileNameWithoutExtension(this._environment.CurrentDrawingName ?? "MODEL");
-            string text2 = SmartGeneralPlanHostCommandService.SanitizeFileName(rawName);
+            string safeName = SmartGeneralPlanHostCommandService.SanitizeFileName(rawName);
             string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             // If sanitizing leaves nothing usable, the drawing prefix is dropped and a generic
             // name is used. That keeps the file name from starting with an underscore.
-            string fileName = string.IsNullOrWhiteSpace(text2)
+            string fileName = string.IsNullOrWhiteSpace(safeName)
                 ? "generalplan-audit-" + timestamp + ".txt"
-                : text2 + "_generalplan_audit_" + timestamp + ".txt";
+                : safeName + "_generalplan_audit_" + timestamp + ".txt";
             string dir = SmartPrintConfigurationCatalog.GetRuntimeDataDirectory();
-            string text4 = Path.Combine(dir, fileName);
+            string archivePath = Path.Combine(dir, fileName);
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine("智慧总图审查归档文件");
             // DateTime.Now is read again here, apart from the file-name timestamp. The header time
@@ -45,8 +45,8 @@ namespace Bribevo.Core.GeneralPlan
             stringBuilder.AppendLine(text);
             // Encoding.UTF8 on .NET Framework writes a byte-order mark. Readers of this file see
             // the BOM before the first heading.
-            File.WriteAllText(text4, stringBuilder.ToString(), Encoding.UTF8);
-            return text4;
+            File.WriteAllText(archivePath, stringBuilder.ToString(), Encoding.UTF8);
+            return archivePath;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Bribevo.Core.GeneralPlan
                 ? "generalplan_audit_latest.txt"
                 : safeName + "_generalplan_audit_latest.txt";
             string dir = SmartPrintConfigurationCatalog.GetRuntimeDataDirectory();
-            string text4 = Path.Combine(dir, fileName);
+            string archivePath = Path.Combine(dir, fileName);
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine("智慧总图最新审查归档");
             stringBuilder.AppendLine("刷新时间: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -73,8 +73,8 @@ namespace Bribevo.Core.GeneralPlan
             stringBuilder.AppendLine("图纸键: " + this.BuildDrawingKey());
             stringBuilder.AppendLine("========================================");
             stringBuilder.AppendLine(text);
-            File.WriteAllText(text4, stringBuilder.ToString(), Encoding.UTF8);
-            return text4;
+            File.WriteAllText(archivePath, stringBuilder.ToString(), Encoding.UTF8);
+            return archivePath;
         }
 
         /// <summary>

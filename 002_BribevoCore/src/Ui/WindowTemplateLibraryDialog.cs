@@ -92,78 +92,78 @@ namespace Bribevo.Core.Ui
                 ForeColor = Color.FromArgb(90, 90, 90)
             });
 
-            var groupBox1 = new GroupBox
+            var basicGroup = new GroupBox
             {
                 Text = "基础参数",
                 Location = new Point(20, 78),
                 Size = new Size(860, 190)
             };
-            Controls.Add(groupBox1);
-            AddLabel(groupBox1, "母版名称", 18, 30);
+            Controls.Add(basicGroup);
+            AddLabel(basicGroup, "母版名称", 18, 30);
             _templateNameTextBox.Location = new Point(92, 30);
             _templateNameTextBox.Size = new Size(250, 24);
             _templateNameTextBox.TextChanged += InputChanged;
-            groupBox1.Controls.Add(_templateNameTextBox);
+            basicGroup.Controls.Add(_templateNameTextBox);
             var autoButton = new Button { Text = "自动命名", Location = new Point(356, 28), Size = new Size(88, 28) };
             autoButton.Click += (sender, args) => _templateNameTextBox.Text = BuildAutoTemplateName();
-            groupBox1.Controls.Add(autoButton);
+            basicGroup.Controls.Add(autoButton);
 
-            AddLabel(groupBox1, "窗样式", 18, 68);
+            AddLabel(basicGroup, "窗样式", 18, 68);
             BuildCombo(_windowStyleComboBox, 92, 66, 120, new[] { "单开", "双开", "三开", "四开" }, InputChanged);
-            groupBox1.Controls.Add(_windowStyleComboBox);
-            AddLabel(groupBox1, "开启方式", 232, 68);
+            basicGroup.Controls.Add(_windowStyleComboBox);
+            AddLabel(basicGroup, "开启方式", 232, 68);
             BuildCombo(_openModeComboBox, 306, 66, 120, new[] { "平开", "推拉", "上悬", "固定" }, InputChanged);
-            groupBox1.Controls.Add(_openModeComboBox);
-            AddLabel(groupBox1, "有无亮子", 446, 68);
+            basicGroup.Controls.Add(_openModeComboBox);
+            AddLabel(basicGroup, "有无亮子", 446, 68);
             BuildCombo(_hasTransomComboBox, 520, 66, 90, new[] { "有", "无" }, InputChanged);
-            groupBox1.Controls.Add(_hasTransomComboBox);
+            basicGroup.Controls.Add(_hasTransomComboBox);
 
-            AddLabel(groupBox1, "基准宽", 18, 106);
+            AddLabel(basicGroup, "基准宽", 18, 106);
             _baseWidthTextBox.Location = new Point(92, 106);
             _baseWidthTextBox.Size = new Size(120, 24);
             _baseWidthTextBox.TextChanged += InputChanged;
-            groupBox1.Controls.Add(_baseWidthTextBox);
-            AddLabel(groupBox1, "mm", 216, 106);
-            AddLabel(groupBox1, "基准高", 232, 106);
+            basicGroup.Controls.Add(_baseWidthTextBox);
+            AddLabel(basicGroup, "mm", 216, 106);
+            AddLabel(basicGroup, "基准高", 232, 106);
             _baseHeightTextBox.Location = new Point(306, 106);
             _baseHeightTextBox.Size = new Size(120, 24);
             _baseHeightTextBox.TextChanged += InputChanged;
-            groupBox1.Controls.Add(_baseHeightTextBox);
-            AddLabel(groupBox1, "mm", 430, 106);
-            AddLabel(groupBox1, "亮子高", 446, 106);
+            basicGroup.Controls.Add(_baseHeightTextBox);
+            AddLabel(basicGroup, "mm", 430, 106);
+            AddLabel(basicGroup, "亮子高", 446, 106);
             _transomHeightTextBox.Location = new Point(520, 106);
             _transomHeightTextBox.Size = new Size(90, 24);
             _transomHeightTextBox.TextChanged += InputChanged;
-            groupBox1.Controls.Add(_transomHeightTextBox);
-            AddLabel(groupBox1, "mm", 614, 106);
+            basicGroup.Controls.Add(_transomHeightTextBox);
+            AddLabel(basicGroup, "mm", 614, 106);
 
-            AddLabel(groupBox1, "详图路径", 18, 144);
+            AddLabel(basicGroup, "详图路径", 18, 144);
             _filePathTextBox.Location = new Point(92, 144);
             _filePathTextBox.Size = new Size(600, 24);
             _filePathTextBox.TextChanged += InputChanged;
-            groupBox1.Controls.Add(_filePathTextBox);
+            basicGroup.Controls.Add(_filePathTextBox);
             var pickButton = new Button { Text = "浏览", Location = new Point(706, 142), Size = new Size(70, 28) };
             pickButton.Click += PickPathClicked;
-            groupBox1.Controls.Add(pickButton);
+            basicGroup.Controls.Add(pickButton);
 
-            var groupBox2 = new GroupBox
+            var ratioGroup = new GroupBox
             {
                 Text = "比例参数",
                 Location = new Point(20, 280),
                 Size = new Size(860, 140)
             };
-            Controls.Add(groupBox2);
-            AddLabel(groupBox2, "水平比例", 18, 34);
+            Controls.Add(ratioGroup);
+            AddLabel(ratioGroup, "水平比例", 18, 34);
             _horizontalRatesTextBox.Location = new Point(92, 34);
             _horizontalRatesTextBox.Size = new Size(744, 24);
             _horizontalRatesTextBox.TextChanged += InputChanged;
-            groupBox2.Controls.Add(_horizontalRatesTextBox);
-            AddLabel(groupBox2, "竖向比例", 18, 72);
+            ratioGroup.Controls.Add(_horizontalRatesTextBox);
+            AddLabel(ratioGroup, "竖向比例", 18, 72);
             _verticalRatesTextBox.Location = new Point(92, 72);
             _verticalRatesTextBox.Size = new Size(744, 24);
             _verticalRatesTextBox.TextChanged += InputChanged;
-            groupBox2.Controls.Add(_verticalRatesTextBox);
-            groupBox2.Controls.Add(new Label
+            ratioGroup.Controls.Add(_verticalRatesTextBox);
+            ratioGroup.Controls.Add(new Label
             {
                 Text = "示例: [0.5, 0.5] 或 [0.25, 0.5, 0.25]，保存时会自动归一化。",
                 Location = new Point(92, 106),

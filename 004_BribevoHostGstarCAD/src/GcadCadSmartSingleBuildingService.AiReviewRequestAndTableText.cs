@@ -212,8 +212,8 @@ namespace Bribevo.Host.GstarCAD
                 {
                     // The finding is round-tripped through JSON so that it sits in the issues
                     // array as the same dictionary shape as the model's issues.
-                    IDictionary<string, object> finding1 = serializer.DeserializeObject(SerializeToJson(finding)) as IDictionary<string, object>;
-                    if (finding1 == null)
+                    IDictionary<string, object> findingDict = serializer.DeserializeObject(SerializeToJson(finding)) as IDictionary<string, object>;
+                    if (findingDict == null)
                     {
                         continue;
                     }
@@ -229,7 +229,7 @@ namespace Bribevo.Host.GstarCAD
                     // Each finding is inserted at index 0. Local findings therefore come before
                     // all model issues, and they end up in the reverse of their order in
                     // local_rule_findings.
-                    issues.Insert(0, finding1);
+                    issues.Insert(0, findingDict);
                 }
 
                 root["issues"] = issues.ToArray();

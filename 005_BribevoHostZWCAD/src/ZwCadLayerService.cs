@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using ZwSoft.ZwCAD.DatabaseServices;
 using Bribevo.Cad.Abstractions;
-using ZwApplicationServicesCAD = ZwSoft.ZwCAD.ApplicationServices.Application;
-using ZwColorsCAD = ZwSoft.ZwCAD.Colors.Color;
-using ZwColorsCADMethod = ZwSoft.ZwCAD.Colors.ColorMethod;
+using ZwApplication = ZwSoft.ZwCAD.ApplicationServices.Application;
+using ZwColor = ZwSoft.ZwCAD.Colors.Color;
+using ZwColorMethod = ZwSoft.ZwCAD.Colors.ColorMethod;
 using ZwDatabaseServicesCAD = ZwSoft.ZwCAD.DatabaseServices;
 
 namespace Bribevo.Host.ZWCAD;
@@ -21,12 +21,12 @@ public sealed class ZwCadLayerService : ICadLayerService
         // Queues the LAYER command to run once control returns to the editor, so the command does
         // not run inside this call. The underscore prefix selects the English command name, and
         // the trailing space acts as Enter.
-        ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument?.SendStringToExecute("_.LAYER ", true, false, true);
+        ZwApplication.DocumentManager.MdiActiveDocument?.SendStringToExecute("_.LAYER ", true, false, true);
     }
 
     public IReadOnlyList<CadLayerSnapshot> GetLayers()
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
             return Array.Empty<CadLayerSnapshot>();
@@ -77,7 +77,7 @@ public sealed class ZwCadLayerService : ICadLayerService
 
     public IReadOnlyCollection<string> GetUsedLayerNames()
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
             return Array.Empty<string>();
@@ -96,7 +96,7 @@ public sealed class ZwCadLayerService : ICadLayerService
     /// </summary>
     public int EnsureLayers(IEnumerable<CadLayerDefinition> definitions)
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
             return 0;
@@ -124,7 +124,7 @@ public sealed class ZwCadLayerService : ICadLayerService
 
     public bool EnsureLayer(CadLayerDefinition definition)
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null || definition is null)
         {
             return false;
@@ -139,7 +139,7 @@ public sealed class ZwCadLayerService : ICadLayerService
 
     public string GetCurrentLayer()
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
             return string.Empty;
@@ -158,7 +158,7 @@ public sealed class ZwCadLayerService : ICadLayerService
     /// </summary>
     public bool SetCurrentLayer(string layerName)
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null || string.IsNullOrWhiteSpace(layerName))
         {
             return false;
@@ -195,7 +195,7 @@ public sealed class ZwCadLayerService : ICadLayerService
 
     public int SetLayerLocked(IEnumerable<string> layerNames, bool locked)
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
             return 0;
@@ -248,7 +248,7 @@ public sealed class ZwCadLayerService : ICadLayerService
     /// </summary>
     public int DeleteUnusedLayers(IEnumerable<string> protectedLayerNames)
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
             return 0;
@@ -325,7 +325,7 @@ public sealed class ZwCadLayerService : ICadLayerService
 
     public bool TurnOffLayer(string layerName)
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null || string.IsNullOrWhiteSpace(layerName))
         {
             return false;
@@ -346,7 +346,7 @@ public sealed class ZwCadLayerService : ICadLayerService
 
     public bool IsolateLayer(string layerName)
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null || string.IsNullOrWhiteSpace(layerName))
         {
             return false;
@@ -368,7 +368,7 @@ public sealed class ZwCadLayerService : ICadLayerService
     /// </summary>
     public int TurnOnAllLayers()
     {
-        var document = ZwApplicationServicesCAD.DocumentManager.MdiActiveDocument;
+        var document = ZwApplication.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
             return 0;
@@ -426,7 +426,7 @@ public sealed class ZwCadLayerService : ICadLayerService
         var layerTableRecord = new ZwDatabaseServicesCAD.LayerTableRecord
         {
             Name = definition.Name,
-            Color = ZwColorsCAD.FromColorIndex(ZwColorsCADMethod.ByAci, definition.ColorIndex)
+            Color = ZwColor.FromColorIndex(ZwColorMethod.ByAci, definition.ColorIndex)
         };
 
         layerTable.Add(layerTableRecord);
@@ -484,7 +484,7 @@ public sealed class ZwCadLayerService : ICadLayerService
         return (transaction.GetObject(layerId, OpenMode.ForRead, false) as ZwDatabaseServicesCAD.LayerTableRecord)?.Name ?? string.Empty;
     }
 
-    private static short ResolveColorIndex(ZwColorsCAD color)
+    private static short ResolveColorIndex(ZwColor color)
     {
         // ByLayer, ByBlock and true colours report an index of 0 or less, and they map to 7. For
         // example, an index of 0 becomes 7, while 3 stays 3.

@@ -721,7 +721,7 @@ namespace Bribevo.Host.GstarCAD
                 {
                     // The first run is capped at the total step count, and both runs are given at
                     // least one step, so a bad count cannot make the body height zero or negative.
-                    var firstRunSteps = Math.Max(1d, (double)Math.Min(profile.FirstRunStepCount, profile.TotalStepCount));
+                    var firstRunSteps = Math.Max(1d, Math.Min(profile.FirstRunStepCount, profile.TotalStepCount));
                     var secondRunSteps = Math.Max(1d, profile.TotalStepCount - firstRunSteps);
                     var runType = profile.RunType ?? string.Empty;
                     double bodyHeight;

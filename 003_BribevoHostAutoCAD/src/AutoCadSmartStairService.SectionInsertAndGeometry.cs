@@ -113,7 +113,7 @@ internal sealed partial class AutoCadSmartStairService
             // below override them rather than being reset.
             dimension.SetDatabaseDefaults();
             dimension.Layer = DimLayerName;
-            dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, 3);
+            dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, DimColor);
             // A blank override keeps the measured value; otherwise the label text replaces the
             // number.
             if (!string.IsNullOrWhiteSpace(textOverride))

@@ -523,7 +523,7 @@ namespace Bribevo.Host.GstarCAD
                 // reset by them.
                 dimension.SetDatabaseDefaults();
                 dimension.Layer = DimLayerName;
-                dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, 3);
+                dimension.Color = Color.FromColorIndex(ColorMethod.ByAci, DimColor);
                 // Blank or whitespace text leaves the measured value in place rather than an empty
                 // label.
                 if (!string.IsNullOrWhiteSpace(textOverride))

@@ -3017,11 +3017,7 @@ namespace Bribevo.Host.AutoCAD
                     new Point3d(end.X, end.Y, 0d),
                     new Point3d(dimLinePoint.X, dimLinePoint.Y, 0d),
                     string.Empty,
-                    styleId)
-                {
-                    Layer = DimLayerName,
-                    Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, DimLayerColor)
-                };
+                    styleId);
 
                 if (!string.IsNullOrWhiteSpace(textOverride))
                 {

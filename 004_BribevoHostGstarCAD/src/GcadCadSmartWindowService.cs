@@ -3093,11 +3093,7 @@ namespace Bribevo.Host.GstarCAD
                     new Point3d(end.X, end.Y, 0),
                     new Point3d(dimLinePoint.X, dimLinePoint.Y, 0),
                     string.Empty,
-                    dimStyleId)
-                {
-                    Layer = DimLayerName,
-                    Color = Color.FromColorIndex(ColorMethod.ByAci, DimLayerColor)
-                };
+                    dimStyleId);
                 if (!string.IsNullOrWhiteSpace(textOverride))
                 {
                     dimension.DimensionText = textOverride;

@@ -93,7 +93,7 @@ namespace Bribevo.Tests
         [InlineData("AutoCAD", "BRIBEVO_")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_")]
         [InlineData("ZWCAD", "BRIBEVO_ZW_")]
-        public void LoginRegistersWithTheMailedCodeThenLogsInAndRefusesAWrongPassword(string host, string prefix)
+        public void LoginRegistersWithTheMailedCodeLogsInRefusesAWrongPasswordAndResetsOnlyWithAFreshCode(string host, string prefix)
         {
             using var mail = new MailCatcher();
             var run = new HostRun(host, new[] { "ZT-道路" });
@@ -114,11 +114,20 @@ namespace Bribevo.Tests
                 HostRun.SetText(dialog, "passwordTextBox", "pass-1");
                 HostRun.Click(dialog, "loginButton");
                 statuses.Add(HostRun.TextOf(dialog, "statusLabel"));
+                // A reset needs a fresh mailed code: the one spent on registering no longer counts.
+                HostRun.SetText(dialog, "passwordTextBox", "pass-2");
+                HostRun.SetText(dialog, "confirmPasswordTextBox", "pass-2");
+                HostRun.Click(dialog, "resetButton");
+                statuses.Add(HostRun.TextOf(dialog, "statusLabel"));
+                HostRun.Click(dialog, "requestCodeButton");
+                HostRun.SetText(dialog, "codeTextBox", mail.LastCode);
+                HostRun.Click(dialog, "resetButton");
+                statuses.Add(HostRun.TextOf(dialog, "statusLabel"));
                 dialog.Close();
             });
             run.Type(prefix + "LOGIN");
 
-            Assert.Equal(new[] { "注册成功。", "密码错误。", "登录成功。" }, statuses);
+            Assert.Equal(new[] { "注册成功。", "密码错误。", "登录成功。", "请先获取邮箱验证码。", "密码已重置。" }, statuses);
         }
 
         [Theory]

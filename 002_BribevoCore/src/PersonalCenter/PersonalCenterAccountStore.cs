@@ -160,12 +160,18 @@ namespace Bribevo.Core.PersonalCenter
             return true;
         }
 
-        public bool TryResetPassword(string email, string newPassword, string confirmPassword, out string message)
+        public bool TryResetPassword(string email, string verificationCode, string newPassword, string confirmPassword, out string message)
         {
             email = NormalizeEmail(email);
+            verificationCode = NormalizeVerificationCode(verificationCode);
             newPassword = newPassword ?? string.Empty;
             confirmPassword = confirmPassword ?? string.Empty;
             if (!TryValidateEmail(email, out message))
+            {
+                return false;
+            }
+
+            if (!TryValidateVerificationCode(verificationCode, out message))
             {
                 return false;
             }
@@ -188,6 +194,12 @@ namespace Bribevo.Core.PersonalCenter
             if (account == null)
             {
                 message = "该邮箱尚未注册。";
+                return false;
+            }
+
+            if (!TryConsumeRegisterVerificationCode(state, email, verificationCode, out message))
+            {
+                Save(state);
                 return false;
             }
 

@@ -7,7 +7,7 @@ namespace Bribevo.Core.PersonalCenter
     /// <summary>
     /// Login, registration and password reset over PersonalCenterAccountStore. Every action shows
     /// the store's message in the status line unchanged and refreshes the login summary; nothing
-    /// pops up a message box. Registration needs a code from "获取验证码" first.
+    /// pops up a message box. Registration and password reset need a code from "获取验证码" first.
     /// </summary>
     public sealed class PersonalCenterLoginDialog : Form
     {
@@ -146,7 +146,7 @@ namespace Bribevo.Core.PersonalCenter
 
         private void ResetPassword()
         {
-            _accountStore.TryResetPassword(_emailTextBox.Text, _passwordTextBox.Text, _confirmPasswordTextBox.Text, out string message);
+            _accountStore.TryResetPassword(_emailTextBox.Text, _codeTextBox.Text, _passwordTextBox.Text, _confirmPasswordTextBox.Text, out string message);
             ShowResult(message);
         }
 

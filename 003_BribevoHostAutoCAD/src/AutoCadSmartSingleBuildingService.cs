@@ -324,7 +324,7 @@ namespace Bribevo.Host.AutoCAD
         {
             if (ContainsAny(value, "甲类"))
             {
-                return 4000;
+                return 2000;
             }
 
             if (ContainsAny(value, "乙类"))

@@ -264,7 +264,7 @@ namespace Bribevo.Host.GstarCAD
 
         private static double ResolveFactoryCompartmentAreaLimit(string value)
         {
-            if (ContainsAny(value, "甲类")) return 4000d;
+            if (ContainsAny(value, "甲类")) return 2000d;
             if (ContainsAny(value, "乙类")) return 3000d;
             if (ContainsAny(value, "丙类")) return 4000d;
             if (ContainsAny(value, "丁类")) return 8000d;

@@ -106,6 +106,12 @@ namespace Bribevo.Tests
             Assert.Equal(400, ReadInt(psd, 18, 4));
             Assert.Equal(4, (short)ReadInt(psd, 42, 2));
             Assert.Contains("导出图层数: 4", log);
+
+            // The buildings are filled and cover their shadow: the merged image, whose red, green
+            // and blue planes close the file, shows the building colour.
+            var plane = 400 * 300;
+            var red = psd.Length - 4 * plane;
+            Assert.Contains(Enumerable.Range(0, plane), pixel => psd[red + pixel] == 0xD9 && psd[red + plane + pixel] == 0xB0 && psd[red + 2 * plane + pixel] == 0x8C);
         }
 
         [Fact]

@@ -181,6 +181,14 @@ namespace Bribevo.Core.SmartRender
                 Color = SKColors.Transparent
             };
 
+            // Buildings have no material; they are filled opaque in the panel's building colour,
+            // so they cover their own shadow.
+            if (IsBuildingCategory(category))
+            {
+                paint.Color = new SKColor(0xD9, 0xB0, 0x8C);
+                return paint;
+            }
+
             // Without texturing, or with a missing or undecodable texture, the paint stays
             // transparent, so the plot leaves no fill at all.
             if (!request.TextureFillEnabled || string.IsNullOrWhiteSpace(texturePath))

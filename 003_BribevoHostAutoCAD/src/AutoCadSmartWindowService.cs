@@ -118,8 +118,8 @@ namespace Bribevo.Host.AutoCAD
         }
 
         /// <summary>
-        /// Without an active document nothing is extracted and the saved records are returned
-        /// unchanged, with no save.
+        /// Without an active document, or when the extraction finds no window, the saved records
+        /// are returned unchanged, with no save.
         /// </summary>
         public List<SmartWindowItem> ExtractAndMerge()
         {
@@ -130,6 +130,11 @@ namespace Bribevo.Host.AutoCAD
             }
 
             var extracted = SmartWindowExtractor.ExtractAll(document);
+            if (extracted.Count == 0)
+            {
+                return LoadItems();
+            }
+
             // The merge keeps only WinNos found in this extraction, so saved records that no
             // longer appear in the drawing are dropped by the save below.
             var merged = SmartWindowDataStore.MergeByWinNo(LoadItems(), extracted);

@@ -108,6 +108,11 @@ namespace Bribevo.Host.GstarCAD
             }
 
             var extracted = SmartWindowExtractor.ExtractAll(document);
+            if (extracted.Count == 0)
+            {
+                return LoadItems();
+            }
+
             var merged = SmartWindowDataStore.MergeByWinNo(LoadItems(), extracted);
             SaveItems(merged);
             _environment.MessageService.WriteMessage(

@@ -76,6 +76,29 @@ namespace Bribevo.Tests
         [Theory]
         [InlineData("AutoCAD", "BRIBEVO_MCCZ")]
         [InlineData("GstarCAD", "BRIBEVO_GCAD_MCCZ")]
+        public void AnExtractionThatFindsNoWindowKeepsTheSavedRows(string host, string command)
+        {
+            var empty = new HostRun(host, (layers, space, handles) => { }).Save();
+            var run = Schedule(host);
+            var dialog = OpenPanel(run, command);
+            run.Queue("");
+            Press(dialog, "一键提取所有门窗数据");
+            dialog.Close();
+
+            // In a drawing with no schedule the selection is cancelled and no text names a window.
+            var other = new HostRun(host, empty);
+            dialog = OpenPanel(other, command);
+            other.Queue("ESC");
+            Press(dialog, "一键提取所有门窗数据");
+            dialog.Close();
+            dialog = OpenPanel(other, command);
+            Assert.Equal(new[] { "C1518", "M1021" }, Grid(dialog).Rows.Cast<DataGridViewRow>().Select(row => row.Cells[1].Value));
+            dialog.Close();
+        }
+
+        [Theory]
+        [InlineData("AutoCAD", "BRIBEVO_MCCZ")]
+        [InlineData("GstarCAD", "BRIBEVO_GCAD_MCCZ")]
         public void AnEditRightAfterExtractingKeepsTheRowsOpeningSize(string host, string command)
         {
             var run = Schedule(host);

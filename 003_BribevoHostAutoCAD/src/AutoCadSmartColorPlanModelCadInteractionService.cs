@@ -106,11 +106,6 @@ namespace Bribevo.Host.AutoCAD
             {
                 using (var transaction = document.Database.TransactionManager.StartTransaction())
                 {
-                    // This set is shared across every block definition in the pass, so the first
-                    // copy found is kept and a match in a later block is erased, even if it sits
-                    // in a different block. The comparison ignores case, so layer names that
-                    // differ only in case produce matching keys.
-                    var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var blockTable = (BlockTable)transaction.GetObject(document.Database.BlockTableId, OpenMode.ForRead);
                     foreach (ObjectId blockId in blockTable)
                     {
@@ -122,6 +117,11 @@ namespace Bribevo.Host.AutoCAD
                             continue;
                         }
 
+                        // Each block definition has its own set, so the first copy found in a
+                        // block is kept and only a later match in the same block is erased. The
+                        // comparison ignores case, so layer names that differ only in case
+                        // produce matching keys.
+                        var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         // The IDs are copied to a list first because entities are erased during
                         // the loop.
                         foreach (var id in record.Cast<ObjectId>().ToList())

@@ -115,6 +115,23 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void FlatteningKeepsABlocksLineThatModelSpaceRepeats()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                var block = new BlockTableRecord { Name = "门" };
+                ((BlockTable)space.Database.BlockTableId.GetObject(OpenMode.ForWrite)).Add(block);
+                block.AppendEntity(new Line(new Point3d(0, 0, 0), new Point3d(900, 0, 0)));
+                space.AppendEntity(new Line(new Point3d(0, 0, 0), new Point3d(900, 0, 0)));
+            });
+            var dialog = OpenPanel(run);
+            Press(dialog, "一键压平");
+            dialog.Close();
+
+            Assert.Equal(2, File.ReadAllLines(run.Save()).Count(line => line.StartsWith("Line\t")));
+        }
+
+        [Fact]
         public void AnExcludedParcelStaysExcludedWhenGenerating()
         {
             var run = SitePlan();

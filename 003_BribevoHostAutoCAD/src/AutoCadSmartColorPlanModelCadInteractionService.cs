@@ -781,6 +781,14 @@ namespace Bribevo.Host.AutoCAD
                         return;
                     }
 
+                    // The dashed linetype has to be loaded before the polyline's Linetype property
+                    // is set, and a drawing need not have it.
+                    var linetypes = (LinetypeTable)transaction.GetObject(document.Database.LinetypeTableId, OpenMode.ForRead);
+                    if (!linetypes.Has("DASHED"))
+                    {
+                        document.Database.LoadLineTypeFile("DASHED", "acad.lin");
+                    }
+
                     var polyline = new Polyline();
                     for (int i = 0; i < points.Count; i++)
                     {

@@ -561,6 +561,15 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             ReadDwgFile(fileName, FileShare.ReadWrite, allowCPConversion, password);
         }
 
+        /// <summary>
+        /// Adds the linetype by its name; the file's pattern is not read. Throws when the drawing
+        /// has it already, as the host does.
+        /// </summary>
+        public void LoadLineTypeFile(string linetypeName, string fileName)
+        {
+            ((LinetypeTable)Lookup(LinetypeTableId.Value)).Add(new LinetypeTableRecord { Name = linetypeName });
+        }
+
         public void CloseInput(bool closeFile)
         {
         }

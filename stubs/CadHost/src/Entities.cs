@@ -123,7 +123,27 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             set => Color = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, (short)value);
         }
 
-        public string Linetype { get; set; } = "ByLayer";
+        private string _linetype = "ByLayer";
+
+        /// <summary>
+        /// Throws when the drawing has no linetype of that name, as the host does; ByLayer, ByBlock
+        /// and Continuous are always there.
+        /// </summary>
+        public string Linetype
+        {
+            get => _linetype;
+            set
+            {
+                var database = Database ?? ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database;
+                var linetypes = database == null || database.LinetypeTableId.IsNull ? null : database.Lookup(database.LinetypeTableId.Value) as LinetypeTable;
+                if (linetypes != null && !linetypes.Has(value) && !new[] { "ByLayer", "ByBlock", "Continuous" }.Contains(value, StringComparer.OrdinalIgnoreCase))
+                {
+                    throw new HostException(ErrorStatus.KeyNotFound, value);
+                }
+
+                _linetype = value;
+            }
+        }
 
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
 
@@ -169,7 +189,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
         {
             Layer = fields.Get("layer", "0");
             Color = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, (short)fields.GetDouble("color", 256));
-            Linetype = fields.Get("linetype", "ByLayer");
+            _linetype = fields.Get("linetype", "ByLayer");
         }
     }
 

@@ -277,7 +277,9 @@ namespace Bribevo.Host.AutoCAD
 
                         foreach (var id in record.Cast<ObjectId>().ToList())
                         {
-                            var entity = transaction.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                            // Opening is forced, as an entity on a locked layer does not open for
+                            // write otherwise.
+                            var entity = transaction.GetObject(id, OpenMode.ForWrite, false, true) as Entity;
                             if (entity == null || entity.IsErased)
                             {
                                 continue;

@@ -178,6 +178,24 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void ARoadOnALockedLayerIsRecognised()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-道路", IsLocked = true });
+                space.AppendEntity(Box(0, 0, 61000, 31000, "ZT-道路"));
+            });
+            var dialog = OpenPanel(run);
+            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
+            Press(dialog, "识别预览");
+            var roads = HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
+                .Count(row => (string)row.Cells[6].Value == "ZT-道路");
+            dialog.Close();
+
+            Assert.Equal(1, roads);
+        }
+
+        [Fact]
         public void KeywordMatchClassifiesTheLayersByName()
         {
             var run = SitePlan();

@@ -363,7 +363,10 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             }
         }
 
-        internal DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        /// <summary>
+        /// An entity on a locked layer opens for write only when forced, as on the host.
+        /// </summary>
+        internal DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer = false)
         {
             if (id.IsNull)
             {
@@ -379,6 +382,12 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             if (dbObject.IsErased && !openErased)
             {
                 throw new HostException(ErrorStatus.WasErased);
+            }
+
+            if (mode == OpenMode.ForWrite && !forceOpenOnLockedLayer && dbObject is Entity entity
+                && (id.Database.Lookup(entity.LayerId.Value) as LayerTableRecord)?.IsLocked == true)
+            {
+                throw new HostException(ErrorStatus.OnLockedLayer);
             }
 
             return dbObject;
@@ -410,7 +419,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
-            return _manager.GetObject(id, mode, openErased);
+            return _manager.GetObject(id, mode, openErased, forceOpenOnLockedLayer);
         }
 
         public void AddNewlyCreatedDBObject(DBObject obj, bool add)

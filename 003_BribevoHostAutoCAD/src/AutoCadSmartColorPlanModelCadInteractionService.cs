@@ -126,12 +126,15 @@ namespace Bribevo.Host.AutoCAD
                         // the loop.
                         foreach (var id in record.Cast<ObjectId>().ToList())
                         {
-                            var entity = transaction.GetObject(id, OpenMode.ForWrite, false) as Entity;
-                            // Entities already erased earlier in the pass are skipped.
-                            if (entity == null || entity.IsErased)
+                            var entity = transaction.GetObject(id, OpenMode.ForRead, false) as Entity;
+                            // Entities already erased earlier in the pass, and those on a locked
+                            // layer, are skipped.
+                            if (entity == null || entity.IsErased || ((LayerTableRecord)transaction.GetObject(entity.LayerId, OpenMode.ForRead)).IsLocked)
                             {
                                 continue;
                             }
+
+                            entity.UpgradeOpen();
 
                             // The zero-length test runs before the duplicate test so that erased
                             // entities never add a key to seenKeys. A later real entity therefore

@@ -132,6 +132,24 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void FlatteningLeavesALockedLayerAlone()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-道路", IsLocked = true });
+                layers.Add(new LayerTableRecord { Name = "ZT-绿地" });
+                space.AppendEntity(Box(0, 0, 61000, 31000, "ZT-道路"));
+                space.AppendEntity(Box(61100, 0, 23000, 29000, "ZT-绿地"));
+            });
+            var dialog = OpenPanel(run);
+            Press(dialog, "一键压平");
+            var log = HostRun.TextOf(dialog, "logTextBox");
+            dialog.Close();
+
+            Assert.Contains("压平完成，已处理 1 个图元。", log);
+        }
+
+        [Fact]
         public void AnExcludedParcelStaysExcludedWhenGenerating()
         {
             var run = SitePlan();

@@ -513,14 +513,14 @@ namespace Bribevo.Host.AutoCAD
                 double length = 0d;
                 for (int i = 1; i < polyline.NumberOfVertices; i++)
                 {
-                    length += polyline.GetLineSegmentAt(i - 1).Length;
+                    length += polyline.GetPoint2dAt(i - 1).GetDistanceTo(polyline.GetPoint2dAt(i));
                 }
 
                 // A closed polyline adds the segment from the last vertex back to the first. For
                 // example, a closed polyline with 3 vertices sums segments 0, 1 and 2.
                 if (polyline.Closed)
                 {
-                    length += polyline.GetLineSegmentAt(polyline.NumberOfVertices - 1).Length;
+                    length += polyline.GetPoint2dAt(polyline.NumberOfVertices - 1).GetDistanceTo(polyline.GetPoint2dAt(0));
                 }
 
                 return length <= 1e-8 && TryErase(entity);

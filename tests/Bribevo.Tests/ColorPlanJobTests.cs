@@ -150,6 +150,25 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void FlatteningTakesAPolylineWithAnArc()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                var outline = new Polyline { Closed = true };
+                outline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                outline.AddVertexAt(1, new Point2d(20000, 0), 1, 0, 0);
+                outline.AddVertexAt(2, new Point2d(20000, 10000), 0, 0, 0);
+                space.AppendEntity(outline);
+            });
+            var dialog = OpenPanel(run);
+            Press(dialog, "一键压平");
+            var log = HostRun.TextOf(dialog, "logTextBox");
+            dialog.Close();
+
+            Assert.Contains("压平完成，已处理 1 个图元。", log);
+        }
+
+        [Fact]
         public void AnExcludedParcelStaysExcludedWhenGenerating()
         {
             var run = SitePlan();

@@ -571,8 +571,16 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             _vertices[index] = point;
         }
 
+        /// <summary>
+        /// Throws for an arc segment, as the host does.
+        /// </summary>
         public LineSegment3d GetLineSegmentAt(int index)
         {
+            if (_bulges[index] != 0)
+            {
+                throw new HostException(ErrorStatus.InvalidInput);
+            }
+
             return new LineSegment3d(GetPoint3dAt(index), GetPoint3dAt((index + 1) % _vertices.Count));
         }
 

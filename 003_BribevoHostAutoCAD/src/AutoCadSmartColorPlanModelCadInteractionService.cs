@@ -714,6 +714,8 @@ namespace Bribevo.Host.AutoCAD
 
             var options = new PromptEntityOptions("\n选择闭合多段线作为导出边界: ");
             options.AllowObjectOnLockedLayer = true;
+            // The host takes an allowed class only once a reject message is set.
+            options.SetRejectMessage("\n所选对象不是多段线。");
             // Passing true as the second argument also admits subclasses of Polyline.
             options.AddAllowedClass(typeof(Polyline), true);
             var entity = document.Editor.GetEntity(options);

@@ -215,6 +215,27 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void APickedPolylineBoundsTheRecognition()
+        {
+            var run = new HostRun("AutoCAD", (layers, space, handles) =>
+            {
+                layers.Add(new LayerTableRecord { Name = "ZT-道路" });
+                space.AppendEntity(Box(0, 0, 61000, 31000, "ZT-道路"));
+                handles["range"] = space.AppendEntity(Box(-1000, -1000, 63000, 33000, "0")).Handle.ToString();
+            });
+            var dialog = OpenPanel(run);
+            Set(((PropertyGrid)HostRun.Descendants(dialog).Single(control => control.Name == "settingsGrid")).SelectedObject, "ExportRangeMode", "拾取闭合多段线（红线边界）");
+            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
+            run.Queue(run.Handles["range"]);
+            Press(dialog, "识别预览");
+            var roads = HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
+                .Count(row => (string)row.Cells[6].Value == "ZT-道路");
+            dialog.Close();
+
+            Assert.Equal(1, roads);
+        }
+
+        [Fact]
         public void ARoadOnALockedLayerIsRecognised()
         {
             var run = new HostRun("AutoCAD", (layers, space, handles) =>

@@ -131,8 +131,16 @@ namespace ZwSoft.ZwCAD.EditorInput
             RejectMessage = message;
         }
 
+        /// <summary>
+        /// Throws until a reject message is set, as the host does.
+        /// </summary>
         public void AddAllowedClass(Type type, bool exactMatch)
         {
+            if (RejectMessage == null)
+            {
+                throw new HostException(ErrorStatus.InvalidInput, "SetRejectMessage first");
+            }
+
             _allowedClasses.Add(type);
         }
 

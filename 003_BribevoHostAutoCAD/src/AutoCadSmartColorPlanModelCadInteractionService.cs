@@ -23,8 +23,8 @@ namespace Bribevo.Host.AutoCAD
         private const string TemporaryLayerName = "BRIBEVO_COLORPLAN_TEMP";
 
         /// <summary>
-        /// The preview's own entities, which ClearTemporaryPreview erases and which recognition and
-        /// the sheet-frame scan skip.
+        /// The preview's own entities, which ClearTemporaryPreview erases and which recognition, the
+        /// global range and the sheet-frame scan skip.
         /// </summary>
         internal static bool IsTemporaryPreview(Entity entity)
         {
@@ -629,7 +629,7 @@ namespace Bribevo.Host.AutoCAD
                     foreach (ObjectId id in modelSpace)
                     {
                         var entity = transaction.GetObject(id, OpenMode.ForRead, false) as Entity;
-                        if (entity == null || entity.IsErased)
+                        if (entity == null || entity.IsErased || IsTemporaryPreview(entity))
                         {
                             continue;
                         }

@@ -236,6 +236,24 @@ namespace Bribevo.Tests
         }
 
         [Fact]
+        public void TheGlobalRangeLeavesOutAnEarlierRangePreview()
+        {
+            var run = SitePlan();
+            var dialog = OpenPanel(run);
+            var grid = (PropertyGrid)HostRun.Descendants(dialog).Single(control => control.Name == "settingsGrid");
+            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
+            Set(grid.SelectedObject, "ExportRangeMode", "鼠标手动框选矩形范围");
+            run.Queue("-10000,-10000", "200000,100000");
+            Press(dialog, "识别预览");
+            Set(grid.SelectedObject, "ExportRangeMode", "整张图纸全局范围");
+            Press(dialog, "识别预览");
+            dialog.Close();
+
+            var saved = System.Xml.Linq.XDocument.Load(Path.Combine(Environment.GetEnvironmentVariable("PRINORO_RUNTIME_DATA_DIR"), "smart-color-plan.xml"));
+            Assert.Equal(84100d, saved.Descendants("ExportBoundaryPoints").Single().Elements().Max(point => (double)point.Element("X")));
+        }
+
+        [Fact]
         public void ARoadOnALockedLayerIsRecognised()
         {
             var run = new HostRun("AutoCAD", (layers, space, handles) =>

@@ -55,6 +55,17 @@ namespace Bribevo.Tests
             return Application.OpenForms.Cast<Form>().Last(form => form.Visible && form.Text.EndsWith("智慧彩平"));
         }
 
+        /// <summary>
+        /// Recognises the parcels on the results tab and counts those on the road layer.
+        /// </summary>
+        private static int RecognisedRoads(Form dialog)
+        {
+            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
+            Press(dialog, "识别预览");
+            return HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
+                .Count(row => (string)row.Cells[6].Value == "ZT-道路");
+        }
+
         private static void Set(object target, string name, object value)
         {
             TypeDescriptor.GetProperties(target)[name].SetValue(target, value);
@@ -205,10 +216,7 @@ namespace Bribevo.Tests
                 space.AppendEntity(outline);
             });
             var dialog = OpenPanel(run);
-            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
-            Press(dialog, "识别预览");
-            var roads = HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
-                .Count(row => (string)row.Cells[6].Value == "ZT-道路");
+            var roads = RecognisedRoads(dialog);
             dialog.Close();
 
             Assert.Equal(1, roads);
@@ -225,11 +233,8 @@ namespace Bribevo.Tests
             });
             var dialog = OpenPanel(run);
             Set(((PropertyGrid)HostRun.Descendants(dialog).Single(control => control.Name == "settingsGrid")).SelectedObject, "ExportRangeMode", "拾取闭合多段线（红线边界）");
-            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
             run.Queue(run.Handles["range"]);
-            Press(dialog, "识别预览");
-            var roads = HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
-                .Count(row => (string)row.Cells[6].Value == "ZT-道路");
+            var roads = RecognisedRoads(dialog);
             dialog.Close();
 
             Assert.Equal(1, roads);
@@ -262,10 +267,7 @@ namespace Bribevo.Tests
                 space.AppendEntity(Box(0, 0, 61000, 31000, "ZT-道路"));
             });
             var dialog = OpenPanel(run);
-            HostRun.Descendants(dialog).OfType<TabControl>().Single().SelectedIndex = 2;
-            Press(dialog, "识别预览");
-            var roads = HostRun.Descendants(dialog).OfType<DataGridView>().Single(grid => grid.Name == "parcelsGrid").Rows.Cast<DataGridViewRow>()
-                .Count(row => (string)row.Cells[6].Value == "ZT-道路");
+            var roads = RecognisedRoads(dialog);
             dialog.Close();
 
             Assert.Equal(1, roads);
